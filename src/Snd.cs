@@ -1,0 +1,168 @@
+using System.Collections.Generic;
+using System.IO;
+using RoR2;
+using UnityEngine;
+
+namespace MightGuyMod
+{
+    /// <summary>
+    /// Static sound helpers. The voice lock is kept per body and keyed by the body's instance id.
+    /// </summary>
+    public static class Snd
+    {
+        static readonly Dictionary<int, Speaking> speaking = new Dictionary<int, Speaking>();
+        private sealed class Speaking { public float until; public int prio; public uint id; }
+        public static uint LastVoiceId; // playing id of the last request
+
+        public static void Init()
+        {
+            string s = Path.Combine(Media.Assets, "Audio", "MightGuy.bnk");
+            if (File.Exists(s)) { R2API.SoundAPI.SoundBanks.Add(File.ReadAllBytes(s)); } else { Plugin.Log.LogWarning("MIGHTGUY_AUDIO bank missing"); }
+        }
+
+        // at: 3D source (hand/foot/fist); null = 2D
+        public static uint Sfx(string key, GameObject at)
+        {
+            // The "S_" prefix is added only once. A null key stays null, so the event name becomes
+            // just "Play_MightGuy_".
+            if (key != null && !key.StartsWith("S_")) { key = "S_" + key; }
+            // A null `at` posts nothing and returns 0.
+            uint id = (uint)(at ? AkSoundEngine.PostEvent("Play_MightGuy_" + key, at) : 0);
+            Combat.Trace?.Invoke("SFX Play_MightGuy_" + key + " playingId=" + id + " rt=" + Time.realtimeSinceStartup.ToString("0.000"));
+            return id;
+        }
+
+        // plays at a world point instead of on an object.
+        public static uint SfxAt(string key, Vector3 p)
+        {
+            GameObject g = new GameObject("MightGuySfx");
+            g.transform.position = p;
+            // The carrier object is destroyed 6 s after it is made.
+            Object.Destroy(g, 6f);
+            return Sfx(key, g);
+        }
+
+        // per-speaker voice lock. a higher prio cuts the line that is playing; an equal or lower one waits.
+        // prio 1 = call, 0 = grunt.
+        public static bool Voice(CharacterBody body, string key, float length, bool grunt = false, int prio = -1, bool log = false)
+        {
+            if (!body) { return false; }
+            int who = body.GetInstanceID();
+            float now = Time.time;
+            // A negative prio is derived from the grunt flag: grunt gives 0, anything else gives
+            // 1.
+            if (prio < 0) { prio = grunt ? 0 : 1; }
+            // A new entry starts with until = -1, so a speaker's first request is never busy.
+            if (!speaking.TryGetValue(who, out Speaking t)) { t = speaking[who] = new Speaking { until = -1f }; }
+            // A blocked request returns false and is dropped; nothing queues it for later.
+            if (now < t.until && prio <= t.prio) { if (log) { Plugin.Log.LogInfo("MIGHTGUY_VOICE skip " + key + " busy prio=" + t.prio + " t=" + now.ToString("0.00")); } return false; }
+            // A grunt that got past the lock still plays only when the roll is at most 0.55, about
+            // 55% of the time.
+            if (grunt && UnityEngine.Random.value > 0.55f) { return false; }
+            // Only a line still inside its length is stopped.
+            if (now < t.until && t.id != 0) { AkSoundEngine.StopPlayingID(t.id, 80); } // 80ms fade
+            bool ve = VoiceLoadout.Get(body) == VoiceLoadout.Lang.English;
+            string ev = "Play_MightGuy_" + (ve ? "VE_" : "V_") + key;
+            uint id = AkSoundEngine.PostEvent(ev, body.gameObject, 1048576u, null, null);
+            // The lock is taken even when PostEvent returns 0, so a failed post still blocks equal
+            // and lower prio for `length` seconds.
+            t.until = now + length;
+            t.prio = prio;
+            t.id = id;
+            LastVoiceId = id;
+            Combat.Trace?.Invoke("VOICE " + (ve ? "VE_" : "V_") + key + " playingId=" + id + " rt=" + Time.realtimeSinceStartup.ToString("0.000"));
+            if (log) { Plugin.Log.LogInfo("MIGHTGUY_VOICE post " + ev + " id=" + id + " t=" + now.ToString("0.00")); VoiceProbe.Watch(body, ev, id); }
+            return id != 0;
+        }
+
+        /// <summary>
+        /// This is true only for a nonzero id whose position query succeeds and is past 0 ms. A
+        /// zero id leaves ms at 0.
+        /// </summary>
+        public static bool Playing(uint id, out int ms)
+        {
+            ms = 0;
+            return id != 0 && AkSoundEngine.GetSourcePlayPosition(id, out ms, true) == AKRESULT.AK_Success && ms > 0;
+        }
+    }
+
+    /// <summary>
+    /// A per-body component that logs whether posted voice lines become audible, and that gates the
+    /// shower line.
+    /// </summary>
+    public sealed class VoiceProbe : MonoBehaviour
+    {
+        private sealed class W { public string ev; public uint id; public float postT; }
+        private readonly List<W> watch = new List<W>();
+
+        public float ShowerReadyAt;
+        private uint showerPending;
+        private float showerPendingUntil;
+        private float showerLen;
+
+        public static float GateSeconds = 15f;
+
+        /// <summary>
+        /// Reuses the body's component or adds one. Returns null for a missing body.
+        /// </summary>
+        public static VoiceProbe For(CharacterBody b)
+        {
+            if (!b) { return null; }
+            return b.GetComponent<VoiceProbe>() ?? b.gameObject.AddComponent<VoiceProbe>();
+        }
+
+        public static void Watch(CharacterBody b, string ev, uint id)
+        {
+            VoiceProbe p = For(b);
+            if (p && id != 0) { p.watch.Add(new W { ev = ev, id = id, postT = Time.time }); }
+        }
+
+        /// <summary>
+        /// The shower is blocked while an id waits for confirmation, and until ShowerReadyAt.
+        /// </summary>
+        public bool ShowerBlocked { get { return showerPending != 0 || Time.time < ShowerReadyAt; } }
+
+        public void ObserveShower(uint id, float len)
+        {
+            // A zero id is ignored, so a failed post never blocks the shower.
+            if (id == 0) { return; }
+            showerPending = id;
+            // The posted id gets 1 s to become audible; after that the pending state is dropped
+            // without a gate.
+            showerPendingUntil = Time.time + 1f;
+            showerLen = len;
+        }
+
+        private void Update()
+        {
+            if (showerPending != 0)
+            {
+                int ms;
+                if (Snd.Playing(showerPending, out ms))
+                {
+                    // Start time is worked back from the play position. For example, at t = 10
+                    // with ms = 200, len = 3 and gate 15, the result is 9.8 + 3 + 15 = 27.8.
+                    ShowerReadyAt = Time.time - ms / 1000f + showerLen + GateSeconds;
+                    Plugin.Log.LogInfo("MIGHTGUY_VOICE shower audible id=" + showerPending + " gateUntil=" + ShowerReadyAt.ToString("0.00") + " t=" + Time.time.ToString("0.00"));
+                    showerPending = 0;
+                }
+                else if (Time.time > showerPendingUntil) { showerPending = 0; } // never reported back.
+            }
+
+            // This walks backwards so RemoveAt leaves the unvisited indices valid.
+            for (int i = watch.Count - 1; i >= 0; i--)
+            {
+                W w = watch[i];
+                // Each watched id is logged once: when it is audible, or as not playing after 1.5
+                // s.
+                if (Snd.Playing(w.id, out int ms))
+                {
+                    Plugin.Log.LogInfo("MIGHTGUY_VOICE audible " + w.ev + " id=" + w.id + " posMs=" + ms + " t=" + Time.time.ToString("0.00"));
+                    watch.RemoveAt(i);
+                }
+                else if (Time.time - w.postT > 1.5f)
+                { Plugin.Log.LogInfo("MIGHTGUY_VOICE NOT_PLAYING " + w.ev + " id=" + w.id); watch.RemoveAt(i); }
+            }
+        }
+    }
+}
