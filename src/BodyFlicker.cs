@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using EntityStates;
 using R2API;
 using RoR2;
-using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
 

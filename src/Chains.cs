@@ -1,6 +1,8 @@
 using UnityEngine;
 namespace MightGuyMod
 {
+    /// <summary>The M1 chains, in the row order of Chains.All.</summary>
+    public enum Chain { BaseGround, BaseAir, SeventhGround, SeventhAir, EighthGround, EighthAir }
     /// <summary>The fixed strike ordering of every M1 chain: clip, loop start, strike and end
     /// frames, tail, and the presentation flags of each strike.</summary>
     public static class Chains

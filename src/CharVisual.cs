@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
 namespace MightGuyMod
@@ -1684,6 +1683,79 @@ namespace MightGuyMod
                 }
             }
             gestApplied = true;
+        }
+    }
+
+    /// <summary>
+    /// One full-body action: clip plays from startF to endF (frames at 30 per second) over
+    /// duration seconds. It expires at duration unless holdEnd keeps its last frame.
+    /// </summary>
+    public sealed class ActionPlay
+    {
+        public string clip;
+        public float startF, endF, duration;
+        public bool holdEnd;
+        /// <summary>Degrees of pivot yaw the action turns the model by.</summary>
+        public float yaw;
+        public float started;
+        public float Age => Time.time - started;
+    }
+
+    /// <summary>
+    /// An overlay clip on top of locomotion. It plays startF to endF over playSeconds, reaching
+    /// hitF at hitFrac of it, holds endF for holdSeconds, then plays on to tailF over
+    /// tailSeconds. Pause freezes its clock for a hit-stop.
+    /// </summary>
+    public sealed class Gesture
+    {
+        public string clip;
+        public float startF, endF, hitF, tailF;
+        public float hitFrac, playSeconds, holdSeconds, tailSeconds;
+        public float duration, fadeIn, fadeOut;
+        public bool fullBodyWhenStill, commit;
+        public float yawDeg, legsFrom, legsUntil;
+        public float leanDeg, uprightDeg, headUp, guardL, capeFlare;
+        public float started;
+        float paused, pauseEnd;
+
+        /// <summary>Seconds since started, less the time spent paused.</summary>
+        public float Age
+        {
+            get
+            {
+                float now = Time.time;
+                return now - started - paused + Mathf.Max(0f, pauseEnd - now);
+            }
+        }
+
+        /// <summary>The end of the strike and its hold; only the tail is left after it.</summary>
+        public float Play => playSeconds + holdSeconds;
+
+        public float Frame
+        {
+            get
+            {
+                float a = Age;
+                if (a < playSeconds)
+                {
+                    float u = a / playSeconds;
+                    if (hitFrac <= 0f || hitFrac >= 1f) return Mathf.Lerp(startF, endF, u);
+                    return u < hitFrac ? Mathf.Lerp(startF, hitF, u / hitFrac)
+                        : Mathf.Lerp(hitF, endF, (u - hitFrac) / (1f - hitFrac));
+                }
+                a -= Play;
+                if (a <= 0f || tailSeconds <= 0f) return endF;
+                return Mathf.Lerp(endF, tailF, a / tailSeconds);
+            }
+        }
+
+        /// <summary>Holds the clock for seconds; overlapping pauses join.</summary>
+        public void Pause(float seconds)
+        {
+            float now = Time.time;
+            float from = Mathf.Max(pauseEnd, now), end = Mathf.Max(pauseEnd, now + seconds);
+            paused += end - from;
+            pauseEnd = end;
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using EntityStates;
-using EntityStates.Merc;
 using ExtraSkillSlots;
 using KinematicCharacterController;
 using R2API;

@@ -2,17 +2,12 @@ using BepInEx;
 using BepInEx.Logging;
 using R2API;
 using RoR2;
-using RoR2.Projectile;
 using RoR2.Skills;
 using EntityStates;
-using EntityStates.Commando.CommandoWeapon;
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.AddressableAssets;
-using MonoMod.Cil;
-using Mono.Cecil.Cil;
-using RoR2.Audio;
 
 namespace MightGuyMod
 {

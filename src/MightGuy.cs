@@ -1,8 +1,5 @@
 using RoR2;
-using RoR2.Projectile;
-using RoR2.HudOverlay;
 using RoR2.Skills;
-using RoR2.Audio;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.AddressableAssets;

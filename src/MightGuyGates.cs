@@ -12,6 +12,18 @@ using UnityEngine.UI;
 namespace MightGuyMod
 {
     /// <summary>
+    /// His form. The plain form goes by several names that are all 0; the gates are numbered
+    /// as they are counted.
+    /// </summary>
+    public enum GuyForm
+    {
+        Base = 0, None = 0, Zero = 0, Rest = 0,
+        Seventh = 7,
+        Eighth = 8,
+        Blind = 9
+    }
+
+    /// <summary>
     /// The two-form loop on one component per body.
     ///
     /// Base: the 7th Gate opens as a timed buff. Seventh: buffs and Hirudora on the special

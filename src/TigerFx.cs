@@ -1,7 +1,6 @@
 using System;
 using R2API;
 using RoR2;
-using RoR2.Projectile;
 using RoR2.Skills;
 using EntityStates;
 using UnityEngine;

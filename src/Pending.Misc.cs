@@ -1,0 +1,50 @@
+// PENDING: compile-only skeletons, replaced by the real classes (issues 5-8).
+using System;
+using EntityStates;
+using RoR2;
+using RoR2.Skills;
+using UnityEngine;
+namespace MightGuyMod
+{
+    public sealed class WallRun : MonoBehaviour
+    {
+        public bool ViewRunning, ViewStanding; public Vector3 ViewTravel, ViewNormal, ViewContact;
+        public static void Install() { }
+        public bool OwnsJump() => false;
+        public void DetachForTeleport() { }
+    }
+    public static class VoiceLoadout
+    {
+        public enum Lang { Japanese = 0, English = 1 }
+        public static void Register(GameObject body, string prefix, Sprite jp, Sprite en, Action<SkillFamily> addFamily, Action<SkillDef> addSkill) { }
+        public static Lang Get(CharacterBody body) => Lang.Japanese;
+        public static Lang Get(Loadout loadout, BodyIndex body) => Lang.Japanese;
+    }
+    public static class GuyHoldHud
+    {
+        public static Sprite XSprite;
+        public static void Install() { }
+        public static void Deny(CharacterBody b) { }
+    }
+    public static class HullOutline
+    {
+        public static float FaceWidth = 0.004f;
+        public static void Add(GameObject root, string meshNameContains, float width) { }
+    }
+    public sealed class HirudoraLook : MonoBehaviour
+    {
+        public static Material HeadMat, TailMat; public static float MaskIn3D;
+        public static HirudoraLook Make(Transform parent, Vector3 dir, float radius) => null;
+        public static void WarmRender() { }
+        public void Collapse(Vector3 point) { }
+    }
+    public sealed class NightGuyLook : MonoBehaviour
+    {
+        public static NightGuyLook Make(CharacterBody b) => null;
+        public void Charge(Vector3 dir) { }
+        public void Release() { }
+    }
+    public static class TigerBodyFx { public static bool Fur3D; }
+    public sealed class Asakujaku : BaseSkillState { }
+    public sealed class PrimaryLotus : BaseSkillState { }
+}
