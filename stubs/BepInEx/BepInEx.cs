@@ -52,3 +52,11 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => throw new System.NotImplementedException();
     }
 }
+namespace BepInEx.Bootstrap
+{
+    /// <summary>Loads a plug-in as BepInEx does: its object and component, Info, Config and Logger.</summary>
+    public static class Chainloader
+    {
+        public static BaseUnityPlugin LoadPlugin(System.Type pluginType, string location, string configPath) => throw new System.NotImplementedException();
+    }
+}

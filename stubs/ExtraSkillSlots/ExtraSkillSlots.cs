@@ -31,11 +31,4 @@ namespace ExtraSkillSlots
         public GenericSkill extraFirst;
         public GenericSkill extraSecond;
     }
-    public class RewiredAction
-    {
-        public int ActionId { get; set; }
-        public ActionElementMap DefaultKeyboardMap { get; set; }
-        public static RewiredAction FirstExtraSkill { get; set; }
-        public static RewiredAction SecondExtraSkill { get; set; }
-    }
 }

@@ -74,3 +74,12 @@ namespace Rewired
         Positive = 0,
     }
 }
+namespace Rewired
+{
+    /// <summary>Stand-in only: the keyboard's key states, pressed by the host.</summary>
+    public static class Keyboard
+    {
+        public static void SetKey(KeyCode key, bool down) => throw new System.NotImplementedException();
+        public static bool GetKey(KeyCode key) => throw new System.NotImplementedException();
+    }
+}

@@ -109,6 +109,7 @@ namespace RoR2
     {
         public GameObject bodyPrefab;
         public PlayerCharacterMasterController playerCharacterMasterController { get; set; }
+        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation) => throw new System.NotImplementedException();
     }
     public enum DamageColorIndex
     {
@@ -185,9 +186,6 @@ namespace RoR2
     {
         public static HurtBoxReference FromHurtBox(HurtBox hurtBox) => throw new System.NotImplementedException();
         public HurtBox ResolveHurtBox() => throw new System.NotImplementedException();
-    }
-    public class PlayerCharacterMasterController : MonoBehaviour
-    {
     }
     public class RoR2Content
     {

@@ -90,6 +90,8 @@ namespace RoR2.ContentManagement
     public class ContentManager
     {
         public static event ContentManager.CollectContentPackProvidersDelegate collectContentPackProviders;
+        /// <summary>Stand-in only: runs the providers, fills the catalogs, then RoR2Application.onLoad.</summary>
+        public static void LoadContent() => throw new System.NotImplementedException();
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public delegate void CollectContentPackProvidersDelegate(ContentManager.AddContentPackProviderDelegate addContentPackProvider);
     }

@@ -47,6 +47,7 @@ namespace RoR2
         {
             public bool down;
             public bool justPressed { get; set; }
+            public void PushState(bool newState) => throw new System.NotImplementedException();
         }
     }
 }

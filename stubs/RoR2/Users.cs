@@ -53,9 +53,14 @@ namespace RoR2
     {
         public UserProfile userProfile { get; set; }
     }
+    public class PlayerCharacterMasterController : MonoBehaviour
+    {
+    }
     public class LocalUserManager
     {
         public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList { get; set; }
+        /// <summary>Stand-in only: signs a profile in as a local user.</summary>
+        public static LocalUser AddUser(UserProfile profile) => throw new System.NotImplementedException();
     }
     public static class NetworkExtensions
     {

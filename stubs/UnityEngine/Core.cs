@@ -81,6 +81,16 @@ namespace UnityEngine
     {
         public static T CreateInstance<T>() where T : ScriptableObject => throw new System.NotImplementedException();
     }
+    /// <summary>Stand-in only: the engine loop and prefab assets the host and the stand-in drive.</summary>
+    public static class Engine
+    {
+        /// <summary>One frame: a fixed step (FixedUpdate), then Start, Update, LateUpdate, then destroys.</summary>
+        public static void Step() => throw new System.NotImplementedException();
+        /// <summary>A new dormant prefab asset root: nothing under it wakes or updates.</summary>
+        public static GameObject Prefab(string name) => throw new System.NotImplementedException();
+        /// <summary>A copy of original's hierarchy, as a dormant prefab asset or as a live scene object.</summary>
+        public static GameObject Clone(GameObject original, bool asPrefab) => throw new System.NotImplementedException();
+    }
     public class Time
     {
         public static float deltaTime { get; set; }

@@ -1,4 +1,4 @@
-// PENDING: compile-only skeletons, replaced by the real classes (issues 5-8).
+// PENDING: compile-only skeletons, replaced by the real classes (issues 5 and 6).
 using System;
 using EntityStates;
 using RoR2;
@@ -12,19 +12,6 @@ namespace MightGuyMod
         public static void Install() { }
         public bool OwnsJump() => false;
         public void DetachForTeleport() { }
-    }
-    public static class VoiceLoadout
-    {
-        public enum Lang { Japanese = 0, English = 1 }
-        public static void Register(GameObject body, string prefix, Sprite jp, Sprite en, Action<SkillFamily> addFamily, Action<SkillDef> addSkill) { }
-        public static Lang Get(CharacterBody body) => Lang.Japanese;
-        public static Lang Get(Loadout loadout, BodyIndex body) => Lang.Japanese;
-    }
-    public static class GuyHoldHud
-    {
-        public static Sprite XSprite;
-        public static void Install() { }
-        public static void Deny(CharacterBody b) { }
     }
     public static class HullOutline
     {
@@ -45,6 +32,4 @@ namespace MightGuyMod
         public void Release() { }
     }
     public static class TigerBodyFx { public static bool Fur3D; }
-    public sealed class Asakujaku : BaseSkillState { }
-    public sealed class PrimaryLotus : BaseSkillState { }
 }
