@@ -39,6 +39,9 @@ namespace UnityEngine
     {
         public DefaultExecutionOrder(int order) { }
     }
+    public class SerializeField : System.Attribute
+    {
+    }
     public class GameObject : Object
     {
         public GameObject(string name) { }

@@ -157,6 +157,7 @@ namespace UnityEngine
     }
     public struct Ray
     {
+        public Ray(Vector3 origin, Vector3 direction) { }
         public Vector3 GetPoint(float distance) => throw new System.NotImplementedException();
         public Vector3 direction => default;
         public Vector3 origin => default;
