@@ -1,39 +1,49 @@
 // Stand-in for R2API: R2API. Plain own code written from the plug-in's calls.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
 using RoR2;
-using RoR2.Skills;
-using RoR2.ContentManagement;
-using RoR2.UI;
-using EntityStates;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using KinematicCharacterController;
-using Rewired;
-using TMPro;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace R2API
 {
-    public class LanguageAPI
+    /// <summary>Language tokens added by mods.</summary>
+    public static class LanguageAPI
     {
-        public static void Add(string key, string value) => throw new System.NotImplementedException();
+        static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+
+        /// <summary>A later Add of the same token replaces its text.</summary>
+        public static void Add(string key, string value)
+        {
+            if (key == null) return;
+            tokens[key] = value;
+        }
     }
+
     public static class PrefabAPI
     {
-        public static GameObject InstantiateClone(this GameObject g, string nameToSet) => throw new System.NotImplementedException();
-        public static GameObject InstantiateClone(this GameObject g, string nameToSet, bool registerNetwork) => throw new System.NotImplementedException();
+        /// <summary>A dormant prefab copy of g's hierarchy, named nameToSet.</summary>
+        public static GameObject InstantiateClone(this GameObject g, string nameToSet) => InstantiateClone(g, nameToSet, true);
+
+        /// <summary>
+        /// A dormant prefab copy of g's hierarchy, named nameToSet. One process holds every peer,
+        /// so network registration changes nothing.
+        /// </summary>
+        public static GameObject InstantiateClone(this GameObject g, string nameToSet, bool registerNetwork)
+        {
+            if (!g) throw new ArgumentNullException(nameof(g));
+            var copy = Engine.Clone(g, true);
+            copy.name = nameToSet;
+            return copy;
+        }
     }
-    public class RecalculateStatsAPI
+
+    public static class RecalculateStatsAPI
     {
-        public static event RecalculateStatsAPI.StatHookEventHandler GetStatCoefficients;
+        public delegate void StatHookEventHandler(CharacterBody sender, StatHookEventArgs args);
+
+        /// <summary>Each handler adds to the args whenever a body recalculates its stats.</summary>
+        public static event StatHookEventHandler GetStatCoefficients;
+
         public class StatHookEventArgs
         {
             public float armorAdd;
@@ -43,13 +53,39 @@ namespace R2API
             public float moveSpeedMultAdd;
             public float moveSpeedReductionMultAdd;
         }
-        public delegate void StatHookEventHandler(CharacterBody sender, RecalculateStatsAPI.StatHookEventArgs args);
-    }
-    public class SoundAPI
-    {
-        public class SoundBanks
+
+        /// <summary>
+        /// Runs every handler for the body; a handler that throws is reported and the others
+        /// still run.
+        /// </summary>
+        internal static void GetStatCoefficientsFor(CharacterBody body, StatHookEventArgs args)
         {
-            public static uint Add(byte[] bank) => throw new System.NotImplementedException();
+            var handlers = GetStatCoefficients;
+            if (handlers == null) return;
+            foreach (StatHookEventHandler h in handlers.GetInvocationList())
+            {
+                try { h(body, args); }
+                catch (Exception e) { Console.WriteLine("[Error  :R2API] GetStatCoefficients: " + e); }
+            }
+        }
+    }
+
+    public static class SoundAPI
+    {
+        public static class SoundBanks
+        {
+            static readonly List<byte[]> banks = new List<byte[]>();
+
+            /// <summary>Stand-in only: the banks added so far, in order (id = place + 1).</summary>
+            public static IReadOnlyList<byte[]> Loaded => banks;
+
+            /// <summary>Records the bank and returns its id (1, 2, ...), or 0 for no bank.</summary>
+            public static uint Add(byte[] bank)
+            {
+                if (bank == null || bank.Length == 0) return 0;
+                banks.Add(bank);
+                return (uint)banks.Count;
+            }
         }
     }
 }
@@ -59,12 +95,14 @@ namespace R2API.Utils
     {
         EveryoneMustHaveMod = 1,
     }
-    public class NetworkCompatibility : System.Attribute
-    {
-        public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion) { }
-    }
     public enum VersionStrictness
     {
         EveryoneNeedSameModVersion = 1,
+    }
+    /// <summary>Declares how the mod must match between peers; one process here, so nothing to check.</summary>
+    [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
+    public class NetworkCompatibility : Attribute
+    {
+        public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion) { }
     }
 }

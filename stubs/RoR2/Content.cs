@@ -5,63 +5,405 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using RoR2;
 using RoR2.Skills;
-using RoR2.ContentManagement;
-using RoR2.UI;
 using EntityStates;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using KinematicCharacterController;
-using Rewired;
-using TMPro;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace RoR2
 {
-    public class EffectDef { }
-    public class BodyCatalog
+    public enum EffectIndex
     {
-        public static BodyIndex FindBodyIndex(GameObject bodyObject) => throw new System.NotImplementedException();
+        Invalid = -1,
     }
+    /// <summary>An effect prefab as the effect catalog holds it.</summary>
+    public class EffectDef
+    {
+        GameObject _prefab;
+        public EffectIndex index = EffectIndex.Invalid;
+        public string prefabName;
+
+        public EffectDef() { }
+        public EffectDef(GameObject prefab) { this.prefab = prefab; }
+
+        public GameObject prefab
+        {
+            get => _prefab;
+            set { _prefab = value; prefabName = value ? value.name : null; }
+        }
+    }
+
     public enum BodyIndex
     {
+        None = -1,
     }
+    /// <summary>The body prefabs of the loaded content, indexed in load order.</summary>
+    public static class BodyCatalog
+    {
+        static readonly List<GameObject> prefabs = new List<GameObject>();
+        static readonly Dictionary<string, BodyIndex> byName = new Dictionary<string, BodyIndex>();
+
+        public static int bodyCount => prefabs.Count;
+
+        internal static void SetBodyPrefabs(IEnumerable<GameObject> bodies)
+        {
+            prefabs.Clear();
+            byName.Clear();
+            foreach (var b in bodies)
+            {
+                if (!b || byName.ContainsKey(b.name)) continue;
+                byName[b.name] = (BodyIndex)prefabs.Count;
+                prefabs.Add(b);
+            }
+        }
+
+        /// <summary>The index of a body prefab, or of a live copy of one (named "prefab(Clone)").</summary>
+        public static BodyIndex FindBodyIndex(GameObject bodyObject)
+        {
+            if (!bodyObject) return BodyIndex.None;
+            int i = prefabs.IndexOf(bodyObject);
+            if (i >= 0) return (BodyIndex)i;
+            return FindBodyIndex(bodyObject.name);
+        }
+
+        public static BodyIndex FindBodyIndex(string bodyName)
+        {
+            if (bodyName == null) return BodyIndex.None;
+            if (bodyName.EndsWith("(Clone)")) bodyName = bodyName.Substring(0, bodyName.Length - "(Clone)".Length);
+            return byName.TryGetValue(bodyName, out var i) ? i : BodyIndex.None;
+        }
+
+        public static GameObject FindBodyPrefab(string bodyName)
+        {
+            return GetBodyPrefab(FindBodyIndex(bodyName));
+        }
+
+        public static GameObject GetBodyPrefab(BodyIndex bodyIndex)
+        {
+            int i = (int)bodyIndex;
+            return i >= 0 && i < prefabs.Count ? prefabs[i] : null;
+        }
+    }
+
+    /// <summary>The buff defs of the loaded content; each def's buffIndex is its place here.</summary>
+    public static class BuffCatalog
+    {
+        static readonly List<BuffDef> defs = new List<BuffDef>();
+
+        public static int buffCount => defs.Count;
+
+        internal static void SetBuffDefs(IEnumerable<BuffDef> buffDefs)
+        {
+            foreach (var d in defs) if (d) d.buffIndex = BuffIndex.None;
+            defs.Clear();
+            foreach (var d in buffDefs)
+            {
+                if (!d || defs.Contains(d)) continue;
+                d.buffIndex = (BuffIndex)defs.Count;
+                defs.Add(d);
+            }
+        }
+
+        public static BuffDef GetBuffDef(BuffIndex buffIndex)
+        {
+            int i = (int)buffIndex;
+            return i >= 0 && i < defs.Count ? defs[i] : null;
+        }
+    }
+
+    public enum SurvivorIndex
+    {
+        None = -1,
+    }
+    public static class SurvivorCatalog
+    {
+        static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
+
+        public static int survivorCount => defs.Count;
+
+        internal static void SetSurvivorDefs(IEnumerable<SurvivorDef> survivorDefs)
+        {
+            defs.Clear();
+            foreach (var d in survivorDefs) if (d && !defs.Contains(d)) defs.Add(d);
+        }
+
+        /// <summary>By the def's cachedName.</summary>
+        public static SurvivorIndex FindSurvivorIndex(string survivorName)
+        {
+            for (int i = 0; i < defs.Count; i++)
+                if (defs[i].cachedName == survivorName) return (SurvivorIndex)i;
+            return SurvivorIndex.None;
+        }
+
+        public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex)
+        {
+            int i = (int)survivorIndex;
+            return i >= 0 && i < defs.Count ? defs[i] : null;
+        }
+    }
+
+    /// <summary>The effect prefabs EffectManager may spawn; each def's index is its place here.</summary>
+    public static class EffectCatalog
+    {
+        static readonly List<EffectDef> defs = new List<EffectDef>();
+
+        public static int effectCount => defs.Count;
+
+        internal static void SetEffectDefs(IEnumerable<EffectDef> effectDefs)
+        {
+            defs.Clear();
+            foreach (var d in effectDefs)
+            {
+                if (d == null || !d.prefab || defs.Contains(d)) continue;
+                d.index = (EffectIndex)defs.Count;
+                defs.Add(d);
+            }
+        }
+
+        public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
+        {
+            if (!effectPrefab) return EffectIndex.Invalid;
+            for (int i = 0; i < defs.Count; i++)
+                if (defs[i].prefab == effectPrefab) return (EffectIndex)i;
+            return EffectIndex.Invalid;
+        }
+
+        public static EffectDef GetEffectDef(EffectIndex effectIndex)
+        {
+            int i = (int)effectIndex;
+            return i >= 0 && i < defs.Count ? defs[i] : null;
+        }
+    }
+
+    /// <summary>The skill defs and families of the loaded content.</summary>
+    public static class SkillCatalog
+    {
+        static readonly List<SkillDef> skills = new List<SkillDef>();
+        static readonly List<SkillFamily> families = new List<SkillFamily>();
+        public static ReadOnlyCollection<SkillDef> allSkillDefs => skills.AsReadOnly();
+        public static ReadOnlyCollection<SkillFamily> allSkillFamilies => families.AsReadOnly();
+
+        internal static void SetSkills(IEnumerable<SkillDef> skillDefs, IEnumerable<SkillFamily> skillFamilies)
+        {
+            skills.Clear();
+            families.Clear();
+            foreach (var s in skillDefs) if (s && !skills.Contains(s)) skills.Add(s);
+            foreach (var f in skillFamilies) if (f && !families.Contains(f)) families.Add(f);
+        }
+    }
+
+    /// <summary>The entity state types of the loaded content.</summary>
+    public static class EntityStateCatalog
+    {
+        static readonly List<Type> types = new List<Type>();
+        public static ReadOnlyCollection<Type> stateTypes => types.AsReadOnly();
+
+        internal static void SetStateTypes(IEnumerable<Type> stateTypes)
+        {
+            types.Clear();
+            foreach (var t in stateTypes)
+                if (t != null && typeof(EntityState).IsAssignableFrom(t) && !types.Contains(t)) types.Add(t);
+        }
+    }
+
+    /// <summary>Set on an effect's instance before its components wake: the spawn's data.</summary>
     public class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;
     }
     public class EffectData
     {
-        public GameObject ResolveNetworkedObjectReference() => throw new System.NotImplementedException();
-        public void SetNetworkedObjectReference(GameObject networkedObject) => throw new System.NotImplementedException();
+        public Vector3 origin;
+        public Quaternion rotation = Quaternion.identity;
+        public float scale = 1f;
         public Color32 color;
+        public Vector3 start;
         public float genericFloat;
         public uint genericUInt;
-        public Vector3 origin;
-        public Quaternion rotation;
-        public float scale;
-        public Vector3 start;
+        GameObject networkedObject;
+
+        public void SetNetworkedObjectReference(GameObject networkedObject) => this.networkedObject = networkedObject;
+        public GameObject ResolveNetworkedObjectReference() => networkedObject;
+
+        public EffectData Clone() => (EffectData)MemberwiseClone();
     }
-    public class EffectManager
+    public static class EffectManager
     {
-        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit) => throw new System.NotImplementedException();
+        /// <summary>
+        /// A live copy of a registered effect prefab at effectData's origin and rotation; its
+        /// EffectComponent holds a copy of effectData before anything on it wakes. Prefabs missing
+        /// from the effect catalog are refused with a warning, as in the game. One process holds
+        /// everybody, so transmit changes nothing.
+        /// </summary>
+        public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
+        {
+            if (!effectPrefab || effectData == null) return;
+            if (EffectCatalog.FindEffectIndexFromPrefab(effectPrefab) == EffectIndex.Invalid)
+            {
+                Console.WriteLine("[Warning:RoR2] EffectManager.SpawnEffect: " + effectPrefab.name + " is not a registered effect");
+                return;
+            }
+            bool wasActive = effectPrefab.activeSelf;
+            // The copy keeps activeSelf: an inactive copy is filled in before Awake runs.
+            effectPrefab.SetActive(false);
+            GameObject go;
+            try { go = Object.Instantiate(effectPrefab); }
+            finally { effectPrefab.SetActive(wasActive); }
+            go.transform.SetPositionAndRotation(effectData.origin, effectData.rotation);
+            var ec = go.GetComponent<EffectComponent>();
+            if (ec) ec.effectData = effectData.Clone();
+            go.SetActive(wasActive);
+        }
     }
-    public class LegacyResourcesAPI
+
+    /// <summary>
+    /// The game's resources the plug-in clones, built in code as dormant prefab assets and cached.
+    /// </summary>
+    public static class LegacyResourcesAPI
     {
-        public static T Load<T>(string path) where T : Object => throw new System.NotImplementedException();
+        static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>();
+
+        public static T Load<T>(string path) where T : Object
+        {
+            if (path == null) return null;
+            if (!cache.TryGetValue(path, out var obj) || !obj)
+            {
+                obj = Build(path);
+                if (obj) cache[path] = obj;
+            }
+            return obj as T;
+        }
+
+        static Object Build(string path)
+        {
+            switch (path)
+            {
+                case "Prefabs/CharacterBodies/CommandoBody": return StockPrefabs.CommandoBody();
+                case "Prefabs/CharacterDisplays/CommandoDisplay": return StockPrefabs.CommandoDisplay();
+                case "Prefabs/CharacterMasters/MercMonsterMaster": return StockPrefabs.MercMonsterMaster();
+                default: return null;
+            }
+        }
     }
-    public class RoR2Application
+
+    /// <summary>Builds the game's stock prefabs (the pieces the plug-in reads of them).</summary>
+    static class StockPrefabs
     {
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            // Parented first, so its components are added under the dormant prefab and stay asleep.
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        public static GameObject CommandoBody()
+        {
+            var root = Engine.Prefab("CommandoBody");
+            root.layer = LayerIndex.playerBody.intVal;
+
+            var body = root.AddComponent<CharacterBody>();
+            body.baseNameToken = "COMMANDO_BODY_NAME";
+            body.subtitleNameToken = "COMMANDO_BODY_SUBTITLE";
+            body.baseMaxHealth = 110f; body.levelMaxHealth = 33f;
+            body.baseRegen = 1f; body.levelRegen = 0.2f;
+            body.baseDamage = 12f; body.levelDamage = 2.4f;
+            body.baseArmor = 0f; body.baseAttackSpeed = 1f; body.baseCrit = 0f;
+            body.baseMoveSpeed = 7f; body.sprintingSpeedMultiplier = 1.45f;
+            body.baseAcceleration = 80f; body.baseJumpPower = 15f; body.baseJumpCount = 1;
+            body.hullClassification = HullClassification.Human;
+
+            var capsule = root.AddComponent<CapsuleCollider>();
+            capsule.center = Vector3.zero; capsule.radius = 0.5f; capsule.height = 1.8f; capsule.direction = 1;
+
+            var motor = root.AddComponent<CharacterMotor>();
+            motor.mass = 100f; motor.airControl = 0.25f;
+            var kcc = root.AddComponent<KinematicCharacterController.KinematicCharacterMotor>();
+            kcc.Capsule = capsule;
+            // Bodies stand on the world and on each other, as the game's layer matrix has it.
+            kcc.CollidableLayers = LayerIndex.world.mask | LayerIndex.playerBody.mask | LayerIndex.enemyBody.mask;
+
+            var direction = root.AddComponent<CharacterDirection>();
+            root.AddComponent<InputBankTest>();
+            var health = root.AddComponent<HealthComponent>();
+            health.body = body;
+            root.AddComponent<TeamComponent>();
+            root.AddComponent<NetworkIdentity>();
+
+            var skills = root.AddComponent<SkillLocator>();
+            skills.primary = root.AddComponent<GenericSkill>();
+            skills.secondary = root.AddComponent<GenericSkill>();
+            skills.utility = root.AddComponent<GenericSkill>();
+            skills.special = root.AddComponent<GenericSkill>();
+
+            var bodyMachine = root.AddComponent<EntityStateMachine>();
+            bodyMachine.customName = "Body";
+            bodyMachine.initialStateType = new SerializableEntityStateType(typeof(SpawnTeleporterState));
+            bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            var weaponMachine = root.AddComponent<EntityStateMachine>();
+            weaponMachine.customName = "Weapon";
+            weaponMachine.initialStateType = new SerializableEntityStateType(typeof(Idle));
+            weaponMachine.mainStateType = new SerializableEntityStateType(typeof(Idle));
+
+            root.AddComponent<CharacterDeathBehavior>().deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
+
+            var modelBase = Child(root, "ModelBase");
+            var model = Child(modelBase, "mdlCommandoDualies");
+            var characterModel = model.AddComponent<CharacterModel>();
+            characterModel.body = body;
+            characterModel.baseRendererInfos = Array.Empty<CharacterModel.RendererInfo>();
+            characterModel.itemDisplayRuleSet = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
+            characterModel.itemDisplayRuleSet.name = "idrsCommando";
+            var childLocator = model.AddComponent<ChildLocator>();
+            model.AddComponent<Animator>();
+
+            var hurtBoxObject = Child(model, "HurtBox");
+            hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
+            var hurtCapsule = hurtBoxObject.AddComponent<CapsuleCollider>();
+            hurtCapsule.center = Vector3.zero; hurtCapsule.radius = 0.5f; hurtCapsule.height = 1.8f; hurtCapsule.direction = 1;
+            var hurtBox = hurtBoxObject.AddComponent<HurtBox>();
+            hurtBox.healthComponent = health;
+            hurtBox.collider = hurtCapsule;
+            hurtBox.isBullseye = true;
+            var group = model.AddComponent<HurtBoxGroup>();
+            group.hurtBoxes = new[] { hurtBox };
+            group.mainHurtBox = hurtBox;
+            hurtBox.hurtBoxGroup = group;
+            hurtBox.indexInGroup = 0;
+
+            childLocator.transformPairs = Array.Empty<ChildLocator.NameTransformPair>();
+
+            var locator = root.AddComponent<ModelLocator>();
+            locator.modelParentTransform = modelBase.transform;
+            locator.modelTransform = model.transform;
+            direction.targetTransform = modelBase.transform;
+            return root;
+        }
+
+        public static GameObject CommandoDisplay()
+        {
+            var root = Engine.Prefab("CommandoDisplay");
+            var model = Child(root, "mdlCommandoDualies");
+            var characterModel = model.AddComponent<CharacterModel>();
+            characterModel.baseRendererInfos = Array.Empty<CharacterModel.RendererInfo>();
+            model.AddComponent<Animator>();
+            return root;
+        }
+
+        public static GameObject MercMonsterMaster()
+        {
+            var root = Engine.Prefab("MercMonsterMaster");
+            root.AddComponent<CharacterMaster>();
+            root.AddComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
+            return root;
+        }
+    }
+
+    public static class RoR2Application
+    {
+        /// <summary>Invoked once content has loaded (ContentManager.LoadContent).</summary>
         public static Action onLoad;
     }
-    public class SurvivorCatalog
-    {
-        public static SurvivorIndex FindSurvivorIndex(string survivorName) => throw new System.NotImplementedException();
-    }
+
     public class SurvivorDef : ScriptableObject
     {
         public GameObject bodyPrefab;
@@ -74,63 +416,208 @@ namespace RoR2
         public string outroFlavorToken;
         public Color primaryColor;
     }
-    public enum SurvivorIndex
-    {
-    }
+
     public class ViewablesCatalog
     {
         public class Node
         {
-            public Node(string name, bool isFolder, ViewablesCatalog.Node parent = null) { }
+            public readonly string name;
+            public readonly bool isFolder;
+            public readonly Node parent;
+
+            public Node(string name, bool isFolder, Node parent = null)
+            {
+                this.name = name;
+                this.isFolder = isFolder;
+                this.parent = parent;
+            }
         }
     }
 }
 namespace RoR2.ContentManagement
 {
-    public class ContentManager
+    public static class ContentManager
     {
-        public static event ContentManager.CollectContentPackProvidersDelegate collectContentPackProviders;
-        /// <summary>Stand-in only: runs the providers, fills the catalogs, then RoR2Application.onLoad.</summary>
-        public static void LoadContent() => throw new System.NotImplementedException();
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
-        public delegate void CollectContentPackProvidersDelegate(ContentManager.AddContentPackProviderDelegate addContentPackProvider);
+        public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
+
+        public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+
+        static readonly List<ContentPack> loaded = new List<ContentPack>();
+        /// <summary>The game's own pack and each provider's, as of the last LoadContent.</summary>
+        public static ReadOnlyCollection<ContentPack> allLoadedContentPacks => loaded.AsReadOnly();
+
+        /// <summary>
+        /// Stand-in only: the game's own pack, then every collected provider's three steps run to
+        /// the end (a provider that throws is reported and left out), the catalogs filled from the
+        /// packs, then RoR2Application.onLoad.
+        /// </summary>
+        public static void LoadContent()
+        {
+            var providers = new List<IContentPackProvider>();
+            var collect = collectContentPackProviders;
+            if (collect != null)
+                foreach (CollectContentPackProvidersDelegate c in collect.GetInvocationList())
+                    Guard("collectContentPackProviders", () => c(p => { if (p != null) providers.Add(p); }));
+
+            var alive = new List<IContentPackProvider>();
+            foreach (var p in providers)
+                if (Guard(p.identifier, () => RunToEnd(p.LoadStaticContentAsync(new LoadStaticContentAsyncArgs())))) alive.Add(p);
+
+            loaded.Clear();
+            loaded.Add(GamePack());
+            var generated = new List<IContentPackProvider>();
+            foreach (var p in alive)
+            {
+                var args = new GetContentPackAsyncArgs { output = new ContentPack() };
+                if (!Guard(p.identifier, () => RunToEnd(p.GenerateContentPackAsync(args)))) continue;
+                if (args.output.identifier == null) args.output.identifier = p.identifier;
+                loaded.Add(args.output);
+                generated.Add(p);
+            }
+            foreach (var p in generated)
+                Guard(p.identifier, () => RunToEnd(p.FinalizeAsync(new FinalizeAsyncArgs())));
+
+            var bodies = new List<GameObject>();
+            var buffs = new List<BuffDef>();
+            var survivors = new List<SurvivorDef>();
+            var effects = new List<EffectDef>();
+            var skills = new List<SkillDef>();
+            var families = new List<SkillFamily>();
+            var states = new List<Type>();
+            foreach (var pack in loaded)
+            {
+                bodies.AddRange(pack.bodyPrefabs);
+                buffs.AddRange(pack.buffDefs);
+                survivors.AddRange(pack.survivorDefs);
+                effects.AddRange(pack.effectDefs);
+                skills.AddRange(pack.skillDefs);
+                families.AddRange(pack.skillFamilies);
+                states.AddRange(pack.entityStateTypes);
+            }
+            BodyCatalog.SetBodyPrefabs(bodies);
+            BuffCatalog.SetBuffDefs(buffs);
+            SurvivorCatalog.SetSurvivorDefs(survivors);
+            EffectCatalog.SetEffectDefs(effects);
+            SkillCatalog.SetSkills(skills, families);
+            EntityStateCatalog.SetStateTypes(states);
+
+            var onLoad = RoR2Application.onLoad;
+            if (onLoad != null)
+                foreach (Action a in onLoad.GetInvocationList())
+                    Guard("RoR2Application.onLoad", a);
+        }
+
+        /// <summary>The game's own content: the stock body and master, and its buffs.</summary>
+        static ContentPack GamePack()
+        {
+            var pack = new ContentPack { identifier = "RoR2.BaseContent" };
+            pack.bodyPrefabs.Add(new[] { LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody") });
+            pack.masterPrefabs.Add(new[] { LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/MercMonsterMaster") });
+            pack.buffDefs.Add(new[] { RoR2Content.Buffs.Nullified });
+            pack.entityStateTypes.Add(new[] { typeof(GenericCharacterMain), typeof(GenericCharacterDeath), typeof(Idle), typeof(SpawnTeleporterState) });
+            return pack;
+        }
+
+        static bool Guard(string who, Action step)
+        {
+            try { step(); return true; }
+            catch (Exception e)
+            {
+                Console.WriteLine("[Error  :RoR2] content load (" + who + "): " + e);
+                return false;
+            }
+        }
+
+        /// <summary>Steps a coroutine, and any coroutine it yields, to its end.</summary>
+        static void RunToEnd(IEnumerator routine)
+        {
+            if (routine == null) return;
+            while (routine.MoveNext())
+                if (routine.Current is IEnumerator inner) RunToEnd(inner);
+        }
     }
+
     public class ContentPack
     {
-        public static void Copy(ContentPack src, ContentPack dest) => throw new System.NotImplementedException();
-        public NamedAssetCollection<GameObject> bodyPrefabs;
-        public NamedAssetCollection<BuffDef> buffDefs;
-        public NamedAssetCollection<EffectDef> effectDefs;
-        public NamedAssetCollection<Type> entityStateTypes;
-        public NamedAssetCollection<GameObject> masterPrefabs;
-        public NamedAssetCollection<GameObject> networkedObjectPrefabs;
-        public NamedAssetCollection<GameObject> projectilePrefabs;
-        public NamedAssetCollection<SkillDef> skillDefs;
-        public NamedAssetCollection<SkillFamily> skillFamilies;
-        public NamedAssetCollection<SurvivorDef> survivorDefs;
+        public string identifier { get; internal set; }
+        public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
+        public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
+        public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
+        public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
+
+        /// <summary>dest gets src's identifier and a copy of each of its collections.</summary>
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            dest.identifier = src.identifier;
+            NamedAssetCollection<GameObject>.Copy(src.bodyPrefabs, dest.bodyPrefabs);
+            NamedAssetCollection<GameObject>.Copy(src.masterPrefabs, dest.masterPrefabs);
+            NamedAssetCollection<GameObject>.Copy(src.projectilePrefabs, dest.projectilePrefabs);
+            NamedAssetCollection<GameObject>.Copy(src.networkedObjectPrefabs, dest.networkedObjectPrefabs);
+            NamedAssetCollection<SkillDef>.Copy(src.skillDefs, dest.skillDefs);
+            NamedAssetCollection<SkillFamily>.Copy(src.skillFamilies, dest.skillFamilies);
+            NamedAssetCollection<SurvivorDef>.Copy(src.survivorDefs, dest.survivorDefs);
+            NamedAssetCollection<BuffDef>.Copy(src.buffDefs, dest.buffDefs);
+            NamedAssetCollection<EffectDef>.Copy(src.effectDefs, dest.effectDefs);
+            NamedAssetCollection<Type>.Copy(src.entityStateTypes, dest.entityStateTypes);
+        }
     }
-    public class FinalizeAsyncArgs
+
+    /// <summary>A pack's list of one kind of asset.</summary>
+    public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
     {
-        public void ReportProgress(float progress) => throw new System.NotImplementedException();
+        readonly List<TAsset> assets = new List<TAsset>();
+
+        public int Length => assets.Count;
+        public TAsset this[int i] => assets[i];
+
+        /// <summary>A missing asset is an error, as in the game.</summary>
+        public void Add(TAsset[] newAssets)
+        {
+            if (newAssets == null) throw new ArgumentNullException(nameof(newAssets));
+            foreach (var a in newAssets)
+                if (a == null || (a is Object o && !o)) throw new ArgumentException("NamedAssetCollection<" + typeof(TAsset).Name + ">: a null asset");
+            assets.AddRange(newAssets);
+        }
+
+        public static void Copy(NamedAssetCollection<TAsset> src, NamedAssetCollection<TAsset> dest)
+        {
+            if (ReferenceEquals(src, dest)) return;
+            dest.assets.Clear();
+            dest.assets.AddRange(src.assets);
+        }
+
+        public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
+    }
+
+    public class LoadStaticContentAsyncArgs
+    {
+        public float progress { get; private set; }
+        public void ReportProgress(float progress) => this.progress = progress;
     }
     public class GetContentPackAsyncArgs
     {
-        public void ReportProgress(float progress) => throw new System.NotImplementedException();
         public ContentPack output;
+        public float progress { get; private set; }
+        public void ReportProgress(float progress) => this.progress = progress;
+    }
+    public class FinalizeAsyncArgs
+    {
+        public float progress { get; private set; }
+        public void ReportProgress(float progress) => this.progress = progress;
     }
     public interface IContentPackProvider
     {
-        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
-        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
-        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
         string identifier { get; }
-    }
-    public class LoadStaticContentAsyncArgs
-    {
-        public void ReportProgress(float progress) => throw new System.NotImplementedException();
-    }
-    public class NamedAssetCollection<TAsset>
-    {
-        public void Add(TAsset[] newAssets) => throw new System.NotImplementedException();
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
 }

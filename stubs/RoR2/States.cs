@@ -31,6 +31,7 @@ namespace RoR2
         public void SetNextStateToMain() => throw new System.NotImplementedException();
         public string customName;
         public SerializableEntityStateType mainStateType;
+        public SerializableEntityStateType initialStateType;
         public EntityState nextState;
         public EntityState state { get; set; }
     }
@@ -109,6 +110,7 @@ namespace EntityStates
     }
     public struct SerializableEntityStateType
     {
-        public SerializableEntityStateType(Type stateType) { }
+        public SerializableEntityStateType(Type stateType) { this.stateType = stateType; }
+        public Type stateType { get; set; }
     }
 }

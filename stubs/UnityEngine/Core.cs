@@ -35,6 +35,10 @@ namespace UnityEngine
         public GameObject gameObject { get; set; }
         public Transform transform { get; set; }
     }
+    [System.AttributeUsage(System.AttributeTargets.Field)]
+    public class SerializeField : System.Attribute
+    {
+    }
     public class DefaultExecutionOrder : System.Attribute
     {
         public DefaultExecutionOrder(int order) { }
