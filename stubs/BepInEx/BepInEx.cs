@@ -1,30 +1,33 @@
 // Stand-in for BepInEx: BepInEx. Plain own code written from the plug-in's calls.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using RoR2;
-using RoR2.Skills;
-using RoR2.ContentManagement;
-using RoR2.UI;
-using EntityStates;
-using BepInEx;
-using BepInEx.Logging;
+using System.Runtime.ExceptionServices;
 using BepInEx.Configuration;
-using KinematicCharacterController;
-using Rewired;
-using TMPro;
+using BepInEx.Logging;
+using UnityEngine;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace BepInEx
 {
     public class BaseUnityPlugin : MonoBehaviour
     {
-        protected BaseUnityPlugin() { }
+        /// <summary>
+        /// Info, Config and Logger come from the Chainloader's pending load; a plug-in made any
+        /// other way gets its metadata and a logger but no config.
+        /// </summary>
+        protected BaseUnityPlugin()
+        {
+            var pending = Bootstrap.Chainloader.pending;
+            if (pending != null && pending.type == GetType())
+            {
+                Info = pending.Info;
+                Config = pending.Config;
+                Logger = pending.Logger;
+                return;
+            }
+            var meta = BepInPlugin.Of(GetType());
+            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Logger = new ManualLogSource(meta != null ? meta.Name : GetType().Name);
+        }
         public ConfigFile Config { get; set; }
         public PluginInfo Info { get; set; }
         protected ManualLogSource Logger { get; set; }
@@ -33,23 +36,54 @@ namespace BepInEx
     public class BepInDependency : System.Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags = DependencyFlags.HardDependency) { }
+        public BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+        }
     }
+    [System.AttributeUsage(System.AttributeTargets.Class)]
     public class BepInPlugin : System.Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { }
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
+        }
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+
+        internal static BepInPlugin Of(Type type)
+        {
+            return (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
+        }
     }
     public class PluginInfo
     {
         public string Location { get; internal set; }
+        public BepInPlugin Metadata { get; internal set; }
     }
 }
 namespace BepInEx.Logging
 {
+    /// <summary>Writes "[Level  :Source] text" lines to standard output.</summary>
     public class ManualLogSource
     {
-        public void LogInfo(object data) => throw new System.NotImplementedException();
-        public void LogWarning(object data) => throw new System.NotImplementedException();
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+        public string SourceName { get; }
+
+        public void LogInfo(object data) => Write("Info", data);
+        public void LogWarning(object data) => Write("Warning", data);
+        public void LogError(object data) => Write("Error", data);
+        public void LogMessage(object data) => Write("Message", data);
+
+        private void Write(string level, object data)
+        {
+            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+        }
     }
 }
 namespace BepInEx.Bootstrap
@@ -57,6 +91,55 @@ namespace BepInEx.Bootstrap
     /// <summary>Loads a plug-in as BepInEx does: its object and component, Info, Config and Logger.</summary>
     public static class Chainloader
     {
-        public static BaseUnityPlugin LoadPlugin(System.Type pluginType, string location, string configPath) => throw new System.NotImplementedException();
+        internal sealed class Pending
+        {
+            public Type type;
+            public PluginInfo Info;
+            public ConfigFile Config;
+            public ManualLogSource Logger;
+        }
+        /// <summary>The load in progress, read by the BaseUnityPlugin constructor.</summary>
+        internal static Pending pending;
+        private static GameObject manager;
+
+        /// <summary>
+        /// Adds the plug-in component to the "BepInEx_Manager" object; its Info (Location =
+        /// location), Config (backed by configPath) and Logger are ready when its Awake runs.
+        /// </summary>
+        public static BaseUnityPlugin LoadPlugin(System.Type pluginType, string location, string configPath)
+        {
+            if (pluginType == null || !typeof(BaseUnityPlugin).IsAssignableFrom(pluginType))
+                throw new ArgumentException("not a BaseUnityPlugin: " + pluginType);
+            var meta = BepInPlugin.Of(pluginType);
+            if (meta == null) throw new ArgumentException(pluginType + " has no BepInPlugin attribute");
+            var info = new PluginInfo { Location = location, Metadata = meta };
+            if (!manager)
+            {
+                manager = new GameObject("BepInEx_Manager");
+                Object.DontDestroyOnLoad(manager);
+            }
+            pending = new Pending
+            {
+                type = pluginType,
+                Info = info,
+                Config = new ConfigFile(configPath, false, meta),
+                Logger = new ManualLogSource(meta.Name),
+            };
+            try
+            {
+                // GameObject has only the generic AddComponent<T>, made for the plug-in's type here.
+                var add = typeof(GameObject).GetMethod(nameof(GameObject.AddComponent), Type.EmptyTypes).MakeGenericMethod(pluginType);
+                return (BaseUnityPlugin)add.Invoke(manager, null);
+            }
+            catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+            finally
+            {
+                pending = null;
+            }
+        }
     }
 }

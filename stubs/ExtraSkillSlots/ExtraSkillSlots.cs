@@ -25,6 +25,7 @@ namespace ExtraSkillSlots
     public class ExtraInputBankTest : MonoBehaviour
     {
         public InputBankTest.ButtonState extraSkill1;
+        public InputBankTest.ButtonState extraSkill2;
     }
     public class ExtraSkillLocator : MonoBehaviour
     {

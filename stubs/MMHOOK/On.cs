@@ -1,25 +1,7 @@
 // Stand-in for the MMHOOK On.* hooks: On. Plain own code written from the plug-in's calls.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using RoR2;
-using RoR2.Skills;
-using RoR2.ContentManagement;
-using RoR2.UI;
-using EntityStates;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using KinematicCharacterController;
-using Rewired;
-using TMPro;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
+// Each hook event wraps the game's method: the handler subscribed last runs outermost, each one
+// gets as `orig` the next inner handler, and the innermost `orig` is the method's own body.
 namespace On.RoR2
 {
     public class LocalUser
@@ -27,6 +9,22 @@ namespace On.RoR2
         public static event LocalUser.hook_ApplyUserProfileBindingsToRewiredPlayer ApplyUserProfileBindingsToRewiredPlayer;
         public delegate void hook_ApplyUserProfileBindingsToRewiredPlayer(LocalUser.orig_ApplyUserProfileBindingsToRewiredPlayer orig, global::RoR2.LocalUser self);
         public delegate void orig_ApplyUserProfileBindingsToRewiredPlayer(global::RoR2.LocalUser self);
+
+        /// <summary>Runs the hook chain around the original body.</summary>
+        internal static void Call(global::RoR2.LocalUser self, orig_ApplyUserProfileBindingsToRewiredPlayer original)
+        {
+            var call = original;
+            var hooks = ApplyUserProfileBindingsToRewiredPlayer;
+            if (hooks != null)
+            {
+                foreach (hook_ApplyUserProfileBindingsToRewiredPlayer hook in hooks.GetInvocationList())
+                {
+                    var inner = call;
+                    call = s => hook(inner, s);
+                }
+            }
+            call(self);
+        }
     }
 }
 namespace On.RoR2.UI
@@ -36,5 +34,21 @@ namespace On.RoR2.UI
         public static event BuffIcon.hook_UpdateIcon UpdateIcon;
         public delegate void hook_UpdateIcon(BuffIcon.orig_UpdateIcon orig, global::RoR2.UI.BuffIcon self);
         public delegate void orig_UpdateIcon(global::RoR2.UI.BuffIcon self);
+
+        /// <summary>Runs the hook chain around the original body.</summary>
+        internal static void Call(global::RoR2.UI.BuffIcon self, orig_UpdateIcon original)
+        {
+            var call = original;
+            var hooks = UpdateIcon;
+            if (hooks != null)
+            {
+                foreach (hook_UpdateIcon hook in hooks.GetInvocationList())
+                {
+                    var inner = call;
+                    call = s => hook(inner, s);
+                }
+            }
+            call(self);
+        }
     }
 }

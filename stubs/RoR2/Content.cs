@@ -30,6 +30,11 @@ namespace RoR2
     public enum BodyIndex
     {
     }
+    public static class BuffCatalog
+    {
+        public static int buffCount => throw new System.NotImplementedException();
+        public static BuffDef GetBuffDef(BuffIndex buffIndex) => throw new System.NotImplementedException();
+    }
     public class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;

@@ -43,6 +43,8 @@ namespace RoR2
         public InputBankTest.ButtonState skill2;
         public InputBankTest.ButtonState skill3;
         public InputBankTest.ButtonState skill4;
+        public InputBankTest.ButtonState sprint;
+        public Vector3 aimOrigin { get; set; }
         public struct ButtonState
         {
             public bool down;

@@ -1,41 +1,120 @@
 // Stand-in for the game's RoR2 and EntityStates: Users. Plain own code written from the plug-in's calls.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using ExtraSkillSlots;
+using Rewired;
+using RoR2.CameraModes;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using RoR2;
-using RoR2.Skills;
-using RoR2.ContentManagement;
-using RoR2.UI;
-using EntityStates;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using KinematicCharacterController;
-using Rewired;
-using TMPro;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using RoR2.CameraModes;
 
+namespace RewiredConsts
+{
+    /// <summary>The game's Rewired action ids (the stand-in's own numbers).</summary>
+    public static class Action
+    {
+        public const int Jump = 4, PrimarySkill = 7, SecondarySkill = 8, UtilitySkill = 9, SpecialSkill = 10, Sprint = 18;
+    }
+}
 namespace RoR2.CameraModes
 {
     public class CameraModeBase
     {
+        /// <summary>The mode's data for one rig, or null.</summary>
+        public virtual object DebugGetInstanceData(CameraRigController cameraRigController) => null;
+    }
+    /// <summary>The player's camera: pitch and yaw held by the rig.</summary>
+    public class CameraModePlayerBasic : CameraModeBase
+    {
+        public static readonly CameraModePlayerBasic playerBasic = new CameraModePlayerBasic();
+
+        public override object DebugGetInstanceData(CameraRigController cameraRigController)
+        {
+            return cameraRigController ? new InstanceData(cameraRigController) : null;
+        }
+
+        public class InstanceData
+        {
+            private readonly CameraRigController rig;
+            public InstanceData(CameraRigController rig) { this.rig = rig; }
+            public void SetPitchYawFromLookVector(Vector3 lookVector) { rig.SetPitchYawFromLookVector(lookVector); }
+        }
     }
 }
 namespace RoR2
 {
+    /// <summary>
+    /// The player's camera: pitch and yaw in degrees (positive pitch looks down, yaw 0 looks along
+    /// +z); in LateUpdate its scene camera sits behind and above the target body, looking along them.
+    /// </summary>
     public class CameraRigController : MonoBehaviour
     {
-        public CameraModeBase cameraMode { get; set; }
-        public LocalUser localUserViewer { get; set; }
-        public static List<CameraRigController> readOnlyInstancesList { get; set; }
+        private const float PivotHeight = 1.5f, Distance = 8f;
+        private static readonly List<CameraRigController> instances = new List<CameraRigController>();
+
+        public float pitch;
+        public float yaw;
         public Camera sceneCam;
+        public CameraModeBase cameraMode { get; set; } = CameraModePlayerBasic.playerBasic;
+        public LocalUser localUserViewer { get; set; }
+        public static List<CameraRigController> readOnlyInstancesList => instances;
         public CharacterBody targetBody { get; set; }
+
+        /// <summary>Stand-in only: the unit vector the camera looks along.</summary>
+        public Vector3 lookDirection
+        {
+            get
+            {
+                float p = pitch * Mathf.Deg2Rad, y = yaw * Mathf.Deg2Rad;
+                return new Vector3(Mathf.Sin(y) * Mathf.Cos(p), -Mathf.Sin(p), Mathf.Cos(y) * Mathf.Cos(p));
+            }
+        }
+
+        /// <summary>Turns the rig to look along the vector (pitch kept within ±89°).</summary>
+        public void SetPitchYawFromLookVector(Vector3 lookVector)
+        {
+            float flat = Mathf.Sqrt(lookVector.x * lookVector.x + lookVector.z * lookVector.z);
+            if (flat < 1e-6f && Mathf.Abs(lookVector.y) < 1e-6f) return;
+            if (flat >= 1e-6f) yaw = Mathf.Atan2(lookVector.x, lookVector.z) * Mathf.Rad2Deg;
+            pitch = Mathf.Clamp(-Mathf.Atan2(lookVector.y, flat) * Mathf.Rad2Deg, -89f, 89f);
+            PlaceCamera();
+        }
+
+        private void Awake()
+        {
+            if (!sceneCam)
+            {
+                var cam = new GameObject("Scene Camera");
+                cam.transform.SetParent(transform, false);
+                sceneCam = cam.AddComponent<Camera>();
+            }
+        }
+
+        private void OnEnable()
+        {
+            instances.Add(this);
+            if (!Camera.main) Camera.main = sceneCam;
+        }
+
+        private void OnDisable()
+        {
+            instances.Remove(this);
+            if (Camera.main == sceneCam) Camera.main = null;
+        }
+
+        private void LateUpdate()
+        {
+            PlaceCamera();
+        }
+
+        private void PlaceCamera()
+        {
+            if (!sceneCam || !targetBody) return;
+            Vector3 look = lookDirection;
+            Vector3 pivot = targetBody.corePosition + Vector3.up * PivotHeight;
+            sceneCam.transform.SetPositionAndRotation(pivot - look * Distance, Quaternion.LookRotation(look));
+        }
     }
     public class InputBindingDisplayController
     {
@@ -43,51 +122,265 @@ namespace RoR2
     }
     public class Loadout
     {
-        public Loadout.BodyLoadoutManager bodyLoadoutManager;
+        public Loadout.BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
+
+        /// <summary>
+        /// Per body: the chosen skin and, per skill slot (the index of the GenericSkill among the
+        /// body prefab's GenericSkill components), the chosen variant. Unset choices are 0.
+        /// </summary>
         public class BodyLoadoutManager
         {
-            public uint GetSkinIndex(BodyIndex bodyIndex) => throw new System.NotImplementedException();
+            private readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
+            private readonly Dictionary<(BodyIndex, int), uint> variants = new Dictionary<(BodyIndex, int), uint>();
+
+            public uint GetSkinIndex(BodyIndex bodyIndex)
+            {
+                return skins.TryGetValue(bodyIndex, out uint skin) ? skin : 0u;
+            }
+
+            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex)
+            {
+                skins[bodyIndex] = skinIndex;
+            }
+
+            public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlotIndex)
+            {
+                return variants.TryGetValue((bodyIndex, skillSlotIndex), out uint variant) ? variant : 0u;
+            }
+
+            public void SetSkillVariant(BodyIndex bodyIndex, int skillSlotIndex, uint skillVariant)
+            {
+                variants[(bodyIndex, skillSlotIndex)] = skillVariant;
+            }
         }
     }
+    /// <summary>A signed-in player. Setting the profile applies its bindings.</summary>
     public class LocalUser
     {
-        public UserProfile userProfile { get; set; }
+        private UserProfile profile;
+
+        public UserProfile userProfile
+        {
+            get { return profile; }
+            set
+            {
+                profile = value;
+                ApplyUserProfileBindingsToRewiredPlayer();
+            }
+        }
+
+        /// <summary>Stand-in only: how many times the profile's bindings were applied.</summary>
+        public int bindingsApplied { get; private set; }
+
+        /// <summary>Applies the profile's bindings, through the On.RoR2.LocalUser hook chain.</summary>
+        public void ApplyUserProfileBindingsToRewiredPlayer()
+        {
+            global::On.RoR2.LocalUser.Call(this, user => user.ApplyBindings());
+        }
+
+        // The player's input reads the profile's keyboard map itself; a profile without one gets
+        // the default bindings.
+        private void ApplyBindings()
+        {
+            if (profile == null) return;
+            if (profile.keyboardMap == null) profile.keyboardMap = UserProfile.CreateDefaultKeyboardMap();
+            bindingsApplied++;
+        }
     }
+    /// <summary>
+    /// On the player's master: each fixed step, before the states run, pushes the body's buttons from
+    /// the bindings of its user's profile, the aim from the camera rig and the move input turned by
+    /// the rig's yaw.
+    /// </summary>
+    [DefaultExecutionOrder(-100)]
     public class PlayerCharacterMasterController : MonoBehaviour
     {
+        public NetworkUser networkUser;
+        /// <summary>Stand-in only: the move stick, x to the right and y forward of the camera.</summary>
+        public Vector2 moveInput;
+
+        private CharacterMaster master;
+        private CharacterBody body;
+
+        private void Awake()
+        {
+            master = GetComponent<CharacterMaster>();
+            if (master) master.playerCharacterMasterController = this;
+        }
+
+        private void FixedUpdate()
+        {
+            if (!master || !body || body.master != master) body = BodyOf(master);
+            if (!body) return;
+            var bank = body.inputBank ? body.inputBank : body.GetComponent<InputBankTest>();
+            if (!bank) return;
+            LocalUser user = networkUser ? networkUser.localUser : null;
+            KeyboardMap map = user != null && user.userProfile != null ? user.userProfile.keyboardMap : null;
+
+            bank.skill1.PushState(Button(map, RewiredConsts.Action.PrimarySkill));
+            bank.skill2.PushState(Button(map, RewiredConsts.Action.SecondarySkill));
+            bank.skill3.PushState(Button(map, RewiredConsts.Action.UtilitySkill));
+            bank.skill4.PushState(Button(map, RewiredConsts.Action.SpecialSkill));
+            bank.jump.PushState(Button(map, RewiredConsts.Action.Jump));
+            bank.sprint.PushState(Button(map, RewiredConsts.Action.Sprint));
+
+            // ExtraSkillSlots gives every body with extra skills an extra input bank.
+            var extra = body.GetComponent<ExtraInputBankTest>();
+            if (!extra && body.GetComponent<ExtraSkillLocator>()) extra = body.gameObject.AddComponent<ExtraInputBankTest>();
+            if (extra)
+            {
+                extra.extraSkill1.PushState(Button(map, RewiredAction.FirstExtraSkill.ActionId));
+                extra.extraSkill2.PushState(Button(map, RewiredAction.SecondExtraSkill.ActionId));
+            }
+
+            CameraRigController rig = null;
+            foreach (var r in CameraRigController.readOnlyInstancesList)
+            {
+                if (!r || r.targetBody != body) continue;
+                rig = r;
+                if (user != null && r.localUserViewer == user) break;
+            }
+            float yaw = rig ? rig.yaw * Mathf.Deg2Rad : 0f;
+            if (rig) bank.aimDirection = rig.lookDirection;
+            bank.aimOrigin = body.corePosition;
+            var forward = new Vector3(Mathf.Sin(yaw), 0f, Mathf.Cos(yaw));
+            var right = new Vector3(Mathf.Cos(yaw), 0f, -Mathf.Sin(yaw));
+            Vector3 move = right * moveInput.x + forward * moveInput.y;
+            bank.moveVector = move.sqrMagnitude > 1f ? move.normalized : move;
+        }
+
+        private static bool Button(KeyboardMap map, int actionId)
+        {
+            return map != null && map.GetButton(actionId);
+        }
+
+        /// <summary>The live body whose master is this master, or null.</summary>
+        internal static CharacterBody BodyOf(CharacterMaster master)
+        {
+            if (!master) return null;
+            foreach (var b in CharacterBody.readOnlyInstancesList)
+                if (b && b.master == master) return b;
+            return null;
+        }
     }
     public class LocalUserManager
     {
-        public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList { get; set; }
-        /// <summary>Stand-in only: signs a profile in as a local user.</summary>
-        public static LocalUser AddUser(UserProfile profile) => throw new System.NotImplementedException();
+        private static readonly List<LocalUser> users = new List<LocalUser>();
+        public static ReadOnlyCollection<LocalUser> readOnlyLocalUsersList { get; } = users.AsReadOnly();
+
+        /// <summary>Stand-in only: signs a profile in as a local user (its bindings are applied).</summary>
+        public static LocalUser AddUser(UserProfile profile)
+        {
+            var user = new LocalUser();
+            users.Add(user);
+            user.userProfile = profile;
+            return user;
+        }
     }
+    /// <summary>
+    /// A hurt box reference travels as the hurt box's instance id; the reader finds the hurt box
+    /// among those written in this process.
+    /// </summary>
     public static class NetworkExtensions
     {
-        public static HurtBoxReference ReadHurtBoxReference(this NetworkReader reader) => throw new System.NotImplementedException();
-        public static void Write(this NetworkWriter writer, HurtBoxReference hurtBoxReference) => throw new System.NotImplementedException();
+        private static readonly Dictionary<int, HurtBox> written = new Dictionary<int, HurtBox>();
+
+        public static HurtBoxReference ReadHurtBoxReference(this NetworkReader reader)
+        {
+            if (!reader.ReadBoolean()) return default(HurtBoxReference);
+            int id = reader.ReadInt32();
+            return written.TryGetValue(id, out var hurtBox) && hurtBox ? HurtBoxReference.FromHurtBox(hurtBox) : default(HurtBoxReference);
+        }
+
+        public static void Write(this NetworkWriter writer, HurtBoxReference hurtBoxReference)
+        {
+            HurtBox hurtBox = hurtBoxReference.ResolveHurtBox();
+            writer.Write((bool)hurtBox);
+            if (!hurtBox) return;
+            int id = hurtBox.GetInstanceID();
+            written[id] = hurtBox;
+            writer.Write(id);
+        }
     }
+    /// <summary>A player in the session (lobby and run).</summary>
     public class NetworkUser : MonoBehaviour
     {
-        public BodyIndex bodyIndexPreference { get; set; }
+        private static readonly List<NetworkUser> instances = new List<NetworkUser>();
+
+        public BodyIndex bodyIndexPreference { get; set; } = (BodyIndex)(-1);
         public bool isLocalPlayer { get; set; }
         public LocalUser localUser;
-        public static ReadOnlyCollection<NetworkUser> readOnlyInstancesList { get; set; }
+        public static ReadOnlyCollection<NetworkUser> readOnlyInstancesList { get; } = instances.AsReadOnly();
+
+        private void OnEnable() { instances.Add(this); }
+        private void OnDisable() { instances.Remove(this); }
     }
+    /// <summary>The lobby: instance is the live controller while the lobby is open.</summary>
     public class PreGameController : MonoBehaviour
     {
-        public static PreGameController instance { get; set; }
+        public static PreGameController instance { get; private set; }
+
+        private void OnEnable() { instance = this; }
+        private void OnDisable() { if (ReferenceEquals(instance, this)) instance = null; }
     }
+    /// <summary>A camera shake source (visual only): lives for its duration.</summary>
     public class ShakeEmitter : MonoBehaviour
     {
-        public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool amplitudeTimeDecay) => throw new System.NotImplementedException();
+        public Wave wave;
+        public float duration;
+        public float radius;
+        public bool amplitudeTimeDecay;
+
+        public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool amplitudeTimeDecay)
+        {
+            var go = new GameObject("ShakeEmitter");
+            go.transform.position = position;
+            var emitter = go.AddComponent<ShakeEmitter>();
+            emitter.wave = wave;
+            emitter.duration = duration;
+            emitter.radius = radius;
+            emitter.amplitudeTimeDecay = amplitudeTimeDecay;
+            Object.Destroy(go, Mathf.Max(0f, duration));
+            return emitter;
+        }
     }
+    /// <summary>A player's profile: key bindings and loadout.</summary>
     public class UserProfile
     {
-        public void RequestEventualSave() => throw new System.NotImplementedException();
         public string fileName;
-        public KeyboardMap keyboardMap;
-        public Loadout loadout;
+        public KeyboardMap keyboardMap = CreateDefaultKeyboardMap();
+        public Loadout loadout = new Loadout();
+        /// <summary>Stand-in only: how many saves were requested.</summary>
+        public int saveRequests;
+
+        public UserProfile() { }
+        public UserProfile(string fileName) { this.fileName = fileName; }
+
+        public void RequestEventualSave()
+        {
+            saveRequests++;
+        }
+
+        /// <summary>
+        /// A new profile's keys: Mouse0 primary, Mouse1 secondary, LeftShift utility, R special, Space
+        /// jump, LeftControl sprint, and the extra skills' default keys.
+        /// </summary>
+        public static KeyboardMap CreateDefaultKeyboardMap()
+        {
+            var map = new KeyboardMap();
+            map.CreateElementMap(RewiredConsts.Action.PrimarySkill, Pole.Positive, KeyCode.Mouse0, ModifierKeyFlags.None);
+            map.CreateElementMap(RewiredConsts.Action.SecondarySkill, Pole.Positive, KeyCode.Mouse1, ModifierKeyFlags.None);
+            map.CreateElementMap(RewiredConsts.Action.UtilitySkill, Pole.Positive, KeyCode.LeftShift, ModifierKeyFlags.None);
+            map.CreateElementMap(RewiredConsts.Action.SpecialSkill, Pole.Positive, KeyCode.R, ModifierKeyFlags.None);
+            map.CreateElementMap(RewiredConsts.Action.Jump, Pole.Positive, KeyCode.Space, ModifierKeyFlags.None);
+            map.CreateElementMap(RewiredConsts.Action.Sprint, Pole.Positive, KeyCode.LeftControl, ModifierKeyFlags.None);
+            foreach (var action in new[] { RewiredAction.FirstExtraSkill, RewiredAction.SecondExtraSkill })
+            {
+                var key = action.DefaultKeyboardMap;
+                map.CreateElementMap(action.ActionId, key.axisContribution, (KeyCode)key.keyboardKeyCode, ModifierKeyFlags.None);
+            }
+            return map;
+        }
     }
     public struct Wave
     {

@@ -1,31 +1,17 @@
 // Stand-in for TMPro: TMPro. Plain own code written from the plug-in's calls.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using RoR2;
-using RoR2.Skills;
-using RoR2.ContentManagement;
-using RoR2.UI;
-using EntityStates;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using KinematicCharacterController;
-using Rewired;
-using TMPro;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 using UnityEngine.UI;
 
 namespace TMPro
 {
+    /// <summary>A text label: holds its text.</summary>
     public class TMP_Text : Graphic
     {
-        public void SetText(string sourceText, bool syncTextInputBox = true) => throw new System.NotImplementedException();
+        public virtual string text { get; set; } = "";
+
+        public void SetText(string sourceText, bool syncTextInputBox = true)
+        {
+            text = sourceText ?? "";
+        }
     }
     public class TextMeshProUGUI : TMP_Text
     {
