@@ -1,46 +1,86 @@
 // Stand-in for the game's RoR2 and EntityStates: Motor. Plain own code written from the plug-in's calls.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
-using RoR2;
-using RoR2.Skills;
-using RoR2.ContentManagement;
-using RoR2.UI;
-using EntityStates;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
 using KinematicCharacterController;
-using Rewired;
-using TMPro;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace RoR2
 {
+    /// <summary>
+    /// The body's walking: each fixed step (run by its KinematicCharacterMotor, after the states)
+    /// the horizontal velocity accelerates toward moveDirection * walkSpeed (scaled by airControl
+    /// in the air), gravity pulls while not grounded, and the motor moves the capsule by it.
+    /// The body's transform is the capsule's centre.
+    /// </summary>
     public class CharacterMotor : BaseCharacterController
     {
-        public float airControl;
-        public bool hasEffectiveAuthority { get; set; }
-        public bool isGrounded { get; set; }
+        /// <summary>Horizontal acceleration on the ground (units/s²).</summary>
+        public const float Acceleration = 80f;
+
+        public float airControl = 0.25f;
         public int jumpCount;
-        public float mass;
+        public float mass = 100f;
         public Vector3 moveDirection;
         public Vector3 velocity;
-        public float walkSpeed { get; set; }
+
+        private CharacterBody body;
+
+        public struct HitGroundInfo
+        {
+            public Vector3 velocity;
+            public Vector3 position;
+        }
+
+        /// <summary>Raised on landing with the velocity the body came down with.</summary>
+        public event Action<HitGroundInfo> onHitGround;
+
+        public bool hasEffectiveAuthority { get; set; } = true;
+
+        public bool isGrounded => Motor && Motor.GroundingStatus.IsStableOnGround;
+
+        /// <summary>The body's move speed.</summary>
+        public float walkSpeed
+        {
+            get
+            {
+                if (!body) body = GetComponent<CharacterBody>();
+                return body ? body.moveSpeed : 0f;
+            }
+        }
+
+        internal override Vector3 BeforeMove(float deltaTime)
+        {
+            bool grounded = isGrounded;
+            Vector3 target = moveDirection * walkSpeed;
+            target.y = velocity.y;
+            float step = Acceleration * (grounded ? 1f : airControl) * deltaTime;
+            Vector3 toward = target - velocity;
+            float gap = toward.magnitude;
+            velocity = gap <= step || gap == 0f ? target : velocity + toward * (step / gap);
+            if (!grounded) velocity += Physics.gravity * deltaTime;
+            return velocity;
+        }
+
+        internal override void AfterMove(Vector3 moved, bool wasStableOnGround)
+        {
+            Vector3 impact = velocity;
+            velocity = moved;
+            if (!wasStableOnGround && isGrounded)
+            {
+                jumpCount = 0;
+                onHitGround?.Invoke(new HitGroundInfo { velocity = impact, position = transform.position });
+            }
+        }
     }
+
     public struct LayerIndex
     {
-        public static readonly LayerIndex debris;
-        public static readonly LayerIndex enemyBody;
-        public static readonly LayerIndex entityPrecise;
+        public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
+        public static readonly LayerIndex debris = new LayerIndex { intVal = 13 };
+        public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 14 };
+        public static readonly LayerIndex playerBody = new LayerIndex { intVal = 16 };
+        public static readonly LayerIndex enemyBody = new LayerIndex { intVal = 17 };
+
         public int intVal;
-        public LayerMask mask { get; set; }
-        public static readonly LayerIndex playerBody;
-        public static readonly LayerIndex world;
+        public LayerMask mask => 1 << intVal;
     }
 }
