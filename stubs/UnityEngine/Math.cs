@@ -52,10 +52,20 @@ namespace UnityEngine
     }
     public struct Color32
     {
+        public Color32(byte r, byte g, byte b, byte a) { }
         public static implicit operator Color(Color32 c) => throw new System.NotImplementedException();
     }
     public class Gradient
     {
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
+    }
+    public struct GradientAlphaKey
+    {
+        public GradientAlphaKey(float alpha, float time) { }
+    }
+    public struct GradientColorKey
+    {
+        public GradientColorKey(Color col, float time) { }
     }
     public struct Keyframe
     {

@@ -119,6 +119,8 @@ namespace UnityEngine
     {
         public void Emit(ParticleSystem.EmitParams emitParams, int count) => throw new System.NotImplementedException();
         public void Emit(int count) => throw new System.NotImplementedException();
+        public ParticleSystem.ColorOverLifetimeModule colorOverLifetime { get; set; }
+        public ParticleSystem.EmissionModule emission { get; set; }
         public ParticleSystem.LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; set; }
         public ParticleSystem.MainModule main { get; set; }
         public ParticleSystem.ShapeModule shape { get; set; }
@@ -132,22 +134,44 @@ namespace UnityEngine
             public float startSize { get; set; }
             public Vector3 velocity { get; set; }
         }
+        public struct ColorOverLifetimeModule
+        {
+            public ParticleSystem.MinMaxGradient color { get; set; }
+            public bool enabled { get; set; }
+        }
+        public struct EmissionModule
+        {
+            public bool enabled { get; set; }
+        }
         public struct LimitVelocityOverLifetimeModule
         {
             public float dampen { get; set; }
+            public ParticleSystem.MinMaxCurve drag { get; set; }
+            public bool multiplyDragByParticleSize { get; set; }
+            public bool multiplyDragByParticleVelocity { get; set; }
             public bool enabled { get; set; }
             public ParticleSystem.MinMaxCurve limit { get; set; }
         }
         public struct MainModule
         {
             public ParticleSystem.MinMaxCurve gravityModifier { get; set; }
+            public int maxParticles { get; set; }
+            public ParticleSystem.MinMaxGradient startColor { get; set; }
+            public ParticleSystem.MinMaxCurve startLifetime { get; set; }
             public ParticleSystem.MinMaxCurve startRotation { get; set; }
+            public ParticleSystem.MinMaxCurve startSize { get; set; }
+            public ParticleSystem.MinMaxCurve startSpeed { get; set; }
         }
         public struct MinMaxCurve
         {
             public MinMaxCurve(float min, float max) { }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { }
             public static implicit operator ParticleSystem.MinMaxCurve(float constant) => throw new System.NotImplementedException();
+        }
+        public struct MinMaxGradient
+        {
+            public MinMaxGradient(Gradient gradient) { }
+            public static implicit operator ParticleSystem.MinMaxGradient(Color color) => default;
         }
         public struct ShapeModule
         {
@@ -157,6 +181,7 @@ namespace UnityEngine
         }
         public struct SizeOverLifetimeModule
         {
+            public bool enabled { get; set; }
             public ParticleSystem.MinMaxCurve size { get; set; }
         }
     }
@@ -172,6 +197,7 @@ namespace UnityEngine
     }
     public enum ParticleSystemShapeType
     {
+        Sphere = 0,
         Circle = 10,
     }
     public class Renderer : Component
