@@ -639,6 +639,8 @@ namespace MightGuyMod
 
         public static void InstallHud()
         {
+            // The red X badge, on the X icon and in the crosshair ring's deny cue.
+            GuyHoldHud.XSprite = MarkSprite;
         }
 
         private void LateUpdate()
@@ -685,7 +687,7 @@ namespace MightGuyMod
         }
 
         /// <summary>The ring drawn around the X icon: the hold's fill, or the form's time left.</summary>
-        private static Sprite RingSprite => ringSprite
+        internal static Sprite RingSprite => ringSprite
             ? ringSprite
             : (ringSprite = Sprite.Create(Fx.Ring, new Rect(0, 0, Fx.Ring.width, Fx.Ring.height), new Vector2(0.5f, 0.5f)));
 
@@ -704,9 +706,10 @@ namespace MightGuyMod
                 {
                     for (int x = 0; x < 64; x++)
                     {
-                        // |y-x|/sqrt2 = perpendicular distance to the y=x diagonal; 3px band
+                        // |y-x|/sqrt2 and |y+x-63|/sqrt2 = perpendicular distances to the two
+                        // diagonals; the nearer one draws, so the strokes cross as an X. 3px band
                         // with a 1.5px feather
-                        float d = Mathf.Abs(y - x) / 1.4142f;
+                        float d = Mathf.Min(Mathf.Abs(y - x), Mathf.Abs(y + x - 63)) / 1.4142f;
                         // a is 1 up to d=3 and falls to 0 at d=4.5. Example: |y-x|=5 gives d≈3.54
                         // and a≈0.64.
                         float a = Mathf.Clamp01(1f - (d - 3f) / 1.5f);
@@ -886,6 +889,163 @@ namespace MightGuyMod
         public override bool IsReady(GenericSkill s)
         {
             return false;
+        }
+    }
+    /// <summary>
+    /// The ring around the crosshair that fills while X is held toward the Eighth, and the cue
+    /// when a hold is refused: the ring flashes red, full, with the X badge in its middle. One
+    /// driver object keeps a ring on each HUD that watches a body with gates.
+    /// </summary>
+    public sealed class GuyHoldHud : MonoBehaviour
+    {
+        /// <summary>The red X badge; GuyGates.InstallHud hands it over.</summary>
+        public static Sprite XSprite;
+        /// <summary>Half the ring's size in HUD units about the screen centre, and how long a
+        /// deny cue shows.</summary>
+        public static float Size = 46f, DenySeconds = 0.6f;
+        private static GuyHoldHud driver;
+        private static bool warned;
+        // Per body (instance id): the time its deny cue ends.
+        private static readonly Dictionary<int, float> deniedUntil = new Dictionary<int, float>();
+
+        public static void Install()
+        {
+            if (driver)
+            {
+                return;
+            }
+            var go = new GameObject("MightGuyHoldHud");
+            DontDestroyOnLoad(go);
+            driver = go.AddComponent<GuyHoldHud>();
+        }
+
+        public static void Deny(CharacterBody b)
+        {
+            if (!b)
+            {
+                return;
+            }
+            deniedUntil[b.GetInstanceID()] = Time.time + DenySeconds;
+            Plugin.Log.LogInfo("MIGHTGUY_HUD hold denied cue " + DenySeconds + "s");
+        }
+
+        private void Update()
+        {
+            // A missing list reads as no HUD at all.
+            var huds = HUD.readOnlyInstanceList;
+            if (huds == null)
+            {
+                return;
+            }
+            try
+            {
+                foreach (var h in huds)
+                {
+                    if (h)
+                    {
+                        Show(h);
+                    }
+                }
+            }
+            catch (System.Exception e)
+            {
+                // Only the first exception is logged, as in GuyGates' own HUD code.
+                if (!warned)
+                {
+                    warned = true;
+                    Plugin.Log.LogWarning("MIGHTGUY_HUD " + e.Message);
+                }
+            }
+        }
+
+        private static void Show(HUD h)
+        {
+            var target = h.targetBodyObject;
+            var body = target ? target.GetComponent<CharacterBody>() : null;
+            var ring = h.transform.Find("MightGuyHoldRing");
+            // A HUD watching another body hides a ring left from before.
+            if (!body || !body.GetComponent<GuyGates>())
+            {
+                if (ring)
+                {
+                    ring.gameObject.SetActive(false);
+                }
+                return;
+            }
+            float hp = GuyGates.HoldProgress(body);
+            int id = body.GetInstanceID();
+            bool deny = deniedUntil.TryGetValue(id, out float until) && Time.time < until;
+            if (!deny)
+            {
+                deniedUntil.Remove(id);
+            }
+            // The ring is made on first need.
+            if (!ring && (hp > 0f || deny))
+            {
+                ring = Build(h.transform);
+            }
+            if (!ring)
+            {
+                return;
+            }
+            ring.gameObject.SetActive(hp > 0f || deny);
+            var img = ring.GetComponent<Image>();
+            var mark = ring.Find("MightGuyHoldDenied");
+            if (mark)
+            {
+                mark.gameObject.SetActive(deny);
+            }
+            if (deny)
+            {
+                // Full and red, blinking about five times a second.
+                img.fillAmount = 1f;
+                img.color = new Color(1f, 0.16f, 0.12f, Mathf.Repeat(until - Time.time, 0.2f) < 0.1f ? 1f : 0.35f);
+            }
+            else if (hp > 0f)
+            {
+                // The same colour as the hold on the X icon's ring.
+                img.fillAmount = hp;
+                img.color = new Color(1f, 0.55f, 0.45f, 1f);
+            }
+        }
+
+        private static Transform Build(Transform hud)
+        {
+            // The ring sprite needs the effects' ring texture, which Fx.Prepare draws.
+            if (!Fx.Ring)
+            {
+                return null;
+            }
+            var ring = new GameObject("MightGuyHoldRing", typeof(RectTransform));
+            ring.transform.SetParent(hud, false);
+            var rt = (RectTransform)ring.transform;
+            rt.anchorMin = new Vector2(0.5f, 0.5f);
+            rt.anchorMax = new Vector2(0.5f, 0.5f);
+            rt.offsetMin = new Vector2(-Size, -Size);
+            rt.offsetMax = new Vector2(Size, Size);
+            var img = ring.AddComponent<Image>();
+            img.sprite = GuyGates.RingSprite;
+            img.type = Image.Type.Filled;
+            img.fillMethod = Image.FillMethod.Radial360;
+            // For a Radial360 fill, origin 2 is the top; the hold fills clockwise from there.
+            img.fillOrigin = 2;
+            img.fillClockwise = true;
+            img.raycastTarget = false;
+
+            // The X badge in the middle of the ring, shown only by the deny cue.
+            var mark = new GameObject("MightGuyHoldDenied", typeof(RectTransform));
+            mark.transform.SetParent(ring.transform, false);
+            var mt = (RectTransform)mark.transform;
+            mt.anchorMin = new Vector2(0.3f, 0.3f);
+            mt.anchorMax = new Vector2(0.7f, 0.7f);
+            mt.offsetMin = Vector2.zero;
+            mt.offsetMax = Vector2.zero;
+            var markImage = mark.AddComponent<Image>();
+            markImage.sprite = XSprite;
+            markImage.color = new Color(1f, 0.16f, 0.12f, 1f);
+            markImage.raycastTarget = false;
+            mark.SetActive(false);
+            return ring.transform;
         }
     }
 }

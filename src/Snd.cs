@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using RoR2;
+using RoR2.Skills;
 using UnityEngine;
 
 namespace MightGuyMod
@@ -163,6 +165,96 @@ namespace MightGuyMod
                 else if (Time.time - w.postT > 1.5f)
                 { Plugin.Log.LogInfo("MIGHTGUY_VOICE NOT_PLAYING " + w.ev + " id=" + w.id); watch.RemoveAt(i); }
             }
+        }
+    }
+
+    /// <summary>
+    /// The voice language as a loadout choice: a skill slot of its own on the body whose family
+    /// holds a Japanese and an English variant. Nothing binds the slot to a key, so its skills
+    /// never run; only the pick is read, by Snd for the lines and by the lobby voice.
+    /// </summary>
+    public static class VoiceLoadout
+    {
+        /// <summary>
+        /// The numbers matter: the lobby voice packs the language into its key as 0 or 1, and the
+        /// loadout stores the variant index.
+        /// </summary>
+        public enum Lang { Japanese = 0, English = 1 }
+
+        /// <summary>
+        /// skillName of the voice slot on the body.
+        /// </summary>
+        public const string SlotName = "MightGuyVoice";
+        // The slot's index among the body prefab's GenericSkill components, which is how the
+        // loadout numbers its slots; -1 until Register has run.
+        private static int slot = -1;
+        private static SkillDef english;
+
+        public static void Register(GameObject body, string tokenPrefix, Sprite jpIcon, Sprite enIcon,
+            System.Action<SkillFamily> addFamily, System.Action<SkillDef> addSkill)
+        {
+            var jp = Variant(tokenPrefix, "jp", "Japanese Voice", "Might Guy speaks his lines in Japanese.", jpIcon);
+            var en = Variant(tokenPrefix, "en", "English Voice", "Might Guy speaks his lines in English.", enIcon);
+            english = en;
+            var family = ScriptableObject.CreateInstance<SkillFamily>();
+            family.name = "MightGuyFamilyVoice";
+            // Variant 0, the default, is Japanese; the order is the Lang numbering.
+            family.variants = new[]
+            {
+                new SkillFamily.Variant { skillDef = jp, viewableNode = new ViewablesCatalog.Node(jp.skillName, false) },
+                new SkillFamily.Variant { skillDef = en, viewableNode = new ViewablesCatalog.Node(en.skillName, false) }
+            };
+            var skill = body.AddComponent<GenericSkill>();
+            skill.skillName = SlotName;
+            // Written into the private field, as SkillSetup.Assign does for the other slots.
+            typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(skill, family);
+            slot = System.Array.IndexOf(body.GetComponents<GenericSkill>(), skill);
+            addSkill(jp);
+            addSkill(en);
+            addFamily(family);
+        }
+
+        static SkillDef Variant(string prefix, string key, string title, string description, Sprite icon)
+        {
+            var d = ScriptableObject.CreateInstance<SkillDef>();
+            // Example: key "jp" gives MightGuy_voice_jp with the tokens MIGHTGUY_VOICE_JP and
+            // MIGHTGUY_VOICE_JP_DESC.
+            d.name = d.skillName = "MightGuy_voice_" + key;
+            d.skillNameToken = prefix + "_VOICE_" + key.ToUpperInvariant();
+            d.skillDescriptionToken = d.skillNameToken + "_DESC";
+            d.icon = icon;
+            // Never executed; Idle names a state that is always registered.
+            d.activationState = new EntityStates.SerializableEntityStateType(typeof(EntityStates.Idle));
+            d.activationStateMachineName = "Weapon";
+            d.isCombatSkill = false;
+            R2API.LanguageAPI.Add(d.skillNameToken, title);
+            R2API.LanguageAPI.Add(d.skillDescriptionToken, description);
+            return d;
+        }
+
+        /// <summary>
+        /// The language picked in this body's loadout: once the loadout is applied, the voice
+        /// slot holds the chosen variant. Japanese when there is no slot.
+        /// </summary>
+        public static Lang Get(CharacterBody body)
+        {
+            if (!body || !english) { return Lang.Japanese; }
+            foreach (var s in body.gameObject.GetComponents<GenericSkill>())
+            {
+                if (s && s.skillName == SlotName) { return s.skillDef == english ? Lang.English : Lang.Japanese; }
+            }
+            return Lang.Japanese;
+        }
+
+        /// <summary>
+        /// The language picked for this body in a profile's loadout (the lobby); variant 1 is
+        /// English, anything else Japanese.
+        /// </summary>
+        public static Lang Get(Loadout loadout, BodyIndex body)
+        {
+            if (loadout == null || loadout.bodyLoadoutManager == null || slot < 0) { return Lang.Japanese; }
+            return loadout.bodyLoadoutManager.GetSkillVariant(body, slot) == 1 ? Lang.English : Lang.Japanese;
         }
     }
 }

@@ -47,6 +47,7 @@ namespace RoR2
         public class BodyLoadoutManager
         {
             public uint GetSkinIndex(BodyIndex bodyIndex) => throw new System.NotImplementedException();
+            public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlotIndex) => throw new System.NotImplementedException();
         }
     }
     public class LocalUser
