@@ -891,6 +891,7 @@ namespace MightGuyMod
             return false;
         }
     }
+
     /// <summary>
     /// The ring around the crosshair that fills while X is held toward the Eighth, and the cue
     /// when a hold is refused: the ring flashes red, full, with the X badge in its middle. One

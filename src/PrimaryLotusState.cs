@@ -124,7 +124,8 @@ namespace MightGuyMod
             if (victim && !heavy)
             {
                 var to = victim.corePosition - characterBody.corePosition; to.y = 0f;
-                float speed = Mathf.Clamp((to.magnitude - Gap()) / Kick, 0f, 30f);
+                // Spread over the wind-up's time left, capped at 30 m/s.
+                float speed = Mathf.Clamp((to.magnitude - Gap()) / Mathf.Max(Time.fixedDeltaTime, Kick - fixedAge), 0f, 30f);
                 to = to.sqrMagnitude > 0.0001f ? to.normalized * speed : Vector3.zero;
                 vel.x = to.x; vel.z = to.z;
             }
