@@ -626,4 +626,116 @@ namespace MightGuyMod
             }
         }
     }
+
+    /// <summary>
+    /// Night Guy's look on Guy himself, made on every peer as the state enters. Through the gather,
+    /// red steam is drawn in to his body around a swelling glow; from Charge on, night flame
+    /// (GuyFx.NightMat) pours back off him along the dash. Release, as the dash ends, lets out a
+    /// last puff and removes it. The wreath (NightAura) and the dragon (DragonFx) are drawn beside
+    /// it and outlast it into the impact.
+    /// </summary>
+    public sealed class NightGuyLook : MonoBehaviour
+    {
+        public static float GatherRate = 40f, ChargeRate = 30f, GlowSize = 3.2f;
+        private CharacterBody body;
+        private Vector3 dir = Vector3.forward;
+        private float born, chargeAt = -1f, acc;
+        private bool released;
+
+        public static NightGuyLook Make(CharacterBody b)
+        {
+            if (!b) return null;
+            // The gather's gameplay follows this call, so a failure is logged and gives no look.
+            try
+            {
+                var go = new GameObject("MightGuyNightLook");
+                var n = go.AddComponent<NightGuyLook>();
+                n.body = b; n.born = Time.time;
+                Vector3 f = b.transform.forward;
+                n.dir = f.sqrMagnitude > 0.01f ? f.normalized : Vector3.forward;
+                go.transform.position = b.corePosition;
+                return n;
+            }
+            catch (System.Exception e) { Plugin.Log.LogWarning("MIGHTGUY_NIGHTGUY look " + e.Message); return null; }
+        }
+
+        /// <summary>
+        /// The dash started: the flame pours back along d, opened by a ring of steam.
+        /// </summary>
+        public void Charge(Vector3 d)
+        {
+            if (chargeAt >= 0f) return;
+            chargeAt = Time.time;
+            if (d.sqrMagnitude > 0.01f) dir = d.normalized;
+            try { Puff(12, 6f); }
+            catch (System.Exception e) { Plugin.Log.LogWarning("MIGHTGUY_NIGHTGUY look " + e.Message); }
+        }
+
+        /// <summary>
+        /// The dash is over: a last puff, and the look goes. Repeat calls do nothing.
+        /// </summary>
+        public void Release()
+        {
+            if (released) return;
+            released = true;
+            try { if (body) Puff(8, 3f); }
+            catch (System.Exception e) { Plugin.Log.LogWarning("MIGHTGUY_NIGHTGUY look " + e.Message); }
+            Destroy(gameObject);
+        }
+
+        /// <summary>
+        /// n puffs of red steam thrown out from his core at the given speed.
+        /// </summary>
+        void Puff(int n, float speed)
+        {
+            var c = GuyFx.FormColor(GuyForm.Eighth);
+            Vector3 core = body.corePosition;
+            for (int i = 0; i < n; i++)
+            {
+                Vector3 d = UnityEngine.Random.onUnitSphere;
+                GuyFx.SteamPuff(core + d * 0.4f, d * speed, UnityEngine.Random.Range(0.9f, 1.5f), 0.5f, new Color(c.r, c.g, c.b, 0.5f));
+            }
+        }
+
+        void LateUpdate()
+        {
+            if (!body) { Destroy(gameObject); return; }
+            float age = Time.time - born;
+            // Backstop: the state runs at most 2.75 s, so a look never released goes by 4 s.
+            if (age > 4f) { Destroy(gameObject); return; }
+            Vector3 core = body.corePosition;
+            transform.position = core;
+            var c = GuyFx.FormColor(GuyForm.Eighth);
+            bool charging = chargeAt >= 0f;
+            // Collects fractional emissions frame to frame, as the form aura does.
+            acc += Time.deltaTime * (charging ? ChargeRate : GatherRate);
+            while (acc >= 1f)
+            {
+                acc -= 1f;
+                if (!charging)
+                {
+                    // drawn in: a puff 1.6-2.6 m out, travelling to his core within its life
+                    Vector3 off = UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(1.6f, 2.6f);
+                    GuyFx.SteamPuff(core + off, -off * 2.2f, UnityEngine.Random.Range(0.5f, 0.9f), 0.4f, new Color(c.r, c.g, c.b, 0.45f));
+                }
+                else
+                {
+                    // poured back: a flame from beside his body to 2.5-4 m behind it
+                    Vector3 side = Vector3.ProjectOnPlane(UnityEngine.Random.insideUnitSphere, dir) * 0.6f;
+                    Vector3 p = core + side;
+                    float sz = UnityEngine.Random.Range(1.2f, 2f);
+                    QuadAnim.Play(GuyFx.NightMat, p, p - dir * UnityEngine.Random.Range(2.5f, 4f) + side,
+                        new Vector3(sz * 0.6f, sz, 1f), new Vector3(sz, sz * 1.4f, 1f),
+                        Quaternion.Euler(0f, 0f, UnityEngine.Random.Range(-30f, 30f)), true, new Color(c.r, c.g, c.b, 0.8f), 0.25f);
+                }
+            }
+            // The glow on his core swells through the 0.75 s gather and stays full through the
+            // charge, with a quick flicker. It lives one and a half frames and is drawn again
+            // each frame.
+            float k = charging ? 1f : Mathf.Clamp01(age / 0.75f);
+            float g = GlowSize * (0.6f + 0.4f * k);
+            QuadAnim.Play(GuyFx.SoftAdd, core, core, Vector3.one * g, Vector3.one * g, Quaternion.identity, true,
+                new Color(c.r, c.g, c.b, 0.35f * k * (0.85f + 0.15f * Mathf.Sin(age * 30f))), Time.deltaTime * 1.5f);
+        }
+    }
 }

@@ -209,6 +209,278 @@ namespace MightGuyMod
         }
     }
 
+    /// <summary>
+    /// Wall run, on the body. In the air against a wall (world layer), with move input along it, he
+    /// runs along the wall instead of falling, at WallSpeed scaled by his movement speed. His travel
+    /// is the move input, its forward part pitched with the aim, projected onto the wall; it may point
+    /// down to WallMinimumAngle below the wall's horizontal tangent, and steeper downward input lets
+    /// go. With no input along the wall he stands on it. Landing, a jump (his kick off the wall), a
+    /// flicker or any state other than his main one let go as well.
+    /// The authority drives the motor. The View* values describe the run for CharVisual on every
+    /// copy: the authority's come from its own run, the others' are read from the body's motion.
+    /// It runs after the states (order 0), which set the motor first, and before the character
+    /// motor (order 100), which then moves him by what the wall run left in it.
+    /// </summary>
+    [DefaultExecutionOrder(50)]
+    public sealed class WallRun : MonoBehaviour
+    {
+        public bool ViewRunning, ViewStanding;
+        public Vector3 ViewTravel, ViewNormal, ViewContact;
+
+        /// <summary>
+        /// How far past his capsule the casts reach: to take hold of a wall, and to stay on it.
+        /// </summary>
+        public static float GrabReach = 0.4f, HoldReach = 0.7f;
+        /// <summary>
+        /// Input along the wall under StandInput (of a full stick) stands on it. Copies that read
+        /// the motion count a speed along the wall under StandSpeed (m/s) as standing.
+        /// </summary>
+        public static float StandInput = 0.2f, StandSpeed = 1f;
+        /// <summary>
+        /// The kick off the wall, as FlickerCling's jump off a wall: out along the normal and up.
+        /// </summary>
+        public static float KickOut = 9f, KickUp = 11f;
+
+        CharacterBody body;
+        CharacterMotor motor;
+        InputBankTest input;
+        EntityStateMachine machine;
+        bool running;
+        float lastVy, fallAccel;
+
+        /// <summary>
+        /// Nothing to hook: each body carries its own component, and the main state asks OwnsJump.
+        /// The settings it runs by are logged once.
+        /// </summary>
+        public static void Install()
+        {
+            Plugin.Log.LogInfo("MIGHTGUY_WALLRUN speed=" + Tuning.WallSpeed.Value + " minAngle=" + Tuning.WallMinimumAngle.Value);
+        }
+
+        /// <summary>
+        /// While the wall holds him the jump press is the wall run's: it kicks him off the wall.
+        /// </summary>
+        public bool OwnsJump() => running;
+
+        /// <summary>
+        /// The flicker lets go of the wall before it moves him.
+        /// </summary>
+        public void DetachForTeleport()
+        {
+            if (running) LetGo("flicker");
+        }
+
+        void FixedUpdate()
+        {
+            if (!body) body = GetComponent<CharacterBody>();
+            if (!body) return;
+            if (!motor) motor = GetComponent<CharacterMotor>();
+            if (!input) input = GetComponent<InputBankTest>();
+            if (!machine) machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+            // Uses the motor's authority when there is a motor, else the body's, as the motion view does.
+            bool owner = motor ? motor.hasEffectiveAuthority : body.hasEffectiveAuthority;
+            if (owner && motor && input) Drive();
+            else Watch();
+        }
+
+        /// <summary>
+        /// The authority: takes hold, runs, stands, kicks off or lets go, and drives the motor.
+        /// </summary>
+        void Drive()
+        {
+            // Landing, or a state that moves him itself (a skill, a flicker, death), ends the run.
+            if (motor.isGrounded || (machine && !machine.IsInMainState()))
+            {
+                if (running) LetGo(motor.isGrounded ? "landed" : "state");
+                return;
+            }
+            RaycastHit hit;
+            bool grabbing = !running;
+            if (grabbing)
+            {
+                // He takes hold only once he is not rising, so a jump beside a wall keeps its
+                // height, and only of a wall close by in the direction of his move input.
+                Vector3 toward = input.moveVector; toward.y = 0f;
+                if (motor.velocity.y > 0f || toward.sqrMagnitude < StandInput * StandInput) return;
+                if (!Cast(toward, GrabReach, out hit)) return;
+            }
+            else
+            {
+                // Held: the wall he is on, cast for square to it. Running off its end or over its
+                // top lets go.
+                if (!Cast(-ViewNormal, HoldReach, out hit)) { LetGo("off the wall"); return; }
+                if (input.jump.justPressed) { Kick(hit.normal); return; }
+            }
+            Vector3 n = hit.normal;
+            Vector3 along = Vector3.ProjectOnPlane(Intent(), n);
+            bool standing = along.magnitude < StandInput;
+            // Taking hold needs input along the wall; once held, no input stands on it.
+            if (grabbing && standing) return;
+            if (!standing && Elevation(along, n) < Tuning.WallMinimumAngle.Value)
+            {
+                if (running) LetGo("downward input");
+                return;
+            }
+            ViewTravel = standing ? Tangent(ViewTravel, n) : along.normalized;
+            float speed = Tuning.WallSpeed.Value * (body.baseMoveSpeed > 0.01f ? body.moveSpeed / body.baseMoveSpeed : 1f);
+            Vector3 v = standing ? Vector3.zero : ViewTravel * speed;
+            // Held, he is kept to the wall: a gap past his capsule closes by a fifth each step, so
+            // the pull never carries him into the wall. The grab's cast ran along his input, not
+            // square to the wall, so its distance is not the gap.
+            if (!grabbing) v -= n * (Mathf.Max(0f, Gap(hit)) * 0.2f / Mathf.Max(0.001f, Time.fixedDeltaTime));
+            // The motor adds one step of gravity after this, which is taken back here.
+            v -= Physics.gravity * Time.fixedDeltaTime;
+            motor.velocity = v;
+            // Air control then steers toward what he already moves at. walkSpeed is floored at 1 to
+            // keep the division finite.
+            motor.moveDirection = new Vector3(v.x, 0f, v.z) / Mathf.Max(1f, motor.walkSpeed);
+            View(standing, n, hit.point);
+            if (grabbing)
+            {
+                running = true;
+                Plugin.Log.LogInfo("MIGHTGUY_WALLRUN hold normal=" + n.ToString("0.00") + " travel=" + ViewTravel.ToString("0.00")
+                    + " speed=" + speed.ToString("0.0"));
+            }
+        }
+
+        /// <summary>
+        /// Other copies: on a wall when airborne in his main state, not falling as freely as
+        /// gravity would take him, beside a wall, and not travelling down it more steeply than the
+        /// setting allows.
+        /// </summary>
+        void Watch()
+        {
+            var mo = MightGuyRemoteMotion.For(body);
+            Vector3 vel = mo ? mo.Velocity : Vector3.zero;
+            float dt = Time.fixedDeltaTime;
+            // His vertical acceleration, smoothed at rate 10: about -30 in a free fall, near 0 while
+            // a wall holds him.
+            if (dt > 0f) fallAccel = Mathf.Lerp(fallAccel, (vel.y - lastVy) / dt, 1f - Mathf.Exp(-dt * 10f));
+            lastVy = vel.y;
+            if (!mo || mo.Grounded || (machine && !machine.IsInMainState()) || fallAccel < Physics.gravity.y * 0.4f)
+            {
+                ViewRunning = ViewStanding = false;
+                return;
+            }
+            // The wall: the one he was on, else ahead of his facing or to either side of his travel.
+            Vector3 side = Vector3.Cross(Vector3.up, new Vector3(vel.x, 0f, vel.z));
+            RaycastHit hit;
+            bool found = (ViewRunning && Cast(-ViewNormal, HoldReach, out hit))
+                || Cast(Facing(), GrabReach, out hit) || Cast(side, GrabReach, out hit) || Cast(-side, GrabReach, out hit);
+            if (!found)
+            {
+                ViewRunning = ViewStanding = false;
+                return;
+            }
+            Vector3 n = hit.normal;
+            Vector3 along = Vector3.ProjectOnPlane(vel, n);
+            bool standing = along.magnitude < StandSpeed;
+            if (!standing && Elevation(along, n) < Tuning.WallMinimumAngle.Value)
+            {
+                ViewRunning = ViewStanding = false;
+                return;
+            }
+            ViewTravel = standing ? Tangent(ViewTravel, n) : along.normalized;
+            View(standing, n, hit.point);
+        }
+
+        void View(bool standing, Vector3 n, Vector3 contact)
+        {
+            ViewRunning = true;
+            ViewStanding = standing;
+            ViewNormal = n;
+            ViewContact = contact;
+        }
+
+        void Kick(Vector3 n)
+        {
+            if (motor.Motor) motor.Motor.ForceUnground(0.1f);
+            motor.velocity = n * KickOut + Vector3.up * KickUp;
+            LetGo("jump");
+        }
+
+        void LetGo(string why)
+        {
+            running = false;
+            ViewRunning = ViewStanding = false;
+            Plugin.Log.LogInfo("MIGHTGUY_WALLRUN let go (" + why + ")");
+        }
+
+        /// <summary>
+        /// His move intent in 3D: sideways input stays level, forward input goes where he looks, up
+        /// or down.
+        /// </summary>
+        Vector3 Intent()
+        {
+            Vector3 mv = input.moveVector; mv.y = 0f;
+            Vector3 aim = input.aimDirection;
+            Vector3 fwd = Aim.Flat(aim);
+            Vector3 right = Vector3.Cross(Vector3.up, fwd);
+            Vector3 pitched = aim.sqrMagnitude > 0.01f ? aim.normalized : fwd;
+            return right * Vector3.Dot(mv, right) + pitched * Vector3.Dot(mv, fwd);
+        }
+
+        Vector3 Facing()
+        {
+            var f = body.characterDirection ? body.characterDirection.forward : transform.forward;
+            f.y = 0f;
+            return f;
+        }
+
+        float Radius()
+        {
+            var cap = motor && motor.Motor ? motor.Motor.Capsule : null;
+            return cap ? cap.radius : 0.5f;
+        }
+
+        /// <summary>
+        /// A sphere of half his radius cast from his centre, so it starts clear of a wall he
+        /// touches. Only a wall counts: the flicker's band, between ground (normal.y above 0.62)
+        /// and overhang (below -0.5).
+        /// </summary>
+        bool Cast(Vector3 dir, float reach, out RaycastHit hit)
+        {
+            hit = default;
+            if (dir.sqrMagnitude < 0.0001f) return false;
+            float r = Radius();
+            if (!Physics.SphereCast(transform.position, r * 0.5f, dir.normalized, out hit, r * 0.5f + reach,
+                    LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
+            return hit.normal.y > -0.5f && hit.normal.y <= 0.62f;
+        }
+
+        /// <summary>
+        /// The space between his capsule and the wall the cast found.
+        /// </summary>
+        float Gap(RaycastHit hit) => hit.distance - Radius() * 0.5f;
+
+        /// <summary>
+        /// Degrees a travel along the wall points above the wall's horizontal tangent; negative
+        /// below it.
+        /// </summary>
+        static float Elevation(Vector3 along, Vector3 n)
+        {
+            var up = Vector3.ProjectOnPlane(Vector3.up, n);
+            if (up.sqrMagnitude < 0.0001f) return 0f;
+            up = up.normalized;
+            float rise = Vector3.Dot(along, up);
+            return Mathf.Atan2(rise, (along - up * rise).magnitude) * Mathf.Rad2Deg;
+        }
+
+        /// <summary>
+        /// The last travel laid onto the wall, else the wall's horizontal tangent on the side he
+        /// faces.
+        /// </summary>
+        Vector3 Tangent(Vector3 last, Vector3 n)
+        {
+            var t = Vector3.ProjectOnPlane(last, n);
+            if (t.sqrMagnitude > 0.01f) return t.normalized;
+            var side = Vector3.Cross(Vector3.up, n);
+            if (side.sqrMagnitude < 0.0001f) return Vector3.ProjectOnPlane(Vector3.forward, n).normalized;
+            side = side.normalized;
+            return Vector3.Dot(side, Facing()) < 0f ? -side : side;
+        }
+    }
+
     internal static class PassThrough
     {
         // Stops enemy bodies from blocking a descending or dashing guy. The motor

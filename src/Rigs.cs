@@ -565,4 +565,87 @@ namespace MightGuyMod
             smr.sharedMaterial = Mat(d.texture);
         }
     }
+
+    /// <summary>
+    /// Inverted-hull outlines. For each skinned mesh under a rig whose name holds the given part, a
+    /// copy pushed out along its normals with its faces turned inward is drawn black on the same
+    /// bones, so only a thin rim shows around the part. Each is named "&lt;name&gt;_outline" (the
+    /// ghosts skip those) and sits beside its mesh, so it comes and goes with its skin group.
+    /// </summary>
+    public static class HullOutline
+    {
+        /// <summary>Outline width (m) of the face meshes.</summary>
+        public static float FaceWidth = 0.004f;
+        static Material mat;
+
+        public static void Add(GameObject root, string meshNameContains, float width)
+        {
+            if (!root || string.IsNullOrEmpty(meshNameContains)) return;
+            int added = 0;
+            // Inactive skin groups count too. The list is taken before any outline is made, so an
+            // outline is never outlined again.
+            foreach (var smr in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                if (!smr || !smr.sharedMesh || smr.name == null || !smr.name.Contains(meshNameContains) || smr.name.EndsWith("_outline")) continue;
+                // A part that already has its outline gets no second one.
+                var parent = smr.transform.parent;
+                if (parent && parent.Find(smr.name + "_outline")) continue;
+                // A bad mesh costs only its own outline, never the rig.
+                try { if (Build(smr, width)) added++; }
+                catch (System.Exception e) { Plugin.Log.LogWarning("MIGHTGUY_OUTLINE " + smr.name + " " + e.Message); }
+            }
+            Plugin.Log.LogInfo("MIGHTGUY_OUTLINE " + meshNameContains + " added=" + added + " width=" + width);
+        }
+
+        static bool Build(SkinnedMeshRenderer smr, float width)
+        {
+            var src = smr.sharedMesh;
+            var v = src.vertices; var n = src.normals; var t = src.triangles;
+            if (v == null || v.Length == 0 || t == null || t.Length < 3) return false;
+            // Without a normal per vertex the hull keeps the mesh's size; facing inward, it stays
+            // unseen.
+            bool haveNormals = n != null && n.Length == v.Length;
+            var pushed = new Vector3[v.Length];
+            for (int i = 0; i < v.Length; i++) pushed[i] = haveNormals ? v[i] + n[i] * width : v[i];
+            // Swapping the last two indices of each triangle turns its face inward. A stray index
+            // past the last whole triangle is dropped.
+            var tri = new int[t.Length - t.Length % 3];
+            for (int i = 0; i < tri.Length; i += 3) { tri[i] = t[i]; tri[i + 1] = t[i + 2]; tri[i + 2] = t[i + 1]; }
+            // The index format is set before the triangles are assigned, as in BuildMesh.
+            var mesh = new Mesh { name = src.name + "_outline", indexFormat = src.indexFormat };
+            mesh.vertices = pushed; mesh.triangles = tri;
+            mesh.boneWeights = src.boneWeights; mesh.bindposes = src.bindposes;
+            mesh.RecalculateBounds();
+            var go = new GameObject(smr.name + "_outline");
+            go.transform.SetParent(smr.transform.parent, false);
+            go.transform.localPosition = smr.transform.localPosition;
+            go.transform.localRotation = smr.transform.localRotation;
+            go.transform.localScale = smr.transform.localScale;
+            var r = go.AddComponent<SkinnedMeshRenderer>();
+            r.sharedMesh = mesh; r.bones = smr.bones; r.rootBone = smr.rootBone;
+            r.updateWhenOffscreen = smr.updateWhenOffscreen; r.localBounds = smr.localBounds;
+            r.sharedMaterial = Mat;
+            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            r.receiveShadows = false;
+            return true;
+        }
+
+        /// <summary>
+        /// Flat black in the rig's shader, shared by every outline.
+        /// </summary>
+        static Material Mat
+        {
+            get
+            {
+                if (mat) return mat;
+                mat = new Material(Shader.Find("Hopoo Games/Deferred/Standard") ?? Shader.Find("Standard"));
+                mat.color = Color.black;
+                // 2 culls back faces. The hull's faces point inward, so only its rim around the
+                // part is left.
+                if (mat.HasProperty("_Cull")) mat.SetInt("_Cull", 2);
+                if (mat.HasProperty("_SpecularStrength")) mat.SetFloat("_SpecularStrength", 0f);
+                return mat;
+            }
+        }
+    }
 }

@@ -361,4 +361,128 @@ public sealed class TigerFx : MonoBehaviour {
         } }
     }
 }
+
+// ===================================================================
+// HIRUDORA — the flying tiger's look: the 3D tiger, and in the Pass07
+// style the Storm face riding on its head with the tail behind
+// ===================================================================
+/// <summary>
+/// The look HirudoraTiger flies with. The 3D tiger is TigerFx, which Styles.Apply shapes for either
+/// style. With MaskIn3D above 0 (Pass07) the Storm head (tiger_head.json) rides on the tiger's face
+/// and the Storm tail (tiger_tail.json), the body streaming behind the head, follows it, in fur
+/// when TigerBodyFx.Fur3D is set. Without the tiger's volume mesh the Storm parts fly alone, sized
+/// by the lane radius. With nothing to draw, Make returns null and the tiger flies unseen.
+/// </summary>
+public sealed class HirudoraLook : MonoBehaviour {
+    /// <summary>1 shows the Storm face on the 3D tiger (Pass07); 0 leaves the tiger alone (Pass08).</summary>
+    public static float MaskIn3D = 0f;
+    // head and tail sizes (largest half-extent) and the tail's distance behind the face, in lane radii
+    public static float HeadSize = 0.8f, TailSize = 1.3f, TailBack = 1.1f;
+    static Material headMat, tailMat;
+    // The Storm face draws over the tiger's layers (3011-3015); the tail draws under them.
+    public static Material HeadMat { get { return headMat ? headMat : (headMat = Queue(Fx.AlphaTex(GuyFx.StormTex("2efb_hdr_hdr01_00_0.png")), 3016)); } }
+    public static Material TailMat { get { return tailMat ? tailMat : (tailMat = Queue(Fx.AlphaTex(GuyFx.StormTex("2efb_hdr_tailbl_0.png")), 3009)); } }
+    TigerFx tiger;
+    MeshRenderer head, tail, fur;
+    MaterialPropertyBlock mpb;
+    Vector3 dir, collapseAt; float radius, born, colT, headK, tailK; bool collapsing;
+
+    static Material Queue(Material m, int q) { if (m) m.renderQueue = q; return m; }
+    // The 0.01 floor keeps a flat mesh from scaling without bound.
+    static float Extent(Mesh m) { var e = m.bounds.extents; return Mathf.Max(0.01f, Mathf.Max(e.x, Mathf.Max(e.y, e.z))); }
+
+    public static HirudoraLook Make(Transform parent, Vector3 dir, float radius) {
+        // Hirudora's lane and blast follow this call, so a failure is logged and gives no look.
+        try {
+            var tiger = TigerFx.Begin(parent, dir);
+            Mesh hm = MaskIn3D > 0f ? StormFx.Mesh("tiger_head.json") : null, tm = MaskIn3D > 0f ? StormFx.Mesh("tiger_tail.json") : null;
+            if (!tiger && !hm && !tm) return null;
+            var go = new GameObject("MightGuyHirudoraLook"); go.transform.SetParent(parent, false);
+            var h = go.AddComponent<HirudoraLook>();
+            h.tiger = tiger; h.dir = dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.forward;
+            h.radius = Mathf.Max(0.5f, radius); h.born = Time.time; h.mpb = new MaterialPropertyBlock();
+            if (hm) { h.head = StormFx.Part(go.transform, "tiger_head.json", HeadMat, "tigerStormHead"); h.headK = HeadSize / Extent(hm); }
+            if (tm) { h.tail = StormFx.Part(go.transform, "tiger_tail.json", TailMat, "tigerStormTail"); h.tailK = TailSize / Extent(tm);
+                h.fur = TigerBodyFx.Fur(go.transform, "tiger_tail.json"); }
+            // Placed on the first frame, before it renders.
+            h.LateUpdate();
+            return h;
+        } catch (Exception e) { Plugin.Log.LogWarning("MIGHTGUY_HIRUDORA look " + e.Message); return null; }
+    }
+
+    /// <summary>
+    /// Shows the Storm head and tail once, tiny and in front of the camera, for a moment, so their
+    /// first real flight does not stall on a first draw. Missing meshes skip it.
+    /// </summary>
+    public static void WarmRender() {
+        try {
+            Mesh hm = StormFx.Mesh("tiger_head.json"), tm = StormFx.Mesh("tiger_tail.json");
+            if (!hm && !tm) return;
+            var go = new GameObject("MightGuyHirudoraWarm");
+            var cam = Fx.Cam();
+            if (cam) go.transform.position = cam.transform.position + cam.transform.forward * 3f;
+            go.transform.localScale = Vector3.one * 0.001f;
+            if (hm) StormFx.Part(go.transform, "tiger_head.json", HeadMat, "warmHead");
+            if (tm) StormFx.Part(go.transform, "tiger_tail.json", TailMat, "warmTail");
+            UnityEngine.Object.Destroy(go, 0.2f);
+        } catch (Exception e) { Plugin.Log.LogWarning("MIGHTGUY_HIRUDORA warm " + e.Message); }
+    }
+
+    /// <summary>
+    /// The tiger collapses into the point, and the Storm parts fade with it over 0.12 s. Repeat
+    /// calls are ignored.
+    /// </summary>
+    public void Collapse(Vector3 point) {
+        if (collapsing) return;
+        collapsing = true; colT = Time.time; collapseAt = point;
+        try { if (tiger) tiger.Collapse(point); }
+        catch (Exception e) { Plugin.Log.LogWarning("MIGHTGUY_HIRUDORA collapse " + e.Message); }
+    }
+
+    void LateUpdate() {
+        // The tiger alone places itself.
+        if (!head && !tail) return;
+        float t = Time.time - born;
+        // the tiger's beat: quick growth from 55% to full size over 0.16 s
+        float p = Mathf.Clamp01(t / 0.16f); p = 1f - (1f - p) * (1f - p);
+        Vector3 at = transform.position + dir * TigerFx.Ahead * p, fwd = dir; float s = 0.55f + 0.45f * p;
+        // On the tiger the face follows its face point, facing and size, collapse included.
+        if (tiger && tiger.FaceFwd.sqrMagnitude > 0.0001f) { at = tiger.FacePos; fwd = tiger.FaceFwd; s = tiger.FaceScale / Mathf.Max(0.01f, TigerFx.Scale); }
+        float a = Mathf.Clamp01(MaskIn3D);
+        if (collapsing) {
+            // As the tiger's collapse: 0.12 s, size down to 6% on the point.
+            float c = Mathf.Clamp01((Time.time - colT) / 0.12f);
+            if (!tiger) { at = Vector3.Lerp(at, collapseAt, c); s *= Mathf.Lerp(1f, 0.06f, c * c); }
+            a *= 1f - c;
+            if (c >= 1f) { foreach (var r in new MeshRenderer[] { head, tail, fur }) if (r) r.enabled = false; enabled = false; return; }
+        }
+        // Near-vertical flight takes forward as the up reference, as the tiger does.
+        var rot = Quaternion.LookRotation(fwd, Mathf.Abs(fwd.y) > 0.97f ? Vector3.forward : Vector3.up);
+        if (head) {
+            head.transform.SetPositionAndRotation(at, rot); head.transform.localScale = Vector3.one * (radius * headK * s);
+            mpb.SetColor("_TintColor", new Color(1f, 1f, 1f, a)); head.SetPropertyBlock(mpb); }
+        if (tail) {
+            var tp = at - fwd * (radius * TailBack * s);
+            tail.transform.SetPositionAndRotation(tp, rot); tail.transform.localScale = Vector3.one * (radius * tailK * s);
+            mpb.SetColor("_TintColor", new Color(0.92f, 0.97f, 1f, a * 0.8f)); tail.SetPropertyBlock(mpb);
+            if (fur) {
+                fur.transform.SetPositionAndRotation(tp, rot); fur.transform.localScale = Vector3.one * (radius * tailK * s * TigerBodyFx.Shell);
+                mpb.SetColor("_TintColor", new Color(1f, 1f, 1f, a * 0.5f)); fur.SetPropertyBlock(mpb); } }
+    }
+}
+
+/// <summary>
+/// The tiger's body fur. With Fur3D (Styles.Apply sets it for the Pass07 look only) HirudoraLook
+/// wraps the Storm tail, the tiger's body, in a shell of fur (GuyFx.MFur) a little larger than it.
+/// </summary>
+public static class TigerBodyFx {
+    public static bool Fur3D = false;
+    internal const float Shell = 1.1f;
+
+    /// <summary>The fur shell over a body part, or null with Fur3D off or the mesh missing.</summary>
+    internal static MeshRenderer Fur(Transform parent, string mesh) {
+        if (!Fur3D || !StormFx.Mesh(mesh)) return null;
+        return StormFx.Part(parent, mesh, GuyFx.MFur, "tigerFur");
+    }
+}
 }
