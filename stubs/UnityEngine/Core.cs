@@ -106,7 +106,7 @@ namespace UnityEngine
         {
             this.name = name;
             tr = (Transform)Engine.Create(transformType, this);
-            this.components.Add(tr);
+            components.Add(tr);
         }
 
         internal static GameObject Raw(string name, Type transformType) => new GameObject(name, transformType);
