@@ -94,13 +94,11 @@ namespace RoR2
         private void OnEnable()
         {
             instances.Add(this);
-            if (!Camera.main) Camera.main = sceneCam;
         }
 
         private void OnDisable()
         {
             instances.Remove(this);
-            if (Camera.main == sceneCam) Camera.main = null;
         }
 
         private void LateUpdate()
