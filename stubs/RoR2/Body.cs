@@ -124,6 +124,20 @@ namespace RoR2
 
         public BodyIndex bodyIndex => BodyCatalog.FindBodyIndex(gameObject);
 
+        /// <summary>Gives each skill slot the variant the loadout picks for this body (slots are
+        /// numbered in component order).</summary>
+        public void SetLoadoutServer(Loadout loadout)
+        {
+            var slots = gameObject.GetComponents<GenericSkill>();
+            for (int i = 0; i < slots.Length; i++)
+            {
+                var family = slots[i].skillFamily;
+                uint variant = loadout.bodyLoadoutManager.GetSkillVariant(bodyIndex, i);
+                if (family && family.variants != null && variant < family.variants.Length)
+                    slots[i].SetBaseSkill(family.variants[variant].skillDef);
+            }
+        }
+
         public Vector3 corePosition => transform.position;
         /// <summary>The bottom of the body's capsule (its centre is the transform's position).</summary>
         public Vector3 footPosition
@@ -466,6 +480,8 @@ namespace RoR2
     /// <summary>Spawns and owns a body; its TeamComponent gives the body's team.</summary>
     public class CharacterMaster : MonoBehaviour
     {
+        /// <summary>The loadout its bodies spawn with.</summary>
+        public Loadout loadout = new Loadout();
         public GameObject bodyPrefab;
         GameObject bodyInstance;
 
@@ -488,7 +504,7 @@ namespace RoR2
             finally { bodyPrefab.SetActive(wasActive); }
             go.transform.SetPositionAndRotation(position, rotation);
             var body = go.GetComponent<CharacterBody>();
-            if (body) body.master = this;
+            if (body) { body.master = this; body.SetLoadoutServer(loadout); }
             var myTeam = GetComponent<TeamComponent>();
             var bodyTeam = go.GetComponent<TeamComponent>();
             if (myTeam && bodyTeam) bodyTeam.teamIndex = myTeam.teamIndex;

@@ -48,6 +48,7 @@ namespace RoR2
             }
         }
 
+        public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef { get { Refresh(); return current; } }
         public int maxStock { get { Refresh(); return currentMaxStock; } }
         public int stock { get { Refresh(); return currentStock; } set { Refresh(); currentStock = value; } }
@@ -105,6 +106,14 @@ namespace RoR2
                 currentStopwatch = 0f;
             }
             if (def && def.fullRestockOnAssign) currentStock = currentMaxStock;
+        }
+
+        /// <summary>The slot's own skill (a loadout variant of its family), under any overrides.</summary>
+        public void SetBaseSkill(SkillDef def)
+        {
+            Refresh();
+            baseSkill = def;
+            Refresh();
         }
 
         public float CalculateFinalRechargeInterval()

@@ -380,8 +380,10 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         // module settings, kept on the system so copies of the module structs write through
-        [SerializeField] MinMaxCurve gravityModifier, startRotation, limit, size;
-        [SerializeField] bool limitEnabled;
+        [SerializeField] MinMaxCurve gravityModifier, startRotation, limit, size, startSize, startLifetime, startSpeed, drag;
+        [SerializeField] MinMaxGradient startColor, colorOverLife;
+        [SerializeField] bool limitEnabled, sizeEnabled, colorEnabled, emissionEnabled = true, dragBySize, dragByVelocity;
+        [SerializeField] int maxParticles = 1000;
         [SerializeField] float dampen, radius;
         [SerializeField] Vector3 shapeRotation;
         [SerializeField] ParticleSystemShapeType shapeType;
@@ -396,6 +398,8 @@ namespace UnityEngine
         public ParticleSystem.ShapeModule shape => new ShapeModule(this);
         public ParticleSystem.LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public ParticleSystem.SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        public ParticleSystem.EmissionModule emission => new EmissionModule(this);
+        public ParticleSystem.ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
         public struct EmitParams
         {
@@ -413,6 +417,26 @@ namespace UnityEngine
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
             public ParticleSystem.MinMaxCurve gravityModifier { get => ps.gravityModifier; set => ps.gravityModifier = value; }
             public ParticleSystem.MinMaxCurve startRotation { get => ps.startRotation; set => ps.startRotation = value; }
+            public ParticleSystem.MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
+            public ParticleSystem.MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
+            public ParticleSystem.MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
+            public ParticleSystem.MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
+            public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
+        }
+
+        public struct EmissionModule
+        {
+            readonly ParticleSystem ps;
+            internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            readonly ParticleSystem ps;
+            internal ColorOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
+            public bool enabled { get => ps.colorEnabled; set => ps.colorEnabled = value; }
+            public ParticleSystem.MinMaxGradient color { get => ps.colorOverLife; set => ps.colorOverLife = value; }
         }
 
         public struct ShapeModule
@@ -431,6 +455,9 @@ namespace UnityEngine
             public float dampen { get => ps.dampen; set => ps.dampen = value; }
             public bool enabled { get => ps.limitEnabled; set => ps.limitEnabled = value; }
             public ParticleSystem.MinMaxCurve limit { get => ps.limit; set => ps.limit = value; }
+            public ParticleSystem.MinMaxCurve drag { get => ps.drag; set => ps.drag = value; }
+            public bool multiplyDragByParticleSize { get => ps.dragBySize; set => ps.dragBySize = value; }
+            public bool multiplyDragByParticleVelocity { get => ps.dragByVelocity; set => ps.dragByVelocity = value; }
         }
 
         public struct SizeOverLifetimeModule
@@ -438,6 +465,7 @@ namespace UnityEngine
             readonly ParticleSystem ps;
             internal SizeOverLifetimeModule(ParticleSystem ps) { this.ps = ps; }
             public ParticleSystem.MinMaxCurve size { get => ps.size; set => ps.size = value; }
+            public bool enabled { get => ps.sizeEnabled; set => ps.sizeEnabled = value; }
         }
 
         /// <summary>A constant, a random range, or a curve times a multiplier.</summary>
@@ -451,6 +479,16 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 0f; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve; }
             public static implicit operator ParticleSystem.MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        /// <summary>A constant colour or a gradient.</summary>
+        public struct MinMaxGradient
+        {
+            public Color color;
+            public Gradient gradient;
+            public MinMaxGradient(Color color) { this.color = color; gradient = null; }
+            public MinMaxGradient(Gradient gradient) { color = Color.white; this.gradient = gradient; }
+            public static implicit operator ParticleSystem.MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
     }
 
@@ -468,6 +506,7 @@ namespace UnityEngine
 
     public enum ParticleSystemShapeType
     {
+        Sphere = 0,
         Circle = 10,
     }
 
