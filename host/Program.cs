@@ -207,6 +207,10 @@ namespace MightGuyHost
                 if (s) Console.WriteLine("SKILL " + key + "=" + (s.skillDef ? s.skillDef.skillName : "none") +
                     " stock=" + s.stock + "/" + s.maxStock + " cooldown=" +
                     F(s.stock < s.maxStock ? s.CalculateFinalRechargeInterval() - s.rechargeStopwatch : 0f));
+            foreach (var other in CharacterBody.readOnlyInstancesList)
+                if (other && other != body)
+                    Console.WriteLine("ENEMY " + other.name + " hp=" + F(other.healthComponent.combinedHealth) +
+                        " pos=" + V(other.transform.position) + " vel=" + V(other.characterMotor.velocity));
             foreach (var hud in HUD.readOnlyInstanceList)
             {
                 foreach (var ring in hud.GetComponentsInChildren<UnityEngine.UI.Image>(true))
