@@ -120,7 +120,7 @@ namespace MightGuyHost
                 case "hold": Rewired.Keyboard.SetKey(Keys[a[1]], true); break;
                 case "release": Rewired.Keyboard.SetKey(Keys[a[1]], false); break;
                 case "wait": for (float t = P(a[1]); t > 0f; t -= Time.fixedDeltaTime) Step(); break;
-                case "stage": Run.instance.AdvanceStage(); break;
+                case "stage": Stage(); break;
                 case "hurt": Hurt(P(a[1])); break;
                 case "voice": Voice(a[1] == "en" ? 1u : 0u); break;
                 case "lobby": Lobby(P(a[1])); break;
@@ -150,10 +150,22 @@ namespace MightGuyHost
             stats.baseMaxHealth = kind == "boss" ? 4000f : kind == "heavy" ? 1500f : 400f;
             stats.hullClassification = kind == "heavy" ? HullClassification.Golem : HullClassification.Human;
             stats.isChampion = kind == "boss";
+            enemyPrefab.GetComponent<CharacterMotor>().mass = kind == "heavy" || kind == "boss" ? 900f : 100f;
             var body = m.SpawnBody(new Vector3(P(a[2]), P(a[3]), P(a[4])), Quaternion.Euler(0f, 180f, 0f));
             body.name = a[1];
             body.isBoss = kind == "boss";
             body.isElite = kind == "elite";
+        }
+
+        static void Stage()
+        {
+            // A new stage is a new scene: every body goes, and the player's master spawns a new one.
+            foreach (var b in CharacterBody.readOnlyInstancesList.ToArray())
+                if (b) UnityEngine.Object.Destroy(b.gameObject);
+            Step();
+            Run.instance.AdvanceStage();
+            rig.targetBody = player.SpawnBody(new Vector3(0f, 1f, 0f), Quaternion.identity);
+            Step();
         }
 
         static void Hurt(float amount)
