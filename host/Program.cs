@@ -66,6 +66,7 @@ namespace MightGuyHost
                     " hp=" + (victim ? F(victim.healthComponent.combinedHealth) : "?"));
             };
             AkSoundEngine.Posted += (name, at) => Console.WriteLine("SOUND " + name);
+            EffectManager.Spawned += prefab => Console.WriteLine("EFFECT " + prefab.name);
 
             // BepInEx's part.
             Chainloader.LoadPlugin(typeof(Plugin), typeof(Plugin).Assembly.Location, config);
@@ -209,6 +210,7 @@ namespace MightGuyHost
                 " pos=" + V(body.transform.position) + " vel=" + V(body.characterMotor.velocity) +
                 " grounded=" + body.characterMotor.isGrounded + " form=" + GuyGates.Form(body) +
                 " move=" + F(body.moveSpeed) + " damage=" + F(body.damage) + " buffs=[" + string.Join(",", buffs) + "]");
+            Console.WriteLine("CAMERA yaw=" + F(rig.yaw) + " pitch=" + F(rig.pitch));
             foreach (var machine in body.gameObject.GetComponents<EntityStateMachine>())
                 Console.WriteLine("STATE " + machine.customName + "=" + (machine.state != null ? machine.state.GetType().Name : "none"));
             var extra = body.GetComponent<ExtraSkillLocator>();

@@ -334,6 +334,9 @@ namespace RoR2
             if (!body) body = GetComponent<CharacterBody>();
             if (body) body.EnsureStats();
             if (!started) { health = fullHealth; started = true; }
+            // The game's server hears every landing and deals the fall damage.
+            var motor = GetComponent<CharacterMotor>();
+            if (motor) motor.onHitGround += hit => TakeFallDamage(hit.velocity.y);
         }
 
         internal void OnMaxHealthChanged(float oldMax, float newMax)

@@ -228,6 +228,9 @@ namespace RoR2
     }
     public static class EffectManager
     {
+        /// <summary>Stand-in only: each spawned effect, for the host to print.</summary>
+        public static event Action<GameObject> Spawned;
+
         /// <summary>
         /// A live copy of a registered effect prefab at effectData's origin and rotation; its
         /// EffectComponent holds a copy of effectData before anything on it wakes. Prefabs missing
@@ -252,6 +255,7 @@ namespace RoR2
             var ec = go.GetComponent<EffectComponent>();
             if (ec) ec.effectData = effectData.Clone();
             go.SetActive(wasActive);
+            Spawned?.Invoke(effectPrefab);
         }
     }
 
