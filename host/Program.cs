@@ -35,6 +35,7 @@ namespace MightGuyHost
         static NetworkUser networkUser;
         static GameObject enemyPrefab;
         static readonly List<KeyCode> tapped = new List<KeyCode>();
+        static readonly Dictionary<string, string> states = new Dictionary<string, string>();
 
         static CharacterBody Body => player ? player.GetBody() : null;
 
@@ -134,6 +135,16 @@ namespace MightGuyHost
         static void Step()
         {
             Engine.Step();
+            // Each change of the player's states, as the game's debug view shows it.
+            var body = Body;
+            if (body)
+                foreach (var machine in body.gameObject.GetComponents<EntityStateMachine>())
+                {
+                    string now = machine.state != null ? machine.state.GetType().Name : "none";
+                    if (states.TryGetValue(machine.customName, out var was) && was == now) continue;
+                    states[machine.customName] = now;
+                    Console.WriteLine("STATE " + machine.customName + " -> " + now);
+                }
             // A pressed key is let go after the frame that saw it down.
             foreach (var k in tapped) Rewired.Keyboard.SetKey(k, false);
             tapped.Clear();
@@ -148,7 +159,7 @@ namespace MightGuyHost
             var kind = a.Length > 5 ? a[5] : "";
             // The enemy's kind is set on the prefab it spawns from, as the game's bodies carry it.
             var stats = enemyPrefab.GetComponent<CharacterBody>();
-            stats.baseMaxHealth = kind == "boss" ? 4000f : kind == "heavy" ? 1500f : 400f;
+            stats.baseMaxHealth = kind == "boss" || kind == "heavy" ? 1500f : 400f;
             stats.hullClassification = kind == "heavy" ? HullClassification.Golem : HullClassification.Human;
             stats.isChampion = kind == "boss";
             enemyPrefab.GetComponent<CharacterMotor>().mass = kind == "heavy" || kind == "boss" ? 900f : 100f;
@@ -189,7 +200,11 @@ namespace MightGuyHost
         {
             networkUser.bodyIndexPreference = BodyCatalog.FindBodyIndex(Plugin.Body);
             var lobby = new GameObject("PreGameController").AddComponent<PreGameController>();
+            // Character select shows the picked survivor's display model.
+            var display = UnityEngine.Object.Instantiate(SurvivorCatalog.GetSurvivorDef(
+                SurvivorCatalog.FindSurvivorIndex("MightGuy")).displayPrefab);
             for (float t = seconds; t > 0f; t -= Time.fixedDeltaTime) Step();
+            UnityEngine.Object.Destroy(display);
             UnityEngine.Object.Destroy(lobby.gameObject);
             Step();
         }
