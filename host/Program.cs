@@ -73,6 +73,12 @@ namespace MightGuyHost
             Chainloader.LoadPlugin(typeof(Plugin), typeof(Plugin).Assembly.Location, config);
             // The game's part: content, a stage with a floor and a wall, a run.
             ContentManager.LoadContent();
+            foreach (var pack in ContentManager.allLoadedContentPacks)
+                Console.WriteLine("CONTENT " + pack.identifier + " bodies=" + pack.bodyPrefabs.Length +
+                    " masters=" + pack.masterPrefabs.Length + " survivors=" + pack.survivorDefs.Length +
+                    " buffs=" + pack.buffDefs.Length + " skills=" + pack.skillDefs.Length +
+                    " families=" + pack.skillFamilies.Length + " effects=" + pack.effectDefs.Length +
+                    " states=" + pack.entityStateTypes.Length);
             new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
             new GameObject("Run").AddComponent<Run>();
             World("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));

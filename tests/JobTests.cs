@@ -30,6 +30,7 @@ public class JobTests
         Assert.Contains("MIGHTGUY_BUILD 0.8.3", o);
         Assert.Matches(@"MIGHTGUY_READY body=\d+ skills=1\d survivor=\d+ skins=", o);
         Assert.Contains("STATE Body=MightGuyMain", o);
+        Assert.Contains("CONTENT henry.MightGuy bodies=1 masters=1 survivors=1 buffs=5 skills=14 families=7 effects=4 states=21", o);
     }
 
     [Fact]

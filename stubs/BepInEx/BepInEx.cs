@@ -77,8 +77,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
-        public void LogMessage(object data) => Write("Message", data);
 
         private void Write(string level, object data)
         {

@@ -9,8 +9,6 @@ namespace ExtraSkillSlots
     {
         public InputBankTest.ButtonState extraSkill1;
         public InputBankTest.ButtonState extraSkill2;
-        public InputBankTest.ButtonState extraSkill3;
-        public InputBankTest.ButtonState extraSkill4;
     }
 
     /// <summary>The extra skill slots; GenericCharacterMain runs the first two on a fresh press.</summary>
@@ -18,8 +16,6 @@ namespace ExtraSkillSlots
     {
         public GenericSkill extraFirst;
         public GenericSkill extraSecond;
-        public GenericSkill extraThird;
-        public GenericSkill extraFourth;
 
         // A body with extra slots gets the extra buttons too.
         private void Awake()

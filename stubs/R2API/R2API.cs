@@ -76,9 +76,6 @@ namespace R2API
         {
             static readonly List<byte[]> banks = new List<byte[]>();
 
-            /// <summary>Stand-in only: the banks added so far, in order (id = place + 1).</summary>
-            public static IReadOnlyList<byte[]> Loaded => banks;
-
             /// <summary>Records the bank and returns its id (1, 2, ...), or 0 for no bank.</summary>
             public static uint Add(byte[] bank)
             {

@@ -42,8 +42,6 @@ namespace RoR2
         static readonly List<GameObject> prefabs = new List<GameObject>();
         static readonly Dictionary<string, BodyIndex> byName = new Dictionary<string, BodyIndex>();
 
-        public static int bodyCount => prefabs.Count;
-
         internal static void SetBodyPrefabs(IEnumerable<GameObject> bodies)
         {
             prefabs.Clear();
@@ -70,11 +68,6 @@ namespace RoR2
             if (bodyName == null) return BodyIndex.None;
             if (bodyName.EndsWith("(Clone)")) bodyName = bodyName.Substring(0, bodyName.Length - "(Clone)".Length);
             return byName.TryGetValue(bodyName, out var i) ? i : BodyIndex.None;
-        }
-
-        public static GameObject FindBodyPrefab(string bodyName)
-        {
-            return GetBodyPrefab(FindBodyIndex(bodyName));
         }
 
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex)
@@ -118,8 +111,6 @@ namespace RoR2
     {
         static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
 
-        public static int survivorCount => defs.Count;
-
         internal static void SetSurvivorDefs(IEnumerable<SurvivorDef> survivorDefs)
         {
             defs.Clear();
@@ -146,8 +137,6 @@ namespace RoR2
     {
         static readonly List<EffectDef> defs = new List<EffectDef>();
 
-        public static int effectCount => defs.Count;
-
         internal static void SetEffectDefs(IEnumerable<EffectDef> effectDefs)
         {
             defs.Clear();
@@ -165,43 +154,6 @@ namespace RoR2
             for (int i = 0; i < defs.Count; i++)
                 if (defs[i].prefab == effectPrefab) return (EffectIndex)i;
             return EffectIndex.Invalid;
-        }
-
-        public static EffectDef GetEffectDef(EffectIndex effectIndex)
-        {
-            int i = (int)effectIndex;
-            return i >= 0 && i < defs.Count ? defs[i] : null;
-        }
-    }
-
-    /// <summary>The skill defs and families of the loaded content.</summary>
-    public static class SkillCatalog
-    {
-        static readonly List<SkillDef> skills = new List<SkillDef>();
-        static readonly List<SkillFamily> families = new List<SkillFamily>();
-        public static ReadOnlyCollection<SkillDef> allSkillDefs => skills.AsReadOnly();
-        public static ReadOnlyCollection<SkillFamily> allSkillFamilies => families.AsReadOnly();
-
-        internal static void SetSkills(IEnumerable<SkillDef> skillDefs, IEnumerable<SkillFamily> skillFamilies)
-        {
-            skills.Clear();
-            families.Clear();
-            foreach (var s in skillDefs) if (s && !skills.Contains(s)) skills.Add(s);
-            foreach (var f in skillFamilies) if (f && !families.Contains(f)) families.Add(f);
-        }
-    }
-
-    /// <summary>The entity state types of the loaded content.</summary>
-    public static class EntityStateCatalog
-    {
-        static readonly List<Type> types = new List<Type>();
-        public static ReadOnlyCollection<Type> stateTypes => types.AsReadOnly();
-
-        internal static void SetStateTypes(IEnumerable<Type> stateTypes)
-        {
-            types.Clear();
-            foreach (var t in stateTypes)
-                if (t != null && typeof(EntityState).IsAssignableFrom(t) && !types.Contains(t)) types.Add(t);
         }
     }
 
@@ -486,25 +438,17 @@ namespace RoR2.ContentManagement
             var buffs = new List<BuffDef>();
             var survivors = new List<SurvivorDef>();
             var effects = new List<EffectDef>();
-            var skills = new List<SkillDef>();
-            var families = new List<SkillFamily>();
-            var states = new List<Type>();
             foreach (var pack in loaded)
             {
                 bodies.AddRange(pack.bodyPrefabs);
                 buffs.AddRange(pack.buffDefs);
                 survivors.AddRange(pack.survivorDefs);
                 effects.AddRange(pack.effectDefs);
-                skills.AddRange(pack.skillDefs);
-                families.AddRange(pack.skillFamilies);
-                states.AddRange(pack.entityStateTypes);
             }
             BodyCatalog.SetBodyPrefabs(bodies);
             BuffCatalog.SetBuffDefs(buffs);
             SurvivorCatalog.SetSurvivorDefs(survivors);
             EffectCatalog.SetEffectDefs(effects);
-            SkillCatalog.SetSkills(skills, families);
-            EntityStateCatalog.SetStateTypes(states);
 
             var onLoad = RoR2Application.onLoad;
             if (onLoad != null)

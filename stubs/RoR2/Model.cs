@@ -35,13 +35,6 @@ namespace RoR2
             public Transform transform;
         }
 
-        public Transform FindChild(string childName)
-        {
-            if (transformPairs == null) return null;
-            foreach (var p in transformPairs)
-                if (p.name == childName) return p.transform;
-            return null;
-        }
     }
 
     [Serializable]

@@ -133,7 +133,6 @@ namespace RoR2
         public InputBankTest.ButtonState skill4;
         public InputBankTest.ButtonState jump;
         public InputBankTest.ButtonState sprint;
-        public InputBankTest.ButtonState activateEquipment;
         public Vector3 moveVector { get; set; }
 
         private Vector3 aim;
@@ -165,7 +164,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             /// <summary>One tick of input: the previous state moves to wasDown.</summary>
             public void PushState(bool newState)

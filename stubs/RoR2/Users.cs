@@ -123,23 +123,15 @@ namespace RoR2
         public Loadout.BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
 
         /// <summary>
-        /// Per body: the chosen skin and, per skill slot (the index of the GenericSkill among the
-        /// body prefab's GenericSkill components), the chosen variant. Unset choices are 0.
+        /// Per body and skill slot (the index of the GenericSkill among the body prefab's
+        /// GenericSkill components), the chosen variant. Unset choices are 0; nothing here picks
+        /// a skin, so every body wears its first.
         /// </summary>
         public class BodyLoadoutManager
         {
-            private readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
             private readonly Dictionary<(BodyIndex, int), uint> variants = new Dictionary<(BodyIndex, int), uint>();
 
-            public uint GetSkinIndex(BodyIndex bodyIndex)
-            {
-                return skins.TryGetValue(bodyIndex, out uint skin) ? skin : 0u;
-            }
-
-            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex)
-            {
-                skins[bodyIndex] = skinIndex;
-            }
+            public uint GetSkinIndex(BodyIndex bodyIndex) => 0u;
 
             public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlotIndex)
             {
