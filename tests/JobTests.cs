@@ -43,10 +43,12 @@ public class JobTests
         string text = File.ReadAllText(config);
         Assert.Contains("Strike damage = 2.16", text);
         Assert.Contains("HirudoraStyle = Pass08", text);
-        File.WriteAllText(config, text.Replace("Strike damage = 2.16", "Strike damage = 3"));
+        // An edited value is used; one out of its range is clamped.
+        File.WriteAllText(config, text.Replace("Strike damage = 2.16", "Strike damage = 3").Replace("Speed at base movement = 9", "Speed at base movement = 40"));
         string second = HostRun.Run("spawn Lemurian 0 1 2.5\nwait 0.5\nhold m1\nwait 0.6\n", config);
         Assert.DoesNotContain("MIGHTGUY_CONFIG balance schema", second);
         Assert.Equal(36f, Hits(second, "Lemurian")[0], 2);
+        Assert.Contains("MIGHTGUY_WALLRUN speed=25", second);
     }
 
     [Fact]
