@@ -66,7 +66,8 @@ public class JobTests
     {
         string o = HostRun.Run("spawn Lemurian 0 1 10\nwait 0.2\npress m2\nwait 0.5\nstatus\n" +
             "stage\nspawn Golem 0 1 10 heavy\nwait 0.2\npress m2\nwait 0.6\nstatus\n" +
-            "stage\naim 180 0\npress m2\nwait 0.45\nstatus\nwait 1\nstatus\n");
+            "stage\naim 180 0\npress m2\nwait 0.45\nstatus\nwait 1\nstatus\n" +
+            "stage\naim 0 0\nmove 0 1\nwait 2.4\nmove 0 0\npress m2\nwait 1.5\nstatus\n");
         Assert.Equal(72f, Hits(o, "Lemurian")[0], 2);
         Assert.Contains("SKILL m2=MightGuy_m2 stock=0/1", o);
         Assert.True(Num(Regex.Match(o, @"ENEMY Lemurian .* vel=\([-\d.]+,([-\d.]+),").Groups[1].Value) > 5f);
@@ -74,6 +75,9 @@ public class JobTests
         var golemRun = After(o, "spawn Golem");
         Assert.True(Num(Regex.Match(golemRun, @"STATUS .* pos=\([-\d.]+,[-\d.]+,([-\d.]+)\)").Groups[1].Value) < 8f);
         Assert.Contains("STATE Body -> EntryLand", After(o, "aim 180"));
+        var wall = After(o, "aim 0 0");
+        Assert.Contains("STATE Body -> EntryImpact", wall);
+        Assert.InRange(Num(Regex.Match(wall, @"STATUS .* pos=\([-\d.]+,[-\d.]+,([-\d.]+)\)").Groups[1].Value), 26f, 29.5f);
     }
 
     [Fact]
