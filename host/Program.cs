@@ -127,7 +127,7 @@ namespace MightGuyHost
                 case "press": Rewired.Keyboard.SetKey(Keys[a[1]], true); tapped.Add(Keys[a[1]]); Step(); break;
                 case "hold": Rewired.Keyboard.SetKey(Keys[a[1]], true); break;
                 case "release": Rewired.Keyboard.SetKey(Keys[a[1]], false); break;
-                case "wait": for (float t = P(a[1]); t > 0f; t -= Time.fixedDeltaTime) Step(); break;
+                case "wait": Wait(P(a[1])); break;
                 case "stage": Stage(); break;
                 case "hurt": Hurt(P(a[1])); break;
                 case "voice": Voice(a[1] == "en" ? 1u : 0u); break;
@@ -136,6 +136,11 @@ namespace MightGuyHost
                 case "status": Status(); break;
                 default: Console.WriteLine("unknown command " + a[0]); break;
             }
+        }
+
+        static void Wait(float seconds)
+        {
+            for (int n = Mathf.RoundToInt(seconds / Time.fixedDeltaTime); n > 0; n--) Step();
         }
 
         static void Step()
@@ -182,6 +187,7 @@ namespace MightGuyHost
                 if (b) UnityEngine.Object.Destroy(b.gameObject);
             Step();
             Run.instance.AdvanceStage();
+            states.Clear();
             rig.targetBody = player.SpawnBody(new Vector3(0f, 1f, 0f), Quaternion.identity);
             Step();
         }
@@ -194,12 +200,10 @@ namespace MightGuyHost
 
         static void Voice(uint variant)
         {
-            // The voice is a loadout choice: the profile keeps it and the master's body takes it.
-            var body = Body;
-            var skills = body.gameObject.GetComponents<GenericSkill>();
+            // The voice is a loadout choice: the profile keeps it, and the next body spawns with it.
+            var skills = Plugin.Body.GetComponents<GenericSkill>();
             int slot = Array.FindIndex(skills, s => s.skillName == VoiceLoadout.SlotName);
-            player.loadout.bodyLoadoutManager.SetSkillVariant(body.bodyIndex, slot, variant);
-            body.SetLoadoutServer(player.loadout);
+            user.userProfile.loadout.bodyLoadoutManager.SetSkillVariant(BodyCatalog.FindBodyIndex(Plugin.Body), slot, variant);
         }
 
         static void Lobby(float seconds)
@@ -209,7 +213,7 @@ namespace MightGuyHost
             // Character select shows the picked survivor's display model.
             var display = UnityEngine.Object.Instantiate(SurvivorCatalog.GetSurvivorDef(
                 SurvivorCatalog.FindSurvivorIndex("MightGuy")).displayPrefab);
-            for (float t = seconds; t > 0f; t -= Time.fixedDeltaTime) Step();
+            Wait(seconds);
             UnityEngine.Object.Destroy(display);
             UnityEngine.Object.Destroy(lobby.gameObject);
             Step();

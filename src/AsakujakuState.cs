@@ -75,6 +75,7 @@ namespace MightGuyMod
             while (fired < bursts && fixedAge >= Open + fired * BurstEvery)
             {
                 int i = fired++;
+                Burst(i);
                 if (i == 0 && v)
                 {
                     // skl1_atk1 frames 0-64 run once, from the first burst to the last.
@@ -82,7 +83,6 @@ namespace MightGuyMod
                     act = new ActionPlay { clip = "skl1_atk1", startF = 0, endF = 64, duration = Mathf.Max(BurstEvery, (bursts - 1) * BurstEvery), holdEnd = true };
                     v.PlayAction(act);
                 }
-                Burst(i);
                 if (fired == bursts && v)
                 {
                     if (act != null) v.EndAction(act);

@@ -277,9 +277,8 @@ namespace MightGuyMod
             if (!motor) motor = GetComponent<CharacterMotor>();
             if (!input) input = GetComponent<InputBankTest>();
             if (!machine) machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
-            // Uses the motor's authority when there is a motor, else the body's, as the motion view does.
-            bool owner = motor ? motor.hasEffectiveAuthority : body.hasEffectiveAuthority;
-            if (owner && motor && input) Drive();
+            var view = MightGuyRemoteMotion.For(body);
+            if (view && view.Owner && motor && input) Drive();
             else Watch();
         }
 
@@ -299,10 +298,11 @@ namespace MightGuyMod
             if (grabbing)
             {
                 // He takes hold only once he is not rising, so a jump beside a wall keeps its
-                // height, and only of a wall close by in the direction of his move input.
+                // height, and only of a wall close by toward his move input or to either side of it.
                 Vector3 toward = input.moveVector; toward.y = 0f;
                 if (motor.velocity.y > 0f || toward.sqrMagnitude < StandInput * StandInput) return;
-                if (!Cast(toward, GrabReach, out hit)) return;
+                Vector3 side = Vector3.Cross(Vector3.up, toward);
+                if (!Cast(toward, GrabReach, out hit) && !Cast(side, GrabReach, out hit) && !Cast(-side, GrabReach, out hit)) return;
             }
             else
             {

@@ -236,10 +236,7 @@ namespace MightGuyMod
             var b = characterBody;
             Next(Phase.Recover);
             float r = Tuning.LotusLandRadius.Value;
-            var v = CharVisual.Find(b);
-            if (v) { v.SpinDeg = 0f; v.HitStop(0.08f); }
-            GuyFx.LotusLanding(p, r);
-            Snd.Sfx("HitHeavy", gameObject);
+            // Damage comes before the looks, so nothing visual can cost the slam.
             if (NetworkServer.active)
             {
                 // The driven target takes the full slam; the landing blast spares it.
@@ -261,6 +258,10 @@ namespace MightGuyMod
                 Plugin.Log.LogInfo("MIGHTGUY_LOTUS slam heavy=" + heavy + " target=" + (victim ? victim.name : "-") + " hit=" + hit
                                    + " blastHits=" + blast + " r=" + r);
             }
+            var v = CharVisual.Find(b);
+            if (v) { v.SpinDeg = 0f; v.HitStop(0.08f); }
+            GuyFx.LotusLanding(p, r);
+            Snd.Sfx("HitHeavy", gameObject);
             // Off a heavy target he springs back and up; off the ground he stays planted.
             if (isAuthority && characterMotor)
                 characterMotor.velocity = heavy ? -fwd * 6f + Vector3.up * 12f : Vector3.zero;

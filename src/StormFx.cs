@@ -89,8 +89,8 @@ namespace MightGuyMod
 
         /// <summary>
         /// The cached mesh of file, or null when the file is missing or unreadable (logged once,
-        /// and the null is cached too). A file without normals gets them from its triangles; a
-        /// missing a or uv reads as zeros.
+        /// and the null is cached too). A file without normals leaves n null; a missing a or uv
+        /// reads as zeros.
         /// </summary>
         public static VolMesh Load(string file)
         {
@@ -127,24 +127,7 @@ namespace MightGuyMod
                 m.n = new Vector3[Mathf.Min(count, j.n.Length / 3)];
                 for (int i = 0; i < m.n.Length; i++) m.n[i] = new Vector3(j.n[i * 3], j.n[i * 3 + 1], j.n[i * 3 + 2]);
             }
-            else m.n = Normals(m.v, m.t);
             return m;
-        }
-
-        /// <summary>Area-weighted vertex normals from the triangles; vertices in no triangle get up.</summary>
-        static Vector3[] Normals(Vector3[] v, int[] t)
-        {
-            var n = new Vector3[v.Length];
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                int i0 = t[i], i1 = t[i + 1], i2 = t[i + 2];
-                if (i0 < 0 || i1 < 0 || i2 < 0 || i0 >= v.Length || i1 >= v.Length || i2 >= v.Length) continue;
-                // Unity's front faces wind clockwise, so this cross product points out of the face.
-                var f = Vector3.Cross(v[i1] - v[i0], v[i2] - v[i0]);
-                n[i0] += f; n[i1] += f; n[i2] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 1e-12f ? n[i].normalized : Vector3.up;
-            return n;
         }
 
         /// <summary>

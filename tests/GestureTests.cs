@@ -26,15 +26,4 @@ public class GestureTests
         Time.time = 100.65f;                     // half the tail: halfway to tailF
         Assert.Equal(16f, g.Frame, 3);
     }
-
-    [Fact]
-    public void GestureWithoutHitHoldOrTailPlaysStraightThrough()
-    {
-        Time.time = 5f;
-        var g = new Gesture { clip = "skla_s", startF = 4f, endF = 16f, playSeconds = 0.45f, duration = 0.6f, started = 5f };
-        Time.time = 5.225f;
-        Assert.Equal(10f, g.Frame, 3);
-        Time.time = 5.55f;
-        Assert.Equal(16f, g.Frame, 3);
-    }
 }

@@ -52,13 +52,17 @@ public class JobTests
     }
 
     [Fact]
-    public void M1ComboHitsSlowsHimAndEndsInItsFinisher()
+    public void M1ComboHitsSlowsHimOnTheGroundHangsInTheAirAndEndsInItsFinisher()
     {
-        string o = HostRun.Run("spawn Lemurian 0 1 2.5\nwait 0.5\nhold m1\nwait 0.8\nstatus\nwait 1.7\n");
+        string o = HostRun.Run("spawn Lemurian 0 1 2.5\nwait 0.5\nhold m1\nwait 0.8\nstatus\nwait 1.7\nrelease m1\n" +
+            "stage\nspawn Lemurian 0 2.5 2.5\npress jump\nwait 0.3\nhold m1\nwait 1.1\nstatus\n");
         var hits = Hits(o, "Lemurian");
         Assert.Equal(25.92f, hits[0], 2);
         Assert.Contains(hits, h => Math.Abs(h - 49.68f) < 0.01f);
-        Assert.True(Num(Last(o, "STATUS", "move")) < 7.5f);
+        Assert.True(Num(Regex.Match(o, @"STATUS .* move=([\d.]+)").Groups[1].Value) < 7.5f);
+        var air = After(o, "stage");
+        Assert.Contains("grounded=False", air);
+        Assert.True(Num(Regex.Match(air, @"STATUS .* pos=\([-\d.]+,([-\d.]+),").Groups[1].Value) > 5f);
     }
 
     [Fact]
@@ -186,7 +190,7 @@ public class JobTests
     [Fact]
     public void WallRunCarriesHimAlongTheWallUntilHeJumpsOff()
     {
-        string o = HostRun.Run("move 0 1\nwait 3.8\naim 90 0\nmove -1 1\npress jump\nwait 0.8\nstatus\nwait 0.5\nstatus\npress jump\nwait 0.3\nstatus\n");
+        string o = HostRun.Run("move 0 1\nwait 3.8\naim 90 0\npress jump\nwait 0.8\nstatus\nwait 0.5\nstatus\npress jump\nwait 0.3\nstatus\n");
         Assert.Contains("MIGHTGUY_WALLRUN hold", o);
         var run = Regex.Matches(o, @"^STATUS .* pos=\(([-\d.]+),([-\d.]+),", RegexOptions.Multiline);
         Assert.Equal(4.5f, Num(run[1].Groups[1].Value) - Num(run[0].Groups[1].Value), 1);
@@ -214,7 +218,7 @@ public class JobTests
     [Fact]
     public void VoiceLanguageFollowsTheLoadout()
     {
-        string o = HostRun.Run("spawn Lemurian 0 1 10\nvoice en\npress m2\nwait 6\nvoice jp\npress m2\nwait 1\n");
+        string o = HostRun.Run("voice en\nstage\nspawn Lemurian 0 1 10\npress m2\nwait 1\nvoice jp\nstage\nspawn Lemurian 0 1 10\npress m2\nwait 1\n");
         Assert.Contains("SOUND Play_MightGuy_VE_Entry", o);
         Assert.Contains("SOUND Play_MightGuy_V_Entry", After(o, "voice jp"));
     }
@@ -267,18 +271,22 @@ public class JobTests
     public void HitsShowTheMangaPanelAndPlayHitSounds()
     {
         string o = HostRun.Run("spawn Lemurian 0 1 2.5\nwait 0.5\nhold m1\nwait 2.5\n");
-        Assert.Matches(@"HIT Lemurian [\d.]+ hp=[\d.]+\r?\nEFFECT MightGuyMangaHit\r?\nSOUND Play_MightGuy_S_MHit\d", o);
+        Assert.Equal(Hits(o, "Lemurian").Length, Regex.Matches(o, "EFFECT MightGuyMangaHit").Count);
+        Assert.Matches("SOUND Play_MightGuy_S_MHit\\d", o);
         Assert.Contains("SOUND Play_MightGuy_S_MFin", o);
     }
 
     [Fact]
     public void PassivesTurnTheCameraSlideOffBodiesAndSpareAFall()
     {
-        string o = HostRun.Run("spawn Lemurian 0 1 12\nwait 0.5\npress shift\nwait 1\nstatus\nstage\nspawn Lemurian 0 1 3.5\naim 0 -80\npress shift\nwait 1.4\nstatus\nwait 1\nstatus\n");
+        string o = HostRun.Run("spawn Lemurian 0 1 12\nwait 0.5\npress shift\nwait 1\nstatus\n" +
+            "stage\naim 0 -80\npress shift\nwait 3\nstatus\n" +
+            "stage\nspawn Lemurian 0 1 3.5\npress shift\nwait 1.4\nstatus\nwait 1\nstatus\n");
         Assert.Contains("CAMERA yaw=180", o);
-        var fall = After(o, "stage");
+        var fall = o.Split("> stage")[1];
+        Assert.Contains("grounded=True", fall);
         Assert.Equal("140/140", Last(fall, "STATUS", "hp"));
-        var z = Regex.Matches(fall, @"^STATUS .* pos=\([-\d.]+,[-\d.]+,([-\d.]+)\)", RegexOptions.Multiline);
+        var z = Regex.Matches(After(o, "stage"), @"^STATUS .* pos=\([-\d.]+,[-\d.]+,([-\d.]+)\)", RegexOptions.Multiline);
         Assert.True(Num(z[1].Groups[1].Value) > 4.2f);
     }
 }

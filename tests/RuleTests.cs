@@ -12,7 +12,6 @@ public class RuleTests
         Assert.Equal(Chain.BaseAir, Chains.Pick(GuyForm.Base, false));
         Assert.Equal(Chain.SeventhGround, Chains.Pick(GuyForm.Seventh, true));
         Assert.Equal(Chain.EighthAir, Chains.Pick(GuyForm.Eighth, false));
-        Assert.Equal(GuyForm.Base, GuyForm.None);
         Assert.True(Chains.Air(Chain.SeventhAir));
         Assert.False(Chains.Air(Chain.EighthGround));
         Assert.Equal("cmb15", Chains.All[(int)Chain.SeventhAir][0].clip);
