@@ -14,13 +14,12 @@ namespace KinematicCharacterController
     {
         public KinematicCharacterMotor Motor { get; private set; }
 
+        /// <summary>The link between the two, made once here: the motor of this object moves for this controller.</summary>
         protected virtual void Awake()
         {
-            var motor = GetComponent<KinematicCharacterMotor>();
-            if (motor) motor.Link(this);
+            Motor = GetComponent<KinematicCharacterMotor>();
+            if (Motor) Motor.controller = this;
         }
-
-        internal void SetMotor(KinematicCharacterMotor motor) { Motor = motor; }
 
         /// <summary>The velocity for this fixed step's move.</summary>
         internal virtual Vector3 BeforeMove(float deltaTime) => Vector3.zero;
@@ -54,7 +53,7 @@ namespace KinematicCharacterController
         public LayerMask CollidableLayers;
         public CharacterGroundingReport GroundingStatus;
 
-        private BaseCharacterController controller;
+        internal BaseCharacterController controller;
         private float ungroundUntil = float.NegativeInfinity;
 
         /// <summary>Where the body is: its transform's position.</summary>
@@ -65,14 +64,6 @@ namespace KinematicCharacterController
             if (!Capsule) Capsule = GetComponent<CapsuleCollider>();
             if ((int)CollidableLayers == 0)
                 CollidableLayers = LayerIndex.world.mask | LayerIndex.playerBody.mask | LayerIndex.enemyBody.mask;
-            var c = GetComponent<BaseCharacterController>();
-            if (c) Link(c);
-        }
-
-        internal void Link(BaseCharacterController c)
-        {
-            controller = c;
-            c.SetMotor(this);
         }
 
         /// <summary>Leaves the ground now and finds none for the given time.</summary>
@@ -90,7 +81,6 @@ namespace KinematicCharacterController
 
         private void FixedUpdate()
         {
-            if (!controller) controller = GetComponent<BaseCharacterController>();
             if (!controller || !Capsule) return;
             float dt = Time.fixedDeltaTime;
             bool wasStable = GroundingStatus.IsStableOnGround;

@@ -91,11 +91,9 @@ namespace RoR2
 
         bool statsDirty = true;
         bool recalculating;
-        float aimTimer;
         int[] buffs = new int[0];
         readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
         struct TimedBuff { public BuffIndex index; public float timer; }
-        static readonly System.Random critRng = new System.Random();
 
         CharacterMotor motorCache;
         CharacterDirection directionCache;
@@ -176,7 +174,6 @@ namespace RoR2
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            if (aimTimer > 0f) aimTimer = Mathf.Max(0f, aimTimer - dt);
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
             {
                 var t = timedBuffs[i];
@@ -229,9 +226,15 @@ namespace RoR2
             finally { recalculating = false; }
         }
 
-        public bool RollCrit() => crit > 0f && critRng.NextDouble() * 100.0 < crit;
+        /// <summary>Rolled on UnityEngine.Random (seeded), so a run repeats.</summary>
+        public bool RollCrit() => crit > 0f && UnityEngine.Random.value * 100f < crit;
 
-        public void SetAimTimer(float duration) => aimTimer = duration;
+        /// <summary>Keeps the body facing its aim for the duration (the input bank's aim mode).</summary>
+        public void SetAimTimer(float duration)
+        {
+            var bank = inputBank;
+            if (bank) bank.RaiseAimMode(duration);
+        }
 
         // ---- buffs ----
         public int GetBuffCount(BuffIndex buffType)
@@ -323,7 +326,8 @@ namespace RoR2
 
         public CharacterBody body;
         public float health { get; private set; }
-        bool started;
+        /// <summary>Set in Awake: health starts full there and follows max health from then on.</summary>
+        bool healthSet;
 
         public float fullHealth => body ? body.maxHealth : 0f;
         public float combinedHealth => health;
@@ -333,7 +337,8 @@ namespace RoR2
         {
             if (!body) body = GetComponent<CharacterBody>();
             if (body) body.EnsureStats();
-            if (!started) { health = fullHealth; started = true; }
+            health = fullHealth;
+            healthSet = true;
             // The game's server hears every landing and deals the fall damage.
             var motor = GetComponent<CharacterMotor>();
             if (motor) motor.onHitGround += hit => TakeFallDamage(hit.velocity.y);
@@ -341,8 +346,7 @@ namespace RoR2
 
         internal void OnMaxHealthChanged(float oldMax, float newMax)
         {
-            if (!started) { health = newMax; started = true; return; }
-            if (!alive) return;
+            if (!healthSet || !alive) return;
             if (newMax > oldMax) health += newMax - oldMax;
             else health = Mathf.Min(health, newMax);
         }
@@ -435,13 +439,10 @@ namespace RoR2
         }
     }
 
-    /// <summary>Turns the model (targetTransform, else this transform) toward moveVector by yaw.</summary>
+    /// <summary>Turns the model (targetTransform, else this transform) by yaw to face forward.</summary>
     public class CharacterDirection : MonoBehaviour
     {
         public Transform targetTransform;
-        public Vector3 moveVector;
-        /// <summary>Degrees per second.</summary>
-        public float turnSpeed = 720f;
         float yaw;
         bool yawRead;
 
@@ -470,14 +471,6 @@ namespace RoR2
         void Apply() => Target.rotation = Quaternion.Euler(0f, yaw, 0f);
 
         void Awake() => ReadYaw();
-
-        void Update()
-        {
-            if (moveVector.x * moveVector.x + moveVector.z * moveVector.z < 1e-8f) return;
-            float want = Mathf.Atan2(moveVector.x, moveVector.z) * Mathf.Rad2Deg;
-            yaw = Mathf.MoveTowardsAngle(yaw, want, turnSpeed * Time.deltaTime);
-            Apply();
-        }
     }
 
     /// <summary>Spawns and owns a body; its TeamComponent gives the body's team.</summary>

@@ -7,14 +7,15 @@ namespace RoR2
 {
     /// <summary>
     /// The body's walking: each fixed step (run by its KinematicCharacterMotor, after the states)
-    /// the horizontal velocity accelerates toward moveDirection * walkSpeed (scaled by airControl
-    /// in the air), gravity pulls while not grounded, and the motor moves the capsule by it.
+    /// the horizontal velocity accelerates toward moveDirection * walkSpeed at the body's
+    /// acceleration (scaled by airControl in the air), gravity pulls while not grounded, and the
+    /// motor moves the capsule by it.
     /// The body's transform is the capsule's centre.
     /// </summary>
     public class CharacterMotor : BaseCharacterController
     {
-        /// <summary>Horizontal acceleration on the ground (units/s²).</summary>
-        public const float Acceleration = 80f;
+        /// <summary>Horizontal acceleration on the ground (units/s²) of a motor without a body.</summary>
+        private const float DefaultAcceleration = 80f;
 
         public float airControl = 0.25f;
         public int jumpCount;
@@ -52,7 +53,8 @@ namespace RoR2
             bool grounded = isGrounded;
             Vector3 target = moveDirection * walkSpeed;
             target.y = velocity.y;
-            float step = Acceleration * (grounded ? 1f : airControl) * deltaTime;
+            float acceleration = body ? body.acceleration : DefaultAcceleration;
+            float step = acceleration * (grounded ? 1f : airControl) * deltaTime;
             Vector3 toward = target - velocity;
             float gap = toward.magnitude;
             velocity = gap <= step || gap == 0f ? target : velocity + toward * (step / gap);

@@ -137,8 +137,11 @@ namespace RoR2
 
         private Vector3 aim;
         private CharacterBody body;
-        /// <summary>Fixed time until which the body keeps facing its aim (BaseState.StartAimMode).</summary>
+        /// <summary>Fixed time until which the body keeps facing its aim (CharacterBody.SetAimTimer).</summary>
         internal float aimModeUntil = -1f;
+
+        /// <summary>Keeps aim mode on for at least the duration from now.</summary>
+        internal void RaiseAimMode(float duration) => aimModeUntil = Mathf.Max(aimModeUntil, Time.fixedTime + duration);
 
         /// <summary>Where the body aims; straight ahead while nothing has set it.</summary>
         public Vector3 aimDirection
@@ -281,8 +284,6 @@ namespace EntityStates
         /// <summary>Keeps the body facing its aim for the duration; snap turns it now.</summary>
         protected void StartAimMode(float duration = 2f, bool snap = false)
         {
-            var bank = inputBank;
-            if (bank) bank.aimModeUntil = Mathf.Max(bank.aimModeUntil, Time.fixedTime + duration);
             if (snap && characterDirection)
             {
                 var flat = GetAimRay().direction;
