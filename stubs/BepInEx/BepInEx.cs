@@ -10,23 +10,14 @@ namespace BepInEx
 {
     public class BaseUnityPlugin : MonoBehaviour
     {
-        /// <summary>
-        /// Info, Config and Logger come from the Chainloader's pending load; a plug-in made any
-        /// other way gets its metadata and a logger but no config.
-        /// </summary>
+        /// <summary>Info, Config and Logger come from the Chainloader's pending load.</summary>
         protected BaseUnityPlugin()
         {
-            var pending = Bootstrap.Chainloader.pending;
-            if (pending != null && pending.type == GetType())
-            {
-                Info = pending.Info;
-                Config = pending.Config;
-                Logger = pending.Logger;
-                return;
-            }
-            var meta = BepInPlugin.Of(GetType());
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
-            Logger = new ManualLogSource(meta != null ? meta.Name : GetType().Name);
+            var pending = Bootstrap.Chainloader.pending
+                ?? throw new InvalidOperationException("A plug-in is made by Chainloader.LoadPlugin.");
+            Info = pending.Info;
+            Config = pending.Config;
+            Logger = pending.Logger;
         }
         public ConfigFile Config { get; set; }
         public PluginInfo Info { get; set; }
@@ -35,8 +26,7 @@ namespace BepInEx
     [System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : System.Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID)
         {
         }
     }
@@ -61,7 +51,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public string Location { get; internal set; }
-        public BepInPlugin Metadata { get; internal set; }
     }
 }
 namespace BepInEx.Logging
@@ -91,7 +80,6 @@ namespace BepInEx.Bootstrap
     {
         internal sealed class Pending
         {
-            public Type type;
             public PluginInfo Info;
             public ConfigFile Config;
             public ManualLogSource Logger;
@@ -110,7 +98,7 @@ namespace BepInEx.Bootstrap
                 throw new ArgumentException("not a BaseUnityPlugin: " + pluginType);
             var meta = BepInPlugin.Of(pluginType);
             if (meta == null) throw new ArgumentException(pluginType + " has no BepInPlugin attribute");
-            var info = new PluginInfo { Location = location, Metadata = meta };
+            var info = new PluginInfo { Location = location };
             if (!manager)
             {
                 manager = new GameObject("BepInEx_Manager");
@@ -118,9 +106,8 @@ namespace BepInEx.Bootstrap
             }
             pending = new Pending
             {
-                type = pluginType,
                 Info = info,
-                Config = new ConfigFile(configPath, false, meta),
+                Config = new ConfigFile(configPath, meta),
                 Logger = new ManualLogSource(meta.Name),
             };
             try

@@ -18,7 +18,6 @@ namespace BepInEx.Configuration
         }
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
     /// <summary>Only these values; anything else becomes the first of them.</summary>
@@ -31,8 +30,7 @@ namespace BepInEx.Configuration
             AcceptableValues = acceptableValues;
         }
         public T[] AcceptableValues { get; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
+        public override object Clamp(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v)) ? value : AcceptableValues[0];
         public override string ToDescriptionString() =>
             "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
     }
@@ -55,7 +53,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) +
             " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
@@ -122,11 +119,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue
-        {
-            get { return Value; }
-            set { Value = (T)value; }
-        }
+        public override object BoxedValue => Value;
 
         internal override void LoadValue(object value)
         {
@@ -155,7 +148,7 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         internal string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
 
@@ -204,15 +197,13 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        /// <summary>Reads the file when there is one; nothing is written before the first Bind.</summary>
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
@@ -250,10 +241,9 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Reads the file: bound entries take its values, the rest become orphans.</summary>
+        /// <summary>Reads the file (before any Bind): each setting waits in orphans for its Bind.</summary>
         private void Reload()
         {
-            orphans.Clear();
             string section = "";
             foreach (string raw in File.ReadAllLines(ConfigFilePath))
             {
@@ -271,8 +261,7 @@ namespace BepInEx.Configuration
                 ConfigDefinition definition;
                 try { definition = new ConfigDefinition(section, key); }
                 catch (ArgumentException) { continue; }
-                if (byDefinition.TryGetValue(definition, out var entry)) Load(entry, value);
-                else orphans[definition] = value;
+                orphans[definition] = value;
             }
         }
 

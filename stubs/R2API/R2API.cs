@@ -1,6 +1,5 @@
 // Stand-in for R2API: R2API. Plain own code written from the plug-in's calls.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using RoR2;
 
@@ -9,13 +8,9 @@ namespace R2API
     /// <summary>Language tokens added by mods.</summary>
     public static class LanguageAPI
     {
-        static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
-
-        /// <summary>A later Add of the same token replaces its text.</summary>
+        /// <summary>Nothing here shows text by token, so the tokens are only accepted.</summary>
         public static void Add(string key, string value)
         {
-            if (key == null) return;
-            tokens[key] = value;
         }
     }
 
@@ -74,14 +69,13 @@ namespace R2API
     {
         public static class SoundBanks
         {
-            static readonly List<byte[]> banks = new List<byte[]>();
+            static uint count;
 
-            /// <summary>Records the bank and returns its id (1, 2, ...), or 0 for no bank.</summary>
+            /// <summary>Counts the bank and returns its id (1, 2, ...), or 0 for no bank.</summary>
             public static uint Add(byte[] bank)
             {
                 if (bank == null || bank.Length == 0) return 0;
-                banks.Add(bank);
-                return (uint)banks.Count;
+                return ++count;
             }
         }
     }

@@ -43,16 +43,7 @@ namespace Rewired
         private static int nextElementMapId;
         private readonly List<ActionElementMap> maps = new List<ActionElementMap>();
 
-        public IEnumerable<ActionElementMap> AllMaps
-        {
-            get { return maps.AsReadOnly(); }
-            set
-            {
-                var copy = value != null ? new List<ActionElementMap>(value) : new List<ActionElementMap>();
-                maps.Clear();
-                maps.AddRange(copy);
-            }
-        }
+        public IEnumerable<ActionElementMap> AllMaps => maps.AsReadOnly();
 
         public bool DeleteElementMap(int elementMapId)
         {

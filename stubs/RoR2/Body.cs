@@ -615,8 +615,6 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public short indexInGroup = -1;
         public bool isBullseye;
         [SerializeField] Collider _collider;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
@@ -642,43 +640,19 @@ namespace RoR2
     public class HurtBoxGroup : MonoBehaviour
     {
         public HurtBox[] hurtBoxes;
-        public HurtBox mainHurtBox;
     }
     /// <summary>
-    /// A hurt box by its body (rootObject) and its place in the body's HurtBoxGroup, the form that
-    /// goes over the network; a reference made here also holds the hurt box itself.
+    /// A hurt box as a state holds it and sends it (NetworkExtensions); one process holds
+    /// everybody, so the reference is the hurt box itself.
     /// </summary>
     public struct HurtBoxReference
     {
-        public GameObject rootObject;
-        public byte hurtBoxIndexPlusOne;
         HurtBox hurtBox;
 
-        public static HurtBoxReference FromHurtBox(HurtBox hurtBox)
-        {
-            if (!hurtBox) return default;
-            // A hurt box outside a group is its own root (index 0).
-            bool grouped = hurtBox.hurtBoxGroup && hurtBox.indexInGroup >= 0 && hurtBox.healthComponent;
-            return new HurtBoxReference
-            {
-                rootObject = grouped ? hurtBox.healthComponent.gameObject : hurtBox.gameObject,
-                hurtBoxIndexPlusOne = grouped ? (byte)(hurtBox.indexInGroup + 1) : (byte)0,
-                hurtBox = hurtBox
-            };
-        }
+        public static HurtBoxReference FromHurtBox(HurtBox hurtBox) => new HurtBoxReference { hurtBox = hurtBox };
 
-        public HurtBox ResolveHurtBox()
-        {
-            if (hurtBox) return hurtBox;
-            if (!rootObject) return null;
-            if (hurtBoxIndexPlusOne == 0) return rootObject.GetComponent<HurtBox>();
-            var locator = rootObject.GetComponent<ModelLocator>();
-            var model = locator ? locator.modelTransform : null;
-            var group = model ? model.GetComponent<HurtBoxGroup>() : null;
-            int i = hurtBoxIndexPlusOne - 1;
-            if (!group || group.hurtBoxes == null || i >= group.hurtBoxes.Length) return null;
-            return group.hurtBoxes[i];
-        }
+        /// <summary>The hurt box, or null when there is none or it was destroyed.</summary>
+        public HurtBox ResolveHurtBox() => hurtBox ? hurtBox : null;
     }
 
     public class RoR2Content

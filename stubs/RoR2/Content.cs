@@ -18,18 +18,9 @@ namespace RoR2
     /// <summary>An effect prefab as the effect catalog holds it.</summary>
     public class EffectDef
     {
-        GameObject _prefab;
-        public EffectIndex index = EffectIndex.Invalid;
-        public string prefabName;
-
-        public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
 
-        public GameObject prefab
-        {
-            get => _prefab;
-            set { _prefab = value; prefabName = value ? value.name : null; }
-        }
+        public GameObject prefab { get; set; }
     }
 
     public enum BodyIndex
@@ -68,12 +59,6 @@ namespace RoR2
             if (bodyName == null) return BodyIndex.None;
             if (bodyName.EndsWith("(Clone)")) bodyName = bodyName.Substring(0, bodyName.Length - "(Clone)".Length);
             return byName.TryGetValue(bodyName, out var i) ? i : BodyIndex.None;
-        }
-
-        public static GameObject GetBodyPrefab(BodyIndex bodyIndex)
-        {
-            int i = (int)bodyIndex;
-            return i >= 0 && i < prefabs.Count ? prefabs[i] : null;
         }
     }
 
@@ -132,7 +117,7 @@ namespace RoR2
         }
     }
 
-    /// <summary>The effect prefabs EffectManager may spawn; each def's index is its place here.</summary>
+    /// <summary>The effect prefabs EffectManager may spawn; an effect's index is its def's place here.</summary>
     public static class EffectCatalog
     {
         static readonly List<EffectDef> defs = new List<EffectDef>();
@@ -141,11 +126,7 @@ namespace RoR2
         {
             defs.Clear();
             foreach (var d in effectDefs)
-            {
-                if (d == null || !d.prefab || defs.Contains(d)) continue;
-                d.index = (EffectIndex)defs.Count;
-                defs.Add(d);
-            }
+                if (d != null && d.prefab && !defs.Contains(d)) defs.Add(d);
         }
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
@@ -322,9 +303,6 @@ namespace RoR2
             hurtBox.isBullseye = true;
             var group = model.AddComponent<HurtBoxGroup>();
             group.hurtBoxes = new[] { hurtBox };
-            group.mainHurtBox = hurtBox;
-            hurtBox.hurtBoxGroup = group;
-            hurtBox.indexInGroup = 0;
 
             childLocator.transformPairs = Array.Empty<ChildLocator.NameTransformPair>();
 
@@ -523,7 +501,6 @@ namespace RoR2.ContentManagement
         readonly List<TAsset> assets = new List<TAsset>();
 
         public int Length => assets.Count;
-        public TAsset this[int i] => assets[i];
 
         /// <summary>A missing asset is an error, as in the game.</summary>
         public void Add(TAsset[] newAssets)

@@ -159,9 +159,6 @@ namespace RoR2
             }
         }
 
-        /// <summary>Stand-in only: how many times the profile's bindings were applied.</summary>
-        public int bindingsApplied { get; private set; }
-
         /// <summary>Applies the profile's bindings, through the On.RoR2.LocalUser hook chain.</summary>
         public void ApplyUserProfileBindingsToRewiredPlayer()
         {
@@ -174,7 +171,6 @@ namespace RoR2
         {
             if (profile == null) return;
             if (profile.keyboardMap == null) profile.keyboardMap = UserProfile.CreateDefaultKeyboardMap();
-            bindingsApplied++;
         }
     }
     /// <summary>
@@ -266,28 +262,25 @@ namespace RoR2
         }
     }
     /// <summary>
-    /// A hurt box reference travels as the hurt box's instance id; the reader finds the hurt box
-    /// among those written in this process.
+    /// A hurt box reference travels as the hurt box's instance id (0 for none); the reader finds
+    /// it among the live bodies' hurt boxes (one process holds everybody).
     /// </summary>
     public static class NetworkExtensions
     {
-        private static readonly Dictionary<int, HurtBox> written = new Dictionary<int, HurtBox>();
-
         public static HurtBoxReference ReadHurtBoxReference(this NetworkReader reader)
         {
-            if (!reader.ReadBoolean()) return default(HurtBoxReference);
             int id = reader.ReadInt32();
-            return written.TryGetValue(id, out var hurtBox) && hurtBox ? HurtBoxReference.FromHurtBox(hurtBox) : default(HurtBoxReference);
+            if (id != 0)
+                foreach (var body in CharacterBody.readOnlyInstancesList)
+                    foreach (var hurtBox in body.GetComponentsInChildren<HurtBox>())
+                        if (hurtBox.GetInstanceID() == id) return HurtBoxReference.FromHurtBox(hurtBox);
+            return default(HurtBoxReference);
         }
 
         public static void Write(this NetworkWriter writer, HurtBoxReference hurtBoxReference)
         {
             HurtBox hurtBox = hurtBoxReference.ResolveHurtBox();
-            writer.Write((bool)hurtBox);
-            if (!hurtBox) return;
-            int id = hurtBox.GetInstanceID();
-            written[id] = hurtBox;
-            writer.Write(id);
+            writer.Write(hurtBox ? hurtBox.GetInstanceID() : 0);
         }
     }
     /// <summary>A player in the session (lobby and run).</summary>
@@ -338,15 +331,13 @@ namespace RoR2
         public string fileName;
         public KeyboardMap keyboardMap = CreateDefaultKeyboardMap();
         public Loadout loadout = new Loadout();
-        /// <summary>Stand-in only: how many saves were requested.</summary>
-        public int saveRequests;
 
         public UserProfile() { }
         public UserProfile(string fileName) { this.fileName = fileName; }
 
+        /// <summary>Profiles live only in memory here: there is nothing to save.</summary>
         public void RequestEventualSave()
         {
-            saveRequests++;
         }
 
         /// <summary>

@@ -26,7 +26,6 @@ namespace UnityEngine
         int id = ++lastId;
         string objectName = "";
         internal bool destroyed;
-        internal bool keptOnLoad;
 
         public virtual string name { get => objectName; set => objectName = value; }
         public int GetInstanceID() => id;
@@ -46,8 +45,8 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Engine.DestroyLater(obj, 0f);
         public static void Destroy(Object obj, float t) => Engine.DestroyLater(obj, t);
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        /// <summary>There are no scene loads here: the mark is only recorded.</summary>
-        public static void DontDestroyOnLoad(Object target) { if (target) target.keptOnLoad = true; }
+        /// <summary>There are no scene loads here, so every object already outlives them.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         /// <summary>A live copy: GameObjects and Components copy their hierarchy, other objects
         /// are copied member by member.</summary>
@@ -63,7 +62,6 @@ namespace UnityEngine
             var copy = (Object)MemberwiseClone();
             copy.id = ++lastId;
             copy.destroyed = false;
-            copy.keptOnLoad = false;
             copy.objectName = objectName + "(Clone)";
             copy.OnCopied();
             return copy;

@@ -388,11 +388,9 @@ namespace UnityEngine
         [SerializeField] Vector3 shapeRotation;
         [SerializeField] ParticleSystemShapeType shapeType;
 
-        /// <summary>Particles emitted so far (nothing simulates them).</summary>
-        public int particleCount { get; private set; }
-
-        public void Emit(int count) { if (count > 0) particleCount += count; }
-        public void Emit(ParticleSystem.EmitParams emitParams, int count) => Emit(count);
+        /// <summary>Nothing simulates or draws particles here.</summary>
+        public void Emit(int count) { }
+        public void Emit(ParticleSystem.EmitParams emitParams, int count) { }
 
         public ParticleSystem.MainModule main => new MainModule(this);
         public ParticleSystem.ShapeModule shape => new ShapeModule(this);
