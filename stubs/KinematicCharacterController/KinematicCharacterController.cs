@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using RoR2;
 
 namespace KinematicCharacterController
 {
@@ -49,7 +48,7 @@ namespace KinematicCharacterController
         internal const float SnapGrounded = 0.2f, SnapAirborne = 0.05f;
 
         public CapsuleCollider Capsule;
-        /// <summary>The layers the capsule collides with; unset, the world and the body layers.</summary>
+        /// <summary>The layers the capsule collides with (the stock body prefab sets them).</summary>
         public LayerMask CollidableLayers;
         public CharacterGroundingReport GroundingStatus;
 
@@ -62,8 +61,6 @@ namespace KinematicCharacterController
         private void Awake()
         {
             if (!Capsule) Capsule = GetComponent<CapsuleCollider>();
-            if ((int)CollidableLayers == 0)
-                CollidableLayers = LayerIndex.world.mask | LayerIndex.playerBody.mask | LayerIndex.enemyBody.mask;
         }
 
         /// <summary>Leaves the ground now and finds none for the given time.</summary>

@@ -53,16 +53,8 @@ namespace R2API
         /// Runs every handler for the body; a handler that throws is reported and the others
         /// still run.
         /// </summary>
-        internal static void GetStatCoefficientsFor(CharacterBody body, StatHookEventArgs args)
-        {
-            var handlers = GetStatCoefficients;
-            if (handlers == null) return;
-            foreach (StatHookEventHandler h in handlers.GetInvocationList())
-            {
-                try { h(body, args); }
-                catch (Exception e) { Console.WriteLine("[Error  :R2API] GetStatCoefficients: " + e); }
-            }
-        }
+        internal static void GetStatCoefficientsFor(CharacterBody body, StatHookEventArgs args) =>
+            Engine.GuardEach(GetStatCoefficients, h => h(body, args), "R2API", "GetStatCoefficients");
     }
 
     public static class SoundAPI

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using UnityEngine;
 using R2API;
 using EntityStates;
-using Object = UnityEngine.Object;
 
 namespace RoR2
 {
@@ -431,11 +430,9 @@ namespace RoR2
         /// <summary>Puts a new deathState into the body's "Body" machine at Death priority.</summary>
         public void OnDeath()
         {
-            Type type = deathState.stateType;
-            if (type == null || !typeof(EntityState).IsAssignableFrom(type)) return;
             var machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
-            if (!machine) return;
-            machine.SetInterruptState((EntityState)Activator.CreateInstance(type), InterruptPriority.Death);
+            var state = deathState.Instantiate();
+            if (machine && state != null) machine.SetInterruptState(state, InterruptPriority.Death);
         }
     }
 
@@ -492,20 +489,16 @@ namespace RoR2
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (!bodyPrefab) return null;
-            bool wasActive = bodyPrefab.activeSelf;
-            // The copy keeps activeSelf: an inactive copy is placed and linked before Awake.
-            bodyPrefab.SetActive(false);
-            GameObject go;
-            try { go = Object.Instantiate(bodyPrefab); }
-            finally { bodyPrefab.SetActive(wasActive); }
-            go.transform.SetPositionAndRotation(position, rotation);
-            var body = go.GetComponent<CharacterBody>();
-            if (body) { body.master = this; body.SetLoadoutServer(loadout); }
-            var myTeam = GetComponent<TeamComponent>();
-            var bodyTeam = go.GetComponent<TeamComponent>();
-            if (myTeam && bodyTeam) bodyTeam.teamIndex = myTeam.teamIndex;
-            bodyInstance = go;
-            go.SetActive(wasActive);
+            CharacterBody body = null;
+            Engine.Spawn(bodyPrefab, position, rotation, go =>
+            {
+                body = go.GetComponent<CharacterBody>();
+                if (body) { body.master = this; body.SetLoadoutServer(loadout); }
+                var myTeam = GetComponent<TeamComponent>();
+                var bodyTeam = go.GetComponent<TeamComponent>();
+                if (myTeam && bodyTeam) bodyTeam.teamIndex = myTeam.teamIndex;
+                bodyInstance = go;
+            });
             return body;
         }
     }
@@ -592,16 +585,8 @@ namespace RoR2
         /// The game delivers this as a network message, apart from the hit itself, so a failing
         /// listener is reported and does not break the hit.
         /// </summary>
-        internal static void ClientDamageNotified(DamageDealtMessage message)
-        {
-            var handlers = onClientDamageNotified;
-            if (handlers == null) return;
-            foreach (Action<DamageDealtMessage> h in handlers.GetInvocationList())
-            {
-                try { h(message); }
-                catch (Exception e) { Console.WriteLine("[Error  :RoR2] onClientDamageNotified: " + e); }
-            }
-        }
+        internal static void ClientDamageNotified(DamageDealtMessage message) =>
+            Engine.GuardEach(onClientDamageNotified, h => h(message), "RoR2", "onClientDamageNotified");
     }
 
     public enum HullClassification

@@ -178,16 +178,11 @@ namespace RoR2
                 Console.WriteLine("[Warning:RoR2] EffectManager.SpawnEffect: " + effectPrefab.name + " is not a registered effect");
                 return;
             }
-            bool wasActive = effectPrefab.activeSelf;
-            // The copy keeps activeSelf: an inactive copy is filled in before Awake runs.
-            effectPrefab.SetActive(false);
-            GameObject go;
-            try { go = Object.Instantiate(effectPrefab); }
-            finally { effectPrefab.SetActive(wasActive); }
-            go.transform.SetPositionAndRotation(effectData.origin, effectData.rotation);
-            var ec = go.GetComponent<EffectComponent>();
-            if (ec) ec.effectData = effectData.Clone();
-            go.SetActive(wasActive);
+            Engine.Spawn(effectPrefab, effectData.origin, effectData.rotation, go =>
+            {
+                var ec = go.GetComponent<EffectComponent>();
+                if (ec) ec.effectData = effectData.Clone();
+            });
             Spawned?.Invoke(effectPrefab);
         }
     }
@@ -389,10 +384,8 @@ namespace RoR2.ContentManagement
         public static void LoadContent()
         {
             var providers = new List<IContentPackProvider>();
-            var collect = collectContentPackProviders;
-            if (collect != null)
-                foreach (CollectContentPackProvidersDelegate c in collect.GetInvocationList())
-                    Guard("collectContentPackProviders", () => c(p => { if (p != null) providers.Add(p); }));
+            Engine.GuardEach(collectContentPackProviders, c => c(p => { if (p != null) providers.Add(p); }),
+                "RoR2", "content load (collectContentPackProviders)");
 
             var alive = new List<IContentPackProvider>();
             foreach (var p in providers)
@@ -428,10 +421,7 @@ namespace RoR2.ContentManagement
             SurvivorCatalog.SetSurvivorDefs(survivors);
             EffectCatalog.SetEffectDefs(effects);
 
-            var onLoad = RoR2Application.onLoad;
-            if (onLoad != null)
-                foreach (Action a in onLoad.GetInvocationList())
-                    Guard("RoR2Application.onLoad", a);
+            Engine.GuardEach(RoR2Application.onLoad, a => a(), "RoR2", "content load (RoR2Application.onLoad)");
         }
 
         /// <summary>The game's own content: the stock body and master, and its buffs.</summary>
@@ -445,15 +435,7 @@ namespace RoR2.ContentManagement
             return pack;
         }
 
-        static bool Guard(string who, Action step)
-        {
-            try { step(); return true; }
-            catch (Exception e)
-            {
-                Console.WriteLine("[Error  :RoR2] content load (" + who + "): " + e);
-                return false;
-            }
-        }
+        static bool Guard(string who, Action step) => Engine.Guard(step, "RoR2", "content load (" + who + ")");
 
         /// <summary>Steps a coroutine, and any coroutine it yields, to its end.</summary>
         static void RunToEnd(IEnumerator routine)

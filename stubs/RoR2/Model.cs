@@ -90,8 +90,7 @@ namespace RoR2
             var model = GetComponent<CharacterModel>();
             if (!model || !model.body) return;
             // Looks only: a failure is reported and the body goes on.
-            try { ApplySkin((int)model.body.skinIndex); }
-            catch (Exception e) { Console.WriteLine("[Warning:RoR2] ModelSkinController: " + e.Message); }
+            Engine.Guard(() => ApplySkin((int)model.body.skinIndex), "RoR2", "ModelSkinController");
         }
 
         public void ApplySkin(int skinIndex)
@@ -199,17 +198,9 @@ namespace RoR2
             if (t.IsChildOf(model)) return t;
             if (!rootObject || !t.IsChildOf(rootObject.transform)) return null;
             var root = rootObject.transform;
-            var path = new List<string>();
-            for (var p = t; p != root; p = p.parent) path.Add(p.name);
-            var at = model;
-            for (int i = path.Count - 1; i >= 0 && at; i--)
-            {
-                Transform next = null;
-                for (int c = 0; c < at.childCount; c++)
-                    if (at.GetChild(c).name == path[i]) { next = at.GetChild(c); break; }
-                at = next;
-            }
-            return at;
+            string path = null;
+            for (var p = t; p != root; p = p.parent) path = path == null ? p.name : p.name + "/" + path;
+            return path == null ? model : model.Find(path);
         }
     }
 

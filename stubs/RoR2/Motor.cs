@@ -23,8 +23,6 @@ namespace RoR2
         public Vector3 moveDirection;
         public Vector3 velocity;
 
-        private CharacterBody body;
-
         public struct HitGroundInfo
         {
             public Vector3 velocity;
@@ -43,7 +41,7 @@ namespace RoR2
         {
             get
             {
-                if (!body) body = GetComponent<CharacterBody>();
+                var body = GetComponent<CharacterBody>();
                 return body ? body.moveSpeed : 0f;
             }
         }
@@ -53,6 +51,7 @@ namespace RoR2
             bool grounded = isGrounded;
             Vector3 target = moveDirection * walkSpeed;
             target.y = velocity.y;
+            var body = GetComponent<CharacterBody>();
             float acceleration = body ? body.acceleration : DefaultAcceleration;
             float step = acceleration * (grounded ? 1f : airControl) * deltaTime;
             Vector3 toward = target - velocity;

@@ -36,17 +36,9 @@ namespace RoR2
         private int currentStock;
         private int currentMaxStock;
         private float currentStopwatch;
-        private CharacterBody body;
 
-        public CharacterBody characterBody
-        {
-            get
-            {
-                // Looked up on use: the body component may wake after this one.
-                if (!body) body = GetComponent<CharacterBody>();
-                return body;
-            }
-        }
+        /// <summary>Looked up on use: the body component may wake after this one.</summary>
+        public CharacterBody characterBody => GetComponent<CharacterBody>();
 
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef { get { Refresh(); return current; } }

@@ -23,19 +23,6 @@ namespace RoR2
         public EntityState nextState;
         public EntityState state { get; private set; }
 
-        // The body's components the states reach through their outer machine; found on first use.
-        private CharacterBody cBody;
-        private CharacterMotor cMotor;
-        private CharacterDirection cDirection;
-        private InputBankTest cInputBank;
-        private SkillLocator cSkillLocator;
-
-        internal CharacterBody commonBody { get { if (!cBody) cBody = GetComponent<CharacterBody>(); return cBody; } }
-        internal CharacterMotor commonMotor { get { if (!cMotor) cMotor = GetComponent<CharacterMotor>(); return cMotor; } }
-        internal CharacterDirection commonDirection { get { if (!cDirection) cDirection = GetComponent<CharacterDirection>(); return cDirection; } }
-        internal InputBankTest commonInputBank { get { if (!cInputBank) cInputBank = GetComponent<InputBankTest>(); return cInputBank; } }
-        internal SkillLocator commonSkillLocator { get { if (!cSkillLocator) cSkillLocator = GetComponent<SkillLocator>(); return cSkillLocator; } }
-
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {
             if (!gameObject) return null;
@@ -136,7 +123,6 @@ namespace RoR2
         public Vector3 moveVector { get; set; }
 
         private Vector3 aim;
-        private CharacterBody body;
         /// <summary>Fixed time until which the body keeps facing its aim (CharacterBody.SetAimTimer).</summary>
         internal float aimModeUntil = -1f;
 
@@ -155,7 +141,7 @@ namespace RoR2
         {
             get
             {
-                if (!body) body = GetComponent<CharacterBody>();
+                var body = GetComponent<CharacterBody>();
                 return body ? body.corePosition : transform.position;
             }
         }
@@ -233,11 +219,12 @@ namespace EntityStates
         protected float fixedAge { get; set; }
         protected GameObject gameObject => outer ? outer.gameObject : null;
         protected Transform transform => outer ? outer.transform : null;
-        protected CharacterBody characterBody => outer ? outer.commonBody : null;
-        protected CharacterMotor characterMotor => outer ? outer.commonMotor : null;
-        protected CharacterDirection characterDirection => outer ? outer.commonDirection : null;
-        protected InputBankTest inputBank => outer ? outer.commonInputBank : null;
-        protected SkillLocator skillLocator => outer ? outer.commonSkillLocator : null;
+        // The body's other components are reached through the body's own accessors.
+        protected CharacterBody characterBody => GetComponent<CharacterBody>();
+        protected CharacterMotor characterMotor => Of(characterBody, b => b.characterMotor);
+        protected CharacterDirection characterDirection => Of(characterBody, b => b.characterDirection);
+        protected InputBankTest inputBank => Of(characterBody, b => b.inputBank);
+        protected SkillLocator skillLocator => Of(characterBody, b => b.skillLocator);
         /// <summary>There is one host, and it has authority over everything.</summary>
         protected bool isAuthority => true;
 
@@ -245,6 +232,7 @@ namespace EntityStates
         internal void AdvanceFixedAge(float dt) { fixedAge += dt; }
 
         protected T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
+        private static T Of<T>(CharacterBody body, Func<CharacterBody, T> part) where T : Component => body ? part(body) : null;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }

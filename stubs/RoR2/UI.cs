@@ -59,7 +59,7 @@ namespace RoR2.UI
             get
             {
                 if (bodyObject) return bodyObject;
-                var body = PlayerCharacterMasterController.BodyOf(targetMaster);
+                var body = targetMaster ? targetMaster.GetBody() : null;
                 return body ? body.gameObject : null;
             }
             set { bodyObject = value; }

@@ -186,7 +186,6 @@ namespace RoR2
         public Vector2 moveInput;
 
         private CharacterMaster master;
-        private CharacterBody body;
 
         private void Awake()
         {
@@ -195,9 +194,9 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            if (!master || !body || body.master != master) body = BodyOf(master);
+            var body = master ? master.GetBody() : null;
             if (!body) return;
-            var bank = body.inputBank ? body.inputBank : body.GetComponent<InputBankTest>();
+            var bank = body.inputBank;
             if (!bank) return;
             LocalUser user = networkUser ? networkUser.localUser : null;
             KeyboardMap map = user != null && user.userProfile != null ? user.userProfile.keyboardMap : null;
@@ -211,7 +210,6 @@ namespace RoR2
 
             // ExtraSkillSlots gives every body with extra skills an extra input bank.
             var extra = body.GetComponent<ExtraInputBankTest>();
-            if (!extra && body.GetComponent<ExtraSkillLocator>()) extra = body.gameObject.AddComponent<ExtraInputBankTest>();
             if (extra)
             {
                 extra.extraSkill1.PushState(Button(map, RewiredAction.FirstExtraSkill.ActionId));
@@ -236,15 +234,6 @@ namespace RoR2
         private static bool Button(KeyboardMap map, int actionId)
         {
             return map != null && map.GetButton(actionId);
-        }
-
-        /// <summary>The live body whose master is this master, or null.</summary>
-        internal static CharacterBody BodyOf(CharacterMaster master)
-        {
-            if (!master) return null;
-            foreach (var b in CharacterBody.readOnlyInstancesList)
-                if (b && b.master == master) return b;
-            return null;
         }
     }
     public class LocalUserManager

@@ -420,6 +420,24 @@ namespace UnityEngine
         /// <summary>A copy of original's hierarchy, as a dormant prefab asset or as a live scene object.</summary>
         public static GameObject Clone(GameObject original, bool asPrefab) => Clone(original, asPrefab, null, false, null, out _);
 
+        /// <summary>
+        /// A live copy of prefab at position and rotation, filled in by fill before anything on it
+        /// wakes; then it takes the prefab's activeSelf.
+        /// </summary>
+        internal static GameObject Spawn(GameObject prefab, Vector3 position, Quaternion rotation, Action<GameObject> fill)
+        {
+            bool wasActive = prefab.activeSelf;
+            // The copy keeps activeSelf: an inactive copy is placed and filled in before Awake.
+            prefab.SetActive(false);
+            GameObject go;
+            try { go = Object.Instantiate(prefab); }
+            finally { prefab.SetActive(wasActive); }
+            go.transform.SetPositionAndRotation(position, rotation);
+            fill(go);
+            go.SetActive(wasActive);
+            return go;
+        }
+
         internal static T Copy<T>(T original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? pose) where T : Object
         {
             if (!original) return null;
@@ -585,13 +603,24 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); }
         }
 
-        // An exception in a message or callback is printed and the frame goes on, as in Unity.
-        internal static void Report(Exception e) => Console.Error.WriteLine("[Error  : Unity Log] " + e);
+        // An exception in a message or callback is printed ("[Error  :source] what: exception")
+        // and the caller goes on, as in Unity.
+        internal static void Report(Exception e, string source = " Unity Log", string what = null) =>
+            Console.Error.WriteLine("[Error  :" + source + "] " + (what != null ? what + ": " : "") + e);
 
-        internal static void Guard(Action action)
+        /// <summary>Runs action, reporting an exception; false when it threw.</summary>
+        internal static bool Guard(Action action, string source = " Unity Log", string what = null)
         {
-            try { action(); }
-            catch (Exception e) { Report(e); }
+            try { action(); return true; }
+            catch (Exception e) { Report(e, source, what); return false; }
+        }
+
+        /// <summary>Calls each handler of a multicast delegate through Guard, so one that throws
+        /// does not stop the others.</summary>
+        internal static void GuardEach<T>(T handlers, Action<T> call, string source, string what) where T : Delegate
+        {
+            if (handlers == null) return;
+            foreach (T h in handlers.GetInvocationList()) Guard(() => call(h), source, what);
         }
 
         static void Pass(Msg msg)

@@ -12,13 +12,10 @@ namespace UnityEngine
     public class Collider : Behaviour
     {
         internal static readonly List<Collider> registry = new List<Collider>();
-        private bool awake;
         public bool isTrigger;
 
         public Collider() { registry.Add(this); }
 
-        // The engine wakes components only on live, active objects: that marks this one live.
-        private void Awake() { awake = true; }
         private void OnDestroy() { registry.Remove(this); }
 
         /// <summary>The point of the collider nearest to position; position itself when inside.</summary>
@@ -28,16 +25,9 @@ namespace UnityEngine
             return PhysicsGeometry.ClosestPoint(s, PhysicsGeometry.V.Of(position)).U;
         }
 
-        internal bool Queryable
-        {
-            get
-            {
-                if (this == null || !awake || !enabled) return false;
-                for (Transform t = transform; !(t is null); t = t.parent)
-                    if (!t.gameObject.activeSelf) return false;
-                return true;
-            }
-        }
+        // The engine wakes components only on live, active objects (awoken); dormant prefab
+        // objects are never active in the hierarchy.
+        internal bool Queryable => this && awoken && enabled && gameObject.activeInHierarchy;
 
         internal bool WorldShape(out PhysicsGeometry.Shape s)
         {
