@@ -1,6 +1,5 @@
 // Stand-in for BepInEx: BepInEx. Plain own code written from the plug-in's calls.
 using System;
-using System.Runtime.ExceptionServices;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -112,14 +111,7 @@ namespace BepInEx.Bootstrap
             };
             try
             {
-                // GameObject has only the generic AddComponent<T>, made for the plug-in's type here.
-                var add = typeof(GameObject).GetMethod(nameof(GameObject.AddComponent), Type.EmptyTypes).MakeGenericMethod(pluginType);
-                return (BaseUnityPlugin)add.Invoke(manager, null);
-            }
-            catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
+                return (BaseUnityPlugin)manager.AddComponent(pluginType);
             }
             finally
             {

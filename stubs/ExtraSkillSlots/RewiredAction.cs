@@ -17,10 +17,7 @@ namespace ExtraSkillSlots
 
         private static RewiredAction Make(int actionId, KeyCode key)
         {
-            var map = new KeyboardMap();
-            map.CreateElementMap(actionId, Pole.Positive, key, ModifierKeyFlags.None);
-            ActionElementMap binding = null;
-            foreach (var m in map.AllMaps) binding = m;
+            var binding = ActionElementMap.ForKey(actionId, Pole.Positive, key, ModifierKeyFlags.None);
             return new RewiredAction { ActionId = actionId, DefaultKeyboardMap = binding };
         }
     }

@@ -24,6 +24,31 @@ namespace Rewired
             return (ActionElementMap)MemberwiseClone();
         }
 
+        /// <summary>Stand-in only: a binding of the action to the key's element, or null when the
+        /// keyboard has no such key.</summary>
+        internal static ActionElementMap ForKey(int actionId, Pole axisContribution, KeyCode keyCode, ModifierKeyFlags modifierKeyFlags)
+        {
+            int element = Keyboard.GetElementIdentifierId(keyCode);
+            if (element < 0) return null;
+            var mods = new List<ModifierKey>();
+            if ((modifierKeyFlags & ModifierKeyFlags.Control) != 0) mods.Add(ModifierKey.Control);
+            if ((modifierKeyFlags & ModifierKeyFlags.Alt) != 0) mods.Add(ModifierKey.Alt);
+            if ((modifierKeyFlags & ModifierKeyFlags.Shift) != 0) mods.Add(ModifierKey.Shift);
+            if ((modifierKeyFlags & ModifierKeyFlags.Command) != 0) mods.Add(ModifierKey.Command);
+            return new ActionElementMap
+            {
+                actionId = actionId,
+                axisContribution = axisContribution,
+                elementIdentifierId = element,
+                elementIdentifierName = Keyboard.GetElementIdentifierName(element),
+                elementType = ControllerElementType.Button,
+                keyboardKeyCode = (KeyboardKeyCode)(int)keyCode,
+                modifierKey1 = mods.Count > 0 ? mods[0] : ModifierKey.None,
+                modifierKey2 = mods.Count > 1 ? mods[1] : ModifierKey.None,
+                modifierKey3 = mods.Count > 2 ? mods[2] : ModifierKey.None,
+            };
+        }
+
         /// <summary>Stand-in only: true while the key of this binding's element and its modifiers are down.</summary>
         public bool active
         {
@@ -79,25 +104,9 @@ namespace Rewired
         /// <summary>Binds the action to the key's element. False when the key has no keyboard element.</summary>
         public bool CreateElementMap(int actionId, Pole axisContribution, KeyCode keyCode, ModifierKeyFlags modifierKeyFlags)
         {
-            int element = Keyboard.GetElementIdentifierId(keyCode);
-            if (element < 0) return false;
-            var mods = new List<ModifierKey>();
-            if ((modifierKeyFlags & ModifierKeyFlags.Control) != 0) mods.Add(ModifierKey.Control);
-            if ((modifierKeyFlags & ModifierKeyFlags.Alt) != 0) mods.Add(ModifierKey.Alt);
-            if ((modifierKeyFlags & ModifierKeyFlags.Shift) != 0) mods.Add(ModifierKey.Shift);
-            if ((modifierKeyFlags & ModifierKeyFlags.Command) != 0) mods.Add(ModifierKey.Command);
-            Add(new ActionElementMap
-            {
-                actionId = actionId,
-                axisContribution = axisContribution,
-                elementIdentifierId = element,
-                elementIdentifierName = Keyboard.GetElementIdentifierName(element),
-                elementType = ControllerElementType.Button,
-                keyboardKeyCode = (KeyboardKeyCode)(int)keyCode,
-                modifierKey1 = mods.Count > 0 ? mods[0] : ModifierKey.None,
-                modifierKey2 = mods.Count > 1 ? mods[1] : ModifierKey.None,
-                modifierKey3 = mods.Count > 2 ? mods[2] : ModifierKey.None,
-            }, true);
+            var map = ActionElementMap.ForKey(actionId, axisContribution, keyCode, modifierKeyFlags);
+            if (map == null) return false;
+            Add(map, true);
             return true;
         }
 
