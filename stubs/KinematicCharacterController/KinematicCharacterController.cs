@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using RoR2;
 
 namespace KinematicCharacterController
 {
@@ -14,13 +13,12 @@ namespace KinematicCharacterController
     {
         public KinematicCharacterMotor Motor { get; private set; }
 
+        /// <summary>The link between the two, made once here: the motor of this object moves for this controller.</summary>
         protected virtual void Awake()
         {
-            var motor = GetComponent<KinematicCharacterMotor>();
-            if (motor) motor.Link(this);
+            Motor = GetComponent<KinematicCharacterMotor>();
+            if (Motor) Motor.controller = this;
         }
-
-        internal void SetMotor(KinematicCharacterMotor motor) { Motor = motor; }
 
         /// <summary>The velocity for this fixed step's move.</summary>
         internal virtual Vector3 BeforeMove(float deltaTime) => Vector3.zero;
@@ -50,11 +48,11 @@ namespace KinematicCharacterController
         internal const float SnapGrounded = 0.2f, SnapAirborne = 0.05f;
 
         public CapsuleCollider Capsule;
-        /// <summary>The layers the capsule collides with; unset, the world and the body layers.</summary>
+        /// <summary>The layers the capsule collides with (the stock body prefab sets them).</summary>
         public LayerMask CollidableLayers;
         public CharacterGroundingReport GroundingStatus;
 
-        private BaseCharacterController controller;
+        internal BaseCharacterController controller;
         private float ungroundUntil = float.NegativeInfinity;
 
         /// <summary>Where the body is: its transform's position.</summary>
@@ -63,16 +61,6 @@ namespace KinematicCharacterController
         private void Awake()
         {
             if (!Capsule) Capsule = GetComponent<CapsuleCollider>();
-            if ((int)CollidableLayers == 0)
-                CollidableLayers = LayerIndex.world.mask | LayerIndex.playerBody.mask | LayerIndex.enemyBody.mask;
-            var c = GetComponent<BaseCharacterController>();
-            if (c) Link(c);
-        }
-
-        internal void Link(BaseCharacterController c)
-        {
-            controller = c;
-            c.SetMotor(this);
         }
 
         /// <summary>Leaves the ground now and finds none for the given time.</summary>
@@ -90,7 +78,6 @@ namespace KinematicCharacterController
 
         private void FixedUpdate()
         {
-            if (!controller) controller = GetComponent<BaseCharacterController>();
             if (!controller || !Capsule) return;
             float dt = Time.fixedDeltaTime;
             bool wasStable = GroundingStatus.IsStableOnGround;

@@ -1,6 +1,5 @@
 // Stand-in for R2API: R2API. Plain own code written from the plug-in's calls.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using RoR2;
 
@@ -9,13 +8,9 @@ namespace R2API
     /// <summary>Language tokens added by mods.</summary>
     public static class LanguageAPI
     {
-        static readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
-
-        /// <summary>A later Add of the same token replaces its text.</summary>
+        /// <summary>Nothing here shows text by token, so the tokens are only accepted.</summary>
         public static void Add(string key, string value)
         {
-            if (key == null) return;
-            tokens[key] = value;
         }
     }
 
@@ -58,30 +53,21 @@ namespace R2API
         /// Runs every handler for the body; a handler that throws is reported and the others
         /// still run.
         /// </summary>
-        internal static void GetStatCoefficientsFor(CharacterBody body, StatHookEventArgs args)
-        {
-            var handlers = GetStatCoefficients;
-            if (handlers == null) return;
-            foreach (StatHookEventHandler h in handlers.GetInvocationList())
-            {
-                try { h(body, args); }
-                catch (Exception e) { Console.WriteLine("[Error  :R2API] GetStatCoefficients: " + e); }
-            }
-        }
+        internal static void GetStatCoefficientsFor(CharacterBody body, StatHookEventArgs args) =>
+            Engine.GuardEach(GetStatCoefficients, h => h(body, args), "R2API", "GetStatCoefficients");
     }
 
     public static class SoundAPI
     {
         public static class SoundBanks
         {
-            static readonly List<byte[]> banks = new List<byte[]>();
+            static uint count;
 
-            /// <summary>Records the bank and returns its id (1, 2, ...), or 0 for no bank.</summary>
+            /// <summary>Counts the bank and returns its id (1, 2, ...), or 0 for no bank.</summary>
             public static uint Add(byte[] bank)
             {
                 if (bank == null || bank.Length == 0) return 0;
-                banks.Add(bank);
-                return (uint)banks.Count;
+                return ++count;
             }
         }
     }

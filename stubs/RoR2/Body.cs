@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using UnityEngine;
 using R2API;
 using EntityStates;
-using Object = UnityEngine.Object;
 
 namespace RoR2
 {
@@ -91,11 +90,9 @@ namespace RoR2
 
         bool statsDirty = true;
         bool recalculating;
-        float aimTimer;
         int[] buffs = new int[0];
         readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
         struct TimedBuff { public BuffIndex index; public float timer; }
-        static readonly System.Random critRng = new System.Random();
 
         CharacterMotor motorCache;
         CharacterDirection directionCache;
@@ -176,7 +173,6 @@ namespace RoR2
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            if (aimTimer > 0f) aimTimer = Mathf.Max(0f, aimTimer - dt);
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
             {
                 var t = timedBuffs[i];
@@ -229,9 +225,15 @@ namespace RoR2
             finally { recalculating = false; }
         }
 
-        public bool RollCrit() => crit > 0f && critRng.NextDouble() * 100.0 < crit;
+        /// <summary>Rolled on UnityEngine.Random (seeded), so a run repeats.</summary>
+        public bool RollCrit() => crit > 0f && UnityEngine.Random.value * 100f < crit;
 
-        public void SetAimTimer(float duration) => aimTimer = duration;
+        /// <summary>Keeps the body facing its aim for the duration (the input bank's aim mode).</summary>
+        public void SetAimTimer(float duration)
+        {
+            var bank = inputBank;
+            if (bank) bank.RaiseAimMode(duration);
+        }
 
         // ---- buffs ----
         public int GetBuffCount(BuffIndex buffType)
@@ -323,7 +325,8 @@ namespace RoR2
 
         public CharacterBody body;
         public float health { get; private set; }
-        bool started;
+        /// <summary>Set in Awake: health starts full there and follows max health from then on.</summary>
+        bool healthSet;
 
         public float fullHealth => body ? body.maxHealth : 0f;
         public float combinedHealth => health;
@@ -333,7 +336,8 @@ namespace RoR2
         {
             if (!body) body = GetComponent<CharacterBody>();
             if (body) body.EnsureStats();
-            if (!started) { health = fullHealth; started = true; }
+            health = fullHealth;
+            healthSet = true;
             // The game's server hears every landing and deals the fall damage.
             var motor = GetComponent<CharacterMotor>();
             if (motor) motor.onHitGround += hit => TakeFallDamage(hit.velocity.y);
@@ -341,8 +345,7 @@ namespace RoR2
 
         internal void OnMaxHealthChanged(float oldMax, float newMax)
         {
-            if (!started) { health = newMax; started = true; return; }
-            if (!alive) return;
+            if (!healthSet || !alive) return;
             if (newMax > oldMax) health += newMax - oldMax;
             else health = Mathf.Min(health, newMax);
         }
@@ -427,21 +430,16 @@ namespace RoR2
         /// <summary>Puts a new deathState into the body's "Body" machine at Death priority.</summary>
         public void OnDeath()
         {
-            Type type = deathState.stateType;
-            if (type == null || !typeof(EntityState).IsAssignableFrom(type)) return;
             var machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
-            if (!machine) return;
-            machine.SetInterruptState((EntityState)Activator.CreateInstance(type), InterruptPriority.Death);
+            var state = deathState.Instantiate();
+            if (machine && state != null) machine.SetInterruptState(state, InterruptPriority.Death);
         }
     }
 
-    /// <summary>Turns the model (targetTransform, else this transform) toward moveVector by yaw.</summary>
+    /// <summary>Turns the model (targetTransform, else this transform) by yaw to face forward.</summary>
     public class CharacterDirection : MonoBehaviour
     {
         public Transform targetTransform;
-        public Vector3 moveVector;
-        /// <summary>Degrees per second.</summary>
-        public float turnSpeed = 720f;
         float yaw;
         bool yawRead;
 
@@ -470,14 +468,6 @@ namespace RoR2
         void Apply() => Target.rotation = Quaternion.Euler(0f, yaw, 0f);
 
         void Awake() => ReadYaw();
-
-        void Update()
-        {
-            if (moveVector.x * moveVector.x + moveVector.z * moveVector.z < 1e-8f) return;
-            float want = Mathf.Atan2(moveVector.x, moveVector.z) * Mathf.Rad2Deg;
-            yaw = Mathf.MoveTowardsAngle(yaw, want, turnSpeed * Time.deltaTime);
-            Apply();
-        }
     }
 
     /// <summary>Spawns and owns a body; its TeamComponent gives the body's team.</summary>
@@ -499,20 +489,16 @@ namespace RoR2
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (!bodyPrefab) return null;
-            bool wasActive = bodyPrefab.activeSelf;
-            // The copy keeps activeSelf: an inactive copy is placed and linked before Awake.
-            bodyPrefab.SetActive(false);
-            GameObject go;
-            try { go = Object.Instantiate(bodyPrefab); }
-            finally { bodyPrefab.SetActive(wasActive); }
-            go.transform.SetPositionAndRotation(position, rotation);
-            var body = go.GetComponent<CharacterBody>();
-            if (body) { body.master = this; body.SetLoadoutServer(loadout); }
-            var myTeam = GetComponent<TeamComponent>();
-            var bodyTeam = go.GetComponent<TeamComponent>();
-            if (myTeam && bodyTeam) bodyTeam.teamIndex = myTeam.teamIndex;
-            bodyInstance = go;
-            go.SetActive(wasActive);
+            CharacterBody body = null;
+            Engine.Spawn(bodyPrefab, position, rotation, go =>
+            {
+                body = go.GetComponent<CharacterBody>();
+                if (body) { body.master = this; body.SetLoadoutServer(loadout); }
+                var myTeam = GetComponent<TeamComponent>();
+                var bodyTeam = go.GetComponent<TeamComponent>();
+                if (myTeam && bodyTeam) bodyTeam.teamIndex = myTeam.teamIndex;
+                bodyInstance = go;
+            });
             return body;
         }
     }
@@ -599,16 +585,8 @@ namespace RoR2
         /// The game delivers this as a network message, apart from the hit itself, so a failing
         /// listener is reported and does not break the hit.
         /// </summary>
-        internal static void ClientDamageNotified(DamageDealtMessage message)
-        {
-            var handlers = onClientDamageNotified;
-            if (handlers == null) return;
-            foreach (Action<DamageDealtMessage> h in handlers.GetInvocationList())
-            {
-                try { h(message); }
-                catch (Exception e) { Console.WriteLine("[Error  :RoR2] onClientDamageNotified: " + e); }
-            }
-        }
+        internal static void ClientDamageNotified(DamageDealtMessage message) =>
+            Engine.GuardEach(onClientDamageNotified, h => h(message), "RoR2", "onClientDamageNotified");
     }
 
     public enum HullClassification
@@ -622,8 +600,6 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public short indexInGroup = -1;
         public bool isBullseye;
         [SerializeField] Collider _collider;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
@@ -649,43 +625,19 @@ namespace RoR2
     public class HurtBoxGroup : MonoBehaviour
     {
         public HurtBox[] hurtBoxes;
-        public HurtBox mainHurtBox;
     }
     /// <summary>
-    /// A hurt box by its body (rootObject) and its place in the body's HurtBoxGroup, the form that
-    /// goes over the network; a reference made here also holds the hurt box itself.
+    /// A hurt box as a state holds it and sends it (NetworkExtensions); one process holds
+    /// everybody, so the reference is the hurt box itself.
     /// </summary>
     public struct HurtBoxReference
     {
-        public GameObject rootObject;
-        public byte hurtBoxIndexPlusOne;
         HurtBox hurtBox;
 
-        public static HurtBoxReference FromHurtBox(HurtBox hurtBox)
-        {
-            if (!hurtBox) return default;
-            // A hurt box outside a group is its own root (index 0).
-            bool grouped = hurtBox.hurtBoxGroup && hurtBox.indexInGroup >= 0 && hurtBox.healthComponent;
-            return new HurtBoxReference
-            {
-                rootObject = grouped ? hurtBox.healthComponent.gameObject : hurtBox.gameObject,
-                hurtBoxIndexPlusOne = grouped ? (byte)(hurtBox.indexInGroup + 1) : (byte)0,
-                hurtBox = hurtBox
-            };
-        }
+        public static HurtBoxReference FromHurtBox(HurtBox hurtBox) => new HurtBoxReference { hurtBox = hurtBox };
 
-        public HurtBox ResolveHurtBox()
-        {
-            if (hurtBox) return hurtBox;
-            if (!rootObject) return null;
-            if (hurtBoxIndexPlusOne == 0) return rootObject.GetComponent<HurtBox>();
-            var locator = rootObject.GetComponent<ModelLocator>();
-            var model = locator ? locator.modelTransform : null;
-            var group = model ? model.GetComponent<HurtBoxGroup>() : null;
-            int i = hurtBoxIndexPlusOne - 1;
-            if (!group || group.hurtBoxes == null || i >= group.hurtBoxes.Length) return null;
-            return group.hurtBoxes[i];
-        }
+        /// <summary>The hurt box, or null when there is none or it was destroyed.</summary>
+        public HurtBox ResolveHurtBox() => hurtBox ? hurtBox : null;
     }
 
     public class RoR2Content

@@ -18,18 +18,9 @@ namespace RoR2
     /// <summary>An effect prefab as the effect catalog holds it.</summary>
     public class EffectDef
     {
-        GameObject _prefab;
-        public EffectIndex index = EffectIndex.Invalid;
-        public string prefabName;
-
-        public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
 
-        public GameObject prefab
-        {
-            get => _prefab;
-            set { _prefab = value; prefabName = value ? value.name : null; }
-        }
+        public GameObject prefab { get; set; }
     }
 
     public enum BodyIndex
@@ -68,12 +59,6 @@ namespace RoR2
             if (bodyName == null) return BodyIndex.None;
             if (bodyName.EndsWith("(Clone)")) bodyName = bodyName.Substring(0, bodyName.Length - "(Clone)".Length);
             return byName.TryGetValue(bodyName, out var i) ? i : BodyIndex.None;
-        }
-
-        public static GameObject GetBodyPrefab(BodyIndex bodyIndex)
-        {
-            int i = (int)bodyIndex;
-            return i >= 0 && i < prefabs.Count ? prefabs[i] : null;
         }
     }
 
@@ -132,7 +117,7 @@ namespace RoR2
         }
     }
 
-    /// <summary>The effect prefabs EffectManager may spawn; each def's index is its place here.</summary>
+    /// <summary>The effect prefabs EffectManager may spawn; an effect's index is its def's place here.</summary>
     public static class EffectCatalog
     {
         static readonly List<EffectDef> defs = new List<EffectDef>();
@@ -141,11 +126,7 @@ namespace RoR2
         {
             defs.Clear();
             foreach (var d in effectDefs)
-            {
-                if (d == null || !d.prefab || defs.Contains(d)) continue;
-                d.index = (EffectIndex)defs.Count;
-                defs.Add(d);
-            }
+                if (d != null && d.prefab && !defs.Contains(d)) defs.Add(d);
         }
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
@@ -197,16 +178,11 @@ namespace RoR2
                 Console.WriteLine("[Warning:RoR2] EffectManager.SpawnEffect: " + effectPrefab.name + " is not a registered effect");
                 return;
             }
-            bool wasActive = effectPrefab.activeSelf;
-            // The copy keeps activeSelf: an inactive copy is filled in before Awake runs.
-            effectPrefab.SetActive(false);
-            GameObject go;
-            try { go = Object.Instantiate(effectPrefab); }
-            finally { effectPrefab.SetActive(wasActive); }
-            go.transform.SetPositionAndRotation(effectData.origin, effectData.rotation);
-            var ec = go.GetComponent<EffectComponent>();
-            if (ec) ec.effectData = effectData.Clone();
-            go.SetActive(wasActive);
+            Engine.Spawn(effectPrefab, effectData.origin, effectData.rotation, go =>
+            {
+                var ec = go.GetComponent<EffectComponent>();
+                if (ec) ec.effectData = effectData.Clone();
+            });
             Spawned?.Invoke(effectPrefab);
         }
     }
@@ -322,9 +298,6 @@ namespace RoR2
             hurtBox.isBullseye = true;
             var group = model.AddComponent<HurtBoxGroup>();
             group.hurtBoxes = new[] { hurtBox };
-            group.mainHurtBox = hurtBox;
-            hurtBox.hurtBoxGroup = group;
-            hurtBox.indexInGroup = 0;
 
             childLocator.transformPairs = Array.Empty<ChildLocator.NameTransformPair>();
 
@@ -411,10 +384,8 @@ namespace RoR2.ContentManagement
         public static void LoadContent()
         {
             var providers = new List<IContentPackProvider>();
-            var collect = collectContentPackProviders;
-            if (collect != null)
-                foreach (CollectContentPackProvidersDelegate c in collect.GetInvocationList())
-                    Guard("collectContentPackProviders", () => c(p => { if (p != null) providers.Add(p); }));
+            Engine.GuardEach(collectContentPackProviders, c => c(p => { if (p != null) providers.Add(p); }),
+                "RoR2", "content load (collectContentPackProviders)");
 
             var alive = new List<IContentPackProvider>();
             foreach (var p in providers)
@@ -450,10 +421,7 @@ namespace RoR2.ContentManagement
             SurvivorCatalog.SetSurvivorDefs(survivors);
             EffectCatalog.SetEffectDefs(effects);
 
-            var onLoad = RoR2Application.onLoad;
-            if (onLoad != null)
-                foreach (Action a in onLoad.GetInvocationList())
-                    Guard("RoR2Application.onLoad", a);
+            Engine.GuardEach(RoR2Application.onLoad, a => a(), "RoR2", "content load (RoR2Application.onLoad)");
         }
 
         /// <summary>The game's own content: the stock body and master, and its buffs.</summary>
@@ -467,15 +435,7 @@ namespace RoR2.ContentManagement
             return pack;
         }
 
-        static bool Guard(string who, Action step)
-        {
-            try { step(); return true; }
-            catch (Exception e)
-            {
-                Console.WriteLine("[Error  :RoR2] content load (" + who + "): " + e);
-                return false;
-            }
-        }
+        static bool Guard(string who, Action step) => Engine.Guard(step, "RoR2", "content load (" + who + ")");
 
         /// <summary>Steps a coroutine, and any coroutine it yields, to its end.</summary>
         static void RunToEnd(IEnumerator routine)
@@ -523,7 +483,6 @@ namespace RoR2.ContentManagement
         readonly List<TAsset> assets = new List<TAsset>();
 
         public int Length => assets.Count;
-        public TAsset this[int i] => assets[i];
 
         /// <summary>A missing asset is an error, as in the game.</summary>
         public void Add(TAsset[] newAssets)
