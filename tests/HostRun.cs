@@ -5,11 +5,18 @@ using System.IO;
 /// <summary>Runs the start (host/) on a script the way the README does and returns what it printed.</summary>
 static class HostRun
 {
-    public static string Run(string script, string config = null)
+    /// <summary>A config path of its own in a new temporary folder, for runs that share it.</summary>
+    public static string NewConfig()
     {
         string dir = Path.Combine(Path.GetTempPath(), "mightguy-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        string path = Path.Combine(dir, "script.txt");
+        return Path.Combine(dir, "henry.MightGuy.cfg");
+    }
+
+    public static string Run(string script, string config = null)
+    {
+        string dir = Path.GetDirectoryName(config ?? (config = NewConfig()));
+        string path = Path.Combine(dir, "script-" + Guid.NewGuid().ToString("N") + ".txt");
         File.WriteAllText(path, script);
         var info = new ProcessStartInfo("dotnet")
         {
@@ -18,7 +25,7 @@ static class HostRun
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MightGuyHost.dll"));
         info.ArgumentList.Add(path);
         info.ArgumentList.Add("--config");
-        info.ArgumentList.Add(config ?? Path.Combine(dir, "henry.MightGuy.cfg"));
+        info.ArgumentList.Add(config);
         using var p = Process.Start(info);
         var err = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();

@@ -36,7 +36,7 @@ public class JobTests
     [Fact]
     public void ConfigIsWrittenThenReadBackAndMigratedOnce()
     {
-        string config = Path.Combine(Path.GetTempPath(), "mightguy-tests", Guid.NewGuid().ToString("N") + ".cfg");
+        string config = HostRun.NewConfig();
         string first = HostRun.Run("status\n", config);
         Assert.Contains("MIGHTGUY_CONFIG balance schema 0 -> 1", first);
         Assert.Contains("MIGHTGUY_STYLE", first);
@@ -234,7 +234,7 @@ public class JobTests
     [Fact]
     public void ExtraSkillKeysAreAssignedOnceAndRestoredPerProfile()
     {
-        string config = Path.Combine(Path.GetTempPath(), "mightguy-tests", Guid.NewGuid().ToString("N") + ".cfg");
+        string config = HostRun.NewConfig();
         string first = HostRun.Run("bind\n", config);
         Assert.Contains("MIGHTGUY_KEYS action 100 -> X (first launch default)", first);
         Assert.Contains("MIGHTGUY_KEYS action 101 -> C (first launch default)", first);
