@@ -43,6 +43,7 @@ namespace MightGuyMod
                 // reaches BurstAt.
                 burst = true;
                 Burst();
+                Lines.GateCall(characterBody, GuyForm.Eighth);
                 return;
             }
             var v = CharVisual.Find(characterBody);

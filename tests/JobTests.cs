@@ -210,9 +210,10 @@ public class JobTests
     [Fact]
     public void SkillsAndABossKillAreVoiced()
     {
-        string o = HostRun.Run("spawn Titan 0 1 2.5 boss\nwait 0.5\npress m2\nwait 1\nhold m1\nwait 25\n");
+        string o = HostRun.Run("spawn Titan 0 1 2.5 boss\nwait 0.5\npress m2\nwait 1\nhold m1\nwait 25\nrelease m1\n" + Gate8);
         Assert.Contains("SOUND Play_MightGuy_V_Entry", o);
         Assert.Matches("SOUND Play_MightGuy_V_(Friendship|Grow)", After(o, "hold m1"));
+        Assert.Matches("SOUND Play_MightGuy_V_(Gate8|Gate8b|Kai)", After(o, "hold x"));
     }
 
     [Fact]
