@@ -131,6 +131,7 @@ namespace MightGuyHost
                 case "stage": Stage(); break;
                 case "hurt": Hurt(P(a[1])); break;
                 case "voice": Voice(a[1] == "en" ? 1u : 0u); break;
+                case "skin": Skin(uint.Parse(a[1], Inv)); break;
                 case "lobby": Lobby(P(a[1])); break;
                 case "bind": user.ApplyUserProfileBindingsToRewiredPlayer(); break;
                 case "status": Status(); break;
@@ -206,6 +207,22 @@ namespace MightGuyHost
             user.userProfile.loadout.bodyLoadoutManager.SetSkillVariant(BodyCatalog.FindBodyIndex(Plugin.Body), slot, variant);
         }
 
+        static void Skin(uint skin)
+        {
+            // The skin is a loadout choice too: the next body spawns wearing it.
+            user.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex(Plugin.Body), skin);
+        }
+
+        /// <summary>The skin group the rig wears: its active Skin* child.</summary>
+        static string Worn(CharacterBody body)
+        {
+            var visual = CharVisual.Find(body);
+            if (visual && visual.Rig)
+                foreach (Transform group in visual.Rig)
+                    if (group.gameObject.activeSelf && group.name.StartsWith("Skin")) return group.name;
+            return "none";
+        }
+
         static void Lobby(float seconds)
         {
             networkUser.bodyIndexPreference = BodyCatalog.FindBodyIndex(Plugin.Body);
@@ -233,7 +250,7 @@ namespace MightGuyHost
             }
             Console.WriteLine("STATUS hp=" + F(hc.combinedHealth) + "/" + F(body.maxHealth) + " alive=" + hc.alive +
                 " pos=" + V(body.transform.position) + " vel=" + V(body.characterMotor.velocity) +
-                " grounded=" + body.characterMotor.isGrounded + " form=" + GuyGates.Form(body) +
+                " grounded=" + body.characterMotor.isGrounded + " form=" + GuyGates.Form(body) + " skin=" + Worn(body) +
                 " move=" + F(body.moveSpeed) + " damage=" + F(body.damage) + " buffs=[" + string.Join(",", buffs) + "]");
             Console.WriteLine("CAMERA yaw=" + F(rig.yaw) + " pitch=" + F(rig.pitch));
             foreach (var machine in body.gameObject.GetComponents<EntityStateMachine>())

@@ -639,7 +639,7 @@ namespace MightGuyMod
 
         public static void InstallHud()
         {
-            // The red X badge, on the X icon and in the crosshair ring's deny cue.
+            // The diagonal stroke mark, in the crosshair ring's deny cue.
             GuyHoldHud.XSprite = MarkSprite;
         }
 
@@ -706,10 +706,9 @@ namespace MightGuyMod
                 {
                     for (int x = 0; x < 64; x++)
                     {
-                        // |y-x|/sqrt2 and |y+x-63|/sqrt2 = perpendicular distances to the two
-                        // diagonals; the nearer one draws, so the strokes cross as an X. 3px band
+                        // |y-x|/sqrt2 = perpendicular distance to the y=x diagonal; 3px band
                         // with a 1.5px feather
-                        float d = Mathf.Min(Mathf.Abs(y - x), Mathf.Abs(y + x - 63)) / 1.4142f;
+                        float d = Mathf.Abs(y - x) / 1.4142f;
                         // a is 1 up to d=3 and falls to 0 at d=4.5. Example: |y-x|=5 gives d≈3.54
                         // and a≈0.64.
                         float a = Mathf.Clamp01(1f - (d - 3f) / 1.5f);
@@ -894,12 +893,12 @@ namespace MightGuyMod
 
     /// <summary>
     /// The ring around the crosshair that fills while X is held toward the Eighth, and the cue
-    /// when a hold is refused: the ring flashes red, full, with the X badge in its middle. One
+    /// when a hold is refused: the ring flashes red, full, with a diagonal stroke in its middle. One
     /// driver object keeps a ring on each HUD that watches a body with gates.
     /// </summary>
     public sealed class GuyHoldHud : MonoBehaviour
     {
-        /// <summary>The red X badge; GuyGates.InstallHud hands it over.</summary>
+        /// <summary>The diagonal stroke mark; GuyGates.InstallHud hands it over.</summary>
         public static Sprite XSprite;
         /// <summary>Half the ring's size in HUD units about the screen centre, and how long a
         /// deny cue shows.</summary>
@@ -1033,7 +1032,7 @@ namespace MightGuyMod
             img.fillClockwise = true;
             img.raycastTarget = false;
 
-            // The X badge in the middle of the ring, shown only by the deny cue.
+            // The stroke mark in the middle of the ring, shown only by the deny cue.
             var mark = new GameObject("MightGuyHoldDenied", typeof(RectTransform));
             mark.transform.SetParent(ring.transform, false);
             var mt = (RectTransform)mark.transform;

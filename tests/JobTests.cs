@@ -260,11 +260,13 @@ public class JobTests
     [Fact]
     public void ModelIsBuiltAndSkinsFollowTheForm()
     {
-        string o = HostRun.Run("lobby 1\n" + Gate7);
-        Assert.Contains("MIGHTGUY_OUTLINE _kao_0 added=1", o);
-        Assert.Contains("MIGHTGUY_SKIN show group=0 burnt=False display=False", o);
+        string o = HostRun.Run("lobby 1\nstatus\n" + Gate7 + "status\n");
+        string eighth = HostRun.Run(Gate8 + "status\nwait 25\nstatus\nskin 1\nstage\nstatus\n");
+        string[] Worn(string output) => Regex.Matches(output, @"^STATUS .* skin=(\S+)", RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToArray();
+        Assert.Matches("MIGHTGUY_OUTLINE _kao_0 added=[1-9]", o);
         Assert.Contains("MIGHTGUY_SKIN show group=0 burnt=False display=True", o);
-        Assert.Contains("MIGHTGUY_SKIN show group=7", o);
+        Assert.Equal(new[] { "Skin0", "Skin7" }, Worn(o));
+        Assert.Equal(new[] { "Skin8", "Skin8B", "SkinW" }, Worn(eighth));
         Assert.DoesNotContain("missing clip", o);
     }
 

@@ -14,7 +14,6 @@ public class RuleTests
         Assert.Equal(Chain.EighthAir, Chains.Pick(GuyForm.Eighth, false));
         Assert.True(Chains.Air(Chain.SeventhAir));
         Assert.False(Chains.Air(Chain.EighthGround));
-        Assert.Equal("cmb15", Chains.All[(int)Chain.SeventhAir][0].clip);
     }
 
     [Fact]

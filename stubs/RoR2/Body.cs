@@ -122,9 +122,10 @@ namespace RoR2
         public BodyIndex bodyIndex => BodyCatalog.FindBodyIndex(gameObject);
 
         /// <summary>Gives each skill slot the variant the loadout picks for this body (slots are
-        /// numbered in component order).</summary>
+        /// numbered in component order), and the body the loadout's skin.</summary>
         public void SetLoadoutServer(Loadout loadout)
         {
+            skinIndex = (SkinIndex)loadout.bodyLoadoutManager.GetSkinIndex(bodyIndex);
             var slots = gameObject.GetComponents<GenericSkill>();
             for (int i = 0; i < slots.Length; i++)
             {
@@ -369,7 +370,7 @@ namespace RoR2
             float amount = damageInfo.damage;
             if (damageInfo.crit) amount *= 2f;
             float armor = body ? body.armor : 0f;
-            amount *= armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
+            amount *= 100f / (100f + armor);
             amount = Mathf.Max(0f, amount);
             health -= amount;
             if (damageInfo.force.sqrMagnitude > 0f) TakeDamageForce(damageInfo.force);
@@ -593,7 +594,6 @@ namespace RoR2
     {
         Human = 0,
         Golem = 1,
-        BeetleQueen = 2,
     }
 
     /// <summary>A collider that takes hits for a HealthComponent.</summary>
@@ -620,11 +620,6 @@ namespace RoR2
             }
             set => _teamIndex = value;
         }
-    }
-    /// <summary>The hurt boxes of one model (on the model, next to its CharacterModel).</summary>
-    public class HurtBoxGroup : MonoBehaviour
-    {
-        public HurtBox[] hurtBoxes;
     }
     /// <summary>
     /// A hurt box as a state holds it and sends it (NetworkExtensions); one process holds
@@ -703,21 +698,6 @@ namespace RoR2
         {
             if (forward.sqrMagnitude < 1e-10f) return Quaternion.identity;
             return Quaternion.LookRotation(forward);
-        }
-    }
-}
-namespace EntityStates
-{
-    /// <summary>
-    /// The body's first state on spawn (the "Body" machine's initial state): hands over to the
-    /// machine's main state, so a main state changed on a cloned prefab is the one that runs.
-    /// </summary>
-    public class SpawnTeleporterState : BaseState
-    {
-        public override void OnEnter()
-        {
-            base.OnEnter();
-            outer.SetNextStateToMain();
         }
     }
 }

@@ -234,14 +234,12 @@ namespace RoR2
             root.layer = LayerIndex.playerBody.intVal;
 
             var body = root.AddComponent<CharacterBody>();
-            body.baseNameToken = "COMMANDO_BODY_NAME";
-            body.subtitleNameToken = "COMMANDO_BODY_SUBTITLE";
-            body.baseMaxHealth = 110f; body.levelMaxHealth = 33f;
-            body.baseRegen = 1f; body.levelRegen = 0.2f;
-            body.baseDamage = 12f; body.levelDamage = 2.4f;
+            body.baseMaxHealth = 100f; body.levelMaxHealth = 20f;
+            body.baseRegen = 1f; body.levelRegen = 0.1f;
+            body.baseDamage = 10f; body.levelDamage = 2f;
             body.baseArmor = 0f; body.baseAttackSpeed = 1f; body.baseCrit = 0f;
-            body.baseMoveSpeed = 7f; body.sprintingSpeedMultiplier = 1.45f;
-            body.baseAcceleration = 80f; body.baseJumpPower = 15f; body.baseJumpCount = 1;
+            body.baseMoveSpeed = 6f; body.sprintingSpeedMultiplier = 1.5f;
+            body.baseAcceleration = 60f; body.baseJumpPower = 14f; body.baseJumpCount = 1;
             body.hullClassification = HullClassification.Human;
 
             var capsule = root.AddComponent<CapsuleCollider>();
@@ -269,7 +267,6 @@ namespace RoR2
 
             var bodyMachine = root.AddComponent<EntityStateMachine>();
             bodyMachine.customName = "Body";
-            bodyMachine.initialStateType = new SerializableEntityStateType(typeof(SpawnTeleporterState));
             bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
             var weaponMachine = root.AddComponent<EntityStateMachine>();
             weaponMachine.customName = "Weapon";
@@ -279,12 +276,11 @@ namespace RoR2
             root.AddComponent<CharacterDeathBehavior>().deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
 
             var modelBase = Child(root, "ModelBase");
-            var model = Child(modelBase, "mdlCommandoDualies");
+            var model = Child(modelBase, "Model");
             var characterModel = model.AddComponent<CharacterModel>();
             characterModel.body = body;
             characterModel.baseRendererInfos = Array.Empty<CharacterModel.RendererInfo>();
             characterModel.itemDisplayRuleSet = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
-            characterModel.itemDisplayRuleSet.name = "idrsCommando";
             var childLocator = model.AddComponent<ChildLocator>();
             model.AddComponent<Animator>();
 
@@ -296,8 +292,6 @@ namespace RoR2
             hurtBox.healthComponent = health;
             hurtBox.collider = hurtCapsule;
             hurtBox.isBullseye = true;
-            var group = model.AddComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurtBox };
 
             childLocator.transformPairs = Array.Empty<ChildLocator.NameTransformPair>();
 
@@ -311,7 +305,7 @@ namespace RoR2
         public static GameObject CommandoDisplay()
         {
             var root = Engine.Prefab("CommandoDisplay");
-            var model = Child(root, "mdlCommandoDualies");
+            var model = Child(root, "Model");
             var characterModel = model.AddComponent<CharacterModel>();
             characterModel.baseRendererInfos = Array.Empty<CharacterModel.RendererInfo>();
             model.AddComponent<Animator>();
@@ -431,7 +425,7 @@ namespace RoR2.ContentManagement
             pack.bodyPrefabs.Add(new[] { LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody") });
             pack.masterPrefabs.Add(new[] { LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/MercMonsterMaster") });
             pack.buffDefs.Add(new[] { RoR2Content.Buffs.Nullified });
-            pack.entityStateTypes.Add(new[] { typeof(GenericCharacterMain), typeof(GenericCharacterDeath), typeof(Idle), typeof(SpawnTeleporterState) });
+            pack.entityStateTypes.Add(new[] { typeof(GenericCharacterMain), typeof(GenericCharacterDeath), typeof(Idle) });
             return pack;
         }
 

@@ -11,10 +11,10 @@ using Object = UnityEngine.Object;
 
 namespace RewiredConsts
 {
-    /// <summary>The game's Rewired action ids (the stand-in's own numbers).</summary>
+    /// <summary>The game's Rewired action ids, numbered in order by the stand-in.</summary>
     public static class Action
     {
-        public const int Jump = 4, PrimarySkill = 7, SecondarySkill = 8, UtilitySkill = 9, SpecialSkill = 10, Sprint = 18;
+        public const int Jump = 1, PrimarySkill = 2, SecondarySkill = 3, UtilitySkill = 4, SpecialSkill = 5, Sprint = 6;
     }
 }
 namespace RoR2.CameraModes
@@ -123,15 +123,23 @@ namespace RoR2
         public Loadout.BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
 
         /// <summary>
-        /// Per body and skill slot (the index of the GenericSkill among the body prefab's
-        /// GenericSkill components), the chosen variant. Unset choices are 0; nothing here picks
-        /// a skin, so every body wears its first.
+        /// Per body, the chosen skin, and per body and skill slot (the index of the GenericSkill
+        /// among the body prefab's GenericSkill components), the chosen variant. Unset choices are 0.
         /// </summary>
         public class BodyLoadoutManager
         {
             private readonly Dictionary<(BodyIndex, int), uint> variants = new Dictionary<(BodyIndex, int), uint>();
+            private readonly Dictionary<BodyIndex, uint> skins = new Dictionary<BodyIndex, uint>();
 
-            public uint GetSkinIndex(BodyIndex bodyIndex) => 0u;
+            public uint GetSkinIndex(BodyIndex bodyIndex)
+            {
+                return skins.TryGetValue(bodyIndex, out uint skin) ? skin : 0u;
+            }
+
+            public void SetSkinIndex(BodyIndex bodyIndex, uint skinIndex)
+            {
+                skins[bodyIndex] = skinIndex;
+            }
 
             public uint GetSkillVariant(BodyIndex bodyIndex, int skillSlotIndex)
             {

@@ -250,7 +250,7 @@ namespace UnityEngine
         public Quaternion localRotation { get => localRot; set => localRot = value.Normalized(); }
         public Vector3 localScale { get => localScl; set => localScl = value; }
 
-        public Transform parent { get => parentT; set => SetParent(value, true); }
+        public Transform parent => parentT;
         public Transform root { get { var t = this; while (!(t.parentT is null)) t = t.parentT; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
@@ -281,9 +281,9 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentT is null ? localScl : Vector3.Scale(parentT.lossyScale, localScl);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);

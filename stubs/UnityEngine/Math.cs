@@ -576,41 +576,16 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    /// <summary>Colour keys and alpha keys, each blended linearly over time 0..1.</summary>
+    /// <summary>Colour keys and alpha keys over time 0..1 (a data holder: nothing samples it here).</summary>
     public class Gradient
     {
-        GradientColorKey[] colors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        GradientAlphaKey[] alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])colors.Clone(); set => SetKeys(value, alphas); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])alphas.Clone(); set => SetKeys(colors, value); }
+        GradientColorKey[] colors;
+        GradientAlphaKey[] alphas;
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            colors = (GradientColorKey[])colorKeys.Clone();
-            alphas = (GradientAlphaKey[])alphaKeys.Clone();
-            Array.Sort(colors, (a, b) => a.time.CompareTo(b.time));
-            Array.Sort(alphas, (a, b) => a.time.CompareTo(b.time));
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Blend(colors.Length, i => colors[i].time, i => colors[i].color, time);
-            c.a = Blend(alphas.Length, i => alphas[i].time, i => new Color(0f, 0f, 0f, alphas[i].alpha), time).a;
-            return c;
-        }
-
-        static Color Blend(int n, Func<int, float> at, Func<int, Color> value, float time)
-        {
-            if (n == 0) return Color.white;
-            if (time <= at(0)) return value(0);
-            for (int i = 1; i < n; i++)
-                if (time <= at(i))
-                {
-                    float span = at(i) - at(i - 1);
-                    return Color.Lerp(value(i - 1), value(i), span > 0f ? (time - at(i - 1)) / span : 1f);
-                }
-            return value(n - 1);
+            colors = colorKeys;
+            alphas = alphaKeys;
         }
     }
 }

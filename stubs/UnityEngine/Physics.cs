@@ -43,20 +43,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-
-        internal override bool Shape(PhysicsGeometry.V position, Quaternion rotation, PhysicsGeometry.V scale, out PhysicsGeometry.Shape s)
-        {
-            var c = position + PhysicsGeometry.Rotate(rotation, PhysicsGeometry.Mul(scale, PhysicsGeometry.V.Of(center)));
-            double k = Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z)));
-            s = PhysicsGeometry.Shape.Round(c, c, radius * k);
-            return true;
-        }
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center;

@@ -48,13 +48,6 @@ public class AkSoundEngine
     public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID)
     {
         uint id = ++lastId;
-        // Ids on destroyed objects are dropped now and then, so the table stays small.
-        if (playing.Count >= 1024)
-        {
-            var ended = new List<uint>();
-            foreach (var kv in playing) if (kv.Value.onObject && !kv.Value.gameObject) ended.Add(kv.Key);
-            foreach (uint e in ended) playing.Remove(e);
-        }
         playing[id] = new Playing { gameObject = in_gameObjectID, onObject = (object)in_gameObjectID != null, started = Time.realtimeSinceStartup };
         Posted?.Invoke(in_pszEventName, in_gameObjectID);
         return id;
