@@ -188,7 +188,7 @@ namespace MightGuyMod
         }
         void SheathDriveFray(VaporSheath sh)
         {
-            Vector3 F = dir, G = strikePoint;
+            Vector3 F = dir, G = strikeAt >= 0f ? strikePoint : (body ? body.corePosition + dir * 3f : transform.position);
             for (int k = 0; k < 26; k++)
             {
                 float u = Random.Range(0f, 1f);
@@ -365,7 +365,7 @@ namespace MightGuyMod
             // With nine controls that is 8 × 4 + 2 = 34 points.
             for (int si = 0; si < nctl - 1 && npoly < poly.Length - 8; si++)
             {
-                Vector3 ph = si == 0 ? poly[0] : ctl[si - 1], pm = si == 0 ? poly[1] : ctl[si - 1];
+                Vector3 ph = si == 0 ? poly[0] : si == 1 ? neck : ctl[si - 2], pm = si == 0 ? poly[1] : ctl[si - 1];
                 Vector3 c0 = ctl[si], c1 = ctl[Mathf.Min(nctl - 1, si + 1)];
                 if (si == 0) { ph = poly[0]; pm = poly[1]; }
                 for (int k = 1; k <= 4; k++)

@@ -136,7 +136,7 @@ namespace MightGuyMod
                     var rs = GuyFx.AlongCam(tail, -dir);
                     P6Shape.Play(GuyFx.StrokeMesh(), f == GuyForm.None ? GuyFx.MAirDark : GuyFx.MAir, tail, tail - dir * 2.5f,
                         rs, rs, new Vector3(3.5f, 1.6f, 1f), new Vector3(7.5f, 0.7f, 1f), f == GuyForm.None ? new Color(0.86f, 0.9f, 0.95f, 0.8f) : GuyFx.FormColor(f) * new Color(1f, 1f, 1f, 0.85f), 0.26f, 0.05f, 0.3f, 2f, false, false)
-                        .UV(Vector2.one, new Vector2(-3f, 0f));
+                        ?.UV(Vector2.one, new Vector2(-3f, 0f));
                 }
             }
         }

@@ -48,7 +48,7 @@ namespace MightGuyMod
             g.enabled = true;
         }
 
-        // private; reached by reflection. the methods are looked up once.
+        // private; reached by reflection. the methods are looked up once, setLook again for a new data type.
         private static object Data(CameraRigController rig)
         {
             try
@@ -63,9 +63,9 @@ namespace MightGuyMod
                 }
                 object d = getData != null ? getData.Invoke(m, new object[] { rig }) : null;
                 if (d == null) { return null; }
-                // setLook is taken from the first data object's type and reused for every later
-                // one.
-                if (setLook == null)
+                // setLook is taken from the data object's type and reused while later ones share
+                // that type.
+                if (setLook == null || !setLook.DeclaringType.IsInstanceOfType(d))
                 {
                     setLook = d.GetType().GetMethod("SetPitchYawFromLookVector",
                         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public

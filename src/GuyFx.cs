@@ -1471,7 +1471,7 @@ namespace MightGuyMod {
       var rot = Quaternion.LookRotation(-dir);
       P6Shape.Play(ConeMesh(), MAir, p - dir * .3f, p + dir * .6f, rot, rot,
         new Vector3(.6f, .6f, .6f) * scale, new Vector3(2.6f, 2.6f, 3.4f) * scale, new Color(1f, 1f, 1f, .7f),
-        .22f, .03f, .3f, 2f, false, false).UV(new Vector2(1f, 1f), new Vector2(0f, -5f)).EndOnFade(1, 1.8f);
+        .22f, .03f, .3f, 2f, false, false)?.UV(new Vector2(1f, 1f), new Vector2(0f, -5f)).EndOnFade(1, 1.8f);
       for (int i = 0; i < 5; i++)
         EmitC(Steam, p, UnityEngine.Random.insideUnitSphere * 3f + dir * 2f, 1.1f * scale, .4f, new Color(1f, 1f, 1f, .4f));
     }
@@ -1749,7 +1749,7 @@ namespace MightGuyMod {
         var rot = Quaternion.LookRotation(Quaternion.Euler(0f, i * 90f + UnityEngine.Random.Range(-20f, 20f), 0f) * Vector3.forward) * Quaternion.Euler(-70f, 0f, 0f);
         P6Shape.Play(HelixMesh(1.5f, .6f, .35f), MCloud, fr + Vector3.up, fr + Vector3.up * 3f, rot, rot * Quaternion.Euler(0f, 0f, 90f),
           Vector3.one * 2f, new Vector3(r * .5f, r * .5f, r * .6f), W, .8f, .05f, .4f, 2f, false, false)
-          .UV(new Vector2(2f, 1f), new Vector2(-1.5f, 0f));
+          ?.UV(new Vector2(2f, 1f), new Vector2(-1.5f, 0f));
       }
       InkBurst(p, Fx.Cam() ? -Fx.Cam().transform.forward : Vector3.up, 14, 2f, 6f, .3f, .32f);
       // Capped at 14 here; Crack grows the size and caps it again with its own limit.

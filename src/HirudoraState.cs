@@ -61,8 +61,9 @@ namespace MightGuyMod
         public override void FixedUpdate()
         {
             base.FixedUpdate();
+            // After the launch the hold keeps the recoil's horizontal speed.
             if (isAuthority && characterMotor && !characterMotor.isGrounded)
-                characterMotor.velocity = new Vector3(0, Mathf.Max(characterMotor.velocity.y, -1f), 0);
+                characterMotor.velocity = new Vector3(launched ? characterMotor.velocity.x : 0, Mathf.Max(characterMotor.velocity.y, -1f), launched ? characterMotor.velocity.z : 0);
             if (!pushing && fixedAge >= Seal)
             {
                 pushing = true;

@@ -53,7 +53,7 @@ namespace MightGuyMod
             // clear, any target can show a burst again immediately.
             if (lastByTarget.Count > 128) lastByTarget.Clear();
 
-            if (big)
+            if (big && !light)
             {
                 // An attacker's second big hit within BigGap shows as regular. The downgrade
                 // leaves the timestamp alone, so the gap always runs from the last big hit

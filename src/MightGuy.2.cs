@@ -381,6 +381,7 @@ public sealed class EntryRibbon : MonoBehaviour
         pts.Add(new P { p = p, t = now });
     }
     public void End() { ending = true; }
+    private void OnDestroy() { if (mesh) Destroy(mesh); }
 
     private void LateUpdate()
     {

@@ -802,7 +802,7 @@ namespace MightGuyMod
                     img.color = new Color(rc.r, rc.g, rc.b, 0.95f);
                 }
             }
-            badge.gameObject.SetActive(false);
+            badge.gameObject.SetActive(EighthUsed(body));
         }
         public GuyGates()
         {

@@ -738,6 +738,7 @@ namespace MightGuyMod
                     Vector3 v = characterMotor.velocity;
                     v.y = characterBody.jumpPower;
                     characterMotor.velocity = v;
+                    jumped = true;
                     // An ordinary jump is counted on the motor, so it uses the body's own jump
                     // budget.
                     characterMotor.jumpCount++;

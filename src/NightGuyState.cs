@@ -194,11 +194,11 @@ namespace MightGuyMod
                 else
                 {
                     act = new ActionPlay { clip = "skl1_e1", startF = 8, endF = 30, duration = Recover };
-                    // Setting recovered stops the per-step freeze in FixedUpdate from zeroing the
-                    // miss hop.
-                    v.PlayAction(act); recovered = true;
+                    v.PlayAction(act);
                 }
             }
+            // Setting recovered stops the per-step freeze in FixedUpdate from zeroing the miss hop.
+            if (miss) recovered = true;
             aura = NightAura.Find(characterBody); if (aura) aura.Flare();
             var dr = DragonFx.Find(characterBody);
             if (dr) { if (miss) dr.Dissipate(); else dr.Strike(point); }

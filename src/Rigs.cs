@@ -536,7 +536,7 @@ namespace MightGuyMod
             var mesh = new Mesh { name = "MightGuy_" + d.name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             int n = d.v.Length / 3;
             var v = new Vector3[n]; var nm = new Vector3[n]; var uv = new Vector2[n]; var w = new BoneWeight[n];
-            bool eyeCard = d.name.Contains("eye_l_") || d.name.Contains("eye_r_");
+            bool eyeCard = d.name != null && (d.name.Contains("eye_l_") || d.name.Contains("eye_r_"));
             for (int i = 0; i < n; i++)
             {
                 v[i] = new Vector3(d.v[i * 3], d.v[i * 3 + 1], d.v[i * 3 + 2]);

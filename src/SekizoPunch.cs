@@ -73,10 +73,10 @@ namespace MightGuyMod
                 var b = characterBody;
                 Vector3 p = b.corePosition + dir * 0.8f;
                 float len = Tuning.SekizoRange.Value;
-                // Terrain cuts the reach to the hit distance + 1.5, with a minimum of 3. A wall 1
-                // m away gives 3, and one 5 m away gives 6.5.
+                // Terrain cuts the reach to the hit distance + 1.5, with a minimum of 3, never past
+                // the range. A wall 1 m away gives 3, and one 5 m away gives 6.5.
                 if (Physics.SphereCast(b.corePosition, 0.5f, dir, out var hit, len, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                    len = Mathf.Max(3f, hit.distance + 1.5f);
+                    len = Mathf.Min(len, Mathf.Max(3f, hit.distance + 1.5f));
                 GuyFx.SekizoPrism(p, dir, len, Tuning.SekizoWidth.Value);
                 Snd.Sfx("SekizoPunch", gameObject);
                 if (NetworkServer.active)
