@@ -188,7 +188,7 @@ namespace MightGuyMod
         }
         void SheathDriveFray(VaporSheath sh)
         {
-            Vector3 F = dir, G = strikeAt >= 0f ? strikePoint : (body ? body.corePosition + dir * 3f : transform.position);
+            Vector3 F = dir, G = DrivePoint;
             for (int k = 0; k < 26; k++)
             {
                 float u = Random.Range(0f, 1f);
@@ -316,6 +316,8 @@ namespace MightGuyMod
             QuadAnim.Play(GuyFx.SoftAdd, p, p, Vector3.one * 7f, Vector3.one * 1.4f, Quaternion.identity, true, new Color(1f, 0.35f, 0.2f, 0.9f), sh + 0.05f, 0, 0);
             QuadAnim.Play(GuyFx.SoftAdd, p, p, Vector3.one * 3.5f, Vector3.one * 0.9f, Quaternion.identity, true, new Color(1f, 0.95f, 0.9f, 1f), sh + 0.05f, 0, 0);
         }
+        /// <summary>The strike point, or 3 ahead of the body before any strike.</summary>
+        Vector3 DrivePoint => strikeAt >= 0f ? strikePoint : (body ? body.corePosition + dir * 3f : transform.position);
         public void Burst()
         {
             if (burstAt < 0f)
@@ -323,7 +325,7 @@ namespace MightGuyMod
                 burstAt = Time.time; Shatter(1f);
                 // The sheath is handed to Drive and the reference cleared. SheathUpdate then
                 // returns early, and OnDestroy no longer kills it.
-                if (sheath) { sheath.Drive(strikeAt >= 0f ? strikePoint : (body ? body.corePosition + dir * 3f : transform.position), dir, Pass09.DS_DriveDur, SheathDriveFray); sheath = null; }
+                if (sheath) { sheath.Drive(DrivePoint, dir, Pass09.DS_DriveDur, SheathDriveFray); sheath = null; }
             }
         }
         /// <summary>
