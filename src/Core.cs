@@ -11,7 +11,7 @@ using UnityEngine.AddressableAssets;
 
 namespace MightGuyMod
 {
-    // Pass 09: the "air cloak" (MightGuy_TigerSheath / _DragonSheath). A hollow tapered sleeve of membrane
+    // The "air cloak" (MightGuy_TigerSheath / _DragonSheath). A hollow tapered sleeve of membrane
     // trailing behind an anchor, drawn as one closed mesh per layer.
     public sealed class VaporSheath : MonoBehaviour
     {
@@ -435,7 +435,7 @@ namespace MightGuyMod
         }
     }
 
-    public static class Pass09
+    public static class FxLook
     {
         // Sleeve look.
         public static bool TigerSheath = true;
@@ -472,7 +472,7 @@ namespace MightGuyMod
         public static float DS_BunchLen = 0.35f, DS_BunchR = 1.35f;
         public static float DS_Drive = 50f, DS_DriveDur = 0.16f;
 
-        // ---- Emitter-ribbon look (Pass 06) -------------------------------------------- defaults = current look
+        // ---- Emitter-ribbon look ------------------------------------------------------ defaults = current look
         public static int ER_Orient = 0;
         public static float ER_Drop = 0f;
         public static float ER_Life = 0.34f, ER_W0 = 0.6f, ER_W1 = 1.05f, ER_W2 = 0.45f, ER_Peak = 0.35f;

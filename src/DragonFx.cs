@@ -7,7 +7,7 @@ namespace MightGuyMod
     /// <summary>
     /// The night fire as a dragon built from a volume mesh: a rigid head on a
     /// spine-driven neck, tapering back to a tail, with eyes, vapor and flame wisps.
-    /// It spawns its own renderers (GuyFx.P7Part) parented to its own GameObject.
+    /// It spawns its own renderers (GuyFx.VolPart) parented to its own GameObject.
     /// </summary>
     public sealed class DragonFx : MonoBehaviour
     {
@@ -90,8 +90,8 @@ namespace MightGuyMod
             f.bodyMesh = vm.Instance("DragonBody");
             f.rimMesh = vm.Instance("DragonRim");
             f.wv = new Vector3[vm.v.Length]; f.cb = new Color[vm.v.Length]; f.cr = new Color[vm.v.Length];
-            f.brd = GuyFx.P7Part(go.transform, f.bodyMesh, GuyFx.P7DragonBody, "dragonBody");
-            f.rrd = GuyFx.P7Part(go.transform, f.rimMesh, GuyFx.P7DragonRim, "dragonRim");
+            f.brd = GuyFx.VolPart(go.transform, f.bodyMesh, GuyFx.VolDragonBody, "dragonBody");
+            f.rrd = GuyFx.VolPart(go.transform, f.rimMesh, GuyFx.VolDragonRim, "dragonRim");
             float zf = float.MaxValue, zb = float.MinValue;
             foreach (Vector3 vv in vm.v) { zf = Mathf.Min(zf, vv.z); zb = Mathf.Max(zb, vv.z); }
             // The snout is the minimum z. lenTotal is the full z extent.
@@ -128,7 +128,7 @@ namespace MightGuyMod
             }
             Plugin.Log.LogInfo("MIGHTGUY_DRAGON make verts=" + vm.v.Length + " len=" + f.lenTotal.ToString("0.0")
                 + " eyes=" + f.haveEyes + (f.haveEyes ? " L=" + f.eyeL.ToString("0.0") + " R=" + f.eyeR.ToString("0.0") : ""));
-            if (Pass09.DragonSheath) f.MakeSheath();
+            if (FxLook.DragonSheath) f.MakeSheath();
             // One pass at spawn places the vertices before the first render.
             f.LateUpdate();
             return f;
@@ -138,9 +138,9 @@ namespace MightGuyMod
         {
             sheath = VaporSheath.Make("MightGuyDragonSheath");
             sheath.Tag = "night";
-            sheath.Add(GuyFx.MVapA, new Color(0.42f, 0.02f, 0.03f, 1f), 1.0f, 1.00f, Pass09.DS_ADeep, 0f, 0.12f, 0.26f, 0f, 2.2f, 0f);
-            sheath.Add(GuyFx.MVapA, new Color(0.62f, 0.05f, 0.04f, 1f), 0.8f, 0.72f, Pass09.DS_AInner, 0f, 0.05f, 0.36f, 2.3f, 3.0f, 0.6f);
-            sheath.Add(GuyFx.MVapAdd, new Color(1f, 0.17f, 0.07f, 1f), 1.05f, 0.95f, Pass09.DS_ARim, 3.0f, 0f, 0.26f, 1.2f, 2.5f, 0f);
+            sheath.Add(GuyFx.MVapA, new Color(0.42f, 0.02f, 0.03f, 1f), 1.0f, 1.00f, FxLook.DS_ADeep, 0f, 0.12f, 0.26f, 0f, 2.2f, 0f);
+            sheath.Add(GuyFx.MVapA, new Color(0.62f, 0.05f, 0.04f, 1f), 0.8f, 0.72f, FxLook.DS_AInner, 0f, 0.05f, 0.36f, 2.3f, 3.0f, 0.6f);
+            sheath.Add(GuyFx.MVapAdd, new Color(1f, 0.17f, 0.07f, 1f), 1.05f, 0.95f, FxLook.DS_ARim, 3.0f, 0f, 0.26f, 1.2f, 2.5f, 0f);
             sheath.StreamMat = GuyFx.MAir; sheath.StreamColor = new Color(1f, 0.3f, 0.15f, 1f);
         }
         // Per-frame sheath state, driven by the current tip/axis/timing.
@@ -151,36 +151,36 @@ namespace MightGuyMod
             // This is the sheath radius factor relative to full charge. At s 0.204 it is 0.6, and
             // at ChargeScale it is 1.
             float scm = sc / Mathf.Max(0.01f, ChargeScale);
-            sheath.Anchor = tip - hdir * headW * Pass09.DS_Start;
+            sheath.Anchor = tip - hdir * headW * FxLook.DS_Start;
             // After a strike, the sheath axis holds the launch direction.
             sheath.Axis = strikeAt >= 0f ? F : Vector3.Slerp(hdir, F, ck).normalized;
             // Only the body with effective authority gets the depth layers.
             bool auth = body && body.hasEffectiveAuthority;
-            sheath.DepthA = auth ? Pass09.DS_DepthA : 0f;
-            sheath.DepthB = auth ? Pass09.DS_DepthB : 0f;
-            sheath.R0 = Pass09.DS_R0 * scm; sheath.R1 = Pass09.DS_R1 * scm; sheath.R2 = Pass09.DS_R2 * scm;
-            sheath.Swell = Pass09.DS_Swell;
-            sheath.Length = Pass09.DS_Len;
-            sheath.FrontFade = Pass09.DS_Front; sheath.TailFrom = Pass09.DS_Tail;
-            sheath.Undulate = Pass09.DS_Und; sheath.Sag = Pass09.DS_Sag * ck;
-            sheath.NearA = Pass09.DS_NearA; sheath.NearB = Pass09.DS_NearB;
-            sheath.HasClear = true; sheath.ClearAt = G; sheath.ClearRadius = Pass09.DS_Clear; sheath.ClearAlpha = Pass09.DS_ClearA;
+            sheath.DepthA = auth ? FxLook.DS_DepthA : 0f;
+            sheath.DepthB = auth ? FxLook.DS_DepthB : 0f;
+            sheath.R0 = FxLook.DS_R0 * scm; sheath.R1 = FxLook.DS_R1 * scm; sheath.R2 = FxLook.DS_R2 * scm;
+            sheath.Swell = FxLook.DS_Swell;
+            sheath.Length = FxLook.DS_Len;
+            sheath.FrontFade = FxLook.DS_Front; sheath.TailFrom = FxLook.DS_Tail;
+            sheath.Undulate = FxLook.DS_Und; sheath.Sag = FxLook.DS_Sag * ck;
+            sheath.NearA = FxLook.DS_NearA; sheath.NearB = FxLook.DS_NearB;
+            sheath.HasClear = true; sheath.ClearAt = G; sheath.ClearRadius = FxLook.DS_Clear; sheath.ClearAlpha = FxLook.DS_ClearA;
             // burst2 eases from 0 to 1 across the hold time, which is clamped to 0.1–1 s.
             float burst2 = strikeAt >= 0f
                 ? GuyFx.SS(0f, 1f, (now - strikeAt) / Mathf.Max(0.05f, Mathf.Clamp(Tuning.NightGuyHold.Value, 0.1f, 1f))) : 0f;
-            sheath.LenMul = Mathf.Lerp(0.3f, 1f, gk) * Mathf.Lerp(1f, Pass09.DS_BunchLen, burst2);
-            sheath.RMul = Mathf.Lerp(1f, Pass09.DS_BunchR, burst2);
+            sheath.LenMul = Mathf.Lerp(0.3f, 1f, gk) * Mathf.Lerp(1f, FxLook.DS_BunchLen, burst2);
+            sheath.RMul = Mathf.Lerp(1f, FxLook.DS_BunchR, burst2);
             sheath.Flick = 1f + burst2 * 1.5f;
             sheath.AlphaMul = fade * Mathf.Lerp(0.2f, 1f, gk);
-            sheath.Streams = Mathf.RoundToInt(Pass09.DS_Streams); sheath.StreamW = Pass09.DS_StreamW;
-            sheath.StreamLife = Pass09.DS_StreamLife; sheath.StreamU = 0.22f; sheath.StreamOut = 1f;
+            sheath.Streams = Mathf.RoundToInt(FxLook.DS_Streams); sheath.StreamW = FxLook.DS_StreamW;
+            sheath.StreamLife = FxLook.DS_StreamLife; sheath.StreamU = 0.22f; sheath.StreamOut = 1f;
             // re-tune layer alphas + gap each frame (cheap) so the slider reacts
             if (sheath.layers.Count >= 3)
             {
-                sheath.layers[0].alpha = Pass09.DS_ADeep;
-                sheath.layers[1].alpha = Pass09.DS_AInner;
-                sheath.layers[2].alpha = Pass09.DS_ARim;
-                foreach (var ly in sheath.layers) ly.gap = Pass09.DS_Gap;
+                sheath.layers[0].alpha = FxLook.DS_ADeep;
+                sheath.layers[1].alpha = FxLook.DS_AInner;
+                sheath.layers[2].alpha = FxLook.DS_ARim;
+                foreach (var ly in sheath.layers) ly.gap = FxLook.DS_Gap;
             }
             // The sheath measures only at full charge before the strike, the same window
             // DragonAxis samples.
@@ -198,7 +198,7 @@ namespace MightGuyMod
                 // Puffs start somewhere between a random point on a ring and the strike point,
                 // then are pushed along the launch direction.
                 Vector3 start = Vector3.Lerp(ringC + rad * rr * Random.Range(0.3f, 1f), G, Random.Range(0.3f, 0.8f));
-                GuyFx.SteamPuff(start, F * Random.Range(Pass09.DS_Drive * 0.5f, Pass09.DS_Drive) + rad * Random.Range(4f, 12f) + Vector3.up * Random.Range(0f, 4f),
+                GuyFx.SteamPuff(start, F * Random.Range(FxLook.DS_Drive * 0.5f, FxLook.DS_Drive) + rad * Random.Range(4f, 12f) + Vector3.up * Random.Range(0f, 4f),
                     Random.Range(3f, 5f), Random.Range(0.4f, 0.65f),
                     (k % 3 == 0) ? new Color(1f, 0.3f, 0.14f, 0.6f) : new Color(0.62f, 0.04f, 0.03f, 0.62f));
             }
@@ -325,7 +325,7 @@ namespace MightGuyMod
                 burstAt = Time.time; Shatter(1f);
                 // The sheath is handed to Drive and the reference cleared. SheathUpdate then
                 // returns early, and OnDestroy no longer kills it.
-                if (sheath) { sheath.Drive(DrivePoint, dir, Pass09.DS_DriveDur, SheathDriveFray); sheath = null; }
+                if (sheath) { sheath.Drive(DrivePoint, dir, FxLook.DS_DriveDur, SheathDriveFray); sheath = null; }
             }
         }
         /// <summary>
@@ -545,7 +545,7 @@ namespace MightGuyMod
                 // vm.a from 0.7 to 1 fades the tail end out.
                 float tf = 1f - GuyFx.SS(0.7f, 1f, vm.a[idx]); // feathered tail tip
                 float to = nkR * bn * tf * g * Mathf.Lerp(0.25f, 1f, gk) * keepK[idx];
-                if (Pass09.DragonSheath && ra > HeadLen) to *= Pass09.DS_NeckAlpha;   // the sheath is the body there
+                if (FxLook.DragonSheath && ra > HeadLen) to *= FxLook.DS_NeckAlpha;   // the sheath is the body there
                 if (ck > 0f && strikeAt < 0f)
                 {
                     // While charging, fade what covers the crosshair or the character.

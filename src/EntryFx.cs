@@ -70,7 +70,7 @@ namespace MightGuyMod
             Vector3 tip = (t ? t.position : core + dir) + dir * 0.35f;
             var cam = Fx.Cam();
             float fade = cam ? QuadAnim.NearFade(cam.transform.position, tip, 0.4f) : 1f;
-            float endOn = fade * Mathf.Lerp(EntryEndOnFloor, 1f, P6Shape.EndOn(dir, 1.8f)); // 入力を向いている時だけ出す
+            float endOn = fade * Mathf.Lerp(EntryEndOnFloor, 1f, TweenShape.EndOn(dir, 1.8f)); // 入力を向いている時だけ出す
             Quaternion rot = Quaternion.LookRotation(dir);
             // 最初は小さく、0.3秒で75%→115%へ伸ばす。
             float grow = Mathf.Lerp(0.75f, 1.15f, Mathf.SmoothStep(0, 1, Mathf.Clamp01(elapsed / 0.3f)));
@@ -115,12 +115,12 @@ namespace MightGuyMod
             accF += Time.deltaTime * 22f;
             if (Ribbon)
             {
-                if (!rib) { rib = EntryRibbon.Make(f == GuyForm.None ? (Pass09.ER_Boost > 1f ? GuyFx.MAirDarkBold : GuyFx.MAirDark) : (Pass09.ER_Boost > 1f ? GuyFx.MAirBold : GuyFx.MAir), f == GuyForm.None ? new Color(0.86f, 0.9f, 0.95f, Pass09.ER_Boost > 1f ? 1f : 0.8f) : GuyFx.FormColor(f) * new Color(1f, 1f, 1f, 0.85f)); rib.nearSize = 3f; rib.alpha = Pass09.ER_Alpha; rib.wHead = Pass09.ER_W0; rib.wMid = Pass09.ER_W1; rib.wTail = Pass09.ER_W2; rib.life = Pass09.ER_Life; rib.shoulder = Pass09.ER_Shoulder; rib.peakAt = Pass09.ER_Peak; rib.nearSize = Pass09.ER_Near; rib.headRamp = Pass09.ER_Ramp; rib.flatten = Pass09.ER_Flat; rib.nearOverride = Pass09.ER_NearO; rib.orient = Pass09.ER_Orient; }
+                if (!rib) { rib = EntryRibbon.Make(f == GuyForm.None ? (FxLook.ER_Boost > 1f ? GuyFx.MAirDarkBold : GuyFx.MAirDark) : (FxLook.ER_Boost > 1f ? GuyFx.MAirBold : GuyFx.MAir), f == GuyForm.None ? new Color(0.86f, 0.9f, 0.95f, FxLook.ER_Boost > 1f ? 1f : 0.8f) : GuyFx.FormColor(f) * new Color(1f, 1f, 1f, 0.85f)); rib.nearSize = 3f; rib.alpha = FxLook.ER_Alpha; rib.wHead = FxLook.ER_W0; rib.wMid = FxLook.ER_W1; rib.wTail = FxLook.ER_W2; rib.life = FxLook.ER_Life; rib.shoulder = FxLook.ER_Shoulder; rib.peakAt = FxLook.ER_Peak; rib.nearSize = FxLook.ER_Near; rib.headRamp = FxLook.ER_Ramp; rib.flatten = FxLook.ER_Flat; rib.nearOverride = FxLook.ER_NearO; rib.orient = FxLook.ER_Orient; }
                 // 芯の筋。
-                if (!rib2 && Pass09.ER_CoreAlpha > 0f) { rib2 = EntryRibbon.Make(GuyFx.MAir, f == GuyForm.None ? new Color(1f, 1f, 1f, 1f) : Color.Lerp(GuyFx.FormColor(f), Color.white, 0.5f)); rib2.nearSize = 3f; rib2.alpha = Pass09.ER_CoreAlpha; rib2.wHead = Pass09.ER_W0 * Pass09.ER_CoreW; rib2.wMid = Pass09.ER_W1 * Pass09.ER_CoreW; rib2.wTail = Pass09.ER_W2 * Pass09.ER_CoreW; rib2.life = Pass09.ER_Life * 0.8f; rib2.peakAt = Pass09.ER_Peak; rib2.nearSize = Pass09.ER_Near; rib2.headRamp = Pass09.ER_Ramp; rib2.flatten = Pass09.ER_Flat; rib2.nearOverride = Pass09.ER_NearO; rib2.orient = Pass09.ER_Orient; }
+                if (!rib2 && FxLook.ER_CoreAlpha > 0f) { rib2 = EntryRibbon.Make(GuyFx.MAir, f == GuyForm.None ? new Color(1f, 1f, 1f, 1f) : Color.Lerp(GuyFx.FormColor(f), Color.white, 0.5f)); rib2.nearSize = 3f; rib2.alpha = FxLook.ER_CoreAlpha; rib2.wHead = FxLook.ER_W0 * FxLook.ER_CoreW; rib2.wMid = FxLook.ER_W1 * FxLook.ER_CoreW; rib2.wTail = FxLook.ER_W2 * FxLook.ER_CoreW; rib2.life = FxLook.ER_Life * 0.8f; rib2.peakAt = FxLook.ER_Peak; rib2.nearSize = FxLook.ER_Near; rib2.headRamp = FxLook.ER_Ramp; rib2.flatten = FxLook.ER_Flat; rib2.nearOverride = FxLook.ER_NearO; rib2.orient = FxLook.ER_Orient; }
                 // The ribbon head trails behind the core, opposite the input direction, and is
                 // lowered by ER_Drop.
-                var headPt = core - dir * Pass09.ER_Back - Vector3.up * Pass09.ER_Drop;
+                var headPt = core - dir * FxLook.ER_Back - Vector3.up * FxLook.ER_Drop;
                 rib.Feed(headPt);
                 if (rib2) rib2.Feed(headPt);
             }
@@ -134,7 +134,7 @@ namespace MightGuyMod
                     accS -= 1f;
                     Vector3 tail = core - dir * Random.Range(0.5f, 1.5f) + right * Random.Range(-0.4f, 0.4f) + up * Random.Range(-0.4f, 0.4f);
                     var rs = GuyFx.AlongCam(tail, -dir);
-                    P6Shape.Play(GuyFx.StrokeMesh(), f == GuyForm.None ? GuyFx.MAirDark : GuyFx.MAir, tail, tail - dir * 2.5f,
+                    TweenShape.Play(GuyFx.StrokeMesh(), f == GuyForm.None ? GuyFx.MAirDark : GuyFx.MAir, tail, tail - dir * 2.5f,
                         rs, rs, new Vector3(3.5f, 1.6f, 1f), new Vector3(7.5f, 0.7f, 1f), f == GuyForm.None ? new Color(0.86f, 0.9f, 0.95f, 0.8f) : GuyFx.FormColor(f) * new Color(1f, 1f, 1f, 0.85f), 0.26f, 0.05f, 0.3f, 2f, false, false)
                         ?.UV(Vector2.one, new Vector2(-3f, 0f));
                 }

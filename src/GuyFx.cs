@@ -52,14 +52,14 @@ namespace MightGuyMod {
     static Texture2D airTex, inkTex, tornTex, bandTex, glassTex, grayFlame, furTex, streakTex2, puffTex;
     static Material distort;
     static bool distortTried;
-    static Material p7Rim, p7Body, p7Gap, p7DragonBody, p7DragonRim, p7Shade;
+    static Material volRim, volBody, volGap, volDragonBody, volDragonRim, volShade;
     static Texture2D stripeTex;
-    static Material p7Stripe;
+    static Material volStripe;
     static Texture2D vapTex;
     static readonly List<Ghost> ghosts = new List<Ghost>();
     static readonly List<CrackDecal> cracks = new List<CrackDecal>();
-    static readonly Dictionary<string, Mesh> p6Mesh = new Dictionary<string, Mesh>();
-    static readonly Dictionary<string, Material> p6Mat = new Dictionary<string, Material>();
+    static readonly Dictionary<string, Mesh> shapeMeshes = new Dictionary<string, Mesh>();
+    static readonly Dictionary<string, Material> shapeMats = new Dictionary<string, Material>();
     /// <summary>
     /// Most bones appear twice, so in SeventhSteam spine gets 1 draw in 11 and each other entry 2
     /// in 11.
@@ -552,8 +552,8 @@ namespace MightGuyMod {
       _ = new object[] { FanMat, ColMat, SoftAdd, StreakMat, RingMat, NightMat, Band, Flame, Petal, FireOrange, FireOrangeAdd, FireRed, SmokeFlame, ColumnMat, ConeMat, WindMat, StormFx.Mesh("tiger_head.json"), StormFx.Mesh("tiger_tail.json"), HirudoraLook.HeadMat, HirudoraLook.TailMat };
       HirudoraLook.WarmRender();
       NightAura.Warm();
-      PrewarmP6();
-      PrewarmP7();
+      PrewarmShapes();
+      PrewarmVolumes();
       _ = new object[] { CrackTex, WispMat };
       Plugin.Log.LogInfo("MIGHTGUY_FX prewarm ms=" + sw.ElapsedMilliseconds.ToString());
     }
@@ -671,7 +671,7 @@ namespace MightGuyMod {
       up.Normalize();
       var left = Vector3.Cross(dir, up);
       // The flame count comes from the setting when DragonSheath is on, otherwise 3.
-      for (int i = Pass09.DragonSheath ? Mathf.RoundToInt(Pass09.DS_TrailFlames) : 3, k = 0; k < i; k++) {
+      for (int i = FxLook.DragonSheath ? Mathf.RoundToInt(FxLook.DS_TrailFlames) : 3, k = 0; k < i; k++) {
         // nightPhase is static, so the spiral carries on from one call to the next rather than
         // restarting.
         nightPhase += .45f;
@@ -1134,16 +1134,16 @@ namespace MightGuyMod {
 
     // ---- 程序网格（按 key 缓存） ----
     static Mesh Build(string key, List<Vector3> v, List<Vector2> uv, List<Color> c, List<int> t) {
-      var m = new Mesh { name = "MightGuyP6_" + key };
+      var m = new Mesh { name = "MightGuyShape_" + key };
       m.SetVertices(v); m.SetUVs(0, uv); m.SetColors(c); m.SetTriangles(t, 0);
       m.RecalculateBounds(); m.RecalculateNormals();
       // Stored under the key, so the getters return this mesh next time.
-      p6Mesh[key] = m;
+      shapeMeshes[key] = m;
       return m;
     }
     public static Mesh ArcMesh(float sweep, float inner) {
       string key = "arc" + sweep + "_" + inner;
-      if (p6Mesh.TryGetValue(key, out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue(key, out var cached) && cached) return cached;
       // About one step per 6 degrees, and never fewer than 8, so a 210-degree sweep gives 35.
       int steps = Mathf.Max(8, (int)(sweep / 6f));
       var v = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>(); var t = new List<int>();
@@ -1165,7 +1165,7 @@ namespace MightGuyMod {
     }
     public static Mesh RingMesh(float inner, int reps = 3) {
       string key = "ring" + inner + "_" + reps;
-      if (p6Mesh.TryGetValue(key, out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue(key, out var cached) && cached) return cached;
       const int steps = 64;
       var v = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>(); var t = new List<int>();
       // There are steps + 1 columns. The last repeats the first position but with u = reps, so a
@@ -1183,7 +1183,7 @@ namespace MightGuyMod {
     }
     public static Mesh SoftRingMesh(float inner, int reps = 6) {
       string key = "sring" + inner + "_" + reps;
-      if (p6Mesh.TryGetValue(key, out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue(key, out var cached) && cached) return cached;
       const int steps = 72;
       var v = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>(); var t = new List<int>();
       // Three radii with alpha 0, 1, 0, so the band fades towards both edges.
@@ -1210,7 +1210,7 @@ namespace MightGuyMod {
       return Build(key, v, uv, c, t);
     }
     public static Mesh ConeMesh() {
-      if (p6Mesh.TryGetValue("cone", out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue("cone", out var cached) && cached) return cached;
       const int around = 32, rings = 8;
       var v = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>(); var t = new List<int>();
       for (int r = 0; r <= rings; r++) for (int i = 0; i <= around; i++) {
@@ -1231,7 +1231,7 @@ namespace MightGuyMod {
       return Build("cone", v, uv, c, t);
     }
     public static Mesh RayMesh() {
-      if (p6Mesh.TryGetValue("ray", out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue("ray", out var cached) && cached) return cached;
       var v = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>(); var t = new List<int>();
       const int steps = 6;
       Vector2[] corners = { new Vector2(-1f, -1f), new Vector2(1f, -1f), new Vector2(1f, 1f), new Vector2(-1f, 1f) };
@@ -1255,7 +1255,7 @@ namespace MightGuyMod {
     }
     public static Mesh HelixMesh(float turns, float endR, float w) {
       string key = "helix" + turns + "_" + endR + "_" + w;
-      if (p6Mesh.TryGetValue(key, out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue(key, out var cached) && cached) return cached;
       // About 40 steps a turn and at least 24, so 2.5 turns gives 100.
       int steps = Mathf.Max(24, (int)(turns * 40f));
       var v = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>(); var t = new List<int>();
@@ -1276,7 +1276,7 @@ namespace MightGuyMod {
       return Build(key, v, uv, c, t);
     }
     public static Mesh DomeMesh() {
-      if (p6Mesh.TryGetValue("dome", out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue("dome", out var cached) && cached) return cached;
       const int around = 40, rings = 12;
       var v = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>(); var t = new List<int>();
       for (int r = 0; r <= rings; r++) for (int i = 0; i <= around; i++) {
@@ -1295,7 +1295,7 @@ namespace MightGuyMod {
       return Build("dome", v, uv, c, t);
     }
     public static Mesh CardMesh() {
-      if (p6Mesh.TryGetValue("card", out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue("card", out var cached) && cached) return cached;
       var v = new List<Vector3> { new Vector3(-.5f, -.5f, 0f), new Vector3(.5f, -.5f, 0f), new Vector3(.5f, .5f, 0f), new Vector3(-.5f, .5f, 0f) };
       var uv = new List<Vector2> { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) };
       var c = new List<Color> { Color.white, Color.white, Color.white, Color.white };
@@ -1303,7 +1303,7 @@ namespace MightGuyMod {
       return Build("card", v, uv, c, t);
     }
     public static Mesh StrokeMesh() {
-      if (p6Mesh.TryGetValue("stroke", out var cached) && cached) return cached;
+      if (shapeMeshes.TryGetValue("stroke", out var cached) && cached) return cached;
       // x runs from 0 to 1, so scaling x stretches forward from the start point, unlike the
       // centred card.
       var v = new List<Vector3> { new Vector3(0f, -.5f, 0f), new Vector3(1f, -.5f, 0f), new Vector3(1f, .5f, 0f), new Vector3(0f, .5f, 0f) };
@@ -1314,10 +1314,10 @@ namespace MightGuyMod {
     }
 
     // ---- 网格特效材质（按 key 缓存） ----
-    public static Material P6(string key, Texture tex, bool add, int queue = 3001, float soft = 0f, bool overlay = false) {
+    public static Material ShapeMat(string key, Texture tex, bool add, int queue = 3001, float soft = 0f, bool overlay = false) {
       // Cached by key alone. A later call with the same key gets the first material, whatever
       // texture, blend, queue or flags it passes.
-      if (p6Mat.TryGetValue(key, out var m) && m) return m;
+      if (shapeMats.TryGetValue(key, out var m) && m) return m;
       m = add ? Fx.Additive(tex) : Fx.AlphaTex(tex);
       m = Fx.Soft3D(m, soft > 0f ? soft : 0f, queue, true);
       // Without a soft distance, the soft-particle keyword and fade are switched off, so the mesh
@@ -1327,24 +1327,24 @@ namespace MightGuyMod {
         m.SetFloat("_InvFade", 0f);
       }
       if (overlay) m.SetInt("_ZTest", (int)CompareFunction.Always);
-      return p6Mat[key] = m;
+      return shapeMats[key] = m;
     }
-    public static Material MAir => P6("air", AirTex, true, 3004, 0f, false);
-    public static Material MAirDark => P6("airdark", AirTex, false, 3003, 0f, false);
-    public static Material MInk => P6("ink", InkTex, false, 3010, 0f, false);
-    public static Material MInkAdd => P6("inkadd2", SmoothStreak, true, 3011, 0f, false);
-    public static Material MTorn => P6("torn", TornTex, true, 3005, 0f, false);
-    public static Material MTornDust => P6("torndust", TornTex, false, 2995, 1.2f, false);
-    public static Material MBand => P6("band", BandTex, false, 3006, 0f, false);
-    public static Material MGlass => P6("glass", GlassTex, true, 3007, 0f, false);
-    public static Material MFlame => P6("flame", GrayFlame, true, 3008, 0f, false);
-    public static Material MFlameA => P6("flameA", GrayFlame, false, 3002, 0f, false);
-    public static Material MFur => P6("fur", FurTex, true, 3006, 0f, false);
-    public static Material MCloud => P6("cloud", StormTex("2efb_hdr_hdr01_00_0.png"), true, 3004, 0f, false);
-    public static Material MCloudA => P6("cloudA", StormTex("2efb_hdr_hdr01_00_0.png"), false, 3003, 0f, false);
-    public static Material MBrush => P6("brush", StormTex("2efb_hdr_tailbl_0.png"), false, 3009, 0f, false);
-    public static Material MPuff => P6("puff", PuffTex, true, 3005, 0f, false);
-    public static Material MPuffA => P6("puffA", PuffTex, false, 3004, 0f, false);
+    public static Material MAir => ShapeMat("air", AirTex, true, 3004, 0f, false);
+    public static Material MAirDark => ShapeMat("airdark", AirTex, false, 3003, 0f, false);
+    public static Material MInk => ShapeMat("ink", InkTex, false, 3010, 0f, false);
+    public static Material MInkAdd => ShapeMat("inkadd2", SmoothStreak, true, 3011, 0f, false);
+    public static Material MTorn => ShapeMat("torn", TornTex, true, 3005, 0f, false);
+    public static Material MTornDust => ShapeMat("torndust", TornTex, false, 2995, 1.2f, false);
+    public static Material MBand => ShapeMat("band", BandTex, false, 3006, 0f, false);
+    public static Material MGlass => ShapeMat("glass", GlassTex, true, 3007, 0f, false);
+    public static Material MFlame => ShapeMat("flame", GrayFlame, true, 3008, 0f, false);
+    public static Material MFlameA => ShapeMat("flameA", GrayFlame, false, 3002, 0f, false);
+    public static Material MFur => ShapeMat("fur", FurTex, true, 3006, 0f, false);
+    public static Material MCloud => ShapeMat("cloud", StormTex("2efb_hdr_hdr01_00_0.png"), true, 3004, 0f, false);
+    public static Material MCloudA => ShapeMat("cloudA", StormTex("2efb_hdr_hdr01_00_0.png"), false, 3003, 0f, false);
+    public static Material MBrush => ShapeMat("brush", StormTex("2efb_hdr_tailbl_0.png"), false, 3009, 0f, false);
+    public static Material MPuff => ShapeMat("puff", PuffTex, true, 3005, 0f, false);
+    public static Material MPuffA => ShapeMat("puffA", PuffTex, false, 3004, 0f, false);
 
     /// <summary>游戏自带的扭曲材质，只尝试加载一次。</summary>
     public static Material Distort {
@@ -1364,11 +1364,11 @@ namespace MightGuyMod {
       }
     }
 
-    public static void PrewarmP6() {
+    public static void PrewarmShapes() {
       _ = new object[] { MAir, MAirDark, MInk, MInkAdd, MTorn, MTornDust, MBand, MGlass, MFlame, MFlameA, MFur, MCloud, MCloudA, MBrush, Distort,
         ArcMesh(210f, .35f), ArcMesh(150f, .45f), ArcMesh(300f, .55f), RingMesh(.55f, 3), RingMesh(.8f, 4), ConeMesh(), RayMesh(),
         HelixMesh(2.5f, .35f, .5f), HelixMesh(1.5f, .6f, .35f), DomeMesh(), StrokeMesh(), CardMesh(), MPuff, MPuffA, MangaHit.FocusMat() };
-      P6Shape.Warm(160);
+      TweenShape.Warm(160);
     }
 
     /// <summary>沿 along 方向、正面尽量朝向镜头的朝向。</summary>
@@ -1392,17 +1392,17 @@ namespace MightGuyMod {
       if (dir.sqrMagnitude < 1e-6f) return;
       dir.Normalize();
       var rot = AlongCam(from + dir * len * .5f, dir);
-      P6Shape.Play(StrokeMesh(), ink ? MInk : MInkAdd, from, from + dir * travel, rot, rot,
+      TweenShape.Play(StrokeMesh(), ink ? MInk : MInkAdd, from, from + dir * travel, rot, rot,
         new Vector3(len * .55f, w, 1f), new Vector3(len, w * .7f, 1f), c, life, .08f, .35f, 2f, false, false);
     }
 
     /// <summary>撕裂状冲击环，法线方向随机自转。</summary>
-    public static P6Shape TornRing(Vector3 p, Vector3 normal, float r0, float r1, Color c, float life, bool dust = false, float inner = .55f) {
+    public static TweenShape TornRing(Vector3 p, Vector3 normal, float r0, float r1, Color c, float life, bool dust = false, float inner = .55f) {
       var rot = Quaternion.FromToRotation(Vector3.up, normal.sqrMagnitude > .0001f ? normal.normalized : Vector3.up)
         * Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
       // c is a copy, so dimming alpha by 15% leaves the caller's colour alone.
       c.a *= .85f;
-      var s = P6Shape.Play(RingMesh(inner, 3), dust ? MTornDust : MTorn, p, p, rot,
+      var s = TweenShape.Play(RingMesh(inner, 3), dust ? MTornDust : MTorn, p, p, rot,
         rot * Quaternion.Euler(0f, UnityEngine.Random.Range(-25f, 25f), 0f),
         Vector3.one * r0, Vector3.one * r1, c, life, .04f, .35f, 1.6f, false, false);
       // Play can return no shape; that is passed on instead of chaining.
@@ -1429,7 +1429,7 @@ namespace MightGuyMod {
       ShockDomeFx.Play(ground, r1, c, life, MCloud, 3f, 0f);
       if (body.HasValue) ShockDomeFx.Play(ground, r1 * .97f, body.Value, life * .9f, MCloudA, 1.3f, .2f);
       if (distortion && Distort)
-        P6Shape.Play(DomeMesh(), Distort, ground, ground, Quaternion.identity, Quaternion.identity,
+        TweenShape.Play(DomeMesh(), Distort, ground, ground, Quaternion.identity, Quaternion.identity,
           Vector3.one * r1 * .2f, Vector3.one * r1 * 1.05f, Color.white, life * .8f, .05f, .5f, 2.2f, false, true);
     }
 
@@ -1469,7 +1469,7 @@ namespace MightGuyMod {
       if (dir.y > -.3f) InkBurst(p, dir, 9, .55f * scale, 2.4f * scale, .16f * scale, .22f);
       if (down) return;
       var rot = Quaternion.LookRotation(-dir);
-      P6Shape.Play(ConeMesh(), MAir, p - dir * .3f, p + dir * .6f, rot, rot,
+      TweenShape.Play(ConeMesh(), MAir, p - dir * .3f, p + dir * .6f, rot, rot,
         new Vector3(.6f, .6f, .6f) * scale, new Vector3(2.6f, 2.6f, 3.4f) * scale, new Color(1f, 1f, 1f, .7f),
         .22f, .03f, .3f, 2f, false, false)?.UV(new Vector2(1f, 1f), new Vector2(0f, -5f)).EndOnFade(1, 1.8f);
       for (int i = 0; i < 5; i++)
@@ -1524,7 +1524,7 @@ namespace MightGuyMod {
     public static void SekizoRays(Vector3 o, Vector3 dir, float len, float width) {
       void Ray(Vector3 from, Vector3 d, float l, float w, float roll, float life, float alpha, float delay) {
         var rot = Quaternion.LookRotation(d) * Quaternion.Euler(0f, 0f, roll);
-        var s = P6Shape.Play(RayMesh(), MGlass, from, from + d * .4f, rot, rot,
+        var s = TweenShape.Play(RayMesh(), MGlass, from, from + d * .4f, rot, rot,
           new Vector3(w * .5f, w * .5f, l * .12f), new Vector3(w, w, l), new Color(1f, .97f, .95f, alpha),
           life, .02f, .4f, 6f, false, false);
         if (s) {
@@ -1747,7 +1747,7 @@ namespace MightGuyMod {
       TornRing(p, dir, 1f, r, new Color(1f, 1f, 1f, .85f), .45f, false, .7f);
       for (int i = 0; i < 4; i++) {
         var rot = Quaternion.LookRotation(Quaternion.Euler(0f, i * 90f + UnityEngine.Random.Range(-20f, 20f), 0f) * Vector3.forward) * Quaternion.Euler(-70f, 0f, 0f);
-        P6Shape.Play(HelixMesh(1.5f, .6f, .35f), MCloud, fr + Vector3.up, fr + Vector3.up * 3f, rot, rot * Quaternion.Euler(0f, 0f, 90f),
+        TweenShape.Play(HelixMesh(1.5f, .6f, .35f), MCloud, fr + Vector3.up, fr + Vector3.up * 3f, rot, rot * Quaternion.Euler(0f, 0f, 90f),
           Vector3.one * 2f, new Vector3(r * .5f, r * .5f, r * .6f), W, .8f, .05f, .4f, 2f, false, false)
           ?.UV(new Vector2(2f, 1f), new Vector2(-1.5f, 0f));
       }
@@ -1776,7 +1776,7 @@ namespace MightGuyMod {
       if (m.HasProperty("_VertexColorOn")) m.SetFloat("_VertexColorOn", 1f);
       if (m.HasProperty("_VertexAlphaOn")) m.SetFloat("_VertexAlphaOn", 1f);
       // 0 turns culling off. Cull() then sets 2 (back faces) on the materials meant to be
-      // one-sided; P7Gap and the dragon body stay two-sided.
+      // one-sided; VolGap and the dragon body stay two-sided.
       m.SetInt("_Cull", 0);
       return m;
     }
@@ -1784,13 +1784,13 @@ namespace MightGuyMod {
       m.SetInt("_Cull", mode);
       return m;
     }
-    public static Material P7Rim { get { return p7Rim ? p7Rim : (p7Rim = Cull(VC(Fx.Additive(Texture2D.whiteTexture), 3014), 2)); } }
-    public static Material P7Body { get { return p7Body ? p7Body : (p7Body = Cull(VC(Fx.AlphaTex(Texture2D.whiteTexture), 3011), 2)); } }
-    public static Material P7Gap { get { return p7Gap ? p7Gap : (p7Gap = VC(Fx.AlphaTex(Fx.Soft == null ? null : Texture2D.whiteTexture), 3015)); } }
-    public static Material P7Shade { get { return p7Shade ? p7Shade : (p7Shade = Cull(VC(Fx.AlphaTex(Texture2D.whiteTexture), 3012), 2)); } }
-    public static Material P7DragonBody { get { return p7DragonBody ? p7DragonBody : (p7DragonBody = VC(Fx.AlphaTex(StormTex("5guveff1_ryu01_00_0.png")), 3001)); } }
-    public static Material P7DragonRim { get { return p7DragonRim ? p7DragonRim : (p7DragonRim = Cull(VC(Fx.Additive(StormTex("5guveff1_ryu01_00_0.png")), 3006), 2)); } }
-    public static Material P7Stripe { get { return p7Stripe ? p7Stripe : (p7Stripe = Cull(VC(Fx.AlphaTex(StripeTex), 3013), 2)); } }
+    public static Material VolRim { get { return volRim ? volRim : (volRim = Cull(VC(Fx.Additive(Texture2D.whiteTexture), 3014), 2)); } }
+    public static Material VolBody { get { return volBody ? volBody : (volBody = Cull(VC(Fx.AlphaTex(Texture2D.whiteTexture), 3011), 2)); } }
+    public static Material VolGap { get { return volGap ? volGap : (volGap = VC(Fx.AlphaTex(Fx.Soft == null ? null : Texture2D.whiteTexture), 3015)); } }
+    public static Material VolShade { get { return volShade ? volShade : (volShade = Cull(VC(Fx.AlphaTex(Texture2D.whiteTexture), 3012), 2)); } }
+    public static Material VolDragonBody { get { return volDragonBody ? volDragonBody : (volDragonBody = VC(Fx.AlphaTex(StormTex("5guveff1_ryu01_00_0.png")), 3001)); } }
+    public static Material VolDragonRim { get { return volDragonRim ? volDragonRim : (volDragonRim = Cull(VC(Fx.Additive(StormTex("5guveff1_ryu01_00_0.png")), 3006), 2)); } }
+    public static Material VolStripe { get { return volStripe ? volStripe : (volStripe = Cull(VC(Fx.AlphaTex(StripeTex), 3013), 2)); } }
 
     public static void TigerPoint(Vector3 p) {
       QuadAnim.Play(SoftAdd, p, p, Vector3.one * 7f, Vector3.one * 1.2f, Quaternion.identity, true, new Color(1f, 1f, 1f, 1f), TigerFx.PointBeat + .04f);
@@ -1829,12 +1829,12 @@ namespace MightGuyMod {
       }
     }
 
-    public static void PrewarmP7() {
-      _ = new object[] { P7Stripe, P7Shade, P7Rim, P7Body, P7Gap, P7DragonBody, P7DragonRim, VolMesh.Load("tiger3d.json"), VolMesh.Load("tiger3d_gaps.json"), VolMesh.Load("dragon_body.json") };
-      PrewarmP9();
+    public static void PrewarmVolumes() {
+      _ = new object[] { VolStripe, VolShade, VolRim, VolBody, VolGap, VolDragonBody, VolDragonRim, VolMesh.Load("tiger3d.json"), VolMesh.Load("tiger3d_gaps.json"), VolMesh.Load("dragon_body.json") };
+      PrewarmSheaths();
     }
 
-    public static MeshRenderer P7Part(Transform parent, Mesh mesh, Material mat, string name) {
+    public static MeshRenderer VolPart(Transform parent, Mesh mesh, Material mat, string name) {
       var go = new GameObject(name);
       go.transform.SetParent(parent, false);
       go.AddComponent<MeshFilter>().sharedMesh = mesh;
@@ -1893,7 +1893,7 @@ namespace MightGuyMod {
       var up = Vector3.ProjectOnPlane(Vector3.up, dir);
       var rot = Quaternion.LookRotation(dir, up.sqrMagnitude > .01f ? up : Vector3.forward);
       float w = width * SekizoBig;
-      var s = P6Shape.Play(RayMesh(), MGlass, o, o + dir * .5f, rot, rot,
+      var s = TweenShape.Play(RayMesh(), MGlass, o, o + dir * .5f, rot, rot,
         new Vector3(w * .45f, w * .45f, len * .15f), new Vector3(w, w, len), new Color(1f, .97f, .95f, .85f),
         .48f, .02f, .4f, 6f, false, false);
       if (s) s.UV(new Vector2(1f, 2f), new Vector2(0f, -6f));
@@ -1921,7 +1921,7 @@ namespace MightGuyMod {
       if (grounded) {
         var at = origin;
         if (BlastBubble && Distort)
-          P6Shape.Play(DomeMesh(), Distort, at, at, Quaternion.identity, Quaternion.identity, Vector3.one * .8f * scale,
+          TweenShape.Play(DomeMesh(), Distort, at, at, Quaternion.identity, Quaternion.identity, Vector3.one * .8f * scale,
             new Vector3(5.5f, 2.2f, 5.5f) * scale, Color.white, .26f, .05f, .4f, 2.2f, false, true);
         for (int i = 0; i < 18; i++) {
           float a = i / 18f * Mathf.PI * 2f + UnityEngine.Random.Range(-.15f, .15f);
@@ -1940,7 +1940,7 @@ namespace MightGuyMod {
       }
       if (BlastBubble && Distort) {
         var q = Quaternion.FromToRotation(Vector3.up, d);
-        P6Shape.Play(DomeMesh(), Distort, origin + d * .6f, origin + d * 2.2f, q, q, Vector3.one * .7f * scale,
+        TweenShape.Play(DomeMesh(), Distort, origin + d * .6f, origin + d * 2.2f, q, q, Vector3.one * .7f * scale,
           new Vector3(3.2f, 4.2f, 3.2f) * scale, Color.white, .24f, .05f, .4f, 2.2f, false, true);
       }
       var side = Vector3.Cross(Vector3.up, d);
@@ -2062,26 +2062,26 @@ namespace MightGuyMod {
         return vapTex;
       }
     }
-    public static Material MVapA => P6("vapA", VaporTex, false, 3000, 0f, false);
-    public static Material MVapAdd => P6("vapAdd", VaporTex, true, 3005, 0f, false);
-    public static Material MVapAHi => P6("vapAHi", VaporTex, false, 3009, 0f, false);
+    public static Material MVapA => ShapeMat("vapA", VaporTex, false, 3000, 0f, false);
+    public static Material MVapAdd => ShapeMat("vapAdd", VaporTex, true, 3005, 0f, false);
+    public static Material MVapAHi => ShapeMat("vapAHi", VaporTex, false, 3009, 0f, false);
     public static Material MAirDarkBold {
       get {
-        var m = P6("airdarkbold", AirTex, false, 3003, 0f, false);
+        var m = ShapeMat("airdarkbold", AirTex, false, 3003, 0f, false);
         // The cached material is shared, so the boost is rewritten on every access and takes
         // whatever value is current then.
-        m.SetFloat("_AlphaBoost", Pass09.ER_Boost);
+        m.SetFloat("_AlphaBoost", FxLook.ER_Boost);
         return m;
       }
     }
     public static Material MAirBold {
       get {
-        var m = P6("airbold", AirTex, true, 3004, 0f, false);
-        m.SetFloat("_AlphaBoost", Pass09.ER_Boost);
+        var m = ShapeMat("airbold", AirTex, true, 3004, 0f, false);
+        m.SetFloat("_AlphaBoost", FxLook.ER_Boost);
         return m;
       }
     }
-    public static void PrewarmP9() {
+    public static void PrewarmSheaths() {
       _ = new object[] { MVapA, MVapAdd, MVapAHi, MAirDarkBold, MAirBold };
     }
 

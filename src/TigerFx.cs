@@ -103,10 +103,10 @@ public sealed class TigerFx : MonoBehaviour {
             for (int i = 0; i < vm.t.Length; i+=3) { revT[i]=vm.t[i]; revT[i+1]=vm.t[i+2]; revT[i+2]=vm.t[i+1]; }
         }
         foreach (var m in new Mesh[]{f.rimMesh,f.bodyMesh,f.shadeMesh,f.stripeMesh}) m.triangles=revT;
-        f.br = GuyFx.P7Part(null, f.bodyMesh, GuyFx.P7Body, "tigerBody");
-        f.hr = GuyFx.P7Part(null, f.shadeMesh, GuyFx.P7Shade, "tigerShade");
-        f.sr = GuyFx.P7Part(null, f.stripeMesh, GuyFx.P7Stripe, "tigerStripes");
-        f.rr = GuyFx.P7Part(null, f.rimMesh, GuyFx.P7Rim, "tigerRim");
+        f.br = GuyFx.VolPart(null, f.bodyMesh, GuyFx.VolBody, "tigerBody");
+        f.hr = GuyFx.VolPart(null, f.shadeMesh, GuyFx.VolShade, "tigerShade");
+        f.sr = GuyFx.VolPart(null, f.stripeMesh, GuyFx.VolStripe, "tigerStripes");
+        f.rr = GuyFx.VolPart(null, f.rimMesh, GuyFx.VolRim, "tigerRim");
         if (f.gm != null) {
             // two eye points: mean of verts on left vs right half of the head (marker quads at left/right eyes)
             Vector3 el=Vector3.zero, er=Vector3.zero; int nl=0, nr=0;
@@ -117,7 +117,7 @@ public sealed class TigerFx : MonoBehaviour {
                 Plugin.Log.LogInfo("MIGHTGUY_TIGER eyes L=" + f.eyeL.ToString("0.00") + " R=" + f.eyeR.ToString("0.00")); }
         }
         if (f.gm != null) { f.gapMesh = f.gm.Instance("TigerGaps"); f.gwv = new Vector3[f.gm.v.Length]; f.cgap = new Color[f.gm.v.Length];
-            f.gr = GuyFx.P7Part(null, f.gapMesh, GuyFx.P7Gap, "tigerGaps"); }
+            f.gr = GuyFx.VolPart(null, f.gapMesh, GuyFx.VolGap, "tigerGaps"); }
         // stripes and gaps share the stripe tint; the shade layer gets the shade tint
         var sprop = new MaterialPropertyBlock(); sprop.SetColor("_TintColor", StripeTint);
         f.sr.SetPropertyBlock(sprop); if (f.gr) f.gr.SetPropertyBlock(sprop);
@@ -125,7 +125,7 @@ public sealed class TigerFx : MonoBehaviour {
         f.hr.SetPropertyBlock(hprop);
         var brp = new MaterialPropertyBlock(); brp.SetColor("_TintColor", new Color(0.94f,0.97f,1f,1f));   // pass 9 body-brighten
         f.br.SetPropertyBlock(brp);
-        if (Pass09.TigerSheath) f.MakeSheath();
+        if (FxLook.TigerSheath) f.MakeSheath();
         // Run one update now so the meshes have world vertices and colours before the first
         // render.
         f.LateUpdate();
@@ -172,9 +172,9 @@ public sealed class TigerFx : MonoBehaviour {
         sheath = VaporSheath.Make("MightGuyTigerSheath");
         sheath.Tag = "hirudora";
         // core -> body -> outer; sizes vs head-R jump against the close flight camera, not the mesh
-        sheath.Add(GuyFx.MVapA, new Color(0.93f,0.96f,1f,1), 1.0f, 1.0f, Pass09.TS_AWhite, 0f,    0.25f, 0.22f, 0f, 1.8f, 0f);  // inner
-        sheath.Add(GuyFx.MVapA, new Color(0.97f,0.99f,1f,1), 1.16f, 0.78f, Pass09.TS_AWhite2, 0f, 0.12f, 0.32f, 2.1f, 2.5f, 0.3f); // outer
-        sheath.Add(GuyFx.MVapAdd, new Color(0.55f,0.8f,1f,1), 1.05f, 0.9f, Pass09.TS_ABlue, 3f, 0f, 0.24f, 1.0f, 2.1f, 0f);
+        sheath.Add(GuyFx.MVapA, new Color(0.93f,0.96f,1f,1), 1.0f, 1.0f, FxLook.TS_AWhite, 0f,    0.25f, 0.22f, 0f, 1.8f, 0f);  // inner
+        sheath.Add(GuyFx.MVapA, new Color(0.97f,0.99f,1f,1), 1.16f, 0.78f, FxLook.TS_AWhite2, 0f, 0.12f, 0.32f, 2.1f, 2.5f, 0.3f); // outer
+        sheath.Add(GuyFx.MVapAdd, new Color(0.55f,0.8f,1f,1), 1.05f, 0.9f, FxLook.TS_ABlue, 3f, 0f, 0.24f, 1.0f, 2.1f, 0f);
         sheath.StreamMat = GuyFx.MAir; sheath.StreamColor = new Color(0.92f,0.97f,1f,1);
         Plugin.Log.LogInfo("MIGHTGUY_P9 tiger sheath headR0=" + headR0.ToString("0.00") + " bounds c=" + b.center.ToString("0.00") + " e=" + e.ToString("0.00")); }
 
@@ -182,22 +182,22 @@ public sealed class TigerFx : MonoBehaviour {
         if (!sheath) return;
         float hr = headR0 * s;
         var b = vm.bounds;
-        sheath.Anchor = pos + dir * ((b.center.z + b.extents.z * Pass09.TS_FrontAt) * s);
+        sheath.Anchor = pos + dir * ((b.center.z + b.extents.z * FxLook.TS_FrontAt) * s);
         sheath.Axis = dir;
-        sheath.R0 = hr * Pass09.TS_R0; sheath.R1 = hr * Pass09.TS_R1; sheath.R2 = hr * Pass09.TS_R2;
-        sheath.Swell = Pass09.TS_Swell; sheath.Length = Pass09.TS_Len; sheath.FrontFade = Pass09.TS_Front; sheath.TailFrom = Pass09.TS_Tail;
-        sheath.Undulate = Pass09.TS_Und; sheath.NearA = Pass09.TS_NearA; sheath.NearB = Pass09.TS_NearB;
-        sheath.HasClear = true; sheath.ClearAt = pos; sheath.ClearRadius = hr * Pass09.TS_Clear; sheath.ClearAlpha = Pass09.TS_ClearA;
+        sheath.R0 = hr * FxLook.TS_R0; sheath.R1 = hr * FxLook.TS_R1; sheath.R2 = hr * FxLook.TS_R2;
+        sheath.Swell = FxLook.TS_Swell; sheath.Length = FxLook.TS_Len; sheath.FrontFade = FxLook.TS_Front; sheath.TailFrom = FxLook.TS_Tail;
+        sheath.Undulate = FxLook.TS_Und; sheath.NearA = FxLook.TS_NearA; sheath.NearB = FxLook.TS_NearB;
+        sheath.HasClear = true; sheath.ClearAt = pos; sheath.ClearRadius = hr * FxLook.TS_Clear; sheath.ClearAlpha = FxLook.TS_ClearA;
         // grow is the entry beat p, so the sheath length starts at 25% and its alpha starts at 0.
         sheath.LenMul = Mathf.Lerp(0.25f, 1f, grow); sheath.AlphaMul = grow;
-        sheath.Streams = Mathf.RoundToInt(Pass09.TS_Streams); sheath.StreamW = Pass09.TS_StreamW; sheath.StreamLife = Pass09.TS_StreamLife; sheath.StreamU = 0.1f; sheath.StreamOut = 1.02f;
+        sheath.Streams = Mathf.RoundToInt(FxLook.TS_Streams); sheath.StreamW = FxLook.TS_StreamW; sheath.StreamLife = FxLook.TS_StreamLife; sheath.StreamU = 0.1f; sheath.StreamOut = 1.02f;
         // Layer indices follow the Add order in MakeSheath: inner white, outer white, blue.
         if (sheath.layers.Count >= 3) {
-            sheath.layers[0].alpha = Pass09.TS_AWhite; sheath.layers[1].alpha = Pass09.TS_AWhite2; sheath.layers[2].alpha = Pass09.TS_ABlue;
-            foreach (var ly in sheath.layers) ly.gap = Pass09.TS_Gap; } }
+            sheath.layers[0].alpha = FxLook.TS_AWhite; sheath.layers[1].alpha = FxLook.TS_AWhite2; sheath.layers[2].alpha = FxLook.TS_ABlue;
+            foreach (var ly in sheath.layers) ly.gap = FxLook.TS_Gap; } }
 
     void SheathFray(VaporSheath sh) {
-        int n = Mathf.RoundToInt(Pass09.TS_Fray);
+        int n = Mathf.RoundToInt(FxLook.TS_Fray);
         var fwd = dir;
         // Puffs spread over 90% of the sheath, with forward speed falling to 55% toward u=0.9.
         // Every third puff is blue.

@@ -379,7 +379,7 @@ namespace MightGuyMod
     }
     // Pooled colliderless shape: one mesh playing one tween, deactivated and returned to the pool when the tween ends.
     // Parts are reused rather than destroyed, and the pool can be filled ahead of time with Warm
-    public sealed class P6Shape : MonoBehaviour
+    public sealed class TweenShape : MonoBehaviour
     {
         public static int Live;
         private MeshFilter mf; private MeshRenderer mr; private MaterialPropertyBlock mpb;
@@ -392,7 +392,7 @@ namespace MightGuyMod
         public Transform follow; public Vector3 followOff;     // a live tween keeps its offset from this transform
         private int fadeAxis;   // 1: forward, 2: up, by axis alignment with the camera forward; 0: no fade
         private float fadeK;
-        private static readonly List<P6Shape> pool = new List<P6Shape>();
+        private static readonly List<TweenShape> pool = new List<TweenShape>();
 
         /// <summary>Fills the pool to at least n parts, so playback does not have to build one.</summary>
         public static void Warm(int n)
@@ -403,16 +403,16 @@ namespace MightGuyMod
             for (int i = have; i < n; i++)
             {
                 // The part survives scene loads; entries destroyed anyway are pruned in Play.
-                GameObject g = new GameObject("MightGuyP6Shape"); Object.DontDestroyOnLoad(g);
-                P6Shape p = g.AddComponent<P6Shape>(); p.mf = g.AddComponent<MeshFilter>(); p.mr = g.AddComponent<MeshRenderer>();
+                GameObject g = new GameObject("MightGuyTweenShape"); Object.DontDestroyOnLoad(g);
+                TweenShape p = g.AddComponent<TweenShape>(); p.mf = g.AddComponent<MeshFilter>(); p.mr = g.AddComponent<MeshRenderer>();
                 p.mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; p.mr.receiveShadows = false;
                 p.mpb = new MaterialPropertyBlock(); pool.Add(p); g.SetActive(false);
             }
         }
-        public static P6Shape Play(Mesh mesh, Material m, Vector3 p0, Vector3 p1, Quaternion r0, Quaternion r1, Vector3 s0, Vector3 s1, Color c, float life, float aIn = .10f, float aOut = .50f, float ease = 2f, bool keepNear = false, bool noTint = false)
+        public static TweenShape Play(Mesh mesh, Material m, Vector3 p0, Vector3 p1, Quaternion r0, Quaternion r1, Vector3 s0, Vector3 s1, Color c, float life, float aIn = .10f, float aOut = .50f, float ease = 2f, bool keepNear = false, bool noTint = false)
         {
             if (!mesh || !m) return null;
-            P6Shape p = null;
+            TweenShape p = null;
             // Scanning backward allows removing destroyed entries mid-loop.
             for (int i = pool.Count - 1; i >= 0; i--)
             {
@@ -424,8 +424,8 @@ namespace MightGuyMod
                 // Play returns null at this cap, and also for a missing mesh or material, so
                 // callers must allow for null.
                 if (pool.Count > 500) return null;   // a runaway caller's limit
-                GameObject g = new GameObject("MightGuyP6Shape"); Object.DontDestroyOnLoad(g);
-                p = g.AddComponent<P6Shape>(); p.mf = g.AddComponent<MeshFilter>(); p.mr = g.AddComponent<MeshRenderer>();
+                GameObject g = new GameObject("MightGuyTweenShape"); Object.DontDestroyOnLoad(g);
+                p = g.AddComponent<TweenShape>(); p.mf = g.AddComponent<MeshFilter>(); p.mr = g.AddComponent<MeshRenderer>();
                 p.mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; p.mr.receiveShadows = false;
                 p.mpb = new MaterialPropertyBlock(); pool.Add(p);
             }
@@ -440,18 +440,18 @@ namespace MightGuyMod
             return p;
         }
         /// <summary>Alpha by where the shape's axis points relative to the camera: 1 when edge on, fading as the axis lines up with the view; k sets how quickly.</summary>
-        public P6Shape EndOnFade(int axis, float k = 2.2f) { fadeAxis = axis; fadeK = k; Tick(); return this; }
+        public TweenShape EndOnFade(int axis, float k = 2.2f) { fadeAxis = axis; fadeK = k; Tick(); return this; }
         public static float EndOn(Vector3 axis, float k)
         {
             Camera c = Fx.Cam(); if (!c) return 1f;
             // Orientation alone, never distance
             return Mathf.Clamp01((1f - Mathf.Abs(Vector3.Dot(axis.normalized, c.transform.forward))) * k);
         }
-        public P6Shape UV(Vector2 tiling, Vector2 scrollPerSecond) { tile = tiling; scroll = scrollPerSecond; Tick(); return this; }
-        public P6Shape Delay(float s) { born += s; Tick(); return this; }     // start the tween this many seconds later
+        public TweenShape UV(Vector2 tiling, Vector2 scrollPerSecond) { tile = tiling; scroll = scrollPerSecond; Tick(); return this; }
+        public TweenShape Delay(float s) { born += s; Tick(); return this; }     // start the tween this many seconds later
         /// <summary>Spins the shape about its own up axis at this rate.</summary>
-        public P6Shape Spin(float degPerSecond) { spin = degPerSecond; return this; }
-        public P6Shape Follow(Transform t, Vector3 off) { follow = t; followOff = off; Tick(); return this; }
+        public TweenShape Spin(float degPerSecond) { spin = degPerSecond; return this; }
+        public TweenShape Follow(Transform t, Vector3 off) { follow = t; followOff = off; Tick(); return this; }
         void LateUpdate() { Tick(); }
         void Tick()
         {

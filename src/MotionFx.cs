@@ -566,7 +566,7 @@ public static class Styles
         // the fur shell around the torso belongs to the Pass07 look only
         TigerBodyFx.Fur3D = !h8;
         HirudoraLook.MaskIn3D = h8 ? 0f : 1f;
-        Pass09.TigerSheath = h8;
+        FxLook.TigerSheath = h8;
 
         bool nd_inside = NightGuyDragonStyle != null && NightGuyDragonStyle.Value == "Inside";
         DragonFx.Centre = nd_inside;
@@ -591,7 +591,7 @@ public static class Styles
         DragonFx.Far = nd_inside ? 6.5f : 8.5f;
         DragonFx.BodyNear = nd_inside ? 5f : 4.5f;
         DragonFx.BodyFar = 9f;
-        Pass09.DragonSheath = nd_inside;
+        FxLook.DragonSheath = nd_inside;
         Plugin.Log.LogInfo($"MIGHTGUY_STYLE Hirudora={(h8 ? "Pass08" : "Pass07")} NightGuyDragon={(nd_inside ? "Inside" : "Pass07")}");
     }
 }
