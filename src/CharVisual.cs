@@ -406,8 +406,8 @@ namespace MightGuyMod
         {
             try
             {
-                var comm = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody");
-                var stock = comm ? comm.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>().itemDisplayRuleSet : null;
+                var commando = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody");
+                var stock = commando ? commando.GetComponent<ModelLocator>().modelTransform.GetComponent<CharacterModel>().itemDisplayRuleSet : null;
                 if (!(bool)stock) return;
                 var t = typeof(ItemDisplayRuleSet);
                 const System.Reflection.BindingFlags BF = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
@@ -836,9 +836,9 @@ namespace MightGuyMod
             }
 
             bool justJumped = false;
-            var moX = Motion;
+            var remote = Motion;
             // A changed JumpSerial marks a jump edge for this frame only.
-            if (moX && moX.JumpSerial != seenJumpSerial) { seenJumpSerial = moX.JumpSerial; justJumped = true; }
+            if (remote && remote.JumpSerial != seenJumpSerial) { seenJumpSerial = remote.JumpSerial; justJumped = true; }
             // An expired action is dropped unless holdEnd is set.
             if (Action != null && !Action.holdEnd && Action.Age >= Action.duration) Action = null;
             if (Action == null)
@@ -989,11 +989,11 @@ namespace MightGuyMod
             if (IdleYaw != 0f) iPel.rotation = Quaternion.AngleAxis(IdleYaw * w, up) * iPel.rotation;
             if (iSp1 && (IdleRoll != 0f || IdlePitch != 0f))
             {
-                var legsSp = Quaternion.AngleAxis(IdleRoll * w, Presentation.forward) * Quaternion.AngleAxis(IdlePitch * w, Presentation.right);
+                var lean = Quaternion.AngleAxis(IdleRoll * w, Presentation.forward) * Quaternion.AngleAxis(IdlePitch * w, Presentation.right);
                 // The thighs are captured before spine1 turns and restored after, so that the lean
                 // leaves the legs as they were.
                 var kl = iTl.rotation; var kr = iTr.rotation;
-                iSp1.rotation = legsSp * iSp1.rotation;
+                iSp1.rotation = lean * iSp1.rotation;
                 iTl.rotation = kl; iTr.rotation = kr;
             }
 
@@ -1314,9 +1314,9 @@ namespace MightGuyMod
                 Vector3 fingDir;
                 if (ArmMode == 1)                                  // Seal: hands at sternum, upper arms alongside
                 {
-                    var like = centre + fwd * SealFwd + up * SealUp + side * sign * 0.035f;
+                    var sealTarget = centre + fwd * SealFwd + up * SealUp + side * sign * 0.035f;
                     var elbow = ua.position + side * sign * 0.5f - up * 0.45f - fwd * 0.1f;
-                    TwoBone(ua, fa, hand, like, elbow, ArmW);
+                    TwoBone(ua, fa, hand, sealTarget, elbow, ArmW);
                     fingDir = up;
                 }
                 else                                               // Reach dash: point forward, arm nearly straight
@@ -1330,10 +1330,10 @@ namespace MightGuyMod
                     TwoBone(ua, fa, hand, ua.position + tgt * chain * 1.1f, ua.position + side * sign * 0.3f - up * 0.6f, ArmW);
                     fingDir = Vector3.ProjectOnPlane(up, d).normalized;
                 }
-                var f0 = FirstChild(hand, " finger2") ?? FirstChild(hand, " finger1");
-                if (f0 && fingDir.sqrMagnitude > 0.01f)
+                var finger = FirstChild(hand, " finger2") ?? FirstChild(hand, " finger1");
+                if (finger && fingDir.sqrMagnitude > 0.01f)
                 {
-                    var c = f0.position - hand.position;
+                    var c = finger.position - hand.position;
                     // The hand turns so its finger points along fingDir, at 80% of the arm weight.
                     if (c.sqrMagnitude > 1e-6f)
                         hand.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(c, fingDir), ArmW * 0.8f) * hand.rotation;
@@ -1401,7 +1401,7 @@ namespace MightGuyMod
             capeIdx = found.ToArray();
             capeIdle = new Quaternion[capeIdx.Length];
             var clip = Anim ? Anim.GetClip("nut0") : null;
-            var walkNow = capeIdx.Select(i => bones[i].localRotation).ToArray();
+            var before = capeIdx.Select(i => bones[i].localRotation).ToArray();
             if (clip)
             {
                 var rp = Rig.localPosition;
@@ -1413,7 +1413,7 @@ namespace MightGuyMod
             for (int k = 0; k < capeIdx.Length; k++)
             {
                 capeIdle[k] = bones[capeIdx[k]].localRotation;
-                bones[capeIdx[k]].localRotation = walkNow[k];
+                bones[capeIdx[k]].localRotation = before[k];
             }
         }
         static bool preCullHooked;
@@ -1458,11 +1458,11 @@ namespace MightGuyMod
             flatF = flatF.sqrMagnitude > 0.01f ? flatF.normalized : Vector3.forward;
             var right = Vector3.Cross(Vector3.up, flatF);
             var sp1 = Bone("spine1");
-            var hL = Bone("l upperarm");
-            var hR = Bone("r upperarm");
-            if (g.headUp > 0f && ShoulderLevel > 0f && sp1 && hL && hR)
+            var armL = Bone("l upperarm");
+            var armR = Bone("r upperarm");
+            if (g.headUp > 0f && ShoulderLevel > 0f && sp1 && armL && armR)
             {
-                var flat = Vector3.ProjectOnPlane(hR.position - hL.position, flatF);
+                var flat = Vector3.ProjectOnPlane(armR.position - armL.position, flatF);
                 if (flat.sqrMagnitude > 1e-4f)
                     sp1.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(flat, right, flatF) * ShoulderLevel * k, flatF) * sp1.rotation;
             }
@@ -1471,9 +1471,9 @@ namespace MightGuyMod
             if (g.headUp > 0f && neck && head)
             {
                 // The target up is tilted back by HeadBack degrees about the level right axis.
-                var backW = Quaternion.AngleAxis(-HeadBack, right) * Vector3.up;
+                var targetUp = Quaternion.AngleAxis(-HeadBack, right) * Vector3.up;
                 var now = head.TransformDirection(headUpLocal);
-                neck.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(now, backW), g.headUp * k) * neck.rotation;
+                neck.rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(now, targetUp), g.headUp * k) * neck.rotation;
                 // turn the head back toward the body's facing
                 if (headFwdLocal.sqrMagnitude > 0.5f)
                 {
@@ -1527,12 +1527,12 @@ namespace MightGuyMod
             for (int i = 0; i < bones.Length; i++) if (bones[i] != root && bones[i].IsChildOf(root)) sub.Add(i);
             faceIdx = sub.ToArray();
             var p0 = Rig.localPosition; var r0 = Rig.localRotation;
-            var wAll = bones.Select(t => t.localRotation).ToArray();
-            var wP = bones.Select(t => t.localPosition).ToArray();
+            var savedRot = bones.Select(t => t.localRotation).ToArray();
+            var savedPos = bones.Select(t => t.localPosition).ToArray();
             clip.SampleAnimation(Rig.gameObject, clip.length);
             facePos = faceIdx.Select(i => bones[i].localPosition).ToArray();
             faceRot = faceIdx.Select(i => bones[i].localRotation).ToArray();
-            for (int i = 0; i < bones.Length; i++) { bones[i].localRotation = wAll[i]; bones[i].localPosition = wP[i]; }
+            for (int i = 0; i < bones.Length; i++) { bones[i].localRotation = savedRot[i]; bones[i].localPosition = savedPos[i]; }
             Rig.localPosition = p0; Rig.localRotation = r0;
         }
 
@@ -1584,13 +1584,13 @@ namespace MightGuyMod
             var clip = Anim.GetClip(g.clip);
             if (!clip) { Gest = null; return; }
             bool grounded = Grounded;
-            float spd = body && Motion ? new Vector2(Motion.Velocity.x, Motion.Velocity.z).sqrMagnitude : 0f;
+            float speedSq = body && Motion ? new Vector2(Motion.Velocity.x, Motion.Velocity.z).sqrMagnitude : 0f;
             // A committed gesture past its Play point is cut to TailYield seconds once flat speed
             // tops 2 m/s (sqrMagnitude 4). At 0.14 that gives an age of 1.0 and a new duration of
             // 1.14.
-            if (g.commit && age > g.Play && spd > 4f && g.duration - age > TailYield) { g.duration = age + TailYield; g.fadeOut = TailYield; }
+            if (g.commit && age > g.Play && speedSq > 4f && g.duration - age > TailYield) { g.duration = age + TailYield; g.fadeOut = TailYield; }
             float gate = Mathf.Clamp01(age / Mathf.Max(0.0001f, g.fadeIn)) * Mathf.Clamp01((g.duration - age) / g.fadeOut);
-            bool stand = grounded && spd < 1.2f;
+            bool stand = grounded && speedSq < 1.2f;
             // Legs take the gesture when committed on the ground, when standing still with
             // fullBodyWhenStill, or inside the legsFrom to legsUntil window. Otherwise only the
             // upper body does.
@@ -1602,17 +1602,17 @@ namespace MightGuyMod
             var sp0 = Bone("spine");
             var hpl = Bone("l thigh");
             var hpr = Bone("r thigh");
-            bool wasHPL = sp0 && hpl && hpr;
-            var hipL0 = wasHPL ? hpl.position : Vector3.zero;
-            var hipR0 = wasHPL ? hpr.position : Vector3.zero;
-            var hipLR = wasHPL ? hpl.rotation : Quaternion.identity;
-            var hipRR = wasHPL ? hpr.rotation : Quaternion.identity;
+            bool haveHips = sp0 && hpl && hpr;
+            var hipL0 = haveHips ? hpl.position : Vector3.zero;
+            var hipR0 = haveHips ? hpr.position : Vector3.zero;
+            var hipLR = haveHips ? hpl.rotation : Quaternion.identity;
+            var hipRR = haveHips ? hpr.rotation : Quaternion.identity;
             var rigP = Rig.localPosition;
             var rigR = Rig.localRotation;
             clip.SampleAnimation(Rig.gameObject, g.Frame / 30f);
             Rig.localPosition = rigP;
             Rig.localRotation = rigR;
-            var rel = wasHPL ? Quaternion.Inverse(Rig.rotation) * sp0.rotation : Quaternion.identity;
+            var rel = haveHips ? Quaternion.Inverse(Rig.rotation) * sp0.rotation : Quaternion.identity;
             for (int i = 0; i < bones.Length; i++)
             {
                 if (bones[i] == Rig) continue;
@@ -1624,7 +1624,7 @@ namespace MightGuyMod
                 bones[i].localPosition = Vector3.Lerp(cachePos[i], bones[i].localPosition, wi);
                 bones[i].localRotation = Quaternion.Slerp(cacheRot[i], bones[i].localRotation, wi);
             }
-            if (wasHPL && AttackSpineFix)
+            if (haveHips && AttackSpineFix)
             {
                 // When the legs are not following, the spine is turned toward the clip's rotation
                 // relative to the rig, weighted by gate times (1 - legWeight). The thighs are then
@@ -1663,17 +1663,17 @@ namespace MightGuyMod
                 float gk = gate * legWeight;
                 if (gk > 0.001f) KickExtras(g, gk);
             }
-            if (RideActive && wasHPL)
+            if (RideActive && haveHips)
             {
                 hpl.SetPositionAndRotation(hipL0, hipLR);
                 hpr.SetPositionAndRotation(hipR0, hipRR);
             }
             // This cross-fades out of the snapshot PlayGesture took, using an inverted smoothstep
-            // over snapLen. While snapLen is 0 sauto is 1 and the blend is skipped.
-            float sauto = snapLen > 0f ? (Time.time - snapFrom) / snapLen : 1f;
-            if (sauto < 1f && snapPos != null && snapPos.Length == bones.Length)
+            // over snapLen. While snapLen is 0 snapT is 1 and the blend is skipped.
+            float snapT = snapLen > 0f ? (Time.time - snapFrom) / snapLen : 1f;
+            if (snapT < 1f && snapPos != null && snapPos.Length == bones.Length)
             {
-                float inv = 1f - sauto * sauto * (3f - 2f * sauto);
+                float inv = 1f - snapT * snapT * (3f - 2f * snapT);
                 for (int i = 0; i < bones.Length; i++)
                 {
                     if (bones[i] == Rig) continue;

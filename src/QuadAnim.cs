@@ -94,9 +94,9 @@ namespace MightGuyMod
             // Stills ramp in, then fade linearly to zero at f = 1.
             float a = anim ? (f < 0.12f ? f / 0.12f : 1f) * (f > 0.8f ? (1f - f) / 0.2f : 1f)
                            : (f < 0.12f ? f / 0.12f : 1f - (f - 0.12f) / 0.88f);
-            var camp = Fx.Cam();
+            var viewCam = Fx.Cam();
             // The x scale stands in for the quad's size.
-            if (camp) a *= NearFade(camp.transform.position, transform.position, transform.localScale.x);
+            if (viewCam) a *= NearFade(viewCam.transform.position, transform.position, transform.localScale.x);
             if (anim)
             {
                 // Min keeps the column index inside the atlas.

@@ -178,17 +178,17 @@ namespace MightGuyMod
         }
         /// <summary>Burnt body group: the host's meshes except the _body_ ones, plus the burnt model's. A null ragTexture
         /// keeps the burnt model's own rag.</summary>
-        static void BuildBurnt(GameObject root, Transform[] bones, string name, IEnumerable<MeshData> head, string bodyTexture, string ragTexture = null)
+        static void BuildBurnt(GameObject root, Transform[] bones, string name, IEnumerable<MeshData> hostMeshes, string bodyTexture, string ragTexture = null)
         {
             if (!Media.HasModel("GB")) return;
-            var w = new GameObject(name); w.transform.SetParent(root.transform, false);
+            var group = new GameObject(name); group.transform.SetParent(root.transform, false);
             // Meshes with no name are kept. The host's _body_ meshes give way to the burnt
             // model's.
-            foreach (var m in head) if (m.name == null || !m.name.Contains("_body_")) BuildMesh(m, w.transform, bones, root.transform);
+            foreach (var m in hostMeshes) if (m.name == null || !m.name.Contains("_body_")) BuildMesh(m, group.transform, bones, root.transform);
             foreach (var m in Media.Model("GB").meshes)
                 BuildMesh(new MeshData { name = m.name + "_" + name, texture = m.texture != null && m.texture.Contains("5guvbody2_0") ? bodyTexture : m.texture != null && m.texture.Contains("5guvrag2_0") && ragTexture != null ? ragTexture : m.texture,
-                    color = m.color, v = m.v, n = m.n, uv = m.uv, bw = m.bw, bi = m.bi, tri = m.tri }, w.transform, bones, root.transform);
-            w.SetActive(false);
+                    color = m.color, v = m.v, n = m.n, uv = m.uv, bw = m.bw, bi = m.bi, tri = m.tri }, group.transform, bones, root.transform);
+            group.SetActive(false);
         }
 
         static bool IsFlameCard(string texture) => texture != null && (texture.Contains("5guvfire") || texture.Contains("5guvbrow") || texture.Contains("hairwhite"));
@@ -333,12 +333,12 @@ namespace MightGuyMod
             foreach (var m in data.meshes) BuildMesh(m, skin.transform, bones, root.transform);
             // Earned skins: each model is dumped into the same bone space, so it is built onto the same bones.
             var groups = new Dictionary<string, List<MeshData>>() { [Family] = data.meshes.ToList() };
-            foreach (var (inh, model) in new[] { ("G7", "G7"), ("G8", "G8"), ("GW", "GW"), ("GW7", "GW7") })
+            foreach (var (id, model) in new[] { ("G7", "G7"), ("G8", "G8"), ("GW", "GW"), ("GW7", "GW7") })
                 if (Media.HasModel(model))
                 {
                     // "G7" becomes "Skin7", "GW" becomes "SkinW" and "GW7" becomes "SkinW7",
                     // matching GroupNames.
-                    var w = new GameObject("Skin" + inh.Substring(1)); w.transform.SetParent(root.transform, false);
+                    var group = new GameObject("Skin" + id.Substring(1)); group.transform.SetParent(root.transform, false);
                     // the G8's hair card is either swapped for HairTexture or replaced by the base model's hair
                     var modelMeshes = new List<MeshData>();
                     foreach (var m in Media.Model(model).meshes)
@@ -359,9 +359,9 @@ namespace MightGuyMod
                     // The base model's _kami_ meshes stand in for the dropped kami01 cards.
                     if (model == "G8" && EighthNormalHair)
                         foreach (var m in data.meshes) if (m.name != null && m.name.Contains("_kami_")) modelMeshes.Add(m);
-                    foreach (var m in modelMeshes) BuildMesh(m, w.transform, bones, root.transform);
-                    groups[inh] = modelMeshes;
-                    w.SetActive(false);
+                    foreach (var m in modelMeshes) BuildMesh(m, group.transform, bones, root.transform);
+                    groups[id] = modelMeshes;
+                    group.SetActive(false);
                 }
             // Burnt groups reuse the mesh lists built above, so the burnt G8 keeps whichever hair
             // was chosen.
@@ -465,9 +465,9 @@ namespace MightGuyMod
                     m.SetFloat("_FresnelBoost", SeventhRim);
                     if (m.HasProperty("_FresnelMask"))
                     {
-                        var rm = Media.Texture(sevFlush ? "Storm_5guvbody2_skinmask.png" : "Storm_2guvbody_flushmask.png");
+                        var mask = Media.Texture(sevFlush ? "Storm_5guvbody2_skinmask.png" : "Storm_2guvbody_flushmask.png");
                         // A missing mask falls back to black.
-                        m.SetTexture("_FresnelMask", rm ? rm : Texture2D.blackTexture);
+                        m.SetTexture("_FresnelMask", mask ? mask : Texture2D.blackTexture);
                     }
                 }
             // Runs after the flush block, so a flame card's colour and specular win. HairCutoff is
