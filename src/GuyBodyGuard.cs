@@ -53,23 +53,22 @@ namespace MightGuyMod
             if (!bodyEsm) bodyEsm = EntityStateMachine.FindByCustomName(gameObject, "Body");
             // Base state only.
             if (bodyEsm && !(bodyEsm.state is MightGuyMain)) return;
-            var g = motor.Motor.GroundingStatus;
-            Collider ground = g.GroundCollider;
+            Collider ground = motor.Motor.GroundingStatus.GroundCollider;
             if (!ground) return;
-            var by = ground.GetComponentInParent<CharacterBody>();
-            if (!by || by == body) return;
-            Vector3 o = body.corePosition - by.corePosition;
-            o.y = 0f;
+            var under = ground.GetComponentInParent<CharacterBody>();
+            if (!under || under == body) return;
+            Vector3 away = body.corePosition - under.corePosition;
+            away.y = 0f;
             // With the two cores almost stacked (less than 0.1 apart horizontally), his facing is
             // used as the push direction.
-            if (o.sqrMagnitude < 0.01f) o = body.transform.forward;
-            o.Normalize();
+            if (away.sqrMagnitude < 0.01f) away = body.transform.forward;
+            away.Normalize();
             // Without this, grounding would snap him back onto the body on the next tick.
             motor.Motor.ForceUnground(0.1f);
             Vector3 v = motor.velocity;
             // Horizontal: move him off at walk speed.
-            v.x = o.x * 7f;
-            v.z = o.z * 7f;
+            v.x = away.x * 7f;
+            v.z = away.z * 7f;
             // A fall already faster than 2 is kept.
             v.y = Mathf.Min(v.y, -2f);   // no rising while sliding off
             motor.velocity = v;
@@ -101,26 +100,25 @@ namespace MightGuyMod
 
             // 2) Is the camera inside a heavy body other than his?
             int count = Physics.OverlapSphereNonAlloc(p, 0.35f, buf, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
-            bool clip = false;
+            bool inside = false;
             for (int i = 0; i < count; i++)
             {
                 var hb = buf[i] ? buf[i].GetComponent<HurtBox>() : null;
-                if (hb && hb.healthComponent && hb.healthComponent.body && hb.healthComponent.body != b && Combat.IsHeavy(hb.healthComponent.body)) { clip = true; break; }
+                if (hb && hb.healthComponent && hb.healthComponent.body && hb.healthComponent.body != b && Combat.IsHeavy(hb.healthComponent.body)) { inside = true; break; }
             }
 
             // 3) Pull: move the camera in front of the nearest other body between him and the camera.
-            if (clip)
+            if (inside)
             {
                 var d = p - target;
-                float l = d.magnitude;
-                if (l > 0.01f)
+                float dist = d.magnitude;
+                if (dist > 0.01f)
                 {
-                    Vector3 dir = d / l;
-                    float floor = CamMinPivot;
+                    Vector3 dir = d / dist;
                     // RaycastAll returns hits in no set order, so the nearest is found in the loop
                     // below.
-                    RaycastHit[] hits = Physics.RaycastAll(target, dir, l, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
-                    float nearest = l;
+                    RaycastHit[] hits = Physics.RaycastAll(target, dir, dist, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide);
+                    float nearest = dist;
                     foreach (var h in hits)
                     {
                         var hb = h.collider ? h.collider.GetComponent<HurtBox>() : null;
@@ -129,7 +127,7 @@ namespace MightGuyMod
                     // Stops 0.35 in front of the hit, the probe radius, but never nearer to the
                     // target than CamMinPivot, even if that still leaves the camera inside the
                     // body.
-                    p = target + dir * Mathf.Max(floor, nearest - 0.35f);
+                    p = target + dir * Mathf.Max(CamMinPivot, nearest - 0.35f);
                 }
             }
 

@@ -136,9 +136,9 @@ namespace MightGuyMod
             if (done) return;
             float step = speed * Time.fixedDeltaTime;
             // terrain stops the tiger once it has cleared the caster
-            if (travelled > 8f && Physics.SphereCast(pos, 0.7f, dir, out var wh, step + 0.5f,
+            if (travelled > 8f && Physics.SphereCast(pos, 0.7f, dir, out var wallHit, step + 0.5f,
                     LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-            { End(wh.point - dir * 0.5f, "terrain"); return; }
+            { End(wallHit.point - dir * 0.5f, "terrain"); return; }
             // The range check comes after the move, so the tiger can pass max range by up to one
             // step.
             pos += dir * step; travelled += step;

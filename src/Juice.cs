@@ -12,7 +12,7 @@ namespace MightGuyMod
     public sealed class SparkFx : FxBase
     {
         private GameObject flash;
-        private Renderer fr;
+        private Renderer flashR;
         private MaterialPropertyBlock mpb;
 
         protected override void Begin()
@@ -38,11 +38,11 @@ namespace MightGuyMod
             ps.Emit(14);
             // flash
             flash = Fx.Quad(transform, Fx.Glow, "Flash");
-            fr = flash.GetComponent<Renderer>();
+            flashR = flash.GetComponent<Renderer>();
             // The tint is set per renderer, so the shared glow material is never changed.
             mpb = new MaterialPropertyBlock();
             mpb.SetColor("_TintColor", new Color(1f, 0.9f, 0.6f, 1f));
-            fr.SetPropertyBlock(mpb);
+            flashR.SetPropertyBlock(mpb);
         }
 
         private void LateUpdate()
@@ -55,7 +55,7 @@ namespace MightGuyMod
             float t = Mathf.Clamp01(1f - Age / 0.16f);
             flash.transform.localScale = Vector3.one * 0.8f * data.scale * (0.55f + 0.45f * Mathf.Sqrt(t));
             mpb.SetColor("_TintColor", new Color(1f, 0.9f, 0.6f, t * t));
-            fr.SetPropertyBlock(mpb);
+            flashR.SetPropertyBlock(mpb);
             // A deactivated flash is still non-null, so this method keeps running after the flash
             // is hidden.
             flash.SetActive(t > 0f);
@@ -65,34 +65,34 @@ namespace MightGuyMod
     // Camera-facing glow flash that widens as it fades.
     public sealed class FlashFx : FxBase
     {
-        private GameObject q;
-        private Renderer qr;
+        private GameObject flash;
+        private Renderer flashR;
         private MaterialPropertyBlock mpb;
-        private Color c;
+        private Color color;
 
         protected override void Begin()
         {
             life = 0.3f;
-            c = data.color;
+            color = data.color;
             // A zero alpha counts as no colour given and becomes white. Otherwise only RGB is
             // used, because alpha comes from t.
-            if (c.a <= 0f) c = Color.white;
-            q = Fx.Quad(transform, Fx.Glow, "Flash");
-            qr = q.GetComponent<Renderer>();
+            if (color.a <= 0f) color = Color.white;
+            flash = Fx.Quad(transform, Fx.Glow, "Flash");
+            flashR = flash.GetComponent<Renderer>();
             mpb = new MaterialPropertyBlock();
         }
 
         private void LateUpdate()
         {
-            if (!q) return;
+            if (!flash) return;
             var cam = Fx.Cam();
-            if (cam) q.transform.rotation = cam.transform.rotation;
+            if (cam) flash.transform.rotation = cam.transform.rotation;
             float t = Mathf.Clamp01(1f - Age / 0.25f);
             // Grows from 1.0 × scale to 1.4 × scale while fading, reaching full size at 0.25 s of
             // the 0.3 s life.
-            q.transform.localScale = Vector3.one * data.scale * (1.4f - 0.4f * t);
-            mpb.SetColor("_TintColor", new Color(c.r, c.g, c.b, t));
-            qr.SetPropertyBlock(mpb);
+            flash.transform.localScale = Vector3.one * data.scale * (1.4f - 0.4f * t);
+            mpb.SetColor("_TintColor", new Color(color.r, color.g, color.b, t));
+            flashR.SetPropertyBlock(mpb);
         }
     }
 

@@ -87,12 +87,12 @@ namespace MightGuyMod
                         // A negative index means the channel is absent and yields null. Otherwise
                         // the pool array itself is returned, so meshes naming the same index share
                         // one array.
-                        d.v = CopyF(fPool, r.ReadInt32());
-                        d.n = CopyF(fPool, r.ReadInt32());
-                        d.uv = CopyF(fPool, r.ReadInt32());
-                        d.bw = CopyF(fPool, r.ReadInt32());
-                        d.bi = CopyI(iPool, r.ReadInt32());
-                        d.tri = CopyI(iPool, r.ReadInt32());
+                        d.v = PoolFloats(fPool, r.ReadInt32());
+                        d.n = PoolFloats(fPool, r.ReadInt32());
+                        d.uv = PoolFloats(fPool, r.ReadInt32());
+                        d.bw = PoolFloats(fPool, r.ReadInt32());
+                        d.bi = PoolInts(iPool, r.ReadInt32());
+                        d.tri = PoolInts(iPool, r.ReadInt32());
                         m.meshes[i] = d;
                     }
 
@@ -198,8 +198,8 @@ namespace MightGuyMod
             return a;
         }
 
-        private static float[] CopyF(float[][] pool, int index) { return index < 0 ? null : pool[index]; }
+        private static float[] PoolFloats(float[][] pool, int index) { return index < 0 ? null : pool[index]; }
 
-        private static int[] CopyI(int[][] pool, int index) { return index < 0 ? null : pool[index]; }
+        private static int[] PoolInts(int[][] pool, int index) { return index < 0 ? null : pool[index]; }
     }
 }

@@ -206,17 +206,17 @@ namespace MightGuyMod
             Snd.Sfx(kick ? "NightKick" : miss ? "NightLand" : "NightWall", gameObject);
             if (!miss) { Snd.Sfx("NightBuild", gameObject); Lines.Say(characterBody, "nightcry", new[] { new Lines.Line("NightGuyCry", 1f) }, 3, 0f); }
             if (!miss)
-                ShakeEmitter.CreateSimpleShakeEmitter(point, new Wave { amplitude = Recover, frequency = 30f }, hold + 0.1f, 50f, true);
+                ShakeEmitter.CreateSimpleShakeEmitter(point, new Wave { amplitude = 0.8f, frequency = 30f }, hold + 0.1f, 50f, true);
 
             // The kick deals full damage on the server to the first heavy target within 3, and
             // break limits it to one.
             if (NetworkServer.active && kick)
             {
-                var b = characterBody; bool c = b.RollCrit();
+                var b = characterBody; bool crit = b.RollCrit();
                 Combat.Source = "R.NightGuy.kick";
                 foreach (var h in Combat.Around(b, point, 3f, false))
                     if (Combat.IsHeavy(h.healthComponent.body))
-                    { Combat.Deal(b, h, Combat.Point(h, point), Tuning.NightGuyDamage.Value, 1.5f, c, Vector3.zero,
+                    { Combat.Deal(b, h, Combat.Point(h, point), Tuning.NightGuyDamage.Value, 1.5f, crit, Vector3.zero,
                         DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Special); break; }
             }
             // Every Night Guy terminal resolves once: hard impacts after the hold, misses immediately at range.

@@ -223,8 +223,8 @@ namespace MightGuyMod
                 var q = Combat.Point(target, b.footPosition);
                 if ((q - b.footPosition).magnitude <= step) { p = q; return true; }
             }
-            if (Physics.Raycast(b.footPosition + Vector3.up * 0.3f, Vector3.down, out var g, step + 0.3f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-            { p = g.point; return true; }
+            if (Physics.Raycast(b.footPosition + Vector3.up * 0.3f, Vector3.down, out var groundHit, step + 0.3f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            { p = groundHit.point; return true; }
             p = Combat.Ground(b.footPosition, 8f);
             return isAuthority && characterMotor && characterMotor.isGrounded;
         }

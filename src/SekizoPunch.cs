@@ -19,8 +19,8 @@ namespace MightGuyMod
         private bool fired;
         private static readonly string[] Clips =
         { "awsptypespt00", "awsptypespt01", "awsptypespt02", "awsptypespt03", "awsptypespt04" };
-        private static readonly float[] S = { 6, 3, 9, 3, 3 };     // start frame per cast
-        private static readonly float[] H = { 15, 12, 18, 12, 9 }; // hold end frame per cast
+        private static readonly float[] StartF = { 6, 3, 9, 3, 3 };     // start frame per cast
+        private static readonly float[] HoldEndF = { 15, 12, 18, 12, 9 }; // hold end frame per cast
         private ActionPlay act;
 
         public override void OnEnter()
@@ -43,12 +43,12 @@ namespace MightGuyMod
             var v = CharVisual.Find(characterBody);
             // Off authority, n comes from a received byte, so it is clamped before indexing the
             // clip tables.
-            int k = Mathf.Clamp(n, 0, 4);
+            int cast = Mathf.Clamp(n, 0, 4);
             if (v)
             {
                 act = new ActionPlay
                 {
-                    clip = Clips[k], startF = S[k], endF = H[k] + 4, duration = 0.34f, holdEnd = false
+                    clip = Clips[cast], startF = StartF[cast], endF = HoldEndF[cast] + 4, duration = Dur, holdEnd = false
                 };
                 v.PlayAction(act);
             }
