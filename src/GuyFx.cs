@@ -49,7 +49,7 @@ namespace MightGuyMod {
     static Material crackMat;
     static Texture2D wispTex;
     static Material wispMat;
-    static Texture2D airTex, inkTex, tornTex, bandTex, glassTex, grayFlame, furTex, streakTex2, puffTex;
+    static Texture2D airTex, inkTex, tornTex, bandTex, glassTex, grayFlame, furTex, smoothStreakTex, puffTex;
     static Material distort;
     static bool distortTried;
     static Material volRim, volBody, volGap, volDragonBody, volDragonRim, volShade;
@@ -362,9 +362,9 @@ namespace MightGuyMod {
       var v = CharVisual.Find(b);
       // Chain values 0 and 1 give key 0, 2 and 3 give 7, and 4 and up give 8. Key 0 skips the hand
       // sparks.
-      var k = (GuyForm)((byte)chain >= 4 ? 8 : (byte)chain >= 2 ? 7 : 0);
+      var form = (GuyForm)((byte)chain >= 4 ? 8 : (byte)chain >= 2 ? 7 : 0);
       var dir = Quaternion.Euler(0, yaw, 0) * Vector3.forward;
-      Color c = FormColor(k);
+      Color c = FormColor(form);
       if (s.heavy && b.characterMotor && b.characterMotor.isGrounded) {
         for (int i = 0; i < 12; i++) {
           var xy = UnityEngine.Random.insideUnitCircle; xy = xy.normalized;
@@ -372,7 +372,7 @@ namespace MightGuyMod {
         }
         ShakeEmitter.CreateSimpleShakeEmitter(b.footPosition, new Wave { amplitude = 0.55f, frequency = 22f }, 0.18f, 18f, true);
       }
-      if ((int)k != 0) {
+      if ((int)form != 0) {
         Vector3 hand = b.corePosition + dir * 1.3f; int n = s.heavy ? 14 : 6;
         for (int i = 0; i < n; i++) EmitC(Spark, hand, dir * UnityEngine.Random.Range(6f, 14f) + UnityEngine.Random.insideUnitSphere * 4f, 0.12f, 0.25f, c);
       }
@@ -574,15 +574,15 @@ namespace MightGuyMod {
       var WARM = new Color(1f, 0.8f, 0.55f, 0.8f);
       // k from 0 to 1 gives 3 to 8 flame blobs.
       int N = 3 + Mathf.RoundToInt(k * 5f);
-      Vector3 right = Vector3.ProjectOnPlane(Vector3.up, aim).normalized;
+      Vector3 up = Vector3.ProjectOnPlane(Vector3.up, aim).normalized;
       // When aim is close to vertical the projection collapses, so forward is used instead.
-      if (right.sqrMagnitude < .01f) right = Vector3.forward;
-      Vector3 up = Vector3.Cross(aim, right);
+      if (up.sqrMagnitude < .01f) up = Vector3.forward;
+      Vector3 side = Vector3.Cross(aim, up);
       for (int i = 0; i < N; i++) {
         // Yaw spread widens from 40% to 100% of halfAngle as k rises, while pitch stays at 45%.
         float yaw = UnityEngine.Random.Range(-halfAngle, halfAngle) * (.4f + .6f * k),
               pitch = UnityEngine.Random.Range(-halfAngle, halfAngle) * .45f;
-        var dir = Quaternion.AngleAxis(yaw, right) * Quaternion.AngleAxis(pitch, up) * aim;
+        var dir = Quaternion.AngleAxis(yaw, up) * Quaternion.AngleAxis(pitch, side) * aim;
         float dist = range * UnityEngine.Random.Range(.3f, .95f);
         // range must be nonzero. At k = 1 and full range, a blob is 4.4 * 1.35 = 5.94.
         float size = Mathf.Lerp(1.8f, 4.4f, k) * (dist / range + .35f);
@@ -599,10 +599,10 @@ namespace MightGuyMod {
         Quaternion.Euler(0, 0, UnityEngine.Random.Range(0f, 360f)), true, WARM, .16f, 4, 8);
       Sparks(o + aim * 2f, aim, 6 + Mathf.RoundToInt(k * 6f), 18f, new Color(1f, .6f, .25f));
       for (int i = 0; i < 2; i++) {
-        var dir = Quaternion.AngleAxis(UnityEngine.Random.Range(-14f, 14f), right)
-                * Quaternion.AngleAxis(UnityEngine.Random.Range(-8f, 8f), up) * aim;
+        var dir = Quaternion.AngleAxis(UnityEngine.Random.Range(-14f, 14f), up)
+                * Quaternion.AngleAxis(UnityEngine.Random.Range(-8f, 8f), side) * aim;
         QuadAnim.Play(StreakMat, o + dir * 1.4f, o + dir * 4f, new Vector3(.5f, .25f, 1f),
-          new Vector3(3.5f, .35f, 1f), Quaternion.LookRotation(Vector3.Cross(dir, right), dir)
+          new Vector3(3.5f, .35f, 1f), Quaternion.LookRotation(Vector3.Cross(dir, up), dir)
           * Quaternion.Euler(0, 90, 0), false, new Color(1f, .95f, .85f, .9f), .14f);
       }
       // The smoke puff appears only past half power.
@@ -652,10 +652,10 @@ namespace MightGuyMod {
           new Vector3(len * .40f, width * 1.1f, 1f), new Vector3(len, width * 2f, 1f), rot,
           false, new Color(1f, 1f, 1f, .85f), .34f);
       }
-      var fwdAxis = axis; var fwdUp = Vector3.Cross(fwdAxis, dir);
+      var fwdUp = Vector3.Cross(axis, dir);
       QuadAnim.Play(ConeMat, o + dir * 1.6f, o + dir * 2.6f,
         new Vector3(3f, width * .9f, 1f), new Vector3(5.5f, width * 1.6f, 1f),
-        Quaternion.LookRotation(fwdAxis, fwdUp), false, new Color(1f, 1f, 1f, .7f), .2f);
+        Quaternion.LookRotation(axis, fwdUp), false, new Color(1f, 1f, 1f, .7f), .2f);
       var end = o + dir * len;
       QuadAnim.Play(RingMat, end, end + dir, Vector3.one * width * .5f,
         Vector3.one * width * 1.8f, Quaternion.LookRotation(dir), false, new Color(1f, 1f, 1f, .55f), .3f);
@@ -667,9 +667,9 @@ namespace MightGuyMod {
 
     /// <summary>暗夜踪迹：沿路径螺旋排布的红焰 + 一道墨线 + 红色蒸汽。</summary>
     public static void NightTrail(Vector3 a, Vector3 z, Vector3 dir) {
-      var up = Vector3.Cross(Vector3.up, dir); if (up.sqrMagnitude < .01f) up = Vector3.right;
-      up.Normalize();
-      var left = Vector3.Cross(dir, up);
+      var side = Vector3.Cross(Vector3.up, dir); if (side.sqrMagnitude < .01f) side = Vector3.right;
+      side.Normalize();
+      var up = Vector3.Cross(dir, side);
       // The flame count comes from the setting when DragonSheath is on, otherwise 3.
       for (int i = FxLook.DragonSheath ? Mathf.RoundToInt(FxLook.DS_TrailFlames) : 3, k = 0; k < i; k++) {
         // nightPhase is static, so the spiral carries on from one call to the next rather than
@@ -677,9 +677,9 @@ namespace MightGuyMod {
         nightPhase += .45f;
         // Vector3.Lerp clamps its input, so from the fourth flame on (k of 3 or more) the centre
         // sits at z before the spiral offset.
-        var ctr = Vector3.Lerp(a, z, k / 3f) + (up * Mathf.Sin(nightPhase) + left * Mathf.Cos(nightPhase * .7f) * .6f) * 1.8f;
+        var ctr = Vector3.Lerp(a, z, k / 3f) + (side * Mathf.Sin(nightPhase) + up * Mathf.Cos(nightPhase * .7f) * .6f) * 1.8f;
         float sz = UnityEngine.Random.Range(2.4f, 3.4f);
-        QuadAnim.Play(FireRed, ctr, ctr - dir * 1.5f + left * .4f,
+        QuadAnim.Play(FireRed, ctr, ctr - dir * 1.5f + up * .4f,
           new Vector3(sz * .7f, sz, 1f), new Vector3(sz, sz * 1.5f, 1f),
           Quaternion.Euler(0, 0, UnityEngine.Random.Range(-30f, 30f)), true,
           new Color(1f, 1f, 1f, .9f), .5f, 8, 8);
@@ -747,7 +747,7 @@ namespace MightGuyMod {
       for (int i = 0; i < n; i++)
         Branch(CTR + ((float)rng.NextDouble() - .5f) * 30f, CTR + ((float)rng.NextDouble() - .5f) * 30f,
           i / (float)n * Mathf.PI * 2f + (float)rng.NextDouble() * .6f, 512f * (.22f + .24f * (float)rng.NextDouble()), 4.4f, 0);
-      var px2 = new Color[512 * 512];
+      var pixels = new Color[512 * 512];
       for (int y = 0; y < 512; y++) for (int x = 0; x < 512; x++) {
         float u = (x - CTR) / CTR, v = (y - CTR) / CTR;
         float r = Mathf.Sqrt(u * u + v * v);
@@ -759,11 +759,11 @@ namespace MightGuyMod {
         float crk = d[y * 512 + x] * edge;
         // The colour is fixed near-black; alpha carries the shape, taking the stronger of stain
         // and crack.
-        px2[y * 512 + x] = new Color(.06f, .05f, .04f, Mathf.Max(grime * .85f, crk));
+        pixels[y * 512 + x] = new Color(.06f, .05f, .04f, Mathf.Max(grime * .85f, crk));
       }
-      var t2 = new Texture2D(512, 512, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Trilinear, anisoLevel = 8 };
-      t2.SetPixels(px2); t2.Apply(true);
-      return t2;
+      var tex = new Texture2D(512, 512, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Trilinear, anisoLevel = 8 };
+      tex.SetPixels(pixels); tex.Apply(true);
+      return tex;
     }
 
     /// <summary>地裂贴花：向下探地，坡太陡不贴；四向探测平整度，不平则缩小一半再试一次。
@@ -1007,15 +1007,15 @@ namespace MightGuyMod {
     }
     public static Texture2D SmoothStreak {
       get {
-        if (!streakTex2) {
-          streakTex2 = TexU(256, 32, (u, v) => {
+        if (!smoothStreakTex) {
+          smoothStreakTex = TexU(256, 32, (u, v) => {
             float across = Mathf.Exp(-Mathf.Pow((v - .5f) / .18f, 2f));
             float along = Mathf.Pow(Mathf.Sin(Mathf.PI * u), .7f) * Mathf.Lerp(.4f, 1f, u);
             return Mathf.Clamp01(across * along);
           }, false);
-          streakTex2.filterMode = FilterMode.Trilinear;
+          smoothStreakTex.filterMode = FilterMode.Trilinear;
         }
-        return streakTex2;
+        return smoothStreakTex;
       }
     }
     public static Texture2D TornTex {
@@ -1992,15 +1992,15 @@ namespace MightGuyMod {
 
     /// <summary>密集火焰扇面：大量加亮火团 + 根部亮光 + 两笔速度线 + 火星，偶尔一团烟。</summary>
     public static void FanFlames(CharacterBody b, Vector3 o, Vector3 aim, float range, float halfAngle, float k) {
-      Vector3 right = Vector3.ProjectOnPlane(Vector3.up, aim).normalized;
-      if (right.sqrMagnitude < .01f) right = Vector3.forward;
-      Vector3 up = Vector3.Cross(aim, right);
+      Vector3 up = Vector3.ProjectOnPlane(Vector3.up, aim).normalized;
+      if (up.sqrMagnitude < .01f) up = Vector3.forward;
+      Vector3 side = Vector3.Cross(aim, up);
       // k from 0 to 1 gives 14 to 24 blobs, and every second blob adds a softer layer on top.
       int n = 14 + Mathf.RoundToInt(k * 10f);
       for (int i = 0; i < n; i++) {
         float yaw = UnityEngine.Random.Range(-halfAngle, halfAngle) * (.4f + .6f * k),
               pitch = UnityEngine.Random.Range(-halfAngle, halfAngle) * .45f;
-        var dir = Quaternion.AngleAxis(yaw, right) * Quaternion.AngleAxis(pitch, up) * aim;
+        var dir = Quaternion.AngleAxis(yaw, up) * Quaternion.AngleAxis(pitch, side) * aim;
         float dist = range * UnityEngine.Random.Range(.08f, .7f);
         // FlameSize scales every blob in the fan.
         float size = Mathf.Lerp(1.3f, 2.5f, k) * (.55f + .45f * dist / range) * FlameSize;
@@ -2013,13 +2013,13 @@ namespace MightGuyMod {
             Quaternion.Euler(0, 0, UnityEngine.Random.Range(0f, 360f)), true, new Color(1f, .85f, .75f, .85f), UnityEngine.Random.Range(.14f, .2f), 4, 8);
       }
       for (int i = 0; i < 2; i++) {
-        var at = o + aim * UnityEngine.Random.Range(1.1f, 1.6f) + up * UnityEngine.Random.Range(-.4f, .4f);
+        var at = o + aim * UnityEngine.Random.Range(1.1f, 1.6f) + side * UnityEngine.Random.Range(-.4f, .4f);
         QuadAnim.Play(SoftAdd, at, at + aim * 1.5f, Vector3.one * (1.3f + k), Vector3.one * .3f, Quaternion.identity, true,
           new Color(1f, .88f, .65f, .9f), .1f);
       }
       for (int i = 0; i < 2; i++) {
-        var dir = Quaternion.AngleAxis(UnityEngine.Random.Range(-14f, 14f), right)
-                * Quaternion.AngleAxis(UnityEngine.Random.Range(-8f, 8f), up) * aim;
+        var dir = Quaternion.AngleAxis(UnityEngine.Random.Range(-14f, 14f), up)
+                * Quaternion.AngleAxis(UnityEngine.Random.Range(-8f, 8f), side) * aim;
         Stroke(o + dir * 1.2f, dir, UnityEngine.Random.Range(3f, 4.5f), .07f, new Color(1f, .95f, .85f, .95f), .12f, false, 3f);
       }
       Sparks(o + aim * 2f, aim, 5 + Mathf.RoundToInt(k * 7f), 20f, new Color(1f, .6f, .25f));

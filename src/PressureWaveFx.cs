@@ -16,8 +16,8 @@ namespace MightGuyMod
             life = 0.40f; c = GuyFx.FormColor(data.genericFloat);
             // The length is floored at 0.5 so the division never hits zero. Below that, dir is
             // shorter than a unit vector.
-            var dell = data.start - data.origin; len = Mathf.Max(0.5f, dell.magnitude);
-            dir = dell / len;
+            var delta = data.start - data.origin; len = Mathf.Max(0.5f, delta.magnitude);
+            dir = delta / len;
             GuyFx.PressureBlast(data.origin, data.start, data.scale, data.genericFloat);
             GuyFx.Sparks(data.origin, dir, 10, 24f * data.scale, c);
         }
