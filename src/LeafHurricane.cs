@@ -32,8 +32,8 @@ namespace MightGuyMod
             spinDur = Tuning.HurricaneSpinSeconds.Value * Scale;
             // Example: a spin of 0.6 at scale 1 gives a run of 0.82.
             duration = spinDur + 0.22f * Scale;   // whole run, and how much of it is the spinning phase (scaled by attack speed)
-            CharVisual visualDiveP = CharVisual.Find(characterBody);
-            if (visualDiveP) { act = new ActionPlay { clip = "cmr02", startF = 12, endF = 16, duration = 0.07f, holdEnd = true }; visualDiveP.PlayAction(act); look = HurricaneFx.Begin(visualDiveP, characterBody, form, duration + 0.05f, "l foot"); }
+            CharVisual visual = CharVisual.Find(characterBody);
+            if (visual) { act = new ActionPlay { clip = "cmr02", startF = 12, endF = 16, duration = 0.07f, holdEnd = true }; visual.PlayAction(act); look = HurricaneFx.Begin(visual, characterBody, form, duration + 0.05f, "l foot"); }
             Snd.Sfx(form == GuyForm.Zero ? "Hurricane" : "HurricaneFire", gameObject);
             Lines.Hurricane(this.characterBody);
             if (launch) { GuyFx.FlickerVanish(surfP + surfN * 0.6f, carry, form, surfP, true); if (form != GuyForm.Zero) GuyFx.Crack(surfP, surfN, form == GuyForm.Eighth ? 7.0f : 4.6f); }
@@ -122,9 +122,9 @@ namespace MightGuyMod
             // Each pass deals a third of HurricaneDamage, times 1.6 in Eighth or 1.3 in Seventh,
             // so all three together come to the full figure. Crit is rolled once per pass and
             // shared by every body it strikes.
-            float r = Tuning.HurricaneRadius.Value * Tuning.HurricaneMul(form), d = Tuning.HurricaneDamage.Value / 3f * (form == GuyForm.Eighth ? 1.6f : form == GuyForm.Seventh ? 1.3f : 1f); bool kx = a.RollCrit();
+            float r = Tuning.HurricaneRadius.Value * Tuning.HurricaneMul(form), d = Tuning.HurricaneDamage.Value / 3f * (form == GuyForm.Eighth ? 1.6f : form == GuyForm.Seventh ? 1.3f : 1f); bool crit = a.RollCrit();
             // every body along the path takes the step, and the aimed target takes it once if it is close enough
-            int hits2 = 0; System.Collections.Generic.List<HurtBox> got = new System.Collections.Generic.List<HurtBox>();
+            int connected = 0; System.Collections.Generic.List<HurtBox> got = new System.Collections.Generic.List<HurtBox>();
             Combat.Capsule(a, passFrom, a.corePosition, r, got, new System.Collections.Generic.HashSet<HealthComponent>());
             // sample the whole path, not just the new end. The starting point of this pass is the end of the previous one, so no stretch of the stroke is skipped
             Vector3 from = passFrom; passFrom = a.corePosition;
@@ -135,20 +135,20 @@ namespace MightGuyMod
             foreach (HurtBox t in got)
             {
                 // Each body is struck at the point on this pass's stroke nearest to it.
-                Vector3 k0 = ClosestOnSegment(from, a.corePosition, t.transform.position), c = Combat.Point(t, k0);
+                Vector3 nearest = ClosestOnSegment(from, a.corePosition, t.transform.position), c = Combat.Point(t, nearest);
                 // Skips bodies more than 3.2 above or below the nearest point of this pass's
                 // stroke.
-                if (Mathf.Abs(c.y - k0.y) > 3.2f) continue;
+                if (Mathf.Abs(c.y - nearest.y) > 3.2f) continue;
                 // Knockback points outward from the body; a target directly above or below it is
                 // pushed along the body's forward instead.
                 Vector3 o = c - a.corePosition; o.y = 0f; o = o.sqrMagnitude > .01f ? o.normalized : transform.forward;
                 Combat.Source = "M2.Hurricane." + n; Combat.Big = n == 3;
-                if (Combat.Deal(a, t, c, d, n == 3 ? 1f : .7f, kx, (o + Vector3.up * .45f).normalized * (n == 3 ? 2600f : 700f), DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Secondary)) hits2++; // the final step knocks back harder than the earlier ones
+                if (Combat.Deal(a, t, c, d, n == 3 ? 1f : .7f, crit, (o + Vector3.up * .45f).normalized * (n == 3 ? 2600f : 700f), DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Secondary)) connected++; // the final step knocks back harder than the earlier ones
             }
             // Combat.Big only marks this pass's hits; it is cleared so later damage does not
             // inherit it.
             Combat.Big = false;
-            if (hits2 > 0 && n == 3) GuyGates.AddReady(a, Tuning.ReadyPerHurricane.Value, "Hurricane"); // a final pass that connects grants Ready
+            if (connected > 0 && n == 3) GuyGates.AddReady(a, Tuning.ReadyPerHurricane.Value, "Hurricane"); // a final pass that connects grants Ready
         }
         static Vector3 ClosestOnSegment(Vector3 a, Vector3 b, Vector3 p)
         {
@@ -291,14 +291,14 @@ namespace MightGuyMod
             {
                 // Distances are compared squared, so the square root is taken only inside the fade
                 // window. The window width is floored at 0.1.
-                Matrix4x4 l = p.t.localToWorldMatrix; float k = 1f / Mathf.Max(.1f, FadeFar - FadeNear), k0 = FadeNear * FadeNear, k9 = FadeFar * FadeFar;
+                Matrix4x4 l = p.t.localToWorldMatrix; float invSpan = 1f / Mathf.Max(.1f, FadeFar - FadeNear), nearSq = FadeNear * FadeNear, farSq = FadeFar * FadeFar;
                 for (int i = 0; i < p.v.Length; i++)
                 {
-                    float q = (l.MultiplyPoint3x4(p.v[i]) - cp).sqrMagnitude;
+                    float distSq = (l.MultiplyPoint3x4(p.v[i]) - cp).sqrMagnitude;
                     // The linear ramp is smoothstepped. With the fade window at 3 and 7, a vertex
                     // 5 away gets alpha 0.5 and one 4 away about 0.16.
-                    float g = q >= k9 ? 1f : (q <= k0 ? 0f : (Mathf.Sqrt(q) - FadeNear) * k);
-                    p.c[i] = new Color(p.tint.r, p.tint.g, p.tint.b, g * g * (3f - 2f * g));
+                    float ramp = distSq >= farSq ? 1f : (distSq <= nearSq ? 0f : (Mathf.Sqrt(distSq) - FadeNear) * invSpan);
+                    p.c[i] = new Color(p.tint.r, p.tint.g, p.tint.b, ramp * ramp * (3f - 2f * ramp));
                 }
                 p.mesh.colors = p.c;
             }

@@ -122,9 +122,9 @@ namespace MightGuyMod
         public static void OnDamageNotified(DamageDealtMessage m)
         {
             if (m == null || !m.attacker || !m.victim || !Plugin.Body) return;
-            CharacterBody a = m.attacker.GetComponent<CharacterBody>();
+            CharacterBody attacker = m.attacker.GetComponent<CharacterBody>();
             // Only hits from this mod's own body are tracked.
-            if (!a || a.bodyIndex != BodyCatalog.FindBodyIndex(Plugin.Body)) return;
+            if (!attacker || attacker.bodyIndex != BodyCatalog.FindBodyIndex(Plugin.Body)) return;
 
             HealthComponent hc = m.victim.GetComponent<HealthComponent>();
             if (!hc || !hc.body) return;
@@ -134,10 +134,10 @@ namespace MightGuyMod
             // Victims without a NetworkIdentity get seed 0 and so all share one roll.
             pending.Add(new Pending
             {
-                who  = a,
+                who  = attacker,
                 hc   = hc,
                 until = Time.time + 0.5f,
-                seed = id ? id.netId.Value : (uint)0
+                seed = id ? id.netId.Value : 0
             });
 
             // The runner is created on first use and survives scene loads, so it keeps draining

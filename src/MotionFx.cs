@@ -74,22 +74,22 @@ public sealed class SpeedLines : MonoBehaviour
         }
         // Clearing primed on reuse stops the first frame from drawing from the previous owner's
         // limb positions.
-        s.v = cv; s.f = f; s.until = Time.time + seconds; s.primed = false; s.acc = 0f;
+        s.visual = cv; s.form = f; s.until = Time.time + seconds; s.primed = false; s.acc = 0f;
         s.limbs[0] = cv.Bone("l foot"); s.limbs[1] = cv.Bone("r foot");
         s.limbs[2] = cv.Bone("l hand"); s.limbs[3] = cv.Bone("r hand");
         s.enabled = true;
     }
 
     private float acc, flameAcc;
-    private CharVisual v;
-    private GuyForm f;
+    private CharVisual visual;
+    private GuyForm form;
     private float until;
     private bool primed;
 
     private void LateUpdate()
     {
         // Disabling here is what returns the instance to the pool.
-        if (!v || Time.time > until) { enabled = false; return; }
+        if (!visual || Time.time > until) { enabled = false; return; }
         // The 1 ms floor keeps the velocity division finite when time is paused and deltaTime is
         // zero.
         var dt = Mathf.Max(0.001f, Time.deltaTime);
@@ -139,20 +139,20 @@ public sealed class SpeedLines : MonoBehaviour
                 // 0.45–0.7. Below about 10 m/s it is pinned at 0.45, and it only reaches 1.2 above
                 // about 17 m/s.
                 var len = Mathf.Clamp(bestSpd * UnityEngine.Random.Range(Len0, Len1), LenMin, LenMax);
-                var dk = UnityEngine.Random.value < InkFrac;
-                var c = dk ? new Color(0f, 0f, 0f, Alpha)
-                          : f == GuyForm.Eighth ? new Color(1f, 0.55f, 0.35f, Alpha)
-                          : f == GuyForm.Seventh ? new Color(0.78f, 0.93f, 1f, Alpha)
+                var ink = UnityEngine.Random.value < InkFrac;
+                var c = ink ? new Color(0f, 0f, 0f, Alpha)
+                          : form == GuyForm.Eighth ? new Color(1f, 0.55f, 0.35f, Alpha)
+                          : form == GuyForm.Seventh ? new Color(0.78f, 0.93f, 1f, Alpha)
                           : new Color(1f, 1f, 1f, Alpha);
                 // The stroke starts len behind the spawn point, so it ends where it was spawned
                 // and trails back along the motion.
                 GuyFx.Stroke(at - d * len, d, len, UnityEngine.Random.Range(W0, W1),
-                    c, UnityEngine.Random.Range(Life0, Life1), dk, 0.25f);
+                    c, UnityEngine.Random.Range(Life0, Life1), ink, 0.25f);
             }
 
             // the gate forms' flame trail: a pooled quad every FlameStep metres
             // of travel behind the busiest foot/hand
-            if (f != GuyForm.Rest)
+            if (form != GuyForm.Rest)
             {
                 // Distance is summed from whichever limb is fastest each frame. It resets to zero
                 // rather than subtracting FlameStep, so at most one flame quad spawns per frame.
@@ -160,15 +160,15 @@ public sealed class SpeedLines : MonoBehaviour
                 if (flameAcc > FlameStep)
                 {
                     flameAcc = 0f;
-                    var downAmt = UnityEngine.Random.Range(0.6f, 1f);
-                    if (f == GuyForm.Eighth)
+                    var size = UnityEngine.Random.Range(0.6f, 1f);
+                    if (form == GuyForm.Eighth)
                         QuadAnim.Play(GuyFx.FireRed, p, p + Vector3.up * 0.4f,
-                            new Vector3(downAmt * 0.5f, downAmt * 0.8f, 1f),
-                            new Vector3(downAmt * 0.7f, downAmt * 1.2f, 1f),
+                            new Vector3(size * 0.5f, size * 0.8f, 1f),
+                            new Vector3(size * 0.7f, size * 1.2f, 1f),
                             Quaternion.identity, true, new Color(1f, 1f, 1f, 0.8f), 0.22f, 8, 8);
                     else
                         QuadAnim.Play(GuyFx.SmokeFlame, p, p + Vector3.up * 0.3f,
-                            Vector3.one * downAmt * 0.5f, Vector3.one * downAmt,
+                            Vector3.one * size * 0.5f, Vector3.one * size,
                             Quaternion.identity, true, new Color(0.55f, 0.8f, 1f, 0.65f), 0.2f, 4, 4);
                 }
             }

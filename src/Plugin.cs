@@ -138,8 +138,8 @@ namespace MightGuyMod
             Display = PrefabAPI.InstantiateClone(
                 LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterDisplays/CommandoDisplay"),
                 "MightGuyDisplay", false);
-            var rmr = Display.GetComponentInChildren<CharacterModel>(true);
-            CharVisual.Build(rmr ? rmr.gameObject : Display, true);
+            var model = Display.GetComponentInChildren<CharacterModel>(true);
+            CharVisual.Build(model ? model.gameObject : Display, true);
             foreach (var animator in Display.GetComponentsInChildren<Animator>(true))
             {
                 // The cloned controller is cleared so it cannot animate the rebuilt model.
@@ -280,21 +280,21 @@ namespace MightGuyMod
         {
             // The texture is cached, and the fixed seed gives the same pattern every run.
             if (flow) return flow;
-            const int width2 = 64, height = 128;
-            var tex = new Texture2D(width2, height, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Repeat };
+            const int width = 64, height = 128;
+            var tex = new Texture2D(width, height, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Repeat };
             flow = tex;
-            var px = new Color[width2 * height];
+            var px = new Color[width * height];
             var rng = new System.Random(9);
-            float[] ph = new float[width2];
-            for (int s = 0; s < width2; s++) ph[s] = 0.45f + 0.55f * (float)rng.NextDouble();
+            float[] ph = new float[width];
+            for (int s = 0; s < width; s++) ph[s] = 0.45f + 0.55f * (float)rng.NextDouble();
             for (int y = 0; y < height; y++)
             {
-                for (int x = 0; x < width2; x++)
+                for (int x = 0; x < width; x++)
                 {
                     float v = y / (float)height;
                     float band = ph[x] * (0.7f + 0.3f * Mathf.Sin(v * Mathf.PI * 2f * 3f + x * 0.9f));
                     // With band between 0.18 and 1, alpha ranges from about 0.47 to 1.
-                    px[y * width2 + x] = new Color(1f, 1f, 1f, Mathf.Clamp01(0.35f + 0.65f * band));
+                    px[y * width + x] = new Color(1f, 1f, 1f, Mathf.Clamp01(0.35f + 0.65f * band));
                 }
             }
             flow.SetPixels(px);
@@ -411,8 +411,8 @@ namespace MightGuyMod
                 beamD = Mathf.Clamp01((DistToSeg(cp, o, o + dir * lenN) - rScale * 1.1f) / (rScale * 1.5f));
             }
             var brightC = new Color(0.82f, 0.93f, 1f);      // cool white wash
-            var s2ws = shell.transform.localToWorldMatrix;
-            var rotL = transform.rotation;
+            var shellToWorld = shell.transform.localToWorldMatrix;
+            var rotation = transform.rotation;
             // Without a camera, the eye is placed 10 units behind the origin.
             var eye = cam ? cam.transform.position : o - dir * 10f;
 
@@ -429,8 +429,8 @@ namespace MightGuyMod
                 for (int s = 0; s <= S; s++)
                 {
                     int vi = l * (S + 1) + s;
-                    var w = rotL * baseN[vi];                 // surface normal, world
-                    var to = (eye - s2ws.MultiplyPoint3x4(baseV[vi])).normalized;
+                    var w = rotation * baseN[vi];             // surface normal, world
+                    var to = (eye - shellToWorld.MultiplyPoint3x4(baseV[vi])).normalized;
                     // The absolute value is used because culling is off and both faces show.
                     float facing = Mathf.Abs(Vector3.Dot(w, to));
                     float rim = Mathf.Pow(1f - facing, RimPow);
@@ -496,17 +496,17 @@ namespace MightGuyMod
             foreach (var user in NetworkUser.readOnlyInstancesList)
             {
                 if (!user || !user.isLocalPlayer) continue;
-                var public_body = user.bodyIndexPreference;
+                var preferredBody = user.bodyIndexPreference;
                 var language = VoiceLoadout.Lang.Japanese;
                 int skin = 0;
                 // Any failure reading the profile falls back to Japanese and skin 0.
                 try
                 {
                     var profile = user.localUser != null ? user.localUser.userProfile : null;
-                    if (profile != null && public_body == body)
+                    if (profile != null && preferredBody == body)
                     {
-                        language = VoiceLoadout.Get(profile.loadout, public_body);
-                        skin = (int)profile.loadout.bodyLoadoutManager.GetSkinIndex(public_body);
+                        language = VoiceLoadout.Get(profile.loadout, preferredBody);
+                        skin = (int)profile.loadout.bodyLoadoutManager.GetSkinIndex(preferredBody);
                     }
                 }
                 catch { }
@@ -516,7 +516,7 @@ namespace MightGuyMod
                 // Packs body index, language and the kid flag into one key. Example: body 40,
                 // language 1, kid → (40 * 2 + 1) * 2 + 1 = 163. The key stays unique only while
                 // the language value is 0 or 1.
-                int key = ((int)public_body * 2 + (int)language) * 2 + (kid ? 1 : 0);
+                int key = ((int)preferredBody * 2 + (int)language) * 2 + (kid ? 1 : 0);
                 // Only a changed choice restarts the line, so the 0.1 s poll never replays it for
                 // an unchanged pick.
                 if (choices.TryGetValue(user, out int old) && old == key) continue;
@@ -526,7 +526,7 @@ namespace MightGuyMod
                 Stop();
                 // The key is still stored for other bodies, so switching back counts as a change
                 // and plays the line again.
-                if (public_body != body) continue;
+                if (preferredBody != body) continue;
                 string ev = "Play_MightGuy_" + (language == VoiceLoadout.Lang.English ? "VE_" : "V_") +
                     (kid ? "SelectKid" : "Select");
                 LastEvent = ev;

@@ -18,8 +18,8 @@ namespace MightGuyMod
 
         public static void Init()
         {
-            string s = Path.Combine(Media.Assets, "Audio", "MightGuy.bnk");
-            if (File.Exists(s)) { R2API.SoundAPI.SoundBanks.Add(File.ReadAllBytes(s)); } else { Plugin.Log.LogWarning("MIGHTGUY_AUDIO bank missing"); }
+            string bank = Path.Combine(Media.Assets, "Audio", "MightGuy.bnk");
+            if (File.Exists(bank)) { R2API.SoundAPI.SoundBanks.Add(File.ReadAllBytes(bank)); } else { Plugin.Log.LogWarning("MIGHTGUY_AUDIO bank missing"); }
         }
 
         // at: 3D source (hand/foot/fist); null = 2D
@@ -29,7 +29,7 @@ namespace MightGuyMod
             // just "Play_MightGuy_".
             if (key != null && !key.StartsWith("S_")) { key = "S_" + key; }
             // A null `at` posts nothing and returns 0.
-            uint id = (uint)(at ? AkSoundEngine.PostEvent("Play_MightGuy_" + key, at) : 0);
+            uint id = at ? AkSoundEngine.PostEvent("Play_MightGuy_" + key, at) : 0;
             Combat.Trace?.Invoke("SFX Play_MightGuy_" + key + " playingId=" + id + " rt=" + Time.realtimeSinceStartup.ToString("0.000"));
             return id;
         }
@@ -55,24 +55,24 @@ namespace MightGuyMod
             // 1.
             if (prio < 0) { prio = grunt ? 0 : 1; }
             // A new entry starts with until = -1, so a speaker's first request is never busy.
-            if (!speaking.TryGetValue(who, out Speaking t)) { t = speaking[who] = new Speaking { until = -1f }; }
+            if (!speaking.TryGetValue(who, out Speaking state)) { state = speaking[who] = new Speaking { until = -1f }; }
             // A blocked request returns false and is dropped; nothing queues it for later.
-            if (now < t.until && prio <= t.prio) { if (log) { Plugin.Log.LogInfo("MIGHTGUY_VOICE skip " + key + " busy prio=" + t.prio + " t=" + now.ToString("0.00")); } return false; }
+            if (now < state.until && prio <= state.prio) { if (log) { Plugin.Log.LogInfo("MIGHTGUY_VOICE skip " + key + " busy prio=" + state.prio + " t=" + now.ToString("0.00")); } return false; }
             // A grunt that got past the lock still plays only when the roll is at most 0.55, about
             // 55% of the time.
             if (grunt && UnityEngine.Random.value > 0.55f) { return false; }
             // Only a line still inside its length is stopped.
-            if (now < t.until && t.id != 0) { AkSoundEngine.StopPlayingID(t.id, 80); } // 80ms fade
-            bool ve = VoiceLoadout.Get(body) == VoiceLoadout.Lang.English;
-            string ev = "Play_MightGuy_" + (ve ? "VE_" : "V_") + key;
+            if (now < state.until && state.id != 0) { AkSoundEngine.StopPlayingID(state.id, 80); } // 80ms fade
+            bool english = VoiceLoadout.Get(body) == VoiceLoadout.Lang.English;
+            string ev = "Play_MightGuy_" + (english ? "VE_" : "V_") + key;
             uint id = AkSoundEngine.PostEvent(ev, body.gameObject, 1048576u, null, null);
             // The lock is taken even when PostEvent returns 0, so a failed post still blocks equal
             // and lower prio for `length` seconds.
-            t.until = now + length;
-            t.prio = prio;
-            t.id = id;
+            state.until = now + length;
+            state.prio = prio;
+            state.id = id;
             LastVoiceId = id;
-            Combat.Trace?.Invoke("VOICE " + (ve ? "VE_" : "V_") + key + " playingId=" + id + " rt=" + Time.realtimeSinceStartup.ToString("0.000"));
+            Combat.Trace?.Invoke("VOICE " + (english ? "VE_" : "V_") + key + " playingId=" + id + " rt=" + Time.realtimeSinceStartup.ToString("0.000"));
             if (log) { Plugin.Log.LogInfo("MIGHTGUY_VOICE post " + ev + " id=" + id + " t=" + now.ToString("0.00")); VoiceProbe.Watch(body, ev, id); }
             return id != 0;
         }

@@ -121,9 +121,9 @@ namespace MightGuyMod
                 "Hold X this long from base form (through the Seventh opening) to open the Eighth.");
             ChargePulseRadius = c.Bind("Gates (0.4.0)", "Charge pulse radius", 8f, "Radius (m) of the AoE pulses while the Eighth charges.");
             ChargePulseDamage = c.Bind("Gates (0.4.0)", "Charge pulse damage", 1.2f, "Damage coefficient of each charge pulse (every 0.3 s, proc 0.25).");
-            M1SeventhTime = c.Bind("M1 (0.4.0)", "Seventh Gate strike time scale", 1.39f, "Seventh Gate chains play this much slower than their authored timing (before attack speed).");
-            M1EighthTime = c.Bind("M1 (0.4.0)", "Eighth Gate strike time scale", 1.39f, "Eighth Gate chains play this much slower than their authored timing (before attack speed).");
-            M1EighthAirTime = c.Bind("M1 (0.4.0)", "Eighth Gate air strike time scale", 1.06f,
+            M1SeventhTime = c.Bind("M1 (0.4.0)", "Seventh Gate strike time scale", M7T, "Seventh Gate chains play this much slower than their authored timing (before attack speed).");
+            M1EighthTime = c.Bind("M1 (0.4.0)", "Eighth Gate strike time scale", M8T, "Eighth Gate chains play this much slower than their authored timing (before attack speed).");
+            M1EighthAirTime = c.Bind("M1 (0.4.0)", "Eighth Gate air strike time scale", M8AT,
                 "Eighth Gate air chain timing (its flurry finisher is long; .95 keeps it under 0.32 s per strike, faster than base M1).");
             NightGuyPathRadius = c.Bind("Night Guy (0.4.0)", "Path radius", 9f, "Radius (m) of the capsule along the charge that takes the path damage.");
             NightGuyEndRadius = c.Bind("Night Guy (0.4.0)", "End blast radius", 24f, "Radius (m) of the blast where the kick ends.");
@@ -217,15 +217,15 @@ namespace MightGuyMod
             M(M1FinisherDamage, 4.6f, MF);
             M(M1SeventhMul, 1.0f, M7M);
             M(M1EighthMul, 0.9f, M8M);
-            // A literal is used here, and the bind default in Bind04 is the same literal 1.39. The
-            // new-file default and the migration target only agree while both are edited together.
-            M(M1SeventhTime, 1.25f, 1.39f);
-            M(M1EighthTime, 1.25f, 1.39f);
-            // The target is M8AT, but Bind04 binds the literal 1.06f. Keep the two equal so
-            // migrated and new files end up the same.
+            // The targets are M7T and M8T, the same constants Bind04 binds as the defaults, so the
+            // new-file default and the migration target agree.
+            M(M1SeventhTime, 1.25f, M7T);
+            M(M1EighthTime, 1.25f, M8T);
+            // The target is M8AT, the same constant Bind04 binds as the default, so migrated and
+            // new files end up the same.
             M(M1EighthAirTime, 0.95f, M8AT);
-            // The target is ACD, but BindMain binds the literal 14f. Keep the two equal so
-            // migrated and new files end up the same.
+            // The target is ACD, the same constant BindMain binds as the default, so migrated and
+            // new files end up the same.
             M(AsakujakuCooldown, 9f, ACD);
             // The schema is set even when nothing moved, so a fully customized file is marked as
             // migrated too.
@@ -334,9 +334,9 @@ namespace MightGuyMod
             LotusCooldown = c.Bind("Primary Lotus", "Cooldown", 12f, "Cooldown (s).");
 
             AsakujakuDamage = c.Bind("Asakujaku", "Damage per burst", 1.1f, "Damage coefficient of each punch burst.");
-            // The bind default 14 equals ACD. Configs still at 9 are moved to 14 once by
+            // The bind default is ACD, 14. Configs still at 9 are moved to 14 once by
             // Migrate10.
-            AsakujakuCooldown = c.Bind("Asakujaku", "Cooldown", 14f, "Cooldown (s). 0.8.0: 9 s.");
+            AsakujakuCooldown = c.Bind("Asakujaku", "Cooldown", ACD, "Cooldown (s). 0.8.0: 9 s.");
             AsakujakuRange = c.Bind("Asakujaku", "Range", 24f, "Cone range (m).");
             AsakujakuHalfAngle = c.Bind("Asakujaku", "Half angle", 32f, "Cone half angle (deg).");
             AsakujakuSeconds = c.Bind("Asakujaku", "Barrage seconds", 1.1f, "Length of the barrage (s).");
