@@ -129,8 +129,7 @@ namespace MightGuyMod
             GuyFx.Afterimage(characterBody, form, .3f);
             // the planned origin when known; otherwise where this instance stands
             Vector3 localFrom = isAuthority || from.sqrMagnitude > 0.01f ? from : characterBody.corePosition;
-            Vector3 localDir = (to - localFrom);
-            GuyFx.FlickerVanish(localFrom, localDir, form,
+            GuyFx.FlickerVanish(localFrom, to - localFrom, form,
                 preWall ? preP : characterBody.footPosition, fromGround || preWall);
             if (fromGround && form >= GuyForm.Seventh)
                 GuyFx.Crack(characterBody.footPosition, Vector3.up, form == GuyForm.Eighth ? 6.5f : 4.2f);
@@ -222,7 +221,7 @@ namespace MightGuyMod
             bool sky = b && (!b.characterMotor || (b.characterMotor && !b.characterMotor.isGrounded && !Physics.Raycast(c, Vector3.down, 4f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)));
             float standoff = crad + 1.3f;
             float myPivot = characterBody.corePosition.y - characterBody.footPosition.y; // arrive: feet meet theirs
-            float tf = b ? b.footPosition.y : c.y - 1f;
+            float targetFeet = b ? b.footPosition.y : c.y - 1f;
             // behind first, then rings at 45/90/135 degrees off it, with the over-the-top spot in between
             foreach (var ang in new float[] { 0f, 45f, -45f, 90f, -90f, 999f, 135f, -135f })
             {
@@ -249,9 +248,9 @@ namespace MightGuyMod
                     RaycastHit rs;
                     // Floor is probed from 4 m above the higher of both feet, down 14 m. It must
                     // be walkable (normal.y of at least 0.5) and within 5 m of his feet.
-                    if (Physics.Raycast(new Vector3(p.x, Mathf.Max(tf, characterBody.footPosition.y) + 4f, p.z), Vector3.down, out rs, 14f,
+                    if (Physics.Raycast(new Vector3(p.x, Mathf.Max(targetFeet, characterBody.footPosition.y) + 4f, p.z), Vector3.down, out rs, 14f,
                         LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && rs.normal.y >= 0.5f
-                        && Mathf.Abs(rs.point.y - tf) <= 5f)
+                        && Mathf.Abs(rs.point.y - targetFeet) <= 5f)
                     {
                         Vector3 cp = rs.point; Vector3 cpiv = cp + Vector3.up * myPivot;
                         // The capsule checks standing room 1 to 1.7 m above the floor. The
@@ -324,13 +323,13 @@ namespace MightGuyMod
 
         void Move()
         {
-            Vector3 cand = to;
+            Vector3 dest = to;
             if (mode == ModeGround)
-                cand = to + Vector3.up * (characterBody.corePosition.y - characterBody.footPosition.y) + normal * .05f;
-            else if (mode == ModeWall) cand = to + normal * .78f;
+                dest = to + Vector3.up * (characterBody.corePosition.y - characterBody.footPosition.y) + normal * .05f;
+            else if (mode == ModeWall) dest = to + normal * .78f;
             // the destination is a core position; the motor moves the transform, so carry the offset
-            var netOff = transform.position - characterBody.corePosition;
-            characterMotor.Motor.SetPosition(cand + netOff, true);
+            var coreOffset = transform.position - characterBody.corePosition;
+            characterMotor.Motor.SetPosition(dest + coreOffset, true);
             characterMotor.velocity = Vector3.zero;
             characterMotor.moveDirection = Vector3.zero;
             // Ground arrivals stay grounded, and every other mode is ungrounded for the landing

@@ -149,7 +149,7 @@ namespace MightGuyMod
             }
             var list = new List<HurtBox>(nearest.Values);
             // Sorts in ascending distance to each hurtbox's closest point.
-            list.Sort((x, y) => { var a = Point(x, origin) - origin; var m = a.sqrMagnitude; return m.CompareTo((Point(y, origin) - origin).sqrMagnitude); });
+            list.Sort((x, y) => (Point(x, origin) - origin).sqrMagnitude.CompareTo((Point(y, origin) - origin).sqrMagnitude));
             return list;
         }
 
@@ -239,9 +239,9 @@ namespace MightGuyMod
                 var hit = rayHits[i];
                 // The results are unordered, so all of them are scanned for the smallest distance.
                 if (hit.distance >= bestD || !hit.collider) { continue; }
-                var hbx = hit.collider.GetComponent<HurtBox>();
+                var hb = hit.collider.GetComponent<HurtBox>();
                 // Hurtboxes that are not targets, including the owner's, are passed through.
-                if (hbx) { if (!Target(hbx, owner)) { continue; } }
+                if (hb) { if (!Target(hb, owner)) { continue; } }
                 else if (owner && hit.collider.transform.IsChildOf(owner.gameObject.transform)) { continue; }
                 best = hit;
                 bestD = hit.distance;

@@ -192,9 +192,9 @@ namespace MightGuyMod
             base.OnEnter();
             GuyFall.Protect(characterBody, 1.5f);
             if (isAuthority && !GuyDashMemory.InWindow(characterBody)) PassThrough.Off(characterMotor);
-            bool flicker0 = isAuthority && GuyDashMemory.InWindow(characterBody)
+            bool inFlicker = isAuthority && GuyDashMemory.InWindow(characterBody)
                 && Time.time < GuyDashMemory.For(characterBody).flickerUntil;
-            if (flicker0)
+            if (inFlicker)
             {
                 GuyDashMemory fm = GuyDashMemory.For(characterBody);
                 // 壁/地形を走っていたら面から蹴り出す
@@ -208,15 +208,15 @@ namespace MightGuyMod
                     // projects to zero, so the result is just the normal.
                     if (Vector3.Dot(inV, n) < 0.15f)
                     {
-                        Vector3 ok = Vector3.ProjectOnPlane(inV, n);
-                        inV = (ok.normalized + n * 0.5f).normalized;
+                        Vector3 along = Vector3.ProjectOnPlane(inV, n);
+                        inV = (along.normalized + n * 0.5f).normalized;
                     }
                     // On floor-like surfaces (normal y above 0.62) the kick may point down by at
                     // most y = -0.1.
                     if (n.y > 0.62f) inV.y = Mathf.Max(inV.y, -0.1f);
                     inV.Normalize();
-                    float knock = Tuning.KickOffSpeed.Value * (GuyGates.Form(characterBody) == GuyForm.Eighth ? 1.25f : GuyGates.Form(characterBody) == GuyForm.Seventh ? 1.12f : 1f);
-                    outer.SetNextState(new LeafHurricane { carry = inV * knock, launch = true, surfN = n, surfP = fm.surfacePoint });
+                    float kickSpeed = Tuning.KickOffSpeed.Value * (GuyGates.Form(characterBody) == GuyForm.Eighth ? 1.25f : GuyGates.Form(characterBody) == GuyForm.Seventh ? 1.12f : 1f);
+                    outer.SetNextState(new LeafHurricane { carry = inV * kickSpeed, launch = true, surfN = n, surfP = fm.surfacePoint });
                     fm.surface = false;
                     return;
                 }
@@ -224,8 +224,7 @@ namespace MightGuyMod
                 Vector3 carry0 = Vector3.zero;
                 if (ft && ft.healthComponent && ft.healthComponent.alive)
                 {
-                    Vector3 tp = Combat.Point(ft, characterBody.corePosition);
-                    Vector3 toT = tp - characterBody.corePosition;
+                    Vector3 toT = Combat.Point(ft, characterBody.corePosition) - characterBody.corePosition;
                     toT.y = 0f;
                     // ★狙った的が離れていれば飛んで追いつく（方向補助＋速度補助）
                     if (toT.sqrMagnitude > 0.01f)
@@ -317,14 +316,14 @@ namespace MightGuyMod
             }
             float speed = Tuning.EntrySpeed.Value * ((int)GuyGates.Form(characterBody) == 0 ? 1f : 1.15f);
             if (characterMotor) characterMotor.velocity = dir * speed;
-            Vector3 gp = characterBody.corePosition + dir * 1.1f;
+            Vector3 probe = characterBody.corePosition + dir * 1.1f;
             // Probes 1.1 ahead of the core with radius 1.7, and only the first hurtbox found
             // decides the impact.
-            List<HurtBox> near = Combat.Around(characterBody, gp, 1.7f, false);
+            List<HurtBox> near = Combat.Around(characterBody, probe, 1.7f, false);
             if (near.Count > 0)
             {
                 HurtBox first = near[0];
-                outer.SetNextState(new EntryImpact { dir = dir, point = Combat.Point(first, gp),
+                outer.SetNextState(new EntryImpact { dir = dir, point = Combat.Point(first, probe),
                     heavy = first.healthComponent && Combat.IsHeavy(first.healthComponent.body) });
                 return;
             }

@@ -67,14 +67,14 @@ namespace MightGuyMod
             if (isAuthority)
             {
                 var mem = GuyComboMemory.For(characterBody);
-                bool grounded = characterMotor && characterMotor.isGrounded;
+                bool onGround = characterMotor && characterMotor.isGrounded;
                 // The chain starts over after ResetAfter seconds, or after a finisher set next to
                 // 0. lastEnd can lie in the future while a strike runs, which makes this
                 // difference negative.
                 if (Time.time - mem.lastEnd > ResetAfter || mem.next == 0)
-                { mem.chain = Chains.Pick(GuyGates.Form(characterBody), grounded); mem.next = 0; }
+                { mem.chain = Chains.Pick(GuyGates.Form(characterBody), onGround); mem.next = 0; }
                 chain = mem.chain; stage = mem.next;
-                    var ray = GetAimRay(); var dir = ray.direction;
+                var dir = GetAimRay().direction;
                 // The strike direction follows where the player is looking, vertically as well.
                 pitch = Mathf.Asin(Mathf.Clamp(dir.y, -1f, 1f)) * Mathf.Rad2Deg;
                 // Only the horizontal part sets the facing.
@@ -88,7 +88,7 @@ namespace MightGuyMod
             }
             // Non-authority peers run this with the synced stage and chain. The clamp keeps a
             // stored or received stage inside the chain's rows.
-            var all = Chains.All[(byte)chain]; stage = Mathf.Clamp(stage, 0, all.Length - 1); sp = all[stage];
+            var strikes = Chains.All[(byte)chain]; stage = Mathf.Clamp(stage, 0, strikes.Length - 1); sp = strikes[stage];
             // Example: cmb00 (s 0, hit 5, e 10) gives pre = post = 0.167 s. At Scale 1, hitAge is
             // 0.133 and duration is 0.133 + 0.167 + 0.1 = 0.4 s.
             float pre = (sp.hit - sp.s) / 30f;
@@ -144,7 +144,7 @@ namespace MightGuyMod
             if (Chains.Air(chain) && characterMotor && isAuthority)
             {
                 // Vertical speed is only raised, to lift or at least 1.5, never lowered.
-                var vthrow = characterMotor.velocity; vthrow.y = Mathf.Max(vthrow.y, sp.lift > 0f ? sp.lift : 1.5f); characterMotor.velocity = vthrow;
+                var vel = characterMotor.velocity; vel.y = Mathf.Max(vel.y, sp.lift > 0f ? sp.lift : 1.5f); characterMotor.velocity = vel;
             }
         }
 
@@ -228,7 +228,7 @@ namespace MightGuyMod
                 // chaining.
                 GuyComboMemory.For(characterBody).lastEnd = Time.time;
                 // The new strike reads its stage from memory on entry.
-                if (queued) { var next = new GuyStrike { chained = true }; outer.SetNextState(next); }
+                if (queued) outer.SetNextState(new GuyStrike { chained = true });
                 else outer.SetNextStateToMain();
             }
         }
@@ -271,7 +271,7 @@ namespace MightGuyMod
                 var point = Combat.Point(hb, body.corePosition);
                 var hc = hb.healthComponent;
                 var hbBody = hc.body;
-                bool boss = Combat.IsHeavy(hbBody);
+                bool heavy = Combat.IsHeavy(hbBody);
                 var force = dir * 600f;
                 if (main && sp.fin)
                 {
@@ -287,13 +287,13 @@ namespace MightGuyMod
                 if (Combat.Deal(body, hb, point, dmg, Tuning.M1Proc.Value * (main ? 1f : 0.5f) * (chain >= Chain.EighthGround ? Tuning.M1EighthProc.Value : 1f), crit, force, DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Primary))
                 {
                     struck++;
-                    float distance = (point - body.corePosition).sqrMagnitude;
-                    if (distance < nearestD) { nearestD = distance; nearestHb = hb; }
+                    float sqrDist = (point - body.corePosition).sqrMagnitude;
+                    if (sqrDist < nearestD) { nearestD = sqrDist; nearestHb = hb; }
                     // Backfist, heel and spin finishers throw what they strike.
-                    if (main && sp.fin && !boss && hc.alive && (sp.fx == "backfist" || sp.fx == "heel" || sp.fx == "spin"))
+                    if (main && sp.fin && !heavy && hc.alive && (sp.fx == "backfist" || sp.fx == "heel" || sp.fx == "spin"))
                         hc.TakeDamageForce(force * 0.6f, true, true);
                     // Axe and flurry finishers drive what they strike downward.
-                    if (main && sp.fin && !boss && (sp.fx == "axe" || sp.fx == "flurry") && hbBody && hbBody.characterMotor)
+                    if (main && sp.fin && !heavy && (sp.fx == "axe" || sp.fx == "flurry") && hbBody && hbBody.characterMotor)
                         hbBody.characterMotor.velocity = new Vector3(hbBody.characterMotor.velocity.x * 0.3f, -22f, hbBody.characterMotor.velocity.z * 0.3f);
                 }
             }

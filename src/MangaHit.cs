@@ -72,16 +72,15 @@ namespace MightGuyMod
                 if (soundBy.TryGetValue(attacker, out float sv) && now - sv < 0.07f) sound = false; else soundBy[attacker] = now;
             }
             // Aim at the torso.
-            HealthComponent v = victim;
-            CharacterBody tb = v ? v.body : null;
+            CharacterBody tb = victim ? victim.body : null;
             if (tb)
             {
-                Vector3 CENTER = tb.corePosition;
-                point = Vector3.Lerp(point, CENTER, 0.35f);
+                Vector3 center = tb.corePosition;
+                point = Vector3.Lerp(point, center, 0.35f);
                 // Lifts the point to at least the lower of 1.3 m above the attacker's feet and
                 // half a radius above the core. With feet at 0, core at 1.0 and radius 1, the
                 // floor is min(1.3, 1.5) = 1.3.
-                point.y = Mathf.Max(point.y, Mathf.Min(attacker.footPosition.y + 1.3f, CENTER.y + 0.5f * tb.radius));
+                point.y = Mathf.Max(point.y, Mathf.Min(attacker.footPosition.y + 1.3f, center.y + 0.5f * tb.radius));
             }
             // Radius 1 gives 1.1, radius 0.2 gives 0.9 (clamped), and any radius of 3 or more
             // gives 1.6.
@@ -186,8 +185,8 @@ namespace MightGuyMod
                     outer = Mathf.Max(outer, 1f - Mathf.Clamp01((d - w * 1.9f) / (w * 0.6f + 0.003f)));
                 }
                 // Fades alpha to zero between radius 0.9 and 1 so the disc edge is soft.
-                float coreAlpha = 1f - Mathf.Clamp01((rad - 0.9f) / 0.1f);
-                float alpha = Mathf.Max(best, outer * 0.85f) * coreAlpha;
+                float edgeFade = 1f - Mathf.Clamp01((rad - 0.9f) / 0.1f);
+                float alpha = Mathf.Max(best, outer * 0.85f) * edgeFade;
                 float k = best > 0.5f ? 0f : 1f; // black on the spoke, white on the halo
                 px[y * N + x] = new Color(k, k, k, alpha);
             }
@@ -204,27 +203,27 @@ namespace MightGuyMod
             tex.wrapMode = TextureWrapMode.Clamp;
             var px = new Color[N * N];
             var sr = new System.Random(seed);
-            float[] a = new float[count], offset = new float[count],
-                    c0 = new float[count], c1 = new float[count];
+            float[] a = new float[count], start = new float[count],
+                    halfWidth = new float[count], end = new float[count];
             // 2-3 anchor directions
-            int np = 2 + sr.Next(2); float[] speriod = new float[np];
+            int anchorCount = 2 + sr.Next(2); float[] anchors = new float[anchorCount];
             // Anchors sit evenly around the circle, each jittered by up to half a slot.
-            for (int k = 0; k < np; k++) speriod[k] = (k + (float)sr.NextDouble() * 0.5f) / np * Mathf.PI * 2f;
+            for (int k = 0; k < anchorCount; k++) anchors[k] = (k + (float)sr.NextDouble() * 0.5f) / anchorCount * Mathf.PI * 2f;
             for (int s = 0; s < count; s++)
             {
                 // Strokes take the anchors in turn and spread up to ±0.375 rad around them.
-                a[s] = speriod[s % np] + ((float)sr.NextDouble() - 0.5f) * 0.75f;
+                a[s] = anchors[s % anchorCount] + ((float)sr.NextDouble() - 0.5f) * 0.75f;
                 // half-width
-                c0[s] = 0.009f + (float)sr.NextDouble() * 0.009f;
+                halfWidth[s] = 0.009f + (float)sr.NextDouble() * 0.009f;
                 // stroke start and end along its direction
-                offset[s] = inner + (float)sr.NextDouble() * 0.1f;
+                start[s] = inner + (float)sr.NextDouble() * 0.1f;
                 // The end is capped at 0.98 so the stroke tail stays inside the sheet.
-                c1[s] = Mathf.Min(0.98f, offset[s] + 0.28f + (float)sr.NextDouble() * 0.12f);
+                end[s] = Mathf.Min(0.98f, start[s] + 0.28f + (float)sr.NextDouble() * 0.12f);
             }
             for (int y = 0; y < N; y++)
             for (int x = 0; x < N; x++)
             {
-                float xf = (x + 0.5f) / 256f * 2f - 1f, yf = (y + 0.5f) / 256f * 2f - 1f;
+                float xf = (x + 0.5f) / N * 2f - 1f, yf = (y + 0.5f) / N * 2f - 1f;
                 float ink = 0f, rim = 0f;
                 for (int s = 0; s < count; s++)
                 {
@@ -232,10 +231,10 @@ namespace MightGuyMod
                     float w = xf * ux + yf * uy;
                     float l = Mathf.Abs(-xf * uy + yf * ux);
                     // The 0.02 margin keeps the softened ends from being cut off.
-                    if (w < offset[s] - 0.02f || w > c1[s] + 0.02f) continue;
-                    float f = Mathf.Clamp01((w - offset[s]) / (c1[s] - offset[s]));
+                    if (w < start[s] - 0.02f || w > end[s] + 0.02f) continue;
+                    float f = Mathf.Clamp01((w - start[s]) / (end[s] - start[s]));
                     // thin at both ends, slightly heavier toward the tail
-                    float half = c0[s] * Mathf.Pow(Mathf.Sin(Mathf.PI * f), 0.75f) * (0.75f + 0.25f * f);
+                    float half = halfWidth[s] * Mathf.Pow(Mathf.Sin(Mathf.PI * f), 0.75f) * (0.75f + 0.25f * f);
                     ink = Mathf.Max(ink, 1f - Mathf.Clamp01((l - half) / 0.006f));
                     // The rim reaches 0.009 past the ink edge, and both edges soften over 0.006.
                     rim = Mathf.Max(rim, 1f - Mathf.Clamp01((l - half - 0.009f) / 0.006f));
