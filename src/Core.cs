@@ -219,9 +219,9 @@ namespace MightGuyMod
         {
             float t = Time.time, k = t - born;
             // Fallback so the sleeve still updates when there's no camera.
-            Camera _cam = Fx.Cam();
+            Camera cam = Fx.Cam();
             // The fallback puts the viewer 20 units behind the anchor along the axis.
-            Vector3 camPos = _cam ? _cam.transform.position : Anchor - Axis * 20f;
+            Vector3 camPos = cam ? cam.transform.position : Anchor - Axis * 20f;
             Vector3 W = Axis.sqrMagnitude > 1e-6f ? Axis.normalized : Vector3.forward;
 
             // Sampling stops once a collapse or drive starts, since those pull the sleeve off the
@@ -278,8 +278,8 @@ namespace MightGuyMod
             E.Normalize();
             Vector3 F = Vector3.Cross(E, W).normalized;
 
-            Vector3 toClear = ClearAt - camPos; float m = toClear.magnitude;
-            Vector3 clearDir = toClear / Mathf.Max(0.001f, m);
+            Vector3 toClear = ClearAt - camPos; float clearDist = toClear.magnitude;
+            Vector3 clearDir = toClear / Mathf.Max(0.001f, clearDist);
 
             for (int l = 0; l < layers.Count; l++)
             {
@@ -366,7 +366,7 @@ namespace MightGuyMod
 
                         // Depth fade toward the clear point along the view ray.
                         if (HasClear && DepthA > 0f)
-                            a *= GuyFx.SS(m - DepthA, m - DepthB, Vector3.Dot(p - camPos, clearDir));
+                            a *= GuyFx.SS(clearDist - DepthA, clearDist - DepthB, Vector3.Dot(p - camPos, clearDir));
 
                         // Noise gap: a cheap sine mask lets the membrane drop out in places. Only where gap>0.
                         if (L.gap > 0f)
@@ -375,13 +375,13 @@ namespace MightGuyMod
                                 + 0.4f * Mathf.Sin(3f * th - ph * 1.3f + u * 1.5f + k * 1.2f)));
 
                         // Clear a hole where the sleeve covers the clear point from the camera
-                        if (HasClear && dc < m + ClearRadius)
+                        if (HasClear && dc < clearDist + ClearRadius)
                         {
                             // Distance of p from the camera-to-clear-point ray, rescaled to the
                             // clear point's depth. For example, p 2 units off the ray at depth 5
-                            // with m = 10 gives perp = 4. The 0.5 floor stops points near the
+                            // with clearDist = 10 gives perp = 4. The 0.5 floor stops points near the
                             // camera from blowing up.
-                            float perp = Vector3.Cross(p - camPos, clearDir).magnitude * m
+                            float perp = Vector3.Cross(p - camPos, clearDir).magnitude * clearDist
                                        / Mathf.Max(0.5f, Vector3.Dot(p - camPos, clearDir));
                             a *= Mathf.Lerp(ClearAlpha, 1f, GuyFx.SS(0.65f, 1.25f, perp / Mathf.Max(0.1f, ClearRadius)));
                         }

@@ -111,7 +111,7 @@ namespace MightGuyMod
             if (keepK == null || keepK.Length != vm.v.Length)
             {
                 keepK = new float[vm.v.Length];
-                int kept = 0;
+                int masked = 0;
                 for (int i = 0; i < vm.v.Length; i++)
                 {
                     Vector3 vv = vm.v[i]; float alongv = vv.z - zf; float r = new Vector2(vv.x, vv.y).magnitude;
@@ -122,9 +122,9 @@ namespace MightGuyMod
                     // 1.5-unit fade. With BodyR 5.2, r = 5.95 gives 0.5.
                     if (alongv < 6f) kk = 1f - Mathf.Clamp01((Mathf.Abs(vv.x) - WhiskerX) / 1f);
                     else { float R = alongv < 24f ? HeadR : BodyR; kk = 1f - Mathf.Clamp01((r - R) / 1.5f); }
-                    keepK[i] = kk; if (kk < 0.5f) kept++;
+                    keepK[i] = kk; if (kk < 0.5f) masked++;
                 }
-                Plugin.Log.LogInfo("MIGHTGUY_DRAGON masked " + kept + "/" + vm.v.Length + " verts (whiskers, mane plates)");
+                Plugin.Log.LogInfo("MIGHTGUY_DRAGON masked " + masked + "/" + vm.v.Length + " verts (whiskers, mane plates)");
             }
             Plugin.Log.LogInfo("MIGHTGUY_DRAGON make verts=" + vm.v.Length + " len=" + f.lenTotal.ToString("0.0")
                 + " eyes=" + f.haveEyes + (f.haveEyes ? " L=" + f.eyeL.ToString("0.0") + " R=" + f.eyeR.ToString("0.0") : ""));
@@ -144,7 +144,7 @@ namespace MightGuyMod
             sheath.StreamMat = GuyFx.MAir; sheath.StreamColor = new Color(1f, 0.3f, 0.15f, 1f);
         }
         // Per-frame sheath state, driven by the current tip/axis/timing.
-        void SheathUpdate(Vector3 tip, Vector3 hdir, float headW, Vector3 G, Vector3 F,
+        void SheathUpdate(Vector3 tip, Vector3 hdir, float headW, Vector3 guy, Vector3 chargeDir,
             float gk, float ck, float sc, float fade, float now)
         {
             if (!sheath) return;
@@ -153,7 +153,7 @@ namespace MightGuyMod
             float scm = sc / Mathf.Max(0.01f, ChargeScale);
             sheath.Anchor = tip - hdir * headW * FxLook.DS_Start;
             // After a strike, the sheath axis holds the launch direction.
-            sheath.Axis = strikeAt >= 0f ? F : Vector3.Slerp(hdir, F, ck).normalized;
+            sheath.Axis = strikeAt >= 0f ? chargeDir : Vector3.Slerp(hdir, chargeDir, ck).normalized;
             // Only the body with effective authority gets the depth layers.
             bool auth = body && body.hasEffectiveAuthority;
             sheath.DepthA = auth ? FxLook.DS_DepthA : 0f;
@@ -164,7 +164,7 @@ namespace MightGuyMod
             sheath.FrontFade = FxLook.DS_Front; sheath.TailFrom = FxLook.DS_Tail;
             sheath.Undulate = FxLook.DS_Und; sheath.Sag = FxLook.DS_Sag * ck;
             sheath.NearA = FxLook.DS_NearA; sheath.NearB = FxLook.DS_NearB;
-            sheath.HasClear = true; sheath.ClearAt = G; sheath.ClearRadius = FxLook.DS_Clear; sheath.ClearAlpha = FxLook.DS_ClearA;
+            sheath.HasClear = true; sheath.ClearAt = guy; sheath.ClearRadius = FxLook.DS_Clear; sheath.ClearAlpha = FxLook.DS_ClearA;
             // burst2 eases from 0 to 1 across the hold time, which is clamped to 0.1–1 s.
             float burst2 = strikeAt >= 0f
                 ? GuyFx.SS(0f, 1f, (now - strikeAt) / Mathf.Max(0.05f, Mathf.Clamp(Tuning.NightGuyHold.Value, 0.1f, 1f))) : 0f;
@@ -259,10 +259,10 @@ namespace MightGuyMod
         {
             if (sheath) sheath.Kill();
             if (bodyMesh) Destroy(bodyMesh); if (rimMesh) Destroy(rimMesh);
-            if (axN > 0) Plugin.Log.LogInfo("MIGHTGUY_AXIS night end (charge) chargePitch=" + (Mathf.Asin(Mathf.Clamp(dir.y, -1f, 1f)) * 57.29578f).ToString("0.0") + " snoutVsCharge max=" + axMax.ToString("0.00") + " mean=" + (axSum / axN).ToString("0.00") + " meshAxisVsCharge max=" + axMaxMesh.ToString("0.00") + " snoutVsAim max=" + axMaxAim.ToString("0.00") + " deg samples=" + axN);
+            if (axN > 0) Plugin.Log.LogInfo("MIGHTGUY_AXIS night end (charge) chargePitch=" + (Mathf.Asin(Mathf.Clamp(dir.y, -1f, 1f)) * Mathf.Rad2Deg).ToString("0.0") + " snoutVsCharge max=" + axMax.ToString("0.00") + " mean=" + (axSum / axN).ToString("0.00") + " meshAxisVsCharge max=" + axMaxMesh.ToString("0.00") + " snoutVsAim max=" + axMaxAim.ToString("0.00") + " deg samples=" + axN);
         }
 
-        void DragonAxis(Vector3 tip, Vector3 hdir, float headW, Vector3 G, Vector3 F, float ck, float sc)
+        void DragonAxis(Vector3 tip, Vector3 hdir, float headW, Vector3 guy, Vector3 chargeDir, float ck, float sc)
         {
             if (axTip == null)
             {
@@ -283,16 +283,16 @@ namespace MightGuyMod
             Vector3 sum = Vector3.zero, mid = Vector3.zero;
             foreach (int i in axTip) sum += wv[i];
             foreach (int i in axMid) mid += wv[i];
-            Vector3 vyMesh = (sum / axTip.Length) - (mid / axMid.Length);
-            Vector3 aim = body.inputBank ? body.inputBank.aimDirection : F;
-            float meshVsAim = Vector3.Angle(hdir, aim);
-            float vsCharge = Vector3.Angle(hdir, F), meshVsCharge = Vector3.Angle(vyMesh, F), meshVsAim2 = meshVsAim;
-            axMax = Mathf.Max(axMax, vsCharge); axMaxMesh = Mathf.Max(axMaxMesh, meshVsCharge); axMaxAim = Mathf.Max(axMaxAim, meshVsAim2); axSum += vsCharge; axN++;
+            Vector3 meshAxis = (sum / axTip.Length) - (mid / axMid.Length);
+            Vector3 aim = body.inputBank ? body.inputBank.aimDirection : chargeDir;
+            float vsAim = Vector3.Angle(hdir, aim);
+            float vsCharge = Vector3.Angle(hdir, chargeDir), meshVsCharge = Vector3.Angle(meshAxis, chargeDir);
+            axMax = Mathf.Max(axMax, vsCharge); axMaxMesh = Mathf.Max(axMaxMesh, meshVsCharge); axMaxAim = Mathf.Max(axMaxAim, vsAim); axSum += vsCharge; axN++;
             if (AxisLog && Time.time - axLogT > 0.05f)
             {
-                axLogT = Time.time; Vector3 cv = G - tip;
-                float aF = Vector3.Dot(cv, -hdir), bO = Vector3.ProjectOnPlane(cv, hdir).magnitude;
-                Plugin.Log.LogInfo("MIGHTGUY_AXIS night t=" + (Time.time - born).ToString("0.00") + " snoutVsCharge=" + vsCharge.ToString("0.00") + " meshAxisVsCharge=" + meshVsCharge.ToString("0.00") + " snoutVsAim=" + meshVsAim.ToString("0.00") + " guyAlongHead=" + (aF / Mathf.Max(0.01f, headW)).ToString("0.00") + " guyOffAxis=" + bO.ToString("0.00") + "m headR=" + (HeadR * sc).ToString("0.00") + "m");
+                axLogT = Time.time; Vector3 cv = guy - tip;
+                float alongHead = Vector3.Dot(cv, -hdir), offAxis = Vector3.ProjectOnPlane(cv, hdir).magnitude;
+                Plugin.Log.LogInfo("MIGHTGUY_AXIS night t=" + (Time.time - born).ToString("0.00") + " snoutVsCharge=" + vsCharge.ToString("0.00") + " meshAxisVsCharge=" + meshVsCharge.ToString("0.00") + " snoutVsAim=" + vsAim.ToString("0.00") + " guyAlongHead=" + (alongHead / Mathf.Max(0.01f, headW)).ToString("0.00") + " guyOffAxis=" + offAxis.ToString("0.00") + "m headR=" + (HeadR * sc).ToString("0.00") + "m");
             }
         }
 
@@ -312,9 +312,9 @@ namespace MightGuyMod
             if (strikeAt >= 0f) return;
             strikeAt = Time.time; strikePoint = p;
             // A bright flash at the strike point, held for the release window.
-            float sh = Mathf.Clamp(Tuning.NightGuyHold.Value, 0.1f, 1f);
-            QuadAnim.Play(GuyFx.SoftAdd, p, p, Vector3.one * 7f, Vector3.one * 1.4f, Quaternion.identity, true, new Color(1f, 0.35f, 0.2f, 0.9f), sh + 0.05f, 0, 0);
-            QuadAnim.Play(GuyFx.SoftAdd, p, p, Vector3.one * 3.5f, Vector3.one * 0.9f, Quaternion.identity, true, new Color(1f, 0.95f, 0.9f, 1f), sh + 0.05f, 0, 0);
+            float hold = Mathf.Clamp(Tuning.NightGuyHold.Value, 0.1f, 1f);
+            QuadAnim.Play(GuyFx.SoftAdd, p, p, Vector3.one * 7f, Vector3.one * 1.4f, Quaternion.identity, true, new Color(1f, 0.35f, 0.2f, 0.9f), hold + 0.05f, 0, 0);
+            QuadAnim.Play(GuyFx.SoftAdd, p, p, Vector3.one * 3.5f, Vector3.one * 0.9f, Quaternion.identity, true, new Color(1f, 0.95f, 0.9f, 1f), hold + 0.05f, 0, 0);
         }
         /// <summary>The strike point, or 3 ahead of the body before any strike.</summary>
         Vector3 DrivePoint => strikeAt >= 0f ? strikePoint : (body ? body.corePosition + dir * 3f : transform.position);
@@ -334,7 +334,6 @@ namespace MightGuyMod
         /// </summary>
         public void Dissipate() { if (fadeAt < 0f && burstAt < 0f) { fadeAt = Time.time; Shatter(0.45f); } }
 
-        static Vector3 Up => Vector3.up;
         void Shatter(float k)
         {
             int puffs = Mathf.RoundToInt(40f * k);
@@ -351,7 +350,7 @@ namespace MightGuyMod
                 if (i % 2 == 0) GuyFx.SteamPuff(at, Random.insideUnitSphere * 4f + Vector3.up * 2f,
                     Random.Range(2.4f, 4f), Random.Range(0.6f, 1f), new Color(0.75f, 0.1f, 0.07f, 0.45f));
             }
-            for (int k2 = 0; k2 < 4; k2++) GuyFx.Sparks(wv[Random.Range(0, wv.Length)], Up, Mathf.RoundToInt(10f * k), 9f, new Color(1f, 0.55f, 0.3f));
+            for (int k2 = 0; k2 < 4; k2++) GuyFx.Sparks(wv[Random.Range(0, wv.Length)], Vector3.up, Mathf.RoundToInt(10f * k), 9f, new Color(1f, 0.55f, 0.3f));
         }
 
         // --- A Catmull-Rom polyline along the body's axis, with arc length, so the
@@ -447,22 +446,22 @@ namespace MightGuyMod
             {
                 // The head is pulled onto the strike point and turned along the pull.
                 float cs = Mathf.Clamp01((now - strikeAt) / 0.12f);
-                Vector3 guyTip = headCenter - F * headW;
+                Vector3 oldNeck = headCenter - F * headW;
                 Vector3 up = Vector3.ProjectOnPlane(Vector3.up, F); up = up.sqrMagnitude > 0.01f ? up.normalized : Vector3.up;
                 Vector3 commitTip = strikePoint + dir * 0.4f + F * (4.7f * s) + up * (2.8f * s);
                 // The squared ease starts slowly and closes fast over the 0.12 s pull.
                 headCenter = Vector3.Lerp(headCenter, commitTip, cs * cs);
-                // guyTip is taken before headCenter moves. F then turns toward the line from the
+                // oldNeck is taken before headCenter moves. F then turns toward the line from the
                 // old back of the head to the pulled snout, so the head aligns with the pull.
-                Vector3 fFix = (headCenter - guyTip);
+                Vector3 fFix = headCenter - oldNeck;
                 if (fFix.sqrMagnitude > 0.01f) F = Vector3.Slerp(F, fFix.normalized, cs).normalized;
                 s1 = cs;
                 // headW must be recomputed after scaling, or the body would detach from the head.
                 s *= 1f + 0.12f * cs;                                          // glows hotter as it closes
                 headW = HeadLen * s;
             }
-            // tip is the back of the head, where the spine leaves it.
-            Vector3 tip = headCenter - F * headW;
+            // neck is the back of the head, where the spine leaves it.
+            Vector3 neck = headCenter - F * headW;
             int sn = 9;
             float wave = age * 7f;
             for (int k = 0; k < sn; k++)
@@ -474,18 +473,18 @@ namespace MightGuyMod
                     Vector3 ep = c + Vector3.up * 0.5f - fwd * 0.35f;
                     // The first four controls arch from the back of the head down to just behind
                     // the core, peaking at mid-way.
-                    ap = Vector3.Lerp(tip, ep, uu) + Vector3.up * ArchUp * 0.8f * Mathf.Sin(uu * Mathf.PI) - fwd * 0.8f * Mathf.Sin(uu * Mathf.PI);
+                    ap = Vector3.Lerp(neck, ep, uu) + Vector3.up * ArchUp * 0.8f * Mathf.Sin(uu * Mathf.PI) - fwd * 0.8f * Mathf.Sin(uu * Mathf.PI);
                 }
                 else ap = c - fwd * (0.35f + (k - 3f) * 2.2f) + Vector3.up * (0.7f + 0.6f * Mathf.Sin(k + wave * 0.3f)) + rt * Mathf.Sin(k * 1.1f + wave * 0.25f) * 1.6f;
                 // Before gk rises, the controls collapse to a short stack just above the core.
-                ap = Vector3.Lerp(c + Vector3.up * 0.8f - fwd * (float)k * 0.3f, ap, gk);
+                ap = Vector3.Lerp(c + Vector3.up * 0.8f - fwd * k * 0.3f, ap, gk);
                 // Side sway is zero for the first two controls and reaches Amp at k = 5.
                 float gA = Amp * Mathf.Clamp01((k - 1f) / (4f));
                 // crest first, then an arc back behind the head.
                 float kp = (k + 1f) / sn;
                 // Each charged control lies 2.9 further back along -dir. It rises to ArchUp by
                 // about kp 0.45 and then drops 0.55 per step after k = 2.
-                Vector3 bp = tip - dir * (k + 1f) * 2.9f
+                Vector3 bp = neck - dir * (k + 1f) * 2.9f
                     + Vector3.up * (ArchUp * Mathf.Sin(Mathf.Clamp01(kp * 2.2f) * Mathf.PI * 0.5f) - Mathf.Max(0f, k - 2f) * 0.55f)
                     + rt * Mathf.Sin(wave - k * 0.9f) * gA + Vector3.up * Mathf.Cos(wave * 0.8f - k * 0.7f) * gA * 0.4f;
                 ctl[k] = Vector3.Lerp(ap, bp, ck);
@@ -601,7 +600,7 @@ namespace MightGuyMod
                 {
                     vapAcc -= 1f;
                     Vector3 bp = c + Random.insideUnitSphere * 0.6f - Vector3.up * 0.4f;
-                    Vector3 target = tip + (headCenter - tip) * Random.value;
+                    Vector3 target = neck + (headCenter - neck) * Random.value;
                     GuyFx.SteamPuff(bp, (target - bp) * Random.Range(2.2f, 3.2f), Random.Range(1.0f, 1.8f), Random.Range(0.3f, 0.45f),
                         Random.value < 0.25f ? new Color(1f, 0.55f, 0.4f, 0.55f) : new Color(0.7f, 0.05f, 0.04f, 0.6f));
                 }

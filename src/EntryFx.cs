@@ -66,8 +66,8 @@ namespace MightGuyMod
             if (ending && vis <= 0f) { Destroy(gameObject); return; }
             Vector3 core = b.corePosition;
             // 入力方向へより前に出ている足先から伸ばす。
-            Transform t = lf; if (rf && (!lf || Vector3.Dot(rf.position - core, dir) > Vector3.Dot(lf.position - core, dir))) t = rf;
-            Vector3 tip = (t ? t.position : core + dir) + dir * 0.35f;
+            Transform foot = lf; if (rf && (!lf || Vector3.Dot(rf.position - core, dir) > Vector3.Dot(lf.position - core, dir))) foot = rf;
+            Vector3 tip = (foot ? foot.position : core + dir) + dir * 0.35f;
             var cam = Fx.Cam();
             float fade = cam ? QuadAnim.NearFade(cam.transform.position, tip, 0.4f) : 1f;
             float endOn = fade * Mathf.Lerp(EntryEndOnFloor, 1f, TweenShape.EndOn(dir, 1.8f)); // 入力を向いている時だけ出す

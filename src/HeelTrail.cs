@@ -11,8 +11,8 @@ namespace MightGuyMod
     public sealed class HeelTrail : MonoBehaviour
     {
         static readonly List<HeelTrail> pool = new List<HeelTrail>();
-        struct S { public Vector3 a, b; public float t; }
-        readonly List<S> pts = new List<S>();
+        struct Sample { public Vector3 a, b; public float t; }
+        readonly List<Sample> pts = new List<Sample>();
 
         Mesh mesh; MeshRenderer mr; Material mat; CharVisual v; Transform limb, hip;
         GuyForm form; float life, width;
@@ -56,7 +56,7 @@ namespace MightGuyMod
             t.life = f == GuyForm.Zero ? 0.22f : 0.30f;
             // The strip grows with the larger forms.
             t.width = f == GuyForm.Eighth ? 1.25f : f == GuyForm.Seventh ? 0.95f : 0.8f;
-            t.mat.mainTexture = (Texture)(f == GuyForm.Zero ? GuyFx.StormTex("2efb_akj05_0.png") : GuyFx.StormTex("5guveff1_fire00_0.png"));
+            t.mat.mainTexture = f == GuyForm.Zero ? GuyFx.StormTex("2efb_akj05_0.png") : GuyFx.StormTex("5guveff1_fire00_0.png");
             t.mat.SetInt("_DstBlend", (int)BlendMode.One);
             t.mat.SetColor("_TintColor", f == GuyForm.Eighth ? new Color(0.9f, 0.1f, 0.04f, 0.14f)
                 : f == GuyForm.Seventh ? new Color(0.45f, 0.72f, 1f, 0.16f)
@@ -87,7 +87,7 @@ namespace MightGuyMod
                 // A segment is added only once its outer end has moved more than 0.04 m (0.0016 is
                 // 0.04 squared). The first sample always goes in.
                 if (pts.Count == 0 || (pts[pts.Count - 1].b - above).sqrMagnitude > 0.0016f)
-                    pts.Add(new S { a = below, b = above, t = now });
+                    pts.Add(new Sample { a = below, b = above, t = now });
                 if (form != GuyForm.Zero)
                 {
                     // Heel travel adds up until it passes 0.45 m in Eighth or 0.4 m otherwise.

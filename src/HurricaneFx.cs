@@ -13,7 +13,7 @@ namespace MightGuyMod
         private float born, total, last;
         private Transform heel;
         private Transform[] feet = new Transform[2];
-        private Transform pel;
+        private Transform pelvis;
         private readonly System.Collections.Generic.List<MeshRenderer> parts =
             new System.Collections.Generic.List<MeshRenderer>();
         private MaterialPropertyBlock mpb;
@@ -33,7 +33,7 @@ namespace MightGuyMod
             var hf = go.AddComponent<HurricaneFx>();
             hf.v = v; hf.b = b; hf.f = f; hf.total = total; hf.born = Time.time;
             hf.heel = v.Bone(heelBone); // 踏み込む側の足（左右はキャラごとに違う）
-            hf.pel = v.Bone("pelvis");
+            hf.pelvis = v.Bone("pelvis");
             hf.mpb = new MaterialPropertyBlock();
             if (f == GuyForm.None)
             {
@@ -85,7 +85,7 @@ namespace MightGuyMod
         {
             float t = Time.time - born;
             if (!v || !b || t > total) { Destroy(gameObject); return; }
-            Vector3 core = pel ? pel.position : b.corePosition;
+            Vector3 core = pelvis ? pelvis.position : b.corePosition;
             // The anchor is whichever foot is horizontally farthest from the core. Starting at -1
             // means any present foot wins. heel is used only when both feet are missing.
             var anch = heel; float backBest = -1f;

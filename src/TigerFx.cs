@@ -39,7 +39,7 @@ public sealed class TigerFx : MonoBehaviour {
     public static Color ShadeTint=new Color(0.04f,0.05f,0.1f,1), StripeTint=new Color(0.03f,0.04f,0.08f,1);
     public static bool Shape=true; public static float EarPoint=0.45f, EarTaper=0.65f, RuffOut=0.22f;
     static Vector2[] stripeUV;
-    // zoomies: wind-streak vapor sheath (pass 9)
+    // zoomies: wind-streak vapor sheath
     VaporSheath sheath; float headR0; static int[] revT;
 
     public static TigerFx Begin(Transform parent, Vector3 dir) {
@@ -123,7 +123,7 @@ public sealed class TigerFx : MonoBehaviour {
         f.sr.SetPropertyBlock(sprop); if (f.gr) f.gr.SetPropertyBlock(sprop);
         var hprop = new MaterialPropertyBlock(); hprop.SetColor("_TintColor", ShadeTint);
         f.hr.SetPropertyBlock(hprop);
-        var brp = new MaterialPropertyBlock(); brp.SetColor("_TintColor", new Color(0.94f,0.97f,1f,1f));   // pass 9 body-brighten
+        var brp = new MaterialPropertyBlock(); brp.SetColor("_TintColor", new Color(0.94f,0.97f,1f,1f));   // body-brighten
         f.br.SetPropertyBlock(brp);
         if (FxLook.TigerSheath) f.MakeSheath();
         // Run one update now so the meshes have world vertices and colours before the first
@@ -165,7 +165,7 @@ public sealed class TigerFx : MonoBehaviour {
         Plugin.Log.LogInfo("MIGHTGUY_AXIS tiger mesh snout axis (local) " + axisLocal.ToString("0.000") + " nose verts " + nn + " ring verts " + nr); }
     float colT = -1f;
 
-    // ---------------- pass 9: zoomies sheath (wind streaks) ----------------
+    // ---------------- zoomies sheath (wind streaks) ----------------
     void MakeSheath() {
         var b = vm.bounds; var e = b.extents;
         headR0 = Mathf.Max(e.x, e.y);                      // cross-section is the head; it spans the whole length
@@ -180,14 +180,14 @@ public sealed class TigerFx : MonoBehaviour {
 
     void SheathUpdate(Vector3 pos, float s, float grow) {
         if (!sheath) return;
-        float hr = headR0 * s;
+        float headR = headR0 * s;
         var b = vm.bounds;
         sheath.Anchor = pos + dir * ((b.center.z + b.extents.z * FxLook.TS_FrontAt) * s);
         sheath.Axis = dir;
-        sheath.R0 = hr * FxLook.TS_R0; sheath.R1 = hr * FxLook.TS_R1; sheath.R2 = hr * FxLook.TS_R2;
+        sheath.R0 = headR * FxLook.TS_R0; sheath.R1 = headR * FxLook.TS_R1; sheath.R2 = headR * FxLook.TS_R2;
         sheath.Swell = FxLook.TS_Swell; sheath.Length = FxLook.TS_Len; sheath.FrontFade = FxLook.TS_Front; sheath.TailFrom = FxLook.TS_Tail;
         sheath.Undulate = FxLook.TS_Und; sheath.NearA = FxLook.TS_NearA; sheath.NearB = FxLook.TS_NearB;
-        sheath.HasClear = true; sheath.ClearAt = pos; sheath.ClearRadius = hr * FxLook.TS_Clear; sheath.ClearAlpha = FxLook.TS_ClearA;
+        sheath.HasClear = true; sheath.ClearAt = pos; sheath.ClearRadius = headR * FxLook.TS_Clear; sheath.ClearAlpha = FxLook.TS_ClearA;
         // grow is the entry beat p, so the sheath length starts at 25% and its alpha starts at 0.
         sheath.LenMul = Mathf.Lerp(0.25f, 1f, grow); sheath.AlphaMul = grow;
         sheath.Streams = Mathf.RoundToInt(FxLook.TS_Streams); sheath.StreamW = FxLook.TS_StreamW; sheath.StreamLife = FxLook.TS_StreamLife; sheath.StreamU = 0.1f; sheath.StreamOut = 1.02f;
@@ -209,9 +209,9 @@ public sealed class TigerFx : MonoBehaviour {
     static void ShapeTiger(VolMesh vm) {
         // TIGER EARS: lift both upper temple regions into true upright wedges.
         // Keep the lateral offset (front-view X spread), but force-taper inward.
-        float zMax = float.MinValue, xMax = 0;
-        // zMax here holds the largest y, which is the top of the head.
-        foreach (var p in vm.v) { zMax = Mathf.Max(zMax, p.y); xMax = Mathf.Max(xMax, Mathf.Abs(p.x)); }
+        float yMax = float.MinValue, xMax = 0;
+        // yMax here holds the largest y, which is the top of the head.
+        foreach (var p in vm.v) { yMax = Mathf.Max(yMax, p.y); xMax = Mathf.Max(xMax, Mathf.Abs(p.x)); }
         for (int side = -1; side <= 1; side += 2) {
             // ear base: where the vertical face meets the top of the head (y~0.7, |x|~0.47, front-ish)
             Vector3 baseC = Vector3.zero; int nb = 0;
@@ -222,7 +222,7 @@ public sealed class TigerFx : MonoBehaviour {
 
             float yStart = 0.7f;           // where the ear starts growing
             // The 0.01 floor keeps the division below from reaching zero.
-            float yTip = Mathf.Max(zMax, yStart+0.01f); // tallest point of the head
+            float yTip = Mathf.Max(yMax, yStart+0.01f); // tallest point of the head
             for (int i = 0; i < vm.v.Length; i++) { var p = vm.v[i];
                 if (p.y > yStart && p.x*side > 0.45f && p.z > -0.9f && p.z < 0.6f) {
                     float t = Mathf.Clamp01((p.y - yStart) / (yTip - yStart));
@@ -330,15 +330,15 @@ public sealed class TigerFx : MonoBehaviour {
         shadeMesh.vertices = wv; shadeMesh.colors = cshade;
         stripeMesh.vertices = wv; stripeMesh.colors = cstripe;
         // eyes: two bright markers near the head front
-        if (haveEyes && !collapsing && cam) { float eg = EyeSize * size/Scale; Vector3[] es = { eyeL, eyeR };
-            foreach (var e in es) { var wp = m.MultiplyPoint3x4(e); Vector3 toC = cp - wp;
+        if (haveEyes && !collapsing && cam) { float eyeSz = EyeSize * size/Scale;
+            foreach (var e in new[] { eyeL, eyeR }) { var wp = m.MultiplyPoint3x4(e); Vector3 toC = cp - wp;
                 // With P8, the eye's side must face the camera (dot > 0.083) before it shows.
                 // Multiplying by p fades the eyes in with growth.
                 float faceV = Mathf.Clamp01(Vector3.Dot((rot * new Vector3(Mathf.Sign(e.x), 0, 0)), toC.normalized)*3f + (P8 ? -0.25f : 0.2f)) * GuyFx.NearK(toC.magnitude,NearFade,FarFade) * p;
-                if (faceV <= 0.02f) continue; float sz2 = eg;
+                if (faceV <= 0.02f) continue;
                 float o2 = (faceV * 1.6f);   // night eyes: bright blue streak-slits
-                QuadAnim.Play(Fx.AlphaSoft, wp, wp, new Vector3(sz2*2.4f, sz2*1.3f, 1), new Vector3(sz2*2.4f, sz2*1.3f, 1), Quaternion.identity, true, new Color(0.03f,0.05f,0.1f, Mathf.Clamp01(o2)), Time.deltaTime*1.5f, 0, 0);
-                QuadAnim.Play(GuyFx.SoftAdd, wp, wp, new Vector3(sz2*1.1f, sz2*0.55f, 1), new Vector3(sz2*1.1f, sz2*0.55f, 1), Quaternion.identity, true, new Color(0.35f,0.75f,1,faceV), Time.deltaTime*1.5f, 0, 0); } }
+                QuadAnim.Play(Fx.AlphaSoft, wp, wp, new Vector3(eyeSz*2.4f, eyeSz*1.3f, 1), new Vector3(eyeSz*2.4f, eyeSz*1.3f, 1), Quaternion.identity, true, new Color(0.03f,0.05f,0.1f, Mathf.Clamp01(o2)), Time.deltaTime*1.5f, 0, 0);
+                QuadAnim.Play(GuyFx.SoftAdd, wp, wp, new Vector3(eyeSz*1.1f, eyeSz*0.55f, 1), new Vector3(eyeSz*1.1f, eyeSz*0.55f, 1), Quaternion.identity, true, new Color(0.35f,0.75f,1,faceV), Time.deltaTime*1.5f, 0, 0); } }
         // gap band: transparent spots/eyes/nose through the dark cloth
         if (gm != null && gapMesh) { for (int i = 0; i < gwv.Length; i++) { Vector3 wp = m.MultiplyPoint3x4(gm.v[i]); gwv[i] = wp;
                 float near = GuyFx.NearK((cp - wp).magnitude, NearFade, FarFade);
