@@ -18,7 +18,7 @@ namespace MightGuyMod
 
         public float heldSince;
         ActionPlay act;
-        float pulseT, fxT, upFor;
+        float pulseT, fxT, releasedFor;
         int pulses;
 
         public override void OnEnter()
@@ -74,13 +74,13 @@ namespace MightGuyMod
             }
             if (!isAuthority) return;
             // Only the authority decides cancel and completion.
-            if (GuyGates.XHeld(characterBody)) upFor = 0f;
-            else upFor += Time.fixedDeltaTime;
+            if (GuyGates.XHeld(characterBody)) releasedFor = 0f;
+            else releasedFor += Time.fixedDeltaTime;
             // a short grace so an input blink does not cancel the charge
-            if (upFor > .1f || GuyGates.Form(characterBody) != GuyForm.Seventh || GuyGates.EighthUsed(characterBody))
+            if (releasedFor > .1f || GuyGates.Form(characterBody) != GuyForm.Seventh || GuyGates.EighthUsed(characterBody))
             {
                 // Both a form change and an already-used Eighth log as "form".
-                Plugin.Log.LogInfo("MIGHTGUY_GATE Eighth charge cancelled (" + (upFor > .1f ? "X released" : "form") + ")");
+                Plugin.Log.LogInfo("MIGHTGUY_GATE Eighth charge cancelled (" + (releasedFor > .1f ? "X released" : "form") + ")");
                 GuyGates.CancelHold(characterBody);
                 outer.SetNextStateToMain();
                 return;

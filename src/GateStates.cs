@@ -59,8 +59,8 @@ namespace MightGuyMod
             Snd.Sfx("GateGather", gameObject);
             // A default form counts as the base form, so this opens the Seventh; any other form
             // opens the Eighth.
-            GuyFx.GateGather(characterBody, from == default(GuyForm) ? GuyForm.Seventh : GuyForm.Eighth);
-            Lines.GateCall(characterBody, from == default(GuyForm) ? GuyForm.Seventh : GuyForm.Eighth);
+            GuyFx.GateGather(characterBody, from == GuyForm.Base ? GuyForm.Seventh : GuyForm.Eighth);
+            Lines.GateCall(characterBody, from == GuyForm.Base ? GuyForm.Seventh : GuyForm.Eighth);
         }
 
         public override void FixedUpdate()
@@ -74,7 +74,7 @@ namespace MightGuyMod
             if (isAuthority && fixedAge >= (fromCharge ? 0.5f : Duration))
             {
                 // Still holding X after opening the Seventh from the base form: that hold is a charge into the Eighth.
-                if (!fromCharge && from == default(GuyForm) && GuyGates.HoldingX(characterBody) && GuyGates.XHeld(characterBody) && GuyGates.Form(characterBody) == GuyForm.Seventh && GuyGates.EighthAvailable(characterBody))
+                if (!fromCharge && from == GuyForm.Base && GuyGates.HoldingX(characterBody) && GuyGates.XHeld(characterBody) && GuyGates.Form(characterBody) == GuyForm.Seventh && GuyGates.EighthAvailable(characterBody))
                 {
                     GuyGates.ChargeStarted(characterBody);
                     outer.SetNextState(new EighthCharge());
@@ -89,7 +89,7 @@ namespace MightGuyMod
         {
             // Taken from the form held on entry, because OpenNext may already have changed the
             // current one.
-            GuyForm next = from == default(GuyForm) ? GuyForm.Seventh : GuyForm.Eighth;
+            GuyForm next = from == GuyForm.Base ? GuyForm.Seventh : GuyForm.Eighth;
             // Only the server changes the gate and deals the blast; other copies play the effects
             // alone.
             if (NetworkServer.active)

@@ -81,11 +81,11 @@ namespace MightGuyMod
             if (!rig) { enabled = false; return; }
             float u = dur <= 0f ? 1f : Mathf.Clamp01((Time.time - t0) / dur);
             // Smoothstep: u = 0.25 gives 0.15625, u = 0.5 gives 0.5, and u = 1 gives 1.
-            float e = u * u * (3f - 2f * u);
+            float eased = u * u * (3f - 2f * u);
             // Fetched every frame. A null ends the turn.
             object d = Data(rig);
             if (d == null) { enabled = false; return; }
-            Vector3 look = Vector3.Slerp(from, to, e);
+            Vector3 look = Vector3.Slerp(from, to, eased);
             try { setLook.Invoke(d, new object[] { look }); }
             catch (Exception ex) { failed = true; Plugin.Log.LogWarning("MIGHTGUY_CAMTURN off: " + ex.Message); enabled = false; return; }
             // a cut can be restated by the old heading; one frame of the cut is not enough, so stay a beat.

@@ -413,10 +413,10 @@ namespace MightGuyMod
                 return;
             }
             GuyForm f = Form(body);
-            var er = body.GetComponent<ExtraSkillSlots.ExtraSkillLocator>();
-            if (!sX && er)
+            var extras = body.GetComponent<ExtraSkillSlots.ExtraSkillLocator>();
+            if (!sX && extras)
             {
-                sX = er.extraFirst;
+                sX = extras.extraFirst;
             }
 
             // ----- forms: the skill overrides are pushed once, on the change edge.
@@ -431,9 +431,9 @@ namespace MightGuyMod
                 {
                     sSpecial = sl.special;
                 }
-                if (!sC && er)
+                if (!sC && extras)
                 {
-                    sC = er.extraSecond;
+                    sC = extras.extraSecond;
                 }
 
                 // Each Swap unsets its override when its form is not active. Moving between forms
@@ -670,7 +670,7 @@ namespace MightGuyMod
                 {
                     if (icon)
                     {
-                        Hud(icon);
+                        UpdateIcon(icon);
                     }
                 }
             }
@@ -721,15 +721,15 @@ namespace MightGuyMod
             }
         }
 
-        private static void Hud(SkillIcon icon)
+        private static void UpdateIcon(SkillIcon icon)
         {
             var sk = icon.targetSkill;
             // Icons of any other skill hide a ring or badge left from when their slot held the X
             // skill.
-            bool x = sk && sk.skillDef is GateSkillDef && sk.characterBody;
+            bool gateSkill = sk && sk.skillDef is GateSkillDef && sk.characterBody;
             var existing = icon.transform.Find("MightGuyGateRing");
             var badge = icon.transform.Find("MightGuyEighthUsed");
-            if (!x)
+            if (!gateSkill)
             {
                 if (existing)
                 {
@@ -781,25 +781,25 @@ namespace MightGuyMod
             }
             var img = existing.GetComponent<Image>();
             // The ring fills clockwise over a held X; otherwise it shows the 7/8 bar.
-            bool v = form != GuyForm.Base && g;
-            float hp = HoldProgress(body);
+            bool showBar = form != GuyForm.Base && g;
+            float hold = HoldProgress(body);
             // A running hold takes priority over the form's time bar.
-            if (hp > 0f)
+            if (hold > 0f)
             {
                 existing.gameObject.SetActive(true);
                 img.fillClockwise = true;
-                img.fillAmount = hp;
+                img.fillAmount = hold;
                 img.color = new Color(1f, 0.55f, 0.45f, 1f);
             }
             else
             {
-                existing.gameObject.SetActive(v);
+                existing.gameObject.SetActive(showBar);
                 img.fillClockwise = false;
-                if (v)
+                if (showBar)
                 {
                     img.fillAmount = g.Fraction();
-                    var rc = GuyFx.FormColor(form);
-                    img.color = new Color(rc.r, rc.g, rc.b, 0.95f);
+                    var formColor = GuyFx.FormColor(form);
+                    img.color = new Color(formColor.r, formColor.g, formColor.b, 0.95f);
                 }
             }
             badge.gameObject.SetActive(EighthUsed(body));
@@ -972,7 +972,7 @@ namespace MightGuyMod
                 }
                 return;
             }
-            float hp = GuyGates.HoldProgress(body);
+            float hold = GuyGates.HoldProgress(body);
             int id = body.GetInstanceID();
             bool deny = deniedUntil.TryGetValue(id, out float until) && Time.time < until;
             if (!deny)
@@ -980,7 +980,7 @@ namespace MightGuyMod
                 deniedUntil.Remove(id);
             }
             // The ring is made on first need.
-            if (!ring && (hp > 0f || deny))
+            if (!ring && (hold > 0f || deny))
             {
                 ring = Build(h.transform);
             }
@@ -988,7 +988,7 @@ namespace MightGuyMod
             {
                 return;
             }
-            ring.gameObject.SetActive(hp > 0f || deny);
+            ring.gameObject.SetActive(hold > 0f || deny);
             var img = ring.GetComponent<Image>();
             var mark = ring.Find("MightGuyHoldDenied");
             if (mark)
@@ -1001,10 +1001,10 @@ namespace MightGuyMod
                 img.fillAmount = 1f;
                 img.color = new Color(1f, 0.16f, 0.12f, Mathf.Repeat(until - Time.time, 0.2f) < 0.1f ? 1f : 0.35f);
             }
-            else if (hp > 0f)
+            else if (hold > 0f)
             {
                 // The same colour as the hold on the X icon's ring.
-                img.fillAmount = hp;
+                img.fillAmount = hold;
                 img.color = new Color(1f, 0.55f, 0.45f, 1f);
             }
         }

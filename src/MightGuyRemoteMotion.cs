@@ -73,32 +73,30 @@ namespace MightGuyMod
 
         void FixedUpdate()
         {
-            // This local shadows the field of the same name; the field is written through
-            // this.raw.
-            float raw = Time.fixedDeltaTime;
-            if (raw <= 0f) return;
+            float dt = Time.fixedDeltaTime;
+            if (dt <= 0f) return;
             Vector3 p = transform.position;
             if (!primed)
             {
                 primed = true;
                 lastPosition = p;
-                this.raw = smooth = Vector3.zero;
+                raw = smooth = Vector3.zero;
                 return;
             }
             // Finite difference over one tick: a 0.3 m move at a 0.02 s step reads as 15 m/s.
-            Vector3 now = (p - lastPosition) / raw;
+            Vector3 now = (p - lastPosition) / dt;
             lastPosition = p;
-            // 225*10*10 is 150 squared. Anything faster than 150 m/s is taken as a teleport and
+            // Anything faster than 150 m/s is taken as a teleport and
             // zeroes both velocities instead of feeding the smoothing.
-            if (now.sqrMagnitude > 225f * 10f * 10f)
+            if (now.sqrMagnitude > 150f * 150f)
             {
-                this.raw = smooth = Vector3.zero;
+                raw = smooth = Vector3.zero;
                 return;
             }
-            this.raw = now;
+            raw = now;
             // Smooths out the stair-step of the position stream; on landing the
             // y channel snaps to the raw value.
-            smooth = Vector3.Lerp(smooth, now, 1f - Mathf.Exp(-raw * 22f));
+            smooth = Vector3.Lerp(smooth, now, 1f - Mathf.Exp(-dt * 22f));
             bool g = Grounded;
             if (g && !wasGrounded) smooth.y = now.y;
             wasGrounded = g;
@@ -172,7 +170,7 @@ namespace MightGuyMod
     {
         CharacterBody b;
         float until;
-        bool set, hadFlag;
+        bool protecting, hadFlag;
 
         public static void Protect(CharacterBody body, float seconds)
         {
@@ -183,24 +181,24 @@ namespace MightGuyMod
             f.until = Mathf.Max(f.until, Time.fixedTime + seconds);
             // The prior flag is captured only on the first call of a protection span, so later
             // calls never record the flag this class set itself.
-            if (!f.set)
+            if (!f.protecting)
             {
                 f.hadFlag = (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0;
                 body.bodyFlags |= CharacterBody.BodyFlags.IgnoreFallDamage;
-                f.set = true;
+                f.protecting = true;
             }
         }
 
         void FixedUpdate()
         {
-            if (!set || !b) return;
+            if (!protecting || !b) return;
             // A body without a motor counts as airborne.
             bool g = b.characterMotor && b.characterMotor.isGrounded;
             if (Time.fixedTime > until && g)
             {
                 // Cleared only if the body did not already have the flag before protection began.
                 if (!hadFlag) b.bodyFlags &= ~CharacterBody.BodyFlags.IgnoreFallDamage;
-                set = false;
+                protecting = false;
                 return;
             }
             // Never let the protection expire while the body is still falling:
@@ -350,14 +348,14 @@ namespace MightGuyMod
         /// </summary>
         void Watch()
         {
-            var mo = MightGuyRemoteMotion.For(body);
-            Vector3 vel = mo ? mo.Velocity : Vector3.zero;
+            var motion = MightGuyRemoteMotion.For(body);
+            Vector3 vel = motion ? motion.Velocity : Vector3.zero;
             float dt = Time.fixedDeltaTime;
             // His vertical acceleration, smoothed at rate 10: about -30 in a free fall, near 0 while
             // a wall holds him.
             if (dt > 0f) fallAccel = Mathf.Lerp(fallAccel, (vel.y - lastVy) / dt, 1f - Mathf.Exp(-dt * 10f));
             lastVy = vel.y;
-            if (!mo || mo.Grounded || (machine && !machine.IsInMainState()) || fallAccel < Physics.gravity.y * 0.4f)
+            if (!motion || motion.Grounded || (machine && !machine.IsInMainState()) || fallAccel < Physics.gravity.y * 0.4f)
             {
                 ViewRunning = ViewStanding = false;
                 return;
@@ -494,9 +492,8 @@ namespace MightGuyMod
             // A savedLayers of zero doubles as the off marker.
             if (memory && memory.savedLayers != 0) return; // already on
             if (memory) memory.savedLayers = m.Motor.CollidableLayers;
-            KinematicCharacterController.KinematicCharacterMotor limited = m.Motor;
             // Drops enemy and player body layers from the motor's collidable layers.
-            limited.CollidableLayers &= ~(LayerIndex.enemyBody.mask | LayerIndex.playerBody.mask);
+            m.Motor.CollidableLayers &= ~(LayerIndex.enemyBody.mask | LayerIndex.playerBody.mask);
         }
 
         // Turns pass-through off and, if an enemy ended up overlapping his body,
@@ -632,10 +629,10 @@ namespace MightGuyMod
                 if (characterDirection) characterDirection.forward = dir;
             }
 
-            var v1 = CharVisual.Find(characterBody);
-            if (v1)
+            var visual = CharVisual.Find(characterBody);
+            if (visual)
             {
-                v1.DashRun = true;
+                visual.DashRun = true;
                 if (!resumed && characterMotor && (characterMotor.isGrounded || !isAuthority))
                 {
                     act = new ActionPlay
@@ -646,7 +643,7 @@ namespace MightGuyMod
                         duration = Tuning.DashAccelTime.Value,
                         holdEnd = false
                     };
-                    v1.PlayAction(act);
+                    visual.PlayAction(act);
                 }
             }
 
