@@ -109,7 +109,7 @@ namespace MightGuyMod
             {
                 var v = CharVisual.Find(characterBody);
                 if (v) v.HitStop(next == GuyForm.Eighth ? 0.16f : 0.11f);   // hang a beat on the release
-                GuyFx.GateBurst6(characterBody, next);
+                GuyFx.GateBurstMesh(characterBody, next);
                 Snd.Sfx(next == GuyForm.Eighth ? "GateSting8" : "GateSting7", gameObject);
             }
             Snd.Sfx(next == GuyForm.Eighth ? "GateBurst8" : "GateBurst7", gameObject);

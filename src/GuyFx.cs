@@ -1554,7 +1554,7 @@ namespace MightGuyMod {
     }
 
     /// <summary>开门爆发（网格版）：环绕的火焰/烟焰 + 地裂 + 尘土 + 墨线 + 蒸汽 + 震屏。</summary>
-    public static void GateBurst6(CharacterBody b, GuyForm to) {
+    public static void GateBurstMesh(CharacterBody b, GuyForm to) {
       if (!b) return;
       bool eighth = to == GuyForm.Eighth;
       var core = b.corePosition;
@@ -1634,7 +1634,7 @@ namespace MightGuyMod {
     }
 
     /// <summary>暗夜大爆发：全屏闪光 + 火柱与蘑菇云 + 红色冲击 + 烟尘 + 墨线 + 地裂 + 强震屏；离地太远时只在空中爆开。</summary>
-    public static void NightBlast6(Vector3 p, Vector3 dir, float r) {
+    public static void NightBlastMesh(Vector3 p, Vector3 dir, float r) {
       var fr = Combat.Ground(p + Vector3.up * 2f, 16f);
       // Ground more than 6 units away counts as airborne, and ground-anchored pieces then start at
       // the blast point.
@@ -1737,7 +1737,7 @@ namespace MightGuyMod {
     }
 
     /// <summary>大范围冲击（网格版）：冲击半球 + 撕裂环 + 螺旋气流 + 墨线 + 地裂 + 蒸汽尘土 + 碎石 + 震屏。</summary>
-    public static void HirudoraBlast6(Vector3 p, Vector3 dir, float r) {
+    public static void HirudoraBlastMesh(Vector3 p, Vector3 dir, float r) {
       var fr = Combat.Ground(p + Vector3.up * 2f, 14f);
       var W = new Color(.95f, .98f, 1f, .95f);
       ShockDome(fr, r * 1.2f, new Color(.9f, .96f, 1f, .75f), .8f, true, new Color(.78f, .84f, .9f, .22f));

@@ -166,7 +166,7 @@ namespace MightGuyMod
             GuyFx.TigerPoint(p);
             // The direction is copied into a local for the delayed effect.
             Vector3 d0 = dir;
-            Later.Run(gameObject, TigerFx.PointBeat, () => GuyFx.HirudoraBlast6(p, d0, Tuning.HirudoraBlastRadius6.Value));
+            Later.Run(gameObject, TigerFx.PointBeat, () => GuyFx.HirudoraBlastMesh(p, d0, Tuning.HirudoraBlastRadius6.Value));
             if (owner) Snd.Sfx("HirudoraBlast", owner.gameObject);
             if (server && owner)
             {

@@ -551,7 +551,7 @@ public static class Styles
         // Before Bind, the null entries select the Pass07 look here and the Pass07 dragon below.
         bool h8 = HirudoraStyle != null && HirudoraStyle.Value == "Pass08";
 
-        TigerFx.P8 = h8;
+        TigerFx.FineStripes = h8;
         TigerFx.Shape = h8;
         TigerFx.HeadYaw = h8 ? 0f : 45f;
         TigerFx.HeadPitch = h8 ? 0f : -8f;

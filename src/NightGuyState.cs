@@ -243,7 +243,7 @@ namespace MightGuyMod
             // Clearing aura stops OnExit from ending it a second time.
             if (aura) { aura.End(0.15f); aura = null; }
             var dr = DragonFx.Find(characterBody); if (dr) dr.Burst();
-            if (miss) GuyFx.NightMissWake(point, dir); else GuyFx.NightBlast6(point, dir, r);
+            if (miss) GuyFx.NightMissWake(point, dir); else GuyFx.NightBlastMesh(point, dir, r);
             if (!miss) { Snd.Sfx("NightKickBoom", gameObject); Snd.Sfx("NightBlastDeep", gameObject); }
             if (NetworkServer.active)
             {

@@ -25,12 +25,12 @@ public sealed class TigerFx : MonoBehaviour {
     Vector3[] wv, gwv;
     Color[] crim, cbody, cgap, cstripe, cshade;
     public static bool AxisLog=false, AxisFix=true;
-    static bool stripeP8;
+    static bool stripeFine;
     static float[] stripeK;
     MeshRenderer rr, br, gr, sr, hr;
     Vector3 dir; float born, ribAcc; EntryRibbon trail; bool collapsing; bool logged;
     Vector3 collapseAt;
-    public static bool P8=true;                  // pass 8: finer more tigerish stripes
+    public static bool FineStripes=true;         // finer, more tigerish stripes (the Pass08 look)
     public static float TrailLife=0.42f, TrailW0=1.2f, TrailW1=2.2f, TrailW2=0.8f, TrailAlpha=0.4f;
     public static float TrailBack=3.2f, TrailTiles=1.2f;
     Vector3 axisLocal; Vector3 lastPos; bool axisInit, havePos;
@@ -65,10 +65,10 @@ public sealed class TigerFx : MonoBehaviour {
                 stripeUV[i] = new Vector2(0.5f + Mathf.Abs(Mathf.Atan2(p.x, p.y)) / (2f * Mathf.PI), (p.z - mn) / Mathf.Max(0.001f, (mx - mn))); }
         }
         f.stripeMesh.uv = stripeUV;
-        // This is a static per-vertex stripe weight. It is recomputed when the vertex count or P8
+        // This is a static per-vertex stripe weight. It is recomputed when the vertex count or FineStripes
         // changes.
-        if (stripeK == null || stripeK.Length != n || stripeP8 != P8) {
-            stripeP8 = P8;
+        if (stripeK == null || stripeK.Length != n || stripeFine != FineStripes) {
+            stripeFine = FineStripes;
             stripeK = new float[n];
             var _ = GuyFx.StripeTex;
             int tot = 0;
@@ -78,17 +78,17 @@ public sealed class TigerFx : MonoBehaviour {
                 // The band repeats every 0.62 in z. At x=0, z=0: 3.2/0.62 = 5.16, so bw = 0.16 and
                 // the vertex sits inside a band.
                 bw -= Mathf.Floor(bw);
-                // With P8, the band ramps up over bw 0..0.08, holds to 0.42 and fades by 0.50,
+                // With FineStripes, the band ramps up over bw 0..0.08, holds to 0.42 and fades by 0.50,
                 // covering about 80% of each period.
-                float bd = P8 ? Mathf.SmoothStep(0,1,Mathf.Clamp01(bw/0.08f)) * (1-Mathf.SmoothStep(0,1,Mathf.Clamp01((bw-0.42f)/0.08f))) : Mathf.SmoothStep(0,1,Mathf.Clamp01(bw/0.10f)) * (1-Mathf.SmoothStep(0,1,Mathf.Clamp01((bw-0.32f)/0.10f)));
+                float bd = FineStripes ? Mathf.SmoothStep(0,1,Mathf.Clamp01(bw/0.08f)) * (1-Mathf.SmoothStep(0,1,Mathf.Clamp01((bw-0.42f)/0.08f))) : Mathf.SmoothStep(0,1,Mathf.Clamp01(bw/0.10f)) * (1-Mathf.SmoothStep(0,1,Mathf.Clamp01((bw-0.32f)/0.10f)));
                 // fade the band on the belly/chin so it doesn't run under the jaw and neck
                 float up = Mathf.Clamp01((p.y + 0.35f - Mathf.Abs(p.x)*0.35f) / 0.5f);
                 stripeK[i] = (p.z < 0.75f && p.z > -3.4f) ? bd * up : 0;
                 float t = Mathf.Atan2(p.x, p.y+0.2f)*Mathf.Rad2Deg + 9f*Mathf.Sin(p.z*2.4f);
-                // Angular stripes repeat every 23°. With P8, weight is full within about 4.4° of
+                // Angular stripes repeat every 23°. With FineStripes, weight is full within about 4.4° of
                 // the 11.5° centre and zero beyond 8°.
                 float tm = Mathf.Abs(t) % 23f;
-                float tiger = P8 ? ((Mathf.Abs(t) > 9 && Mathf.Abs(t) < 150 && p.z < 0.35f && p.z > -3.2f) ? Mathf.Clamp01((1-Mathf.Abs(tm-11.5f)/8f)*2.2f) : 0)
+                float tiger = FineStripes ? ((Mathf.Abs(t) > 9 && Mathf.Abs(t) < 150 && p.z < 0.35f && p.z > -3.2f) ? Mathf.Clamp01((1-Mathf.Abs(tm-11.5f)/8f)*2.2f) : 0)
                                  : ((Mathf.Abs(t) > 9 && Mathf.Abs(t) < 125 && p.z < 0.35f && p.z > -2.6f) ? Mathf.Clamp01((1-Mathf.Abs(tm-11.5f)/5.5f)*1.6f) : 0);
                 stripeK[i] = Mathf.Max(stripeK[i], Mathf.SmoothStep(0,1,tiger));
                 // eyebrow-ish stripe toward the outer cheeks — front view reads O-O
@@ -332,9 +332,9 @@ public sealed class TigerFx : MonoBehaviour {
         // eyes: two bright markers near the head front
         if (haveEyes && !collapsing && cam) { float eyeSz = EyeSize * size/Scale;
             foreach (var e in new[] { eyeL, eyeR }) { var wp = m.MultiplyPoint3x4(e); Vector3 toC = cp - wp;
-                // With P8, the eye's side must face the camera (dot > 0.083) before it shows.
+                // With FineStripes, the eye's side must face the camera (dot > 0.083) before it shows.
                 // Multiplying by p fades the eyes in with growth.
-                float faceV = Mathf.Clamp01(Vector3.Dot((rot * new Vector3(Mathf.Sign(e.x), 0, 0)), toC.normalized)*3f + (P8 ? -0.25f : 0.2f)) * GuyFx.NearK(toC.magnitude,NearFade,FarFade) * p;
+                float faceV = Mathf.Clamp01(Vector3.Dot((rot * new Vector3(Mathf.Sign(e.x), 0, 0)), toC.normalized)*3f + (FineStripes ? -0.25f : 0.2f)) * GuyFx.NearK(toC.magnitude,NearFade,FarFade) * p;
                 if (faceV <= 0.02f) continue;
                 float o2 = (faceV * 1.6f);   // night eyes: bright blue streak-slits
                 QuadAnim.Play(Fx.AlphaSoft, wp, wp, new Vector3(eyeSz*2.4f, eyeSz*1.3f, 1), new Vector3(eyeSz*2.4f, eyeSz*1.3f, 1), Quaternion.identity, true, new Color(0.03f,0.05f,0.1f, Mathf.Clamp01(o2)), Time.deltaTime*1.5f, 0, 0);
