@@ -196,13 +196,13 @@ namespace MightGuyMod
                 && Time.time < GuyDashMemory.For(characterBody).flickerUntil;
             if (inFlicker)
             {
-                GuyDashMemory fm = GuyDashMemory.For(characterBody);
+                GuyDashMemory mem = GuyDashMemory.For(characterBody);
                 // 壁/地形を走っていたら面から蹴り出す
-                fm.flickerUntil = -9f;
+                mem.flickerUntil = -9f;
                 Vector3 inV = GetAimRay().direction;
-                if (fm.surface)
+                if (mem.surface)
                 {
-                    Vector3 n = fm.surfaceNormal;
+                    Vector3 n = mem.surfaceNormal;
                     // If the aim points into the surface or only grazes it (dot below 0.15), slide
                     // it along the plane and add half the normal. Aiming straight into a wall
                     // projects to zero, so the result is just the normal.
@@ -216,11 +216,11 @@ namespace MightGuyMod
                     if (n.y > 0.62f) inV.y = Mathf.Max(inV.y, -0.1f);
                     inV.Normalize();
                     float kickSpeed = Tuning.KickOffSpeed.Value * (GuyGates.Form(characterBody) == GuyForm.Eighth ? 1.25f : GuyGates.Form(characterBody) == GuyForm.Seventh ? 1.12f : 1f);
-                    outer.SetNextState(new LeafHurricane { carry = inV * kickSpeed, launch = true, surfN = n, surfP = fm.surfacePoint });
-                    fm.surface = false;
+                    outer.SetNextState(new LeafHurricane { carry = inV * kickSpeed, launch = true, surfN = n, surfP = mem.surfacePoint });
+                    mem.surface = false;
                     return;
                 }
-                HurtBox ft = fm.flickerTarget;
+                HurtBox ft = mem.flickerTarget;
                 Vector3 carry0 = Vector3.zero;
                 if (ft && ft.healthComponent && ft.healthComponent.alive)
                 {
@@ -398,7 +398,7 @@ namespace MightGuyMod
                 CharacterBody body = characterBody;
                 bool crit = body.RollCrit();
                 int n = 0;
-                GuyForm fm = GuyGates.Form(body);
+                GuyForm form = GuyGates.Form(body);
                 foreach (HurtBox hb in Combat.Around(body, point, 3.2f, false))
                 {
                     CharacterBody tb = hb.healthComponent.body;
@@ -428,7 +428,7 @@ namespace MightGuyMod
                 }
                 if (n > 0) GuyGates.AddReady(body, Tuning.ReadyPerEntry.Value, "Dynamic Entry");
                 // A terrain impact that hit nobody shows only the crack, not the impact effect.
-                if (!terrain || n > 0) Fx.Emit(GuyFx.Impact, point, heavy ? 1.6f : 1.2f, point - dir, (int)fm);
+                if (!terrain || n > 0) Fx.Emit(GuyFx.Impact, point, heavy ? 1.6f : 1.2f, point - dir, (int)form);
             }
             if (heavy) Snd.Sfx("HitHeavy", gameObject);
             CharVisual vis = CharVisual.Find(characterBody);

@@ -568,30 +568,30 @@ public static class Styles
         HirudoraLook.MaskIn3D = h8 ? 0f : 1f;
         FxLook.TigerSheath = h8;
 
-        bool nd_inside = NightGuyDragonStyle != null && NightGuyDragonStyle.Value == "Inside";
-        DragonFx.Centre = nd_inside;
-        DragonFx.AxisFix = nd_inside;
-        DragonFx.ChargeScale = nd_inside ? 0.34f : 0.25f;
+        bool dragonInside = NightGuyDragonStyle != null && NightGuyDragonStyle.Value == "Inside";
+        DragonFx.Centre = dragonInside;
+        DragonFx.AxisFix = dragonInside;
+        DragonFx.ChargeScale = dragonInside ? 0.34f : 0.25f;
         // Inside: the head rests in the chest, a little ahead, facing the aim
-        DragonFx.HeadUp = nd_inside ? 0.7f : 2.6f;
-        DragonFx.HeadAhead = nd_inside ? 6.7f : 4.5f;
-        DragonFx.HeadSide = nd_inside ? 0f : 0.8f;
-        DragonFx.HeadYaw = nd_inside ? 0f : 35f;
-        DragonFx.HeadPitch = nd_inside ? 0f : 22f;
-        DragonFx.ArchUp = nd_inside ? 2.6f : 1.5f;
-        DragonFx.GatherSide = nd_inside ? 0f : 0.8f;
-        DragonFx.GatherPitch = nd_inside ? 10f : 22f;
-        DragonFx.GatherYaw = nd_inside ? 0f : 50f;
-        DragonFx.GatherTurn = nd_inside ? 2.2f : 1.3f;
+        DragonFx.HeadUp = dragonInside ? 0.7f : 2.6f;
+        DragonFx.HeadAhead = dragonInside ? 6.7f : 4.5f;
+        DragonFx.HeadSide = dragonInside ? 0f : 0.8f;
+        DragonFx.HeadYaw = dragonInside ? 0f : 35f;
+        DragonFx.HeadPitch = dragonInside ? 0f : 22f;
+        DragonFx.ArchUp = dragonInside ? 2.6f : 1.5f;
+        DragonFx.GatherSide = dragonInside ? 0f : 0.8f;
+        DragonFx.GatherPitch = dragonInside ? 10f : 22f;
+        DragonFx.GatherYaw = dragonInside ? 0f : 50f;
+        DragonFx.GatherTurn = dragonInside ? 2.2f : 1.3f;
         // Inside: dimmer so the aim and Guy stay readable through the dragon
-        DragonFx.AimClearAlpha = nd_inside ? 0.6f : 1f;
-        DragonFx.GuyClearAlpha = nd_inside ? 0.3f : 1f;
-        DragonFx.BodyAlpha = nd_inside ? 0.6f : 0.95f;
-        DragonFx.Near = nd_inside ? 3f : 3.5f;
-        DragonFx.Far = nd_inside ? 6.5f : 8.5f;
-        DragonFx.BodyNear = nd_inside ? 5f : 4.5f;
+        DragonFx.AimClearAlpha = dragonInside ? 0.6f : 1f;
+        DragonFx.GuyClearAlpha = dragonInside ? 0.3f : 1f;
+        DragonFx.BodyAlpha = dragonInside ? 0.6f : 0.95f;
+        DragonFx.Near = dragonInside ? 3f : 3.5f;
+        DragonFx.Far = dragonInside ? 6.5f : 8.5f;
+        DragonFx.BodyNear = dragonInside ? 5f : 4.5f;
         DragonFx.BodyFar = 9f;
-        FxLook.DragonSheath = nd_inside;
-        Plugin.Log.LogInfo($"MIGHTGUY_STYLE Hirudora={(h8 ? "Pass08" : "Pass07")} NightGuyDragon={(nd_inside ? "Inside" : "Pass07")}");
+        FxLook.DragonSheath = dragonInside;
+        Plugin.Log.LogInfo($"MIGHTGUY_STYLE Hirudora={(h8 ? "Pass08" : "Pass07")} NightGuyDragon={(dragonInside ? "Inside" : "Pass07")}");
     }
 }
